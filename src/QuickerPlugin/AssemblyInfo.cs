@@ -1,3 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 [assembly: AssemblyVersion("0.0.0.0")]
+[assembly: InternalsVisibleTo("PdfWorkbench.Tests")]
