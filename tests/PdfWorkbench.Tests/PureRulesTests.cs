@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Web.Script.Serialization;
 using PdfWorkbench;
 using Xunit;
@@ -44,6 +45,25 @@ namespace PdfWorkbench.Tests
             Assert.Throws<InvalidDataException>(() => QuickBookmarkNode.WriteTree(tree, 2, true));
             Assert.Throws<InvalidDataException>(() => QuickBookmarkNode.ReadTree(new JavaScriptSerializer().DeserializeObject("[{\"title\":\"x\",\"page\":\"one\"}]")));
             Assert.Throws<InvalidDataException>(() => QuickBookmarkNode.ReadColor(new Dictionary<string, object> { { "R", 2 }, { "G", 0 }, { "B", 0 } }));
+        }
+    
+        [Fact]
+        public void LongImagePlanSplitsByPageCountAndByPixelLimit()
+        {
+            var a4 = new PdfPageSize { Width = 595, Height = 842 };
+            var sizes = Enumerable.Repeat(a4, 7).ToList();
+            var plan = PdfLongImagePlan.Create(new[] { 1, 2, 3, 4, 5, 6, 7 }, sizes,
+                new PdfLongImageSettings { PagesPerImage = 3, WidthMode = "width", Width = 600, Gap = 10, Margin = 5 }, CancellationToken.None);
+            Assert.Equal(new[] { 3, 3, 1 }, plan.Groups.Select(group => group.Pages.Count).ToArray());
+            Assert.False(plan.SplitForLimits);
+            Assert.Equal(10 + 3 * 850 + 2 * 10, plan.Groups[0].Height);
+
+            var tall = PdfLongImagePlan.Create(Enumerable.Range(1, 7).ToArray(), sizes,
+                new PdfLongImageSettings { PagesPerImage = 0, WidthMode = "width", Width = 4000 }, CancellationToken.None);
+            Assert.True(tall.SplitForLimits);
+            Assert.All(tall.Groups, group => Assert.True((long)group.Width * group.Height <= 60000000L));
+            Assert.Equal(7, tall.Groups.Sum(group => group.Pages.Count));
+            Assert.Throws<ArgumentException>(() => PdfLongImagePlan.Create(new[] { 8 }, sizes, new PdfLongImageSettings(), CancellationToken.None));
         }
     }
 }
