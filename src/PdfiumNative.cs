@@ -14,6 +14,7 @@ internal static class PdfiumNative {
     private static string LoadedPath;
     private static IntPtr Library;
     [DllImport("kernel32.dll", SetLastError=true, CharSet=CharSet.Unicode)] static extern IntPtr LoadLibraryEx(string fileName, IntPtr file, uint flags);
+    [DllImport("libdl.so.2")] static extern IntPtr dlopen(string fileName, int flags);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern void FPDF_InitLibrary();
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern IntPtr FPDF_LoadMemDocument64(IntPtr data, UIntPtr size, [In] byte[] password);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern uint FPDF_GetLastError();
@@ -168,7 +169,8 @@ internal static class PdfiumNative {
             }
             if (IntPtr.Size != 8) throw new InvalidOperationException("PDF 工作台需要 x64 工作进程。");
             if (!File.Exists(path)) throw new FileNotFoundException("PDFium 组件尚未准备好。", path);
-            Library = LoadLibraryEx(path, IntPtr.Zero, 0x00000008);
+            // Linux: preload the library by its path; DllImport("pdfium.dll") then binds to it by its soname.
+            Library = Environment.OSVersion.Platform == PlatformID.Unix ? dlopen(path, 0x102) : LoadLibraryEx(path, IntPtr.Zero, 0x00000008);
             if (Library == IntPtr.Zero) throw new InvalidOperationException("无法加载 PDFium。请检查组件位数及其运行库依赖。Windows 错误 " + Marshal.GetLastWin32Error());
             LoadedPath = path;
             FPDF_InitLibrary();
