@@ -132,7 +132,7 @@ namespace PdfWorkbench
                         extract.AddRange(new[] { page.ToString(Inv), "--", "--rotate=+" + rotation.ToString(Inv) + ":1", "--flatten-rotation", single });
                         Qpdf(context, extract.ToArray());
                         Pdfium();
-                        PdfiumNative.Nup(single, "", fitted, 1, 1, width, height, context.CancellationToken);
+                        PdfiumNative.FitPages(single, "", fitted, width, height, context.CancellationToken);
                         path = fitted; password = ""; page = 1; rotation = 0;
                     }
                     if (!string.Equals(path, groupPath, StringComparison.OrdinalIgnoreCase) || password != groupPassword)
