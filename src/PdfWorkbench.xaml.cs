@@ -208,24 +208,13 @@ namespace PdfWorkbench {
             var settings = SnapshotSettings();
             args["workbenchOutputScope"] = new[] { anchor };
             var policy = ApplyExecutionOutputPolicy(operation, args, settings, new[] { anchor });
-            return Task.Run(() => {
-                string outputDirectory = (string)args["workbenchOutputDirectory"];
-                args["workbenchOutputDirectory"] = new string[] { };
-                args["workbenchOutputScope"] = new[] { outputDirectory };
-                var outputPolicy = CaptureOutputPolicy(settings, new[] { outputDirectory });
-                string[] modes = new[] { "rotate", "insert", "delete", "copy", "move", "fromImages" };
-                string[] aliases = new[] { "rotate", "insert", "deleteRanges", "copyRanges", "moveRanges", "fromImages" };
-                string mode = Array.IndexOf(aliases, operation) >= 0 ? modes[Array.IndexOf(aliases, operation)] : operation;
-                return QuickEngine.RunPageMutation(mode, copied, args, outputPolicy, progress, cancellation);
-            });
+            return RunSelectedPagesOperationAsync(operation, args, copied, anchor, settings, policy, cancellation, progress);
         }
 
         public Task<string> PreviewManagedPaperAsync(QuickPageRef page, int width, CancellationToken cancellation) {
             ThrowIfDisposed();
             var reference = page.Clone();
-            return Task.Run(() => {
-                return QuickEngine.RenderThumbnail(reference, width, cancellation);
-            });
+            return PreviewPaperAsync(reference, width, cancellation);
         }
 
         public Task<List<QuickPageRef>> CreateBlankPageReferencesAsync(IList<QuickPageRef> templates, CancellationToken cancellation) {
@@ -236,9 +225,7 @@ namespace PdfWorkbench {
                 if (template == null) throw new ArgumentException("空白页尺寸模板不能为空。");
                 copied.Add(template.Clone());
             }
-            return Task.Run(() => {
-                return QuickEngine.CreateBlankPageReferences(copied, cancellation);
-            });
+            return CreatePageSourceAsync(copied, cancellation);
         }
 
         public QuickSettingsSync SettingsSync {
@@ -273,7 +260,7 @@ namespace PdfWorkbench {
         }
 
         internal Task<Dictionary<string,object>> RequestSettingsCloud(string operation, string key, string value, CancellationToken cancellation) {
-            return IssueSyncCloudRequest(operation, key, value, cancellation);
+            return SyncSettingsAsync(operation, key, value, cancellation);
         }
 
         public IList<string> ExpandScanInputs(IEnumerable<string> inputs, bool recursive, CancellationToken cancellation) {
@@ -312,9 +299,7 @@ namespace PdfWorkbench {
             var input = ScanPlainPath(path);
             var snapshot = ScanStyles.Normalize(CloneMap(args ?? new Dictionary<string,object>()));
             var points = corners == null ? null : corners.Select(point => point.ToArray()).ToArray();
-            return Task.Run(() => detect
-                ? ScanPreview.Detect(input, snapshot, cancellation, progress)
-                : ScanPreview.RenderCorrected(input, points, snapshot, cancellation, progress));
+            return RefreshScanMaskPreviewAsync(input, points, snapshot, detect, cancellation, progress);
         }
     }
 }

@@ -337,6 +337,7 @@ namespace PdfWorkbench
         return AsMap(Engine(context).Execute(DependencyCatalog.PdfiumId, "info", new Dictionary<string, object>
         {
           { "path", path },
+          { "password", password ?? "" },
           { "pageSizes", pageSizes }
         }, context));
       });
@@ -353,7 +354,7 @@ namespace PdfWorkbench
         RegisterPreview(context.ScratchRoot);
         var arguments = new Dictionary<string, object>
         {
-          { "path", path }, { "page", page }, { "width", width }
+          { "path", path }, { "page", page }, { "width", width }, { "password", password ?? "" }
         };
         var result = AsMap(Engine(context).Execute(DependencyCatalog.PdfiumId, "render", arguments, context));
         object outputs;
@@ -412,52 +413,20 @@ namespace PdfWorkbench
       var args = CloneMap(arguments ?? new Dictionary<string, object>());
       QuickPasswordOperationOptions.NormalizeArguments(operation, args);
       QuickSettings settings = SnapshotSettings();
-      string outputPolicy = ApplyExecutionOutputPolicy(operation, args, settings, chosen);
+      settings.OutputPolicy = ApplyExecutionOutputPolicy(operation, args, settings, chosen);
+      string validationError = ValidateForOperation(operation, chosen);
+      if (validationError != null) throw new QuickValidationException(validationError);
+      return ExecuteAsync(operation, args, chosen, settings, delegate (int p, string m) { Report(progress, p, m); }, cancellation);
+    }
 
-      return Task.Run(delegate ()
-      {
-        var result = new QuickResult();
-        string task = CreateTaskDirectory("native-execute");
-        try
-        {
-          if (operation == "reorder")
-            args["files"] = CollectNames(chosen);
-
-          var sources = new List<string>();
-          foreach (string path in chosen)
-          {
-            string fullPath = Path.GetFullPath(path);
-            if (!string.Equals(fullPath, Path.GetFullPath(root), StringComparison.OrdinalIgnoreCase))
-              sources.Add(fullPath);
-          }
-
-          if (operation == "merge")
-          {
-            sources = PrepareMerge(sources, args, task, settings, cancellation,
-              delegate (int p, string m) { Report(progress, p, m); }, delegate (string warning) { result.Warnings.Add(warning); });
-          }
-
-          string validationError = ValidateForOperation(operation, args, sources,
-            delegate (string path) { return DefaultPassword(path, settings); });
-          if (validationError != null) throw new QuickValidationException(validationError);
-          Report(progress, 52, "正在输出 PDF…");
-          JobContext context = Context(task, cancellation, delegate (int p, string m) { Report(progress, p, m); }, null,
-            delegate (string warning) { result.Warnings.Add(warning); });
-          args["paths"] = sources.ToArray();
-          var values = AsMap(Engine(context, settings).Execute(operation, args, context));
-          object outputs;
-          if (values.TryGetValue("outputs", out outputs))
-          {
-            var produced = Values(outputs);
-            if (produced.Count > 0) result.Output = Convert.ToString(produced[0], Inv);
-          }
-        }
-        finally
-        {
-          DeleteScratch(task, "native-execute-");
-        }
-        return result;
-      });
+    // 选中的文件（文件夹展开时自行筛选）须适用于所选操作。
+    private static string ValidateForOperation(string operation, IEnumerable<string> sources)
+    {
+      if (!Labels.ContainsKey(operation)) return null;
+      foreach (string path in sources)
+        if (File.Exists(ScanIoPath(path)) && !AcceptsInput(operation, path))
+          return "“" + Path.GetFileName(path) + "”不适用于“" + Labels[operation] + "”，请移除后再执行。";
+      return null;
     }
 
     private List<string> PrepareMerge(List<string> sources, Dictionary<string, object> args, string task,

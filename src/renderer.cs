@@ -31,6 +31,8 @@ namespace PdfWorkbench
     {
         public string TaskId;
         public string TempDirectory;
+        // 组件的输出只能落在任务目录内。
+        public string ScratchRoot { get { return TempDirectory; } }
         public CancellationToken CancellationToken;
         public Action<int, string> Progress;
         public Action<string> AddOutput;

@@ -72,14 +72,6 @@ namespace PdfWorkbench {
             System.Action<string> warn,
             System.Threading.CancellationToken token
         ) {
-            string expected = operation == "imagesToPdf" || operation == "scanEnhancePdf"
-                || operation == "scanEnhanceImage"
-                    ? "image"
-                    : operation == "officeToPdf"
-                        ? "office"
-                        : operation == "markdownPdf" || operation == "markdownImages"
-                            ? "markdown"
-                            : "pdf";
             System.Collections.Generic.List<string> result =
                 new System.Collections.Generic.List<string>();
             System.Collections.Generic.HashSet<string> seen = new System.Collections.Generic.HashSet
@@ -88,10 +80,7 @@ namespace PdfWorkbench {
                 new System.Collections.Generic.HashSet<string>(
                     System.StringComparer.OrdinalIgnoreCase
                 );
-            System.Func<string, bool> accepts = path => (operation == "merge"
-                || operation == "convertToPdf"
-                    ? new[] { "pdf", "image", "office", "markdown" }.Contains(Kind(path))
-                    : Kind(path) == expected);
+            System.Func<string, bool> accepts = path => AcceptsInput(operation, path);
             System.Action<string> add = path => {
                 if(accepts(path) && seen.Add(path)) result.Add(path);
                 if(result.Count > 30000) throw new System.InvalidOperationException(
@@ -141,6 +130,21 @@ namespace PdfWorkbench {
                 }
             }
             return result;
+        }
+
+        private static bool AcceptsInput(string operation, string path) {
+            string expected = operation == "imagesToPdf" || operation == "scanEnhancePdf"
+                || operation == "scanEnhanceImage"
+                    ? "image"
+                    : operation == "officeToPdf"
+                        ? "office"
+                        : operation == "markdownPdf" || operation == "markdownImages"
+                            ? "markdown"
+                            : "pdf";
+            return operation == "merge"
+                || operation == "convertToPdf"
+                    ? new[] { "pdf", "image", "office", "markdown" }.Contains(Kind(path))
+                    : Kind(path) == expected;
         }
 
         private QuickOutput Publish(
@@ -281,7 +285,7 @@ namespace PdfWorkbench {
 
         private PdfEngine Engine(
             JobContext context,
-            QuickSettings settings
+            QuickSettings settings = null
         ) {
             System.Collections.Generic.Dictionary<string, string> resolved = new System.Collections.Generic.Dictionary
                 <string, string>(System.StringComparer.OrdinalIgnoreCase);
@@ -319,6 +323,12 @@ namespace PdfWorkbench {
             };
             return new PdfEngine(services);
         }
+
+        private static JobContext Context(
+            string temp,
+            System.Threading.CancellationToken cancellation,
+            System.Action<int, string> progress = null
+        ) { return Context(temp, cancellation, progress, null, null); }
 
         private static JobContext Context(
             string temp,
@@ -668,6 +678,7 @@ namespace PdfWorkbench {
 
         internal static string ScanIoPath(string path) {
             string full = ScanPlainPath(path);
+            if(System.IO.Path.DirectorySeparatorChar == '/') return full;
             return full.StartsWith("\\\\", System.StringComparison.Ordinal)
                 ? "\\\\?\\UNC\\" + full.Substring(2)
                 : "\\\\?\\" + full;

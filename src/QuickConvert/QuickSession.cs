@@ -12,7 +12,7 @@ namespace PdfWorkbench;
 
 public sealed partial class QuickSession : IDisposable
 {
-    private async Task<ScanPreviewResult> RefreshScanMaskPreviewAsync(string input, double[] points, bool snapshot, bool detect, CancellationToken cancellation, ProgressBar progress)
+    private async Task<ScanPreviewResult> RefreshScanMaskPreviewAsync(string input, double[][] points, IDictionary<string, object> snapshot, bool detect, CancellationToken cancellation, Action<int, string> progress)
     {
         using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation, lifetime.Token))
         {

@@ -17,6 +17,18 @@ using Microsoft.Win32;
 using System.Globalization;
 using Microsoft.Web.WebView2.Wpf;
 namespace PdfWorkbench {
+// 结果定位所用的 Shell 调用（COM 初始化、解析路径、选中文件），WindowsResultShell 是它的实现。
+internal interface IResultShellNative{
+ int Initialize();
+ void Uninitialize();
+ int Parse(string path,out IntPtr pidl);
+ IntPtr LastItem(IntPtr absolutePidl);
+ int Open(IntPtr folderPidl,IntPtr[] children);
+ void Free(IntPtr pidl);
+}
+internal static class DependencyCatalog{
+ internal const string PdfiumId="pdfium";
+}
 public sealed partial class QuickSession : IDisposable {
  static readonly CultureInfo Inv=CultureInfo.InvariantCulture;
  static readonly string[] StartupComponents={"qpdf","pdfcpu","pdfium"};
@@ -35,7 +47,7 @@ private sealed class WindowsResultShell:IResultShellNative{
  public int Open(IntPtr folderPidl,IntPtr[] children){return ResultSHOpenFolderAndSelectItems(folderPidl,(uint)(children==null?0:children.Length),children,0u);}
  public void Free(IntPtr pidl){Marshal.FreeCoTaskMem(pidl);}
 }
-private sealed class ExecutionOutputPolicy{
+internal sealed class ExecutionOutputPolicy{
  internal bool SourceFolders;
  internal readonly List<string> SourceScope=new List<string>();
  internal readonly Dictionary<string,string> Directories=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);

@@ -108,7 +108,7 @@ namespace PdfWorkbench {
             return result;
         }
 
-        public async Task<QuickResult> RunSelectedPagesOperationAsync(
+        private async Task<QuickResult> RunSelectedPagesOperationAsync(
             string operation,
             Dictionary<string, object> args,
             List<QuickPageRef> copied,

@@ -305,7 +305,7 @@ namespace PdfWorkbench
             }
             foreach (var directory in directories)
                 if (DeleteScratch(directory, "markdown-input-")) lock (gate) { markdownInputDirectories.Remove(directory); }
-                else { var pending = directory; Task.Run(() => DeleteAbortedDirectory(pending)); }
+                else { var pending = directory; Task.Run(() => DeleteMarkdownInputDirectory(pending)); }
         }
         public Task<QuickDocumentPreview> PreviewDocumentEffectAsync(string operation, IDictionary<string, object> arguments, string path, int unit, int width, bool refreshLayout, CancellationToken cancellation)
         {
@@ -321,7 +321,7 @@ namespace PdfWorkbench
                 if (!string.IsNullOrWhiteSpace(resources)) args["resourceDirectory"] = resources;
             }
             var settings = SnapshotSettings();
-            return Task.Run(() => new DocumentPreviewBuilder(settings, DataRoot).Build(operation, args, path, unit, width, true, refreshLayout, cancellation));
+            return RefreshDocumentPreviewAsync(markdownInput, args, settings, operation, path, unit, width, refreshLayout, cancellation);
         }
         internal Task<QuickDocumentPreview> PreviewPreparedMarkdownDocumentAsync(string operation, IDictionary<string, object> arguments, string prepared, int unit, int width, CancellationToken cancellation)
         {
@@ -330,32 +330,23 @@ namespace PdfWorkbench
             prepared = Path.GetFullPath(prepared);
             var args = CloneMap(arguments ?? new Dictionary<string, object>());
             args["password"] = "";
-            return Task.Run(() => new DocumentPreviewBuilder(null, DataRoot).BuildPrepared(operation, args, prepared, unit, width, cancellation));
+            return RefreshPreparedDocumentPreviewAsync(args, operation, prepared, unit, width, cancellation);
         }
         public Task<Dictionary<string, object>> EstimateLongImagesAsync(string path, IDictionary<string, object> arguments, CancellationToken cancellation)
         {
             ThrowIfDisposed(); path = Path.GetFullPath(path);
             var args = CloneMap(arguments ?? new Dictionary<string, object>());
-            return Task.Run(() =>
-            {
-                var layout = PlanLongImage(path, args, cancellation);
-                var settings = SnapshotSettings();
-                if (!settings.ContainsKey("fonts")) settings["fonts"] = new Dictionary<string, object>();
-                var fonts = (Dictionary<string, object>)settings["fonts"];
-                foreach (var kind in new[] { "normal", "bold", "italic", "monospace" })
-                    if (layout.Fonts.TryGetValue(kind, out var value) && !string.IsNullOrWhiteSpace(value))
-                        fonts[kind] = value;
-                var report = layout.Report();
-                report["totalHeight"] = TotalHeight(layout.Heights);
-                return report;
-            });
+            return RefreshLongImagePlanAsync(path, args, cancellation);
         }
-        public Task<QuickBookmarkDocument> ReadBookmarksAsync(string path, string password, CancellationToken cancellation)
+        public async Task<QuickBookmarkDocument> ReadBookmarksAsync(string path, string password, CancellationToken cancellation)
         {
             ThrowIfDisposed();
             path = Path.GetFullPath(path);
             if (Kind(path) != "pdf" || !File.Exists(path)) throw new ArgumentException("请只选择一份现有 PDF 管理书签。");
-            return Task.Run(() => new QuickBookmarkDocument(path, PdfEngine.BookmarkList(path, password ?? "", cancellation)));
+            var info = new FileInfo(path);
+            var probe = await ProbeAsync(path, password, cancellation).ConfigureAwait(false);
+            var nodes = await Task.Run(() => QuickBookmarkNode.ReadTree(PdfEngine.BookmarkList(path, password ?? "", cancellation))).ConfigureAwait(false);
+            return new QuickBookmarkDocument { Path = path, PageCount = Convert.ToInt32(probe["pages"], Inv), Length = info.Length, ModifiedUtcTicks = info.LastWriteTimeUtc.Ticks, Nodes = nodes };
         }
         private static bool FolderGroupingApplies(string operation, IDictionary<string, object> arguments)
         {

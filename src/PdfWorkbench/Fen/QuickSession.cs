@@ -85,13 +85,35 @@ namespace PdfWorkbench
                             value = value < 0 ? -1 : Math.Min(99, (int)Math.Floor(((completedGroupsBeforeAttempt * 100.0) + (Math.Min(100, Math.Max(0, value)) * 100.0 / groups.Count)) / 100.0));
                         progress(value, label);
                     };
+                    // Each output the engine hands back is published once, however often it is reported.
+                    JobContext context = null;
+                    var emitted = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     Action<string> groupAddDetail = text => {
-                        if (!string.IsNullOrWhiteSpace(text) && !result.Warnings.Contains(text, StringComparer.Ordinal)) result.Warnings.Add(text);
+                        if (!string.IsNullOrWhiteSpace(text)) context.PublishedOutputPath(text);
                     };
-                    JobContext context = Context(temp, linked.Token, groupProgress, groupAddDetail, warn);
-                    context.PublishedOutputPath = path => { string normalized = Path.GetFullPath(path); if (result.SkippedOutputs.Any(output => string.Equals(Path.GetFullPath(output.Path), normalized, StringComparison.OrdinalIgnoreCase))) return null; string result_ = PublishOutput(path, settings, input, outputIndex++, groupName, group, settings.GlobalIndex, groupDirectory); if (result_ != null) { published.Add(Path.GetFullPath(result_)); try { publicationReceipts[Path.GetFullPath(result_)] = QuickSourceFile.HashResult(result_, linked.Token); } catch { } } return result_; };
+                    string PublishOutput(string path, QuickSettings publishSettings, string source, int index, string name, List<string> sources, int globalIndex, string directory)
+                    {
+                        string full = Path.GetFullPath(path);
+                        if (!Within(temp, full)) throw new InvalidDataException("处理结果不在本次任务目录内。");
+                        try
+                        {
+                            QuickOutput output = Publish(full, source, operation, globalIndex + index + 1, publishSettings, originalInputs, linked.Token, publishSettings.OutputPolicy, name, directory);
+                            lock (gate) readableResults.Add(output.Path);
+                            if (output.Status == "skipped") { result.SkippedOutputs.Add(output); warn("跳过已有同名文件：" + output.Name); return null; }
+                            result.Outputs.Add(output);
+                            foreach (QuickSourceFile captured in capturedSources) if (sources.Contains(captured.Path, StringComparer.OrdinalIgnoreCase)) captured.OutputPath = output.Path;
+                            return output.Path;
+                        }
+                        catch (Exception error) when (!(error is OperationCanceledException))
+                        {
+                            if (File.Exists(full) && new FileInfo(full).Length > 0) { result.Outputs.Add(Output(full, true, "temporary")); lock (gate) readableResults.Add(full); }
+                            throw new IOException("结果未能全部保存，已完成文件会保留：" + error.GetBaseException().Message, error);
+                        }
+                    }
+                    context = Context(temp, linked.Token, groupProgress, groupAddDetail, warn);
+                    context.PublishedOutputPath = path => { string normalized = Path.GetFullPath(path); if (emitted.TryGetValue(normalized, out var again)) return again; if (result.SkippedOutputs.Any(output => string.Equals(Path.GetFullPath(output.Path), normalized, StringComparison.OrdinalIgnoreCase))) return null; string result_ = PublishOutput(path, settings, input, outputIndex++, groupName, group, settings.GlobalIndex, groupDirectory); emitted[normalized] = result_; if (result_ != null) { published.Add(Path.GetFullPath(result_)); try { publicationReceipts[Path.GetFullPath(result_)] = QuickSourceFile.HashResult(result_, linked.Token); } catch { } } return result_; };
                     context.ImageGroupCheckpoint = checkpoint => result.AddImageGroup(checkpoint);
-                    context.ImageGroupSkippedOutput = () => { string normalized = Path.GetFullPath(group[0]); if (!result.ImageGroupSkipped.Any(value => string.Equals(Path.GetFullPath(value), normalized, StringComparison.OrdinalIgnoreCase))) result.ImageGroupSkipped.Add(normalized); };
+                    context.ImageGroupSkippedOutput = () => { reusedImageGroups = true; string normalized = Path.GetFullPath(group[0]); if (!result.ImageGroupSkipped.Any(value => string.Equals(Path.GetFullPath(value), normalized, StringComparison.OrdinalIgnoreCase))) result.ImageGroupSkipped.Add(normalized); };
                     context.ImageGroupOutputSignature = string.Join("\n", settings.OutputMode, settings.OutputDirectory ?? "", settings.NamePattern, settings.Conflict, settings.OutputPolicy.SourceFolders ? "folders" : "flat");
                     try
                     {

@@ -103,63 +103,6 @@ public sealed partial class QuickSession:IDisposable {
         return result;
         });
     }
-    public Task<QuickResult> ExecuteUniteAsync(string anchor,List<string> inputs,Dictionary<string,object> args,QuickSettings settings,IProgress<QuickProgress> progress,CancellationToken cancellation){
-        return Task.Run(async()=>{
-            var result=new QuickResult();result.Operation="pageSequence";result.InputPaths.AddRange(inputs);result.IsAggregate=true;
-            bool locked=false,previewLocked=false,overwrite=false;string temporary=null;
-            var linked=CancellationTokenSource.CreateLinkedTokenSource(cancellation,lifetime.Token);
-            try{
-                await executionGate.WaitAsync(linked.Token).ConfigureAwait(false);locked=true;
-                await previewGate.WaitAsync(linked.Token).ConfigureAwait(false);previewLocked=true;
-                (args as IDictionary<string,object>)["overwrite"]=overwrite=(anchor==null);
-                temporary=CreateTaskDirectory("operation");
-                Action<string> warn=m=>{if(!result.Warnings.Contains(m))result.Warnings.Add(m);};
-                var ctx=Context(temporary,linked.Token,(p,m)=>Report(progress,p,m),null,warn);
-                string actual=overwrite?PageOverwriteDestination(anchor):WithoutPreflight(()=>NewHostedPath(anchor,"pageSequence"),1);
-                var candidate=Engine(ctx,SnapshotSettings()).UnitePageSequence(args,ctx);
-                lock(pageSnapshotGate)pageSnapshotDependencies[temporary]=pageSourceSnapshots.ToList();
-                var originals=new HashSet<string>(inputs,StringComparer.OrdinalIgnoreCase);
-                var published=new HashSet<string>();
-                Action<string> publish=delegate(string generated){
-                    string full=Path.GetFullPath(generated);
-                    if(!Within(temporary,full))throw new InvalidDataException("页面整理结果不在本次任务目录内。");
-                    if(!published.Add(full))return;
-                    try{
-                        QuickOutput o=Publish(full,anchor,"pageSequence",1,settings,originals,linked.Token,null,null,null);
-                        if(o.Status=="skipped"){result.SkippedOutputs.Add(o);warn("跳过已有同名文件："+o.Name);}else result.Outputs.Add(o);
-                        lock(gate)readableResults.Add(o.Path);
-                    }catch(Exception ex){
-                        if(File.Exists(full)&&new FileInfo(full).Length>0){var o=Output(full,true,"temporary");result.Outputs.Add(o);lock(gate)readableResults.Add(full);}
-                        throw new IOException("页面整理结果未能发布；已完成文件保留在动作数据目录。"+ex.Message,ex);
-                    }
-                };
-                if(candidate.Length>0){
-                    Report(progress,96,overwrite?"正在保存整理结果":"正在发布整理结果");
-                    if(overwrite){
-                        bool committed=false;
-                        try{
-                            var validationCtx=Context(temporary,linked.Token,(p,m)=>Report(progress,p,m),null,warn);
-                            Engine(validationCtx,null).ValidatePageOverwrite(candidate,actual,"",
-                                args.ContainsKey("paths")?((string[])args["paths"]).Length:0,validationCtx);
-                        }catch(OperationCanceledException){throw;}catch(Exception ex){throw new OutputPublishException("页面整理候选文件未通过闭环验证："+ex.Message,ex,false);}
-                        File.Replace(candidate,actual,null);committed=true;
-                        try{
-                            var o=Output(actual,false,"overwritten");
-                            result.Outputs.Add(o);lock(gate){overwriteDestinations.Add(actual);readableResults.Add(actual);}
-                        }catch(Exception ex){
-                            throw new OutputPublishException("PDF 已覆盖，但后续状态更新未完成："+ex.GetBaseException().Message,ex,committed);
-                        }finally{
-                            lock(pageSnapshotGate)pageSourceSnapshots.Add(temporary);pageSnapshotDependencies.Remove(temporary);temporary=null;
-                        }
-                    }else publish(candidate);
-                }
-                result.UnfinishedInputs.Clear();Report(progress,100,result.Outputs.Count>0?(result.Outputs.Any(output=>output.Temporary)?"操作完成，临时文件已保留":"操作完成"):"没有发布结果");
-            }catch(OperationCanceledException){result.Cancelled=true;}
-            catch(Exception ex){result.Error=(overwrite?"未覆盖原文件：":"操作失败：")+ex.GetBaseException().Message;}
-            finally{if(temporary!=null)try{DeleteScratch(temporary,"operation-");}catch(IOException){}catch(UnauthorizedAccessException){}if(previewLocked)previewGate.Release();if(locked)executionGate.Release();linked.Dispose();}
-            return result;
-        },lifetime.Token);
-    }
 }
 
 }

@@ -251,7 +251,12 @@ namespace PdfWorkbench {
         private void LoadSettings() {
             var path = Path.Combine(root, "settings.json");
             savedSettings = File.Exists(path) ? ReadObject(path, 1 << 20) : new Dictionary<string, object>();
-            Settings = new QuickSettings {
+            Settings = SettingsFrom(savedSettings);
+        }
+
+        // Reads and validates one settings document (settings.json, or a synced copy before it is written).
+        private static QuickSettings SettingsFrom(Dictionary<string, object> savedSettings) {
+            var settings = new QuickSettings {
                 Theme = StringValue(savedSettings, "theme", "system"),
                 Accent = QuickTheme.CanonicalAccent(StringValue(savedSettings, "accent", "teal")),
                 OutputMode = StringValue(savedSettings, "outputMode", "source"),
@@ -272,8 +277,9 @@ namespace PdfWorkbench {
                 DeferStartupDependencies = BooleanValue(savedSettings, "deferStartupDependencies", false),
                 RetainProcess = BooleanValue(savedSettings, "retainProcess", true)
             };
-            Settings.LikeHidden = HasHiddenMarker(savedSettings);
-            ValidateSettings(Settings);
+            settings.LikeHidden = HasHiddenMarker(savedSettings);
+            ValidateSettings(settings);
+            return settings;
         }
 
         private static void ValidateSettings(QuickSettings settings) {

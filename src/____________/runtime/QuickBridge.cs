@@ -83,6 +83,10 @@ namespace PdfWorkbench
         {
             if (progress != null) progress.Report(new QuickProgress { Percent = percent, Message = message });
         }
+        private static void Report(Action<int, string> progress, int percent, string message)
+        {
+            if (progress != null) progress(percent, message);
+        }
         private void ThrowIfDisposed()
         {
             if (Volatile.Read(ref disposed) != 0) throw new ObjectDisposedException("QuickSession");
@@ -121,125 +125,13 @@ namespace PdfWorkbench
             var stamps = expectedSources.Select(stamp => new QuickPageSourceStamp {
                 Path = Path.GetFullPath(stamp.Path), Length = stamp.Length, WriteUtc = stamp.WriteUtc
             }).ToList();
-            return Task.Run(async () =>
-            {
-                var workLease = new WorkLease(executionGate, lifetime, cancellation);
-                var workProgress = WorkLease.IsolateProgress(progress);
-                try {
-                    foreach (var source in copied.Select(page => page.Path).Distinct(StringComparer.OrdinalIgnoreCase)) {
-                        if (System.IO.Path.GetExtension(source).ToLowerInvariant() != ".pdf")
-                            throw new IOException("页面编辑只能保存 PDF，请先转换：" + System.IO.Path.GetFileName(source));
-                    }
-                    var expected = stamps.ToDictionary(stamp => stamp.Path, StringComparer.OrdinalIgnoreCase);
-                    var referenced = new HashSet<string>(copied.Select(page => page.Path), StringComparer.OrdinalIgnoreCase);
-                    if (expected.Count != referenced.Count || referenced.Any(path => !expected.ContainsKey(path)))
-                        throw new IOException("页面来源与保存确认不一致，请重新载入后保存。");
-                    foreach (var stamp in stamps) ValidateOverwriteStamp(stamp);
-                    Report(workProgress, 8, "正在准备转写页面…");
-                    var pagePath = await Task.Run(() =>
-                    {
-                        using (var job = BeginJob("pageOverwritePrepare", workProgress, workLease.Token))
-                        {
-                        foreach (var stamp in stamps) ValidateOverwriteStamp(stamp);
-                        foreach (var jobStage in job.StageFiles("pageOverwrite")) {
-                            if (!Within(job.TempDirectory, jobStage)) throw new IOException("临时文件越界。");
-                            var privateStage = SecurityText.CreateFastText(jobStage, "page-edit-save", workLease.Token);
-                            foreach (var path in privateStage.StageFiles("pageEditSave")) {
-                                if (!Within(privateStage.TempDirectory, path)) throw new IOException("临时文件越界。");
-                                var sourceIndex = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                                foreach (var stamp in stamps) { ValidateOverwriteStamp(stamp); sourceIndex[stamp.Path] = sourceIndex.Count; }
-                                var order = new List<object>();
-                                foreach (var page in copied) {
-                                    order.Add(new Dictionary<string, object> { { "path", path }, { "page", pdfSourceIndex(sourceIndex, page.Path) }, { "rotation", page.Rotation }, { "password", "" } });
-                                }
-                                workLease.Token.ThrowIfCancellationRequested();
-                                var inputPaths = sourceIndex.Keys.Cast<object>().ToArray();
-                                var args = new Dictionary<string, object> { { "paths", inputPaths }, { "pageOrder", order } };
-                                var result = RunProcess("pdf_page_sequence.py", args, privateStage, System.IO.Path.GetDirectoryName(path), workProgress, workLease.Token);
-                                foreach (var output in result.Outputs) {
-                                    if (!Within(privateStage.TempDirectory, output) || !output.EndsWith(".pdf")) throw new IOException("页面输出路径无效。");
-                                    var published = SecurityText.PublishPreviewFile("pageEditSave", output, workLease.Token);
-                                    lock (pageSnapshotGate) pageSourceSnapshots.Add(published);
-                                    return published;
-                                }
-                                throw new IOException("页面保存没有生成结果。");
-                            }
-                        }
-                        }
-                        throw new IOException("页面保存没有生成结果。");
-                    });
-                    workLease.Token.ThrowIfCancellationRequested();
-                    Report(workProgress, 42, "正在验证并安全保存原文件…");
-                    return await Task.Run(() =>
-                    {
-                        foreach (var stamp in stamps) ValidateOverwriteStamp(stamp);
-                        string oldHash;
-                        using (var oldStream = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read)) oldHash = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(oldStream));
-                        var parent = Path.GetDirectoryName(target);
-                        var stem = Path.GetFileNameWithoutExtension(target);
-                        var extension = Path.GetExtension(target);
-                        string backup = null;
-                        FileStream backupStream = null;
-                        try {
-                            var attributes = File.GetAttributes(target);
-                            for (int index = 0; ; index++) {
-                                backup = Path.Combine(parent, index == 0 ? stem + "_备份" + extension : stem + "_备份(" + (index + 1) + ")" + extension);
-                                if (File.Exists(backup) || Directory.Exists(backup)) continue;
-                                try {
-                                    backupStream = new FileStream(backup, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
-                                    break;
-                                } catch (IOException) when (File.Exists(backup)) { continue; }
-                            }
-                            using (var original = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read)) original.CopyTo(backupStream);
-                            backupStream.Flush(true);
-                            var puller = PdfiumNative.StartPull("pageBackup", backup, true, workLease.Token);
-                            File.SetAttributes(backup, attributes);
-                            using (var sourceCheck = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read)) {
-                                if (BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(sourceCheck)) != oldHash) throw new IOException("来源 PDF 在备份期间被修改，已停止保存。");
-                            }
-                            puller.Open();
-                            var sourceReference = new FilePathReference(target);
-                            var source = PdfiumNative.Current.LoadDocument(sourceReference, null);
-                            string backupHash;
-                            using (var backupCheck = new FileStream(backup, FileMode.Open, FileAccess.Read, FileShare.Read)) backupHash = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(backupCheck));
-                            var backupRef = puller.Document.Retain();
-                            if (!backupRef.Runtime.SameIdentity(source.Runtime) || backupRef.Handle.Value != source.Handle.Value || backupRef.Generation != source.Generation || source.Handle.Value == IntPtr.Zero)
-                                throw new IOException("备份尚未由当前 PDFium 拉出并确认一致，已停止保存。");
-                            backupRef.Dispose();
-                            bool replaced = false;
-                            try {
-                                PdfiumNative.Current.Replace(source, pagePath, workLease.Token);
-                                var replacedDoc = puller.Adopt();
-                                string resultHash;
-                                using (var resultStream = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read)) resultHash = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(resultStream));
-                                if (new FileInfo(target).Length <= 0 || File.Exists(target + ".pagetmp") || resultHash == backupHash)
-                                    throw new IOException("替换未产生安全的新源文件，已停止保存。");
-                                var inspected = InspectPdf(target, null, Max(Clamp(inspectPagesLimitSetting, 1, 2000), copied.Count), 160, workLease.Token, false);
-                                if (inspected.Password) throw new IOException("替换后的 PDF 需要密码打开，建议检查原文件或重新编辑。");
-                                if (!(bool)inspected.Data["ok"] || (int)inspected.Data["pages"] != copied.Count)
-                                    throw new IOException("替换后的 PDF 未通过页数健全性检查，请用备份或原文件手动检查。");
-                                if (lifetime.IsCancellationRequested) throw new OperationCanceledException(lifetime.Token);
-                                replacedDoc.Close();
-                                replaced = true;
-                            } catch {
-                                if (!replaced) {
-                                    try { source.Close(); } catch (Exception closeError) { PdfiumNative.ReportOperational("页面编辑草稿释放", closeError); }
-                                    try { File.SetAttributes(target, attributes); }
-                                    catch (Exception restoreError) { PdfiumNative.ReportOperational("原 PDF 文件属性", restoreError); }
-                                }
-                                throw;
-                            }
-                            var result = new QuickPageOverwriteResult { BackupPath = backup };
-                            foreach (var page in copied) result.Mappings.Add(new QuickPageRef { Path = target, Page = page.Page, Rotation = page.Rotation, Password = "" });
-                            Report(workProgress, 100, "已安全保存页面顺序");
-                            return result;
-                        } finally {
-                            if (backupStream != null) backupStream.Dispose();
-                            if (File.Exists(pagePath)) File.Delete(pagePath);
-                        }
-                    });
-                } finally { workLease.Dispose(); }
-            });
+            foreach (var source in copied.Select(page => page.Path).Distinct(StringComparer.OrdinalIgnoreCase)) {
+                if (System.IO.Path.GetExtension(source).ToLowerInvariant() != ".pdf")
+                    throw new IOException("页面编辑只能保存 PDF，请先转换：" + System.IO.Path.GetFileName(source));
+                if (!stamps.Any(stamp => string.Equals(stamp.Path, Path.GetFullPath(source), StringComparison.OrdinalIgnoreCase)))
+                    throw new IOException("页面来源与保存确认不一致，请重新载入后保存。");
+            }
+            return OverwritePageSequenceAsync(target, copied, stamps, sourcePassword, progress, cancellation);
         }
 
         private static void ValidateOverwriteStamp(QuickPageSourceStamp stamp)
@@ -306,15 +198,7 @@ namespace PdfWorkbench
             }
             var inputs = order.Cast<Dictionary<string, object>>().Select(item => (string)item["path"]).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var args = new Dictionary<string, object> { { "paths", inputs.ToArray() }, { "pageOrder", order } };
-            var settings = SnapshotSettings();
-            return Task.Run(async () =>
-            {
-                var workLease = new WorkLease(executionGate, lifetime, cancellation);
-                var workProgress = WorkLease.IsolateProgress(progress);
-                try {
-                    return await Task.Run(() => RunPageSequenceExport(inputs, args, settings, anchor, workProgress, workLease.Token));
-                } finally { workLease.Dispose(); }
-            });
+            return RunAggregateOperationAsync(anchor, args, inputs, SnapshotSettings(), cancellation, progress);
         }
 
         public Task<string> PreviewEffectAsync(string operation, IDictionary<string, object> arguments, string path, int page, int width, CancellationToken cancellation)
@@ -330,78 +214,8 @@ namespace PdfWorkbench
                 if (IsTransientMarkdown(path)) args["encoding"] = "utf-8";
                 if (!string.IsNullOrWhiteSpace(resources)) args["resourceDirectory"] = resources;
             }
-            var settings = SnapshotSettings();
-            return Task.Run(() =>
-            {
-                var linked = WorkLease.SafeLinked(lifetime, cancellation);
-                int width64 = Clamp(width, 120, 2600);
-                var workLease = new WorkLease(executionGate, linked, CancellationToken.None);
-                try {
-                    using (var job = BeginJob("效果预览", null, workLease.Token)) {
-                        var stage = job.TempDirectory;
-                        var work = new List<string> { path };
-                        var chosen = new List<string> { path };
-                        if (operation == "attachments" && StringValue(args, "mode", "list") == "extract") { args["fileIndex"] = page; args["page"] = 1; }
-                        var policy = ApplyExecutionOutputPolicy(operation, args, settings, chosen);
-                        var result = RunProcess(Script(operation), args, job, stage, null, null, work, chosen, settings, null, null);
-                        var raw = RequireSinglePreviewImage(result, ".png");
-                        var last = RequireSinglePreviewImage(result, ".jpg", ".jpeg");
-                        var chosenFormat = PreviewImageFormat(raw);
-                        var published = SecurityText.PublishPreviewFile("preview", raw, workLease.Token);
-                        var transient = new TransientPreviewFile();
-                        var broker = SecurityText.IssuePreviewBrokerAssignment("preview", published, workLease.Token, transient);
-                        broker.AssertPath(published);
-                        bool fast = !(operation == "optimize" && page > 0);
-                        var token = SecurityText.InitiatePreviewCommitAdmission("preview", DateTime.UtcNow.AddSeconds(fast ? 30d : 150d), workLease.Token);
-                        string generation = null;
-                        try {
-                            generation = SecurityText.CommitPreviewGeneration(token,
-                                new[] { new PreviewAssignmentKey("preview", PreviewImageFormat(published)) },
-                                job.Token, SecurityText.PreviewOwnedLease.Create(job.Token));
-                        } catch (TimeoutException error) {
-                            DateTime resolution;
-                            byte[] evidence;
-                            bool committed;
-                            SecurityText.TryResolvePreviewCommitAdmission(token, broker, out committed, out resolution, out evidence);
-                            if (committed) {
-                                if (resolution <= token.Deadline) return generation;
-                                throw new InvalidOperationException("预览结果晚于操作截止时间，已发布的结果不会再进入界面。", error);
-                            }
-                            try { broker.FinalizeUnfavored(published, error.Message); }
-                            catch (Exception transient1) { throw new InvalidOperationException("预览结果既未及时发布，也无法清理临时图像。", new AggregateException(error, transient1)); }
-                            throw new InvalidOperationException("预览没有及时回到工作台，旧画面没有被改变；请稍后再试。", error);
-                        } catch (OperationCanceledException) {
-                            DateTime resolution;
-                            byte[] evidence;
-                            bool committed;
-                            SecurityText.TryResolvePreviewCommitAdmission(token, broker, out committed, out resolution, out evidence);
-                            if (committed) {
-                                job.Token.ThrowIfCancellationRequested();
-                                return generation;
-                            }
-                            SecurityText.ConcealPreviewResult("preview", published, generation, workLease.Token);
-                            throw;
-                        } catch (Exception error) {
-                            SecurityText.ConcealPreviewResult("preview", published, null, workLease.Token);
-                            throw new InvalidOperationException("没有成功保存预览图，已停止生成。", error);
-                        }
-                        workLease.Token.ThrowIfCancellationRequested();
-                        if (chosenFormat != last) {
-                            var cached = RetainCachedPreview(generation);
-                            try {
-                                string cachedFormat = cached.Path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)
-                                        || cached.Path.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) ? ".jpg" : ".png";
-                                if (cached.Generation != generation || cachedFormat != chosenFormat)
-                                    throw new InvalidDataException("预览缓存的生成或格式与已登记结果不一致。");
-                                var final = SecurityText.ReplacePreviewFile("preview", last, ".tmp", "preview-resource", workLease.Token);
-                                lock (previewGate) if (previewGeneration == generation) previewFinal = final;
-                                return generation;
-                            } finally { cached.Dispose(); }
-                        }
-                        return generation;
-                    }
-                } finally { workLease.Dispose(); }
-            }, CancellationToken.None);
+            if (operation == "attachments" && StringValue(args, "mode", "list") == "extract") { args["fileIndex"] = page; args["page"] = 1; }
+            return PreparePagePreviewAsync(operation, args, SnapshotSettings(), path, page, Math.Max(120, Math.Min(2600, width)), cancellation);
         }
 
         public Func<string, CancellationToken, bool> ConfirmOfflineOcr { get; set; }

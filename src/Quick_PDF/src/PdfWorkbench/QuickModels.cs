@@ -50,6 +50,9 @@ public sealed class QuickSettings
     public bool DeferStartupDependencies { get; set; }
     public bool RetainProcess { get; set; }
     public bool LikeHidden { get; set; }
+    // 本次执行的输出策略（ApplyExecutionOutputPolicy 的结果）与批次内结果编号的起点。
+    internal QuickSession.ExecutionOutputPolicy OutputPolicy { get; set; }
+    internal int GlobalIndex { get; set; }
 }
 
 public sealed class QuickProgress
@@ -79,6 +82,7 @@ public sealed class QuickSourceFile
     public long Size { get; set; }
     public long LastWriteTimeUtcTicks { get; set; }
     public bool Deleted { get; set; }
+    public string OutputPath { get; set; }
     public List<string> ResultPaths { get; set; }
     public Dictionary<string, string> ResultHashes { get; set; }
 
@@ -137,6 +141,7 @@ public sealed class QuickResult
         Arguments = new Dictionary<string, object>();
         Operation = "";
         DeletableSources = new List<QuickSourceFile>();
+        ImageGroupSkipped = new List<string>();
     }
     public List<QuickOutput> Outputs { get; set; }
     public List<QuickOutput> SkippedOutputs { get; set; }
@@ -151,6 +156,36 @@ public sealed class QuickResult
     public Dictionary<string, object> Arguments { get; set; }
     public bool IsAggregate { get; set; }
     public List<QuickSourceFile> DeletableSources { get; set; }
+    // 长图分组续做：沿用已完成分组的输入，及随结果交还的分组检查点。
+    public List<string> ImageGroupSkipped { get; set; }
+    internal void AddImageGroup(Dictionary<string, object> checkpoint)
+    {
+        lock (Arguments) Arguments[ImageGroupResume.ArgumentKey] = checkpoint;
+    }
+}
+
+public sealed class QuickPageSourceStamp
+{
+    public string Path { get; set; }
+    public long Length { get; set; }
+    public DateTime WriteUtc { get; set; }
+}
+
+public sealed class QuickPageOverwriteResult
+{
+    public QuickPageOverwriteResult() { Result = new QuickResult(); }
+    public QuickResult Result { get; set; }
+    public long SourceLength { get; set; }
+    public DateTime SourceWriteUtc { get; set; }
+    public string SnapshotPath { get; set; }
+    public long SnapshotLength { get; set; }
+    public DateTime SnapshotWriteUtc { get; set; }
+}
+
+// 执行前的输入检查未通过（例如文件类型不适用于所选操作）。
+public sealed class QuickValidationException : InvalidOperationException
+{
+    public QuickValidationException(string message) : base(message) { }
 }
 
 public sealed class QuickCapability
