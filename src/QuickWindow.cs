@@ -359,7 +359,7 @@ public sealed partial class QuickWindow : Window
         try
         {
             await Task.Delay(120, cancellation.Token);
-            var preview = await session.LoadDocumentPreviewEffectPageAsync(previewDocumentPath, page, 0, cancellation.Token);
+            var preview = await session.PreviewPreparedMarkdownDocumentAsync(markdownWorkspaceRenderedOperation, markdownWorkspaceRenderedArguments, previewDocumentPath, page, 900, cancellation.Token);
             if (closed || version != markdownWorkspacePreviewVersion || cancellation.IsCancellationRequested)
             {
                 return;

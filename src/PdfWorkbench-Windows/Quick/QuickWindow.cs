@@ -257,7 +257,7 @@ namespace PdfWorkbench
                 if (!buildOperationsResult().Ok) return;
                 var previousList = workflowInputs.Count > 0
                     ? workflowInputs.Pop().ToList()
-                    : session.State.InputFiles
+                    : session.Files
                         .Select(file => file.Path).ToList();
                 operationCancellation = new CancellationTokenSource();
                 var token = operationCancellation.Token;

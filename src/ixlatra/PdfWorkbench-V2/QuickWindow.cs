@@ -207,7 +207,7 @@ namespace PdfWorkbench
             focused.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             await Task.Delay(60);
         }
-        var page = ActiveScanPreview; if (page == null) return; var paths = session.FilePaths.ToArray(); var signatures = session.FileSignatures.ToArray();
+        var page = ActiveScanPreview; if (page == null) return; var paths = session.Paths.ToArray(); var signatures = session.FileSignatures.ToArray();
         double[][] corners = page.Corners;
         try { ValidateProcessInput(paths, signatures); }
         catch (Exception error) { session.InvalidateChangedFiles(); RefreshFiles(new string[0]); Error(error.Message); return; }
