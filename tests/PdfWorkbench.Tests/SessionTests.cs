@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace PdfWorkbench.Tests
+{
+    // QuickSession as the window drives it: a data root and the launch file Quicker writes.
+    public class SessionTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-session-" + Guid.NewGuid().ToString("N"));
+
+        public SessionTests() { Directory.CreateDirectory(root); }
+        public void Dispose() { Directory.Delete(root, true); }
+
+        string Touch(string name)
+        {
+            string path = Path.Combine(root, "in", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, name);
+            return path;
+        }
+
+        QuickSession Launch(object launch)
+        {
+            string file = Path.Combine(root, "launch-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, new JavaScriptSerializer().Serialize(launch));
+            return new QuickSession(root, file);
+        }
+
+        [Fact]
+        public void LaunchFileGivesTheSessionItsFiles()
+        {
+            string pdf = Touch("a.pdf"), image = Touch("b.png"), folder = Path.GetDirectoryName(pdf);
+            using (var session = Launch(new { paths = new[] { pdf, image, folder }, input = "", eventPrefix = Path.Combine(root, "events", "s1") }))
+            {
+                Assert.Equal(new[] { pdf, image, folder }, session.Paths);
+                Assert.Equal(new[] { "pdf", "image", "folder" }, session.Files.Select(file => file.Kind));
+                Assert.True(session.HasInitialFileInput);
+            }
+            Assert.Throws<InvalidDataException>(() => Launch(new { paths = new[] { pdf }, eventPrefix = Path.Combine(Path.GetTempPath(), "elsewhere") }));
+        }
+
+        [Fact]
+        public void FilesAreAddedMovedAndRemoved()
+        {
+            string a = Touch("a.pdf"), b = Touch("b.pdf"), c = Touch("c.txt");
+            using (var session = new QuickSession(root, null))
+            {
+                session.AddFiles(new[] { a, b, a, "\"" + c + "\"" });
+                Assert.Equal(new[] { a, b, c }, session.Paths);
+                Assert.Equal("暂不支持此文件类型", session.Files[2].Error);
+                session.MoveFile(b, 0);
+                session.MoveFile(a, 99);
+                Assert.Equal(new[] { b, c, a }, session.Paths);
+                session.RemoveFile(c);
+                Assert.Equal(new[] { b, a }, session.Paths);
+                Assert.Throws<FileNotFoundException>(() => session.AddFiles(new[] { Path.Combine(root, "missing.pdf") }));
+                session.ClearFiles();
+                Assert.Empty(session.Files);
+            }
+        }
+
+        [Fact]
+        public void SavedSettingsAreReadBackByANewSession()
+        {
+            using (var session = new QuickSession(root, null))
+            {
+                session.Settings.Theme = "dark";
+                session.Settings.Accent = "Purple";
+                session.Settings.Conflict = "skip";
+                session.Settings.Continuous = true;
+                session.SaveSettings();
+                session.Settings.Theme = "sepia";
+                Assert.Throws<InvalidDataException>(() => session.SaveSettings());
+            }
+            using (var session = new QuickSession(root, null))
+            {
+                Assert.Equal("dark", session.Settings.Theme);
+                Assert.Equal("purple", session.Settings.Accent);
+                Assert.Equal("skip", session.Settings.Conflict);
+                Assert.True(session.Settings.Continuous);
+            }
+        }
+
+        [Fact]
+        public void StartupInputBecomesACommandOrAnOperationWithItsParameters()
+        {
+            using (var session = Launch(new { input = " Compact " }))
+            {
+                Assert.Equal("compact", session.StartupCommand);
+                Assert.Equal("", session.InitialOperation);
+            }
+            string pdf = Touch("a.pdf");
+            string input = new JavaScriptSerializer().Serialize(new { operation = "rotate", @params = new { angle = 90 }, paths = new[] { pdf } });
+            using (var session = Launch(new { input }))
+            {
+                Assert.Equal("", session.StartupCommand);
+                Assert.Equal("rotate", session.InitialOperation);
+                Assert.Equal(90, session.InitialArguments["angle"]);
+                Assert.Equal(new[] { pdf }, session.Paths);
+            }
+            using (var session = Launch(new { input = "{\"operation\":\"explode\"}" }))
+            {
+                Assert.Equal("", session.InitialOperation);
+                Assert.Equal("启动参数中的操作不受支持。", session.StartupMessage);
+            }
+        }
+
+        [Fact]
+        public void RunIsRefusedForAFileOfTheWrongKind()
+        {
+            string image = Touch("b.png");
+            using (var session = new QuickSession(root, null))
+            {
+                session.AddFiles(new[] { image });
+                var error = Assert.ThrowsAsync<QuickValidationException>(() => session.ExecuteAsync("rotate", new Dictionary<string, object> { { "angle", 90 } }, null, null, CancellationToken.None)).Result;
+                Assert.Contains("b.png", error.Message);
+            }
+        }
+    }
+}
