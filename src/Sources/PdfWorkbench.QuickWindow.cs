@@ -142,47 +142,26 @@ public sealed partial class QuickWindow : Window
     public QuickWindow(QuickSession session)
     {
         this.session = session;
-        favorites = session.Favorites;
-        recencyOrder = session.RecentOperations ?? new List<string>();
-        layoutMode = NormalizedLayoutMode(session.Settings.LayoutMode);
-        compactMode = layoutMode == "sideBySide";
-        backStack = new BackForwardStack(session.NavigationBackward, session.NavigationForward);
-        setupComplete = session.Settings.SetupComplete;
-        var settings = session.Settings;
-        if (settings.InstanceOwner)
-        {
-            RecentFiles.Configure(session.AppRoot);
-            FactoryReset.ResumeIfNeeded(session.AppRoot);
-        }
-        // T4.3.28b.4: adopt the settled setup generation and replay only an identical draft.
-        if (setupStore.TryAdoptSettledGeneration())
-        {
-            var saved = setupStore.TryLoad();
-            if (saved != null && saved.Closed != true
-                && saved.DraftSetupGeneration == setupStore.LoadedGeneration
-                && SetupDraftMatches(saved, settings))
-                ApplySetupDraft(saved, invalidate: false);
-        }
-        if (!string.IsNullOrEmpty(settings.PreviewRenderer)
-            && Enum.TryParse(settings.PreviewRenderer, out PdfPreview.Renderer loaded))
-            renderer = loaded;
-        pinned = settings.Pinned;
-        Title = Loc.T("quick.title");
+        Title = AppName;
         AutomationProperties.SetName(this, Title);
-        AutomationProperties.SetHelpText(this, Loc.T("quick.help"));
-        UiLanguage.Changed += OnLanguageChanged;
-        Width = settings.Width;
-        Height = settings.Height;
+        AutomationProperties.SetHelpText(this, "添加文件后选择功能处理；结果另存，源文件不变。");
+        Width = 820;
+        Height = 620;
+        MinWidth = 720;
+        MinHeight = 480;
         WindowStartupLocation = WindowStartupLocation.Manual;
-        Left = settings.Left < 0 ? (SystemParameters.WorkArea.Width - Width) / 2 : settings.Left;
-        Top = settings.Top < 0 ? (SystemParameters.WorkArea.Height - Height) / 2 : settings.Top;
         // The desired geometry is already final before ShowActivated, but a runtime DPI transition is
         // not expected to apply position and size together. Reassert the settled, screen-clamped frame on
         // Loaded so Per-Monitor-V2 cannot restore an oversized workspace after setup chooses compact.
         RenderSize = new Size(Width, Height);
-        Loaded += delegate { NormalizeSettledWorkspaceGeometry(recalculateMinimum: true); };
-        Deactivated += delegate { KeepEmbeddedScanCorrectionActive(); StopAutoClose(false); RestoreDocumentImageSuppressionAfterFocusLoss(); UpdateWindowChrome(); };
-        Activated += delegate { RenewAutoClose(); ApplyWorkbenchTheme(session.Settings.Theme); };
+        BuildMainLayout();
+        ApplyWorkbenchTheme(session.Settings.Theme);
+        RefreshFiles(session.Paths);
+        UpdateOutputSummary();
+        InitializeDeferredLikeEntry();
+        Loaded += delegate { ClampWindowToVisibleArea(this); };
+        Deactivated += delegate { StopAutoClose(false); };
+        Activated += delegate { ApplyWorkbenchTheme(session.Settings.Theme); };
         // T4.3.28b.2: the search field may be created after Loaded and must win a stolen focus.
         Activated += delegate {
             if (session.Settings.Theme == "system") ApplyWorkbenchTheme("system");
@@ -190,8 +169,7 @@ public sealed partial class QuickWindow : Window
             // completes, so the very first search keystroke reaches the field.
             QueueWorkbenchSearchFocus();
         };
-        PreviewKeyDown += OnPreviewKey;
-        loupe = new MagnifierController(this);
+        PreviewKeyDown += OnWindowKeyDown;
         Closing += OnClosing;
         Loaded += async (s, e) =>
         {

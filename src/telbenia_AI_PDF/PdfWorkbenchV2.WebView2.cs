@@ -67,9 +67,9 @@ namespace PdfWorkbench
                 open.Content = label; open.HorizontalContentAlignment = HorizontalAlignment.Left; open.ToolTip = output.Path;
                 row.Children.Add(open);
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
-                actions.Children.Add(ToolButton("复制文件", "复制这份结果文件，不剪切", delegate { CopyResultFile(captured); }));
+                actions.Children.Add(ToolButton("复制文件", "复制这份结果文件，不剪切", async delegate { await ClipboardResultFiles(new List<QuickOutput> { captured }); }));
                 if (string.Equals(Path.GetExtension(captured.Path), ".txt", StringComparison.OrdinalIgnoreCase))
-                    actions.Children.Add(ToolButton("复制文本", "复制这份 TXT 的文字内容", delegate { CopyTextResult(captured); }));
+                    actions.Children.Add(ToolButton("复制文本", "复制这份 TXT 的文字内容", async delegate { await ClipboardResultText(new List<QuickOutput> { captured }); }));
                 Grid.SetColumn(actions, 1); row.Children.Add(actions);
                 list.Items.Add(row);
             }
@@ -286,7 +286,7 @@ namespace PdfWorkbench
 
         private void SortByName()
         {
-            ChangeOrder(session.Files.OrderBy(delegate (QuickFile f) { return f.Name; }, new NaturalNameComparer()).Select(delegate (QuickFile f) { return f.Path; }).ToList(), true, null);
+            ChangeOrder(session.Files.OrderBy(delegate (QuickFile f) { return f.Name; }, QuickNaturalComparer.Instance).Select(delegate (QuickFile f) { return f.Path; }).ToList(), true, null);
         }
 
         private void ResetOrder()
