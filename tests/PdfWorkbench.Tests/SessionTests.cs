@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -120,6 +121,50 @@ namespace PdfWorkbench.Tests
                 var error = Assert.ThrowsAsync<QuickValidationException>(() => session.ExecuteAsync("rotate", new Dictionary<string, object> { { "angle", 90 } }, null, null, CancellationToken.None)).Result;
                 Assert.Contains("b.png", error.Message);
             }
+        }
+
+        [Fact]
+        public void SettingsSyncUploadsAndAppliesPortableSettingsOnly()
+        {
+            string prefix = Path.Combine(root, "events", "s1");
+            Directory.CreateDirectory(Path.GetDirectoryName(prefix));
+            File.WriteAllText(prefix, "");
+            var cloud = new Dictionary<string, string>();
+            var json = new JavaScriptSerializer();
+            var stop = new CancellationTokenSource();
+            // Quicker's side of the bridge: .sync.request {id, operation, key, value} -> .sync.<id>.result
+            var bridge = Task.Run(() => {
+                for (string request = prefix + ".sync.request"; !stop.IsCancellationRequested; Thread.Sleep(20)) {
+                    if (!File.Exists(request)) continue;
+                    var call = (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(request));
+                    File.Delete(request);
+                    string id = (string)call["id"], key = (string)call["key"], value;
+                    if ((string)call["operation"] == "write") cloud[key] = (string)call["value"];
+                    File.WriteAllText(prefix + ".sync." + id + ".result", json.Serialize(new { id, isSuccess = true, value = cloud.TryGetValue(key, out value) ? value : "" }));
+                }
+            });
+            using (var session = Launch(new { eventPrefix = prefix }))
+            {
+                Assert.False(session.SettingsSync.PrepareSyncAsync("cloud", CancellationToken.None).Result.Pending);
+                session.Settings.Theme = "dark";
+                session.Settings.OutputDirectory = Path.Combine(root, "out");
+                session.SaveSettings();
+                var upload = session.SettingsSync.PrepareSyncAsync("local", CancellationToken.None).Result;
+                Assert.True(upload.Success && !upload.Pending);
+                string uploaded = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(cloud.Single(entry => entry.Key.Contains(".r.")).Value));
+                Assert.Contains("\"theme\":\"dark\"", uploaded);
+                Assert.DoesNotContain("outputDirectory", uploaded);
+                session.Settings.Theme = "light";
+                session.Settings.OutputDirectory = Path.Combine(root, "local");
+                session.SaveSettings();
+                var download = session.SettingsSync.PrepareSyncAsync("cloud", CancellationToken.None).Result;
+                Assert.True(download.Pending);
+                Assert.True(session.SettingsSync.ApplyPrepared(download, true).Applied);
+                Assert.Equal("dark", session.Settings.Theme);
+                Assert.Equal(Path.Combine(root, "local"), session.Settings.OutputDirectory);
+            }
+            stop.Cancel();
+            bridge.Wait();
         }
     }
 }
