@@ -45,7 +45,7 @@ namespace PdfWorkbench {
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 var parameterButton = op.Key != "pageManager" && !session.Settings.HideParameterIcons;
                 if (parameterButton) row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(25) });
-                var runButton = MakeButton(op.Label, () => ActivateOperation(op, false));
+                var runButton = MakeButton(op.Label, () => InvokeOperation(op, false));
                 runButton.Content = QuickWindowVisuals.ButtonContent(op.Label, op.Key, 15);
                 runButton.FontSize = 12;
                 runButton.MinHeight = 31;
@@ -57,9 +57,9 @@ namespace PdfWorkbench {
                 ToolTipService.SetShowOnDisabled(runButton, true);
                 operationButtons.Add(runButton);
                 row.Children.Add(runButton);
-                AttachParameterRightClick(row, op, () => ActivateOperation(op, true));
+                AttachParameterRightClick(row, op, () => InvokeOperation(op, true));
                 if (parameterButton) {
-                    var settings = ToolButton("", "调整“" + op.Label + "”的参数", () => ActivateOperation(op, true));
+                    var settings = ToolButton("", "调整“" + op.Label + "”的参数", () => InvokeOperation(op, true));
                     settings.Content = QuickWindowVisuals.Icon("settings", 14);
                     settings.Padding = new Thickness(3); settings.MinWidth = 24; settings.MinHeight = 29; settings.Margin = new Thickness(1, 0, 0, 0);
                     settings.IsEnabled = !busy; Grid.SetColumn(settings, 1); row.Children.Add(settings); operationButtons.Add(settings);
@@ -130,42 +130,6 @@ namespace PdfWorkbench {
 
         void ShowMoreOperations() {
             ShowOperationLibrary();
-        }
-
-        async void ActivateOperation(Op op, bool options) {
-            string reason = InputReason(op);
-            if (reason.Length > 0) {
-                if (!options && (((IsMarkdownOperation(op.Key) && op.Key != "markdownToImage" && !markdownWorkspaceActive) || op.Key == "password") && reason == "请先选中要处理的文件。")) options = true;
-                else if (options) {
-                    status.Text = reason;
-                    StartStatusFade(QuickStatusSeverity.Warning);
-                    return;
-                } else { ShowOperationLibrary(); return; }
-            }
-            try {
-                if (!options && op.Key.StartsWith("pageManager:", StringComparison.Ordinal)) {
-                    string[] parts = op.Key.Split(new[]{':'}, 4);
-                    var source = ParameterInputFiles().FirstOrDefault();
-                    if (parts.Length == 4 && source != null && string.Equals(source.Path, parts[1], StringComparison.OrdinalIgnoreCase)) {
-                        await ExecutePageManagerQuickKey(source, parts[2], parts[3]);
-                        return;
-                    }
-                }
-                if (options) {
-                    if (IsMarkdownOperation(op.Key) || op.Key == "password"
-                        || op.Key == "imageWatermark" || op.Key == "nup" || op.Key == "booklet" || op.Key == "scanPdf" || op.Key == "resize" || op.Key == "autoCrop" || op.Key == "rotate" || op.Key == "pageNumber" || op.Key == "crop" || op.Key == "ocrPdf") {
-                        await ShowParameters(op);
-                        return;
-                    }
-                    if (ParameterDefinitions(op.Key).Count == 0) {
-                        status.Text = MergeOperations.Contains(op.Key) ? "合并属于动作：保存会采用列表顺序直接执行，撤销会移除最后一次结果；它不生成成品专属参数。" : "该操作没有可配置参数。";
-                        StartStatusFade(QuickStatusSeverity.Info);
-                    }
-                    else await ShowParameters(op);
-                    return;
-                }
-                await StartOperation(op, execute: true);
-            } catch(Exception ex) { status.Text = ex.GetType().Name + "：" + ex.Message; busy = false; }
         }
 
         Dictionary<string, object> Defaults(string key) {

@@ -237,7 +237,7 @@ namespace PdfWorkbench
                 return;
             }
             HideOperationLibrary();
-            ActivateOperation(op, options);
+            InvokeOperation(op, options);
         }
 
         private void ResizeLibraryCards()

@@ -349,7 +349,7 @@ namespace PdfWorkbench
                 op.Label + "\n" + OperationDescription(op) +
                     "\n点击使用默认参数；长按可拖动排序。" +
                     (reason.Length == 0 ? "" : "\n" + reason),
-                () => Employ(op));
+                () => InvokeOperation(op, false));
             action.Content = QuickWindowVisuals.Icon(
                 OperationIconKey(op),
                 16,
@@ -375,7 +375,7 @@ namespace PdfWorkbench
             AttachParameterRightClick(
                 group,
                 op,
-                () => EmployWithParameters(op));
+                () => InvokeOperation(op, true));
             action.PreviewMouseLeftButtonDown += (_, args) =>
                 StartFavoriteHold(
                     action,
@@ -386,8 +386,7 @@ namespace PdfWorkbench
                 StopFavoriteHold();
             action.PreviewMouseMove += (_, args) =>
             {
-                if (favoriteSortMode ||
-                    (heldFavorite != action) ||
+                if ((heldFavorite != action) ||
                     args.LeftButton != MouseButtonState.Pressed)
                 {
                     return;
@@ -399,7 +398,8 @@ namespace PdfWorkbench
                     Math.Abs(current.Y - heldFavoritePoint.Y) >
                         SystemParameters.MinimumVerticalDragDistance)
                 {
-                    StopFavoriteHold();
+                    if (favoriteSortMode) DragFavorite(action, identity);
+                    else StopFavoriteHold();
                 }
             };
             inner.Children.Add(action);
@@ -410,7 +410,7 @@ namespace PdfWorkbench
                     "",
                     "调整“" + op.Label + "”参数" +
                         (reason.Length == 0 ? "" : "\n" + reason),
-                    () => EmployWithParameters(op));
+                    () => InvokeOperation(op, true));
                 settings.Content = QuickWindowVisuals.Icon(
                     "settings",
                     12,

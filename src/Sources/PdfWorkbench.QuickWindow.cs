@@ -287,6 +287,9 @@ public sealed partial class QuickWindow : Window
                 await RunMarkdownWorkspaceAsync(op.Key, op);
             return;
         }
+        // Markdown and password ask for their input in the parameter window when no file is selected.
+        if (!options && (IsMarkdownOperation(op.Key) && op.Key != "markdownToImage" || op.Key == "password") && InputReason(op) == "请先选中要处理的文件。")
+            options = true;
         if (TryOpenMarkdownWorkspaceOperation(op, options)) return;
         CaptureDraft();
         parameterFileOverride = null;
@@ -311,6 +314,10 @@ public sealed partial class QuickWindow : Window
                     ShowMessage(ex.GetBaseException().Message, true);
                 }
             }
+            else if (ParameterDefinitions(op.Key).Count == 0 && !IsMarkdownOperation(op.Key) && !new[] { "password", "imageWatermark", "nup", "booklet", "scanPdf", "resize", "autoCrop", "rotate", "pageNumber", "crop", "ocrPdf" }.Contains(op.Key))
+            {
+                ShowMessage(MergeOperations.Contains(op.Key) ? "合并属于动作：保存会采用列表顺序直接执行，撤销会移除最后一次结果；它不生成成品专属参数。" : "该操作没有可配置参数。", false);
+            }
             else
             {
                 ShowParameters(op, null, true, false);
@@ -324,6 +331,17 @@ public sealed partial class QuickWindow : Window
             return;
         }
         if (LibraryOpen) HideOperationLibrary();
+        if (op.Key.StartsWith("pageManager:", StringComparison.Ordinal))
+        {
+            string[] parts = op.Key.Split(new[] { ':' }, 4);
+            var source = ParameterInputFiles().FirstOrDefault();
+            if (parts.Length == 4 && source != null && string.Equals(source.Path, parts[1], StringComparison.OrdinalIgnoreCase))
+            {
+                try { await ExecutePageManagerQuickKey(source, parts[2], parts[3]); }
+                catch (Exception ex) { if (!closed) ShowMessage(ex.GetBaseException().Message, true); }
+                return;
+            }
+        }
         if (op.Key == "pageManager")
         {
             OpenPageManager(null);

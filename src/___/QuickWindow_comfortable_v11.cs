@@ -244,7 +244,7 @@ namespace PdfWorkbench
             {
                 if (CanInvokeCompactOperation(op))
                 {
-                    ActivateOperation(op, false);
+                    InvokeOperation(op, false);
                 }
             });
             Grid content = new Grid();
@@ -286,7 +286,7 @@ namespace PdfWorkbench
             {
                 if (CanOpenCompactParameters(op))
                 {
-                    ActivateOperation(op, true);
+                    InvokeOperation(op, true);
                 }
             });
             shell.Children.Add(button);
@@ -298,7 +298,7 @@ namespace PdfWorkbench
                     {
                         if (CanOpenCompactParameters(op))
                         {
-                            ActivateOperation(op, true);
+                            InvokeOperation(op, true);
                         }
                     });
                 settings.Content = QuickWindowVisuals.Icon("settings", 13, "Q.Muted");
