@@ -22,7 +22,7 @@ namespace PdfWorkbench
         private Window workbenchHelpWindow;
         private readonly List<Button> operationButtons = new List<Button>();
         private bool favoriteSortMode, favoriteDragging, favoritePulseCleanupAttached, workbenchSearchFocusPending, operationGroupDragging;
-        private string favoriteSortType, favoritePulseIdentity, workbenchThemePreference, workbenchAccentPreference;
+        private string favoriteSortType, favoritePulseIdentity;
         private readonly string operationGroupDragToken = Guid.NewGuid().ToString("N");
         private Point heldFavoritePoint;
         private DispatcherTimer favoriteHoldTimer, favoritePulseTimer;

@@ -16,6 +16,8 @@ namespace PdfWorkbench
         private Dictionary<string, object> workbenchPreferences = new Dictionary<string, object>();
         private string preferenceLoadError;
         private bool workbenchPreferencesLoaded;
+        // 本窗口当前使用的主题与主色；未切换时为 null，沿用设置。
+        private string workbenchThemePreference, workbenchAccentPreference;
 
         private string WorkbenchPreferencesPath { get { return Path.Combine(session.DataRoot, "preferences.json"); } }
 
