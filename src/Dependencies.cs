@@ -14,7 +14,8 @@ namespace PdfWorkbench
             this.root = root;
         }
 
-        public void ConfigureMarkdownDownloadSource(string share) { throw new NotImplementedException("Dependencies.ConfigureMarkdownDownloadSource"); }
+        private string markdownShare;
+        public void ConfigureMarkdownDownloadSource(string share) { markdownShare = share; }
         public string Ensure(string id, Action<string, int> progress, CancellationToken cancellation) { throw new NotImplementedException("Dependencies.Ensure"); }
         public void EnsureRequired(Action<string, int> progress, CancellationToken cancellation) { throw new NotImplementedException("Dependencies.EnsureRequired"); }
         public string FindTool(string id) { throw new NotImplementedException("Dependencies.FindTool"); }
