@@ -122,7 +122,7 @@ namespace PdfWorkbench
             dialog.ShowDialog();
         }
 
-        async Task LoadPreviewPageAsync(int page)
+        async Task LoadPreview(int page)
         {
             if (!previewOpen || closed) return;
             if (scanCorrectionActive)
@@ -165,7 +165,7 @@ namespace PdfWorkbench
                 }
                 if(markdownFilePreviewRequested)
                 {
-                    await ShowMarkdownFilePreviewAsync(file,page);
+                    await BeginPreviewAsync(file,page);
                     return;
                 }
                 CancelPreview();

@@ -868,14 +868,9 @@ namespace PdfWorkbench
                 try
                 {
                     token.ThrowIfCancellationRequested();
-                    var dialog = new DocumentPasswordDialog(path)
-                    {
-                        Owner = this
-                    };
+                    var dialog = ShowPasswordPrompt(path, token);
                     token.ThrowIfCancellationRequested();
-                    var result = dialog.ShowDialog();
-                    token.ThrowIfCancellationRequested();
-                    if (result != true)
+                    if (!dialog.accepted)
                     {
                         answer.TrySetCanceled();
                         return;
@@ -885,7 +880,7 @@ namespace PdfWorkbench
                         documentPasswords[Path.GetFullPath(path)] =
                             new DocumentPasswordEntry
                             {
-                                Password = dialog.Password,
+                                Password = dialog.acceptedPassword,
                                 Length =
                                     new FileInfo(path).Length,
                                 Modified =
@@ -893,7 +888,7 @@ namespace PdfWorkbench
                                         .LastWriteTimeUtc.Ticks
                             };
                     }
-                    answer.TrySetResult(dialog.Password);
+                    answer.TrySetResult(dialog.acceptedPassword);
                 }
                 catch (OperationCanceledException)
                 {

@@ -288,11 +288,6 @@ namespace PdfWorkbench
             }
         }
 
-        private async void ShowEffectPreview()
-        {
-            await ShowEffectPreviewAsync(null);
-        }
-
         private async void SubmitParametersClick()
         {
             await SubmitParameters();

@@ -155,6 +155,7 @@ public sealed partial class QuickWindow : Window
         // Loaded so Per-Monitor-V2 cannot restore an oversized workspace after setup chooses compact.
         RenderSize = new Size(Width, Height);
         BuildMainLayout();
+        session.ResolveDocumentPassword = ResolveDocumentPassword;
         ApplyWorkbenchTheme(session.Settings.Theme);
         RefreshFiles(session.Paths);
         UpdateOutputSummary();

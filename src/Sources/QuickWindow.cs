@@ -52,7 +52,7 @@ namespace PdfWorkbench
             if (busy || !ParametersOpen || !SupportsEffectPreview(activeOperation)) return;
             if (IsDocumentConversionPreview(activeOperation))
             {
-                await ShowDocumentConversionPreviewAsync(requestedPage);
+                await StartOrCancelPreviewAsync(requestedPage);
                 return;
             }
             if (!EnsureFullPanelForAdvancedAction(true)) return;

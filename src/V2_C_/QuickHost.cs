@@ -88,8 +88,8 @@ namespace PdfWorkbench {
     FrameworkElement BuildEffectPreviewControls() {
       var panel = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };
       var buttons = new WrapPanel();
-      effectOriginalButton = ToolButton("原件", "查看未经处理的当前页面", async delegate{ if (scanCorrectionActive) await RefreshScanPageAsync(); else if (markdownWorkspaceActive) await RefreshMarkdownSharedPreviewAsync(false); else await ShowEffectPreviewAsync(null); });
-      effectResultButton = ToolButton("效果", "用当前参数生成本页或当前拼版组的实际效果", async delegate{ if (scanCorrectionActive) await RefreshScanPageAsync(); else if (markdownWorkspaceActive) await RefreshMarkdownSharedPreviewAsync(true); else await ShowEffectPreviewAsync(null); });
+      effectOriginalButton = ToolButton("原件", "查看未经处理的当前页面", delegate{ if (markdownWorkspaceActive && !scanCorrectionActive) ShowMarkdownWorkspaceEditor(); else ShowOriginalPreview(); });
+      effectResultButton = ToolButton("效果", "用当前参数生成本页或当前拼版组的实际效果", async delegate{ if (markdownWorkspaceActive && !scanCorrectionActive) await ShowMarkdownWorkspacePreviewAsync(null); else ShowEffectPreview(); });
       buttons.Children.Add(effectOriginalButton);
       buttons.Children.Add(effectResultButton);
       panel.Children.Add(buttons);
