@@ -344,7 +344,7 @@ namespace PdfWorkbench {
         private static void DeleteRequiredFile(string path) { RejectLinks(path); if (File.Exists(path)) File.Delete(path); }
         private static void RemoveEmptyTree(string directory) { RejectLinks(directory); foreach (string child in Directory.GetDirectories(directory)) RemoveEmptyTree(child); if (Directory.GetFiles(directory).Length == 0 && Directory.GetDirectories(directory).Length == 0) Directory.Delete(directory, false); }
         private static void RejectLinks(string path) { for (string current = path; !string.IsNullOrWhiteSpace(current); current = Path.GetDirectoryName(current)) { if ((File.Exists(current) || Directory.Exists(current)) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("扫描组件路径不能经过链接或重解析点。"); if (string.Equals(Path.GetDirectoryName(current), current, StringComparison.OrdinalIgnoreCase)) break; } }
-        private static string Io(string path) { path = Path.GetFullPath(path); return path.StartsWith("\\\\?\\", StringComparison.Ordinal) ? path : (path.StartsWith("\\\\", StringComparison.Ordinal) ? "\\\\?\\UNC\\" + path.Substring(2) : "\\\\?\\" + path); }
+        private static string Io(string path) { path = Path.GetFullPath(path); if (Path.DirectorySeparatorChar == '/') return path; return path.StartsWith("\\\\?\\", StringComparison.Ordinal) ? path : (path.StartsWith("\\\\", StringComparison.Ordinal) ? "\\\\?\\UNC\\" + path.Substring(2) : "\\\\?\\" + path); }
         private static string Plain(string path) { return path.StartsWith("\\\\?\\UNC\\", StringComparison.OrdinalIgnoreCase) ? "\\\\" + path.Substring(8) : (path.StartsWith("\\\\?\\", StringComparison.Ordinal) ? path.Substring(4) : path); }
 
         internal sealed class Package {

@@ -620,6 +620,7 @@ namespace PdfWorkbench
         private static string Io(string path)
         {
             path = Path.GetFullPath(path);
+            if (Path.DirectorySeparatorChar == '/') return path;
             if (path.StartsWith(@"\\?\", StringComparison.Ordinal)) return path;
             return path.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
         }
