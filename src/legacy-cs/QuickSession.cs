@@ -73,11 +73,13 @@ namespace PdfWorkbench
                     var expected = StringValue(args, "scanSourceSignature", "");
                     if (expected.Length > 0 && current != expected) throw new IOException("源图片已在修正期间发生变化，请重新识别四角后导出。");
                     WriteAtomic(ScanIoPath(request), payload, false, context.CancellationToken);
-                    var process = RunProcess(new ProcessSpec
+                    var spec = new ProcessSpec
                     {
                         FileName = ScanPlainPath(helper), WorkingDirectory = ScanIoPath(Path.GetDirectoryName(helper)),
                         Arguments = new List<string> { ScanIoPath(request), ScanIoPath(response) }, SuccessExitCodes = new[] { 0 }
-                    }, context);
+                    };
+                    if (Path.DirectorySeparatorChar == '/') { spec.Arguments.Insert(0, spec.FileName); spec.FileName = "mono"; } // on Linux the .NET worker runs through mono
+                    var process = RunProcess(spec, context);
                     context.CancellationToken.ThrowIfCancellationRequested();
                     if (!File.Exists(ScanIoPath(response))) throw new IOException("扫描处理组件未返回结果，请检查组件完整性及本机运行库。");
                     var result = ReadObject(ScanIoPath(response), 1 << 20);

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace PdfWorkbench.Tests
+{
+    // The scan jobs through QuickSession, run by the worker stand-in (stubs/scan-worker); each scan store
+    // points at the stand-in package beside the tests, as a user points it at an unpacked archive.
+    public class ScanTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-scan-" + Guid.NewGuid().ToString("N"));
+        readonly QuickSession session;
+
+        public ScanTests()
+        {
+            Directory.CreateDirectory(root);
+            session = new QuickSession(root, null);
+            string packages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scan-packages");
+            session.SetLocalTool("scan", Path.Combine(packages, "scan", "PdfScanWorker.exe"));
+            foreach (var store in new[] { "scanAi", "scanShadow", "scanMask" })
+                session.SetLocalTool(store, Path.Combine(packages, store == "scanAi" ? "scan-ai" : store == "scanShadow" ? "scan-shadow" : "scan-mask"));
+        }
+
+        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
+
+        // A light 280×220 page at (60, 40) on a dark 400×300 photo, with a line of "text".
+        string Photo(string name)
+        {
+            string path = Path.Combine(root, "in", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var image = new Bitmap(400, 300))
+            using (var graphics = Graphics.FromImage(image))
+            {
+                graphics.Clear(Color.FromArgb(40, 40, 45));
+                graphics.FillRectangle(new SolidBrush(Color.FromArgb(235, 235, 230)), 60, 40, 280, 220);
+                graphics.FillRectangle(Brushes.Black, 100, 120, 200, 12);
+                image.Save(path);
+            }
+            return path;
+        }
+
+        Task<QuickResult> Run(string operation, Dictionary<string, object> arguments, params string[] paths)
+        {
+            return session.ExecuteAsync(operation, arguments, paths, null, CancellationToken.None);
+        }
+
+        [Fact]
+        public async Task EnhancedImageIsCroppedToThePage()
+        {
+            var result = await Run("scanEnhanceImage", new Dictionary<string, object> { { "format", "png" } }, Photo("photo.png"));
+            Assert.Equal("", result.Error);
+            using (var image = new Bitmap(result.Outputs.Single().Path))
+            {
+                Assert.Equal(new Size(280, 220), image.Size);
+                Assert.True(image.GetPixel(140, 30).GetBrightness() > 0.8);
+                Assert.True(image.GetPixel(140, 86).GetBrightness() < 0.3);
+            }
+        }
+
+        [Fact]
+        public async Task EnhancedPdfHoldsOnePagePerImage()
+        {
+            var result = await Run("scanEnhancePdf", new Dictionary<string, object>(), Photo("a.png"), Photo("b.png"));
+            Assert.Equal("", result.Error);
+            string pdf = result.Outputs.Single().Path;
+            Assert.EndsWith(".pdf", pdf);
+            var qpdf = Process.Start(new ProcessStartInfo("qpdf", "--show-npages \"" + pdf + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.Equal("2", qpdf.StandardOutput.ReadToEnd().Trim());
+        }
+
+        [Fact]
+        public async Task DetectionFindsFourCornersInsideTheImage()
+        {
+            var preview = await session.ScanDetectAsync(Photo("photo.png"), new Dictionary<string, object>(), CancellationToken.None);
+            Assert.True(preview.Detected);
+            Assert.Equal(new[] { 400, 300 }, new[] { preview.Width, preview.Height });
+            Assert.Equal(4, preview.Corners.Length);
+            Assert.All(preview.Corners, corner => Assert.True(corner[0] > 0 && corner[0] < 1 && corner[1] > 0 && corner[1] < 1));
+            Assert.Equal(new[] { 0.15, 40 / 300.0 }, preview.Corners[0]);
+            Assert.True(File.Exists(preview.SourcePreviewPath));
+        }
+
+        [Fact]
+        public async Task WorkerFailureSurfacesItsMessage()
+        {
+            string broken = Path.Combine(root, "broken.png");
+            File.WriteAllText(broken, "not an image");
+            var result = await Run("scanEnhanceImage", new Dictionary<string, object>(), broken);
+            Assert.Equal("broken.png：无法读取图片：broken.png", result.Error);
+            Assert.Empty(result.Outputs);
+        }
+    }
+}
