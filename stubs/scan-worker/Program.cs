@@ -28,7 +28,7 @@ namespace PdfWorkbench
             var serializer = new JavaScriptSerializer { MaxJsonLength = 1 << 20 };
             Dictionary<string, object> response;
             var code = 0;
-            try { response = Run(serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(args[0], Encoding.UTF8))); }
+            try { response = Run((Dictionary<string, object>)serializer.DeserializeObject(File.ReadAllText(args[0], Encoding.UTF8))); }
             catch (Exception error) { response = new Dictionary<string, object> { { "ok", false }, { "error", error.Message } }; code = 1; }
             File.WriteAllText(args[1], serializer.Serialize(response), new UTF8Encoding(false));
             return code;

@@ -87,6 +87,21 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task EffectPreviewFollowsTheCornersAndMarksTheClearedBorder()
+        {
+            var corners = new[] { new[] { 0.25, 0.0 }, new[] { 0.75, 0.0 }, new[] { 0.75, 1.0 }, new[] { 0.25, 1.0 } };
+            var arguments = new Dictionary<string, object> { { "borderMode", "light" }, { "borderWidth", 3 } };
+            var preview = await session.ScanRenderAsync(Photo("photo.png"), corners, arguments, CancellationToken.None);
+            using (var effect = new Bitmap(preview.OutputPath))
+            using (var mask = new Bitmap(preview.MaskPreviewPath))
+            {
+                Assert.Equal(new Size(200, 300), effect.Size);
+                Assert.Equal(255, mask.GetPixel(100, 2).R);
+                Assert.Equal(0, mask.GetPixel(100, 150).A);
+            }
+        }
+
+        [Fact]
         public async Task WorkerFailureSurfacesItsMessage()
         {
             string broken = Path.Combine(root, "broken.png");
