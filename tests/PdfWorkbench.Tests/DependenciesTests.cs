@@ -1,0 +1,140 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using PdfWorkbench;
+using Xunit;
+
+namespace PdfWorkbench.Tests
+{
+    public class DependenciesTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "deps-" + Guid.NewGuid().ToString("N"));
+        readonly QuickSession session;
+
+        public DependenciesTests()
+        {
+            Directory.CreateDirectory(root);
+            session = new QuickSession(root, null);
+        }
+
+        public void Dispose()
+        {
+            session.Dispose();
+            Directory.Delete(root, true);
+        }
+
+        bool Ready(string operation) => session.GetCapabilities().Single(c => c.Key == operation).Configured;
+
+        // A release archive as the lock names it: a zip, or a gzip'd tar made by tar, holding the given files.
+        string Archive(string name, params string[] files)
+        {
+            string content = Path.Combine(root, "content-" + Guid.NewGuid().ToString("N"));
+            foreach (string file in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(content, file)));
+                File.WriteAllText(Path.Combine(content, file), "tool");
+            }
+            string path = Path.Combine(root, name);
+            if (name.EndsWith(".zip")) ZipFile.CreateFromDirectory(content, path);
+            else Process.Start("tar", "-czf \"" + path + "\" -C \"" + content + "\" .").WaitForExit();
+            return path;
+        }
+
+        [Fact]
+        public async Task LocalToolsAreFoundAndReportedReadyAndPrepareStartup()
+        {
+            Assert.False(Ready("merge"));
+            Assert.Throws<FileNotFoundException>(() => session.SetLocalTool("qpdf", Path.Combine(root, "missing")));
+            session.SetLocalTool("qpdf", "/usr/bin/qpdf");
+            Assert.True(Ready("merge"));
+            Assert.False(Ready("crop"));
+            Assert.Equal("/usr/bin/qpdf", await session.EnsureDependencyAsync("qpdf", null, CancellationToken.None));
+
+            string pdfcpu = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/pdfcpu/pdfcpu"));
+            session.SetLocalTool("pdfcpu", pdfcpu);
+            session.SetLocalTool("pdfium", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so"));
+            Assert.True(Ready("crop") && Ready("render") && Ready("optimize"));
+            Assert.True(session.NeedsStartupDependencySetup());
+            await session.PrepareStartupDependenciesAsync(null, CancellationToken.None);
+            Assert.False(session.NeedsStartupDependencySetup());
+            session.SetLocalTool("qpdf", "");
+            Assert.True(session.NeedsStartupDependencySetup());
+            Assert.False(Ready("merge"));
+        }
+
+        [Fact]
+        public async Task OfflinePackagesAreImportedFoundAndRemoved()
+        {
+            string zip = Archive("pdfcpu_0.11.0_Windows_x86_64.zip", "pdfcpu_0.11.0_Windows_x86_64/pdfcpu.exe", "pdfcpu_0.11.0_Windows_x86_64/README.md");
+            string pdfcpu = await session.ImportDependencyAsync("pdfcpu", zip, null, CancellationToken.None);
+            Assert.Equal("pdfcpu.exe", Path.GetFileName(pdfcpu));
+            Assert.True(File.Exists(pdfcpu) && Ready("crop"));
+
+            // An offline bundle carries the original release archives under archives/; PDFium's is a tgz.
+            string tgz = Archive("pdfium-win-x64.tgz", "bin/pdfium.dll", "include/fpdfview.h");
+            string bundle = Path.Combine(root, "offline.zip");
+            using (ZipArchive archive = ZipFile.Open(bundle, ZipArchiveMode.Create))
+                archive.CreateEntryFromFile(tgz, "archives/pdfium-win-x64.tgz");
+            string pdfium = await session.ImportDependencyAsync("pdfium", bundle, null, CancellationToken.None);
+            Assert.EndsWith(Path.Combine("bin", "pdfium.dll"), pdfium);
+            Assert.True(Ready("render"));
+
+            string wrong = Archive("other.zip", "bin/qpdf.exe");
+            await Assert.ThrowsAsync<InvalidDataException>(() => session.ImportDependencyAsync("pdfium", wrong, null, CancellationToken.None));
+            Assert.True(File.Exists(pdfium));
+
+            await session.RemoveDependencyAsync("pdfcpu", CancellationToken.None);
+            Assert.False(Ready("crop"));
+            Assert.False(File.Exists(pdfcpu));
+            Assert.True(Ready("render"));
+        }
+
+        [Fact]
+        public async Task DownloadsFromTheConfiguredSourceAndRefusesWhatTheLockDoesNotPin()
+        {
+            string good = Archive("qpdf-11.9.1-msvc64.zip", "qpdf-11.9.1-msvc64/bin/qpdf.exe", "qpdf-11.9.1-msvc64/bin/qpdf29.dll");
+            string bad = Archive("pdfcpu_0.11.0_Windows_x86_64.zip", "pdfcpu_0.11.0_Windows_x86_64/README.md");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            Task serving = Task.Run(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    HttpListenerContext request = server.GetContext();
+                    byte[] body = File.ReadAllBytes(Path.Combine(root, request.Request.Url.Segments.Last()));
+                    request.Response.ContentLength64 = body.Length;
+                    request.Response.OutputStream.Write(body, 0, body.Length);
+                    request.Response.Close();
+                }
+            });
+            Environment.SetEnvironmentVariable("PDFWORKBENCH_DEPENDENCY_SOURCE", "http://127.0.0.1:" + port);
+            try
+            {
+                string qpdf = await session.EnsureDependencyAsync("qpdf", null, CancellationToken.None);
+                Assert.EndsWith(Path.Combine("bin", "qpdf.exe"), qpdf);
+                Assert.True(Ready("merge"));
+
+                var refused = await Assert.ThrowsAsync<IOException>(() => session.EnsureDependencyAsync("pdfcpu", null, CancellationToken.None));
+                Assert.Contains("pdfcpu.exe", refused.Message);
+                Assert.False(Ready("crop"));
+                await serving;
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PDFWORKBENCH_DEPENDENCY_SOURCE", null);
+                server.Close();
+            }
+        }
+    }
+}
