@@ -21,21 +21,6 @@ namespace PdfWorkbench
             return outcome.Result();
         }
 
-        // 按 pages 写出的顺序重排每份 PDF 的页面。
-        private Dictionary<string, object> Reorder(Dictionary<string, object> args, JobContext context)
-        {
-            var outcome = new Outcome(context);
-            foreach (string path in Inputs(args))
-            {
-                string password = PasswordFor(args, path);
-                List<object> order = PageList(Text(args, "pages", ""), PageCount(path, password, context))
-                    .Select(page => (object)new Dictionary<string, object> { { "path", path }, { "page", page }, { "password", password } }).ToList();
-                outcome.Emit(ComposePages(args, order, null, "", OutputPath(context, Path.GetFileNameWithoutExtension(path) + ".pdf"), context));
-            }
-            Report(context, 100, "页面重排完成");
-            return outcome.Result();
-        }
-
         // 覆盖保存的候选文件：以源文件为主文档（保留其文档属性与加密），页面按 pageOrder 重组。
         public string PreparePageSequenceOverwrite(Dictionary<string, object> args, string source, string password, JobContext context)
         {
@@ -54,24 +39,6 @@ namespace PdfWorkbench
             if (pages != expectedPages) throw new IOException("整理结果有 " + pages + " 页，应为 " + expectedPages + " 页，未覆盖原文件。");
             if ((bool)after["encrypted"] != (bool)before["encrypted"]) throw new IOException("整理结果的加密状态与原文件不一致，未覆盖原文件。");
             Qpdf(context, PasswordArgument(password).Concat(new[] { "--check", candidate }).ToArray());
-        }
-
-        // 页面整理结果：overwrite 时以第一份来源为主文档，页序与来源完全相同则返回空串（无需保存）。
-        public string UnitePageSequence(Dictionary<string, object> args, JobContext context)
-        {
-            List<object> order = Items(Value(args, "pageOrder"));
-            if (!Flag(args, "overwrite", false))
-                return ComposePages(args, order, null, "", OutputPath(context, "页面整理.pdf"), context);
-            string source = Inputs(args)[0], password = PasswordFor(args, source);
-            bool unchanged = order.Count == PageCount(source, password, context);
-            for (int index = 0; unchanged && index < order.Count; index++)
-            {
-                IDictionary<string, object> item = Map(order[index]);
-                unchanged = string.Equals(Path.GetFullPath(Text(item, "path", "")), source, StringComparison.OrdinalIgnoreCase) &&
-                    Integer(item, "page", 0, 0, int.MaxValue) == index + 1 && Integer(item, "rotation", 0, -360000, 360000) % 360 == 0 &&
-                    Text(item, "paper", "").Trim().Length == 0;
-            }
-            return unchanged ? "" : ComposePages(args, order, source, password, OutputPath(context, Path.GetFileNameWithoutExtension(source) + ".pdf"), context);
         }
 
         // 空白页来源：每个尺寸一页的空白 PDF（页面管理器插入空白页时引用它）。

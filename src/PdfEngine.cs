@@ -30,7 +30,6 @@ namespace PdfWorkbench
             {
                 // 页面整理与文档信息（PdfEngine.cs、PdfEngine.Pages.cs）
                 case "pageSequence": return PageSequence(args, context);
-                case "reorder": return Reorder(args, context);
                 case "thumbnail": return Thumbnail(args, context);
                 case "info": return Info(args, context);
 
