@@ -60,7 +60,7 @@ namespace PdfWorkbench
         // 组件直达：PDFium 的 info（页数、是否需要密码、页面尺寸）与 render（单页位图）。
         public object Execute(string componentId, string operation, Dictionary<string, object> args, JobContext context)
         {
-            if (componentId != "pdfium" || operation != "info" && operation != "render")
+            if (componentId != DependencyCatalog.PdfiumId || operation != "info" && operation != "render")
                 throw new ArgumentException("组件 " + componentId + " 不提供操作：" + operation);
             args = args ?? new Dictionary<string, object>();
             string path = Path.GetFullPath(Text(args, "path", ""));
@@ -320,7 +320,7 @@ namespace PdfWorkbench
 
         private void Pdfium()
         {
-            PdfiumNative.EnsureLoaded(services.ResolveTool("pdfium"));
+            PdfiumNative.EnsureLoaded(services.ResolveTool(DependencyCatalog.PdfiumId));
         }
 
         // 以组件 id（qpdf、pdfcpu…）运行外部工具；退出码不在 success 中时以其输出报错。
