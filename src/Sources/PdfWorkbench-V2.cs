@@ -17,10 +17,22 @@ using Microsoft.Win32;
 using System.Globalization;
 using Microsoft.Web.WebView2.Wpf;
 namespace PdfWorkbench {
+// 结果定位所用的 Shell 调用（COM 初始化、解析路径、选中文件），WindowsResultShell 是它的实现。
+internal interface IResultShellNative{
+ int Initialize();
+ void Uninitialize();
+ int Parse(string path,out IntPtr pidl);
+ IntPtr LastItem(IntPtr absolutePidl);
+ int Open(IntPtr folderPidl,IntPtr[] children);
+ void Free(IntPtr pidl);
+}
+internal static class DependencyCatalog{
+ internal const string PdfiumId="pdfium";
+}
 public sealed partial class QuickSession : IDisposable {
  static readonly CultureInfo Inv=CultureInfo.InvariantCulture;
  static readonly string[] StartupComponents={"qpdf","pdfcpu","pdfium"};
- static readonly Dictionary<string,string> Labels=new Dictionary<string,string>{{"merge","合并"},{"extract","提取"},{"delete","删页"},{"split","拆分"},{"insertBlank","插入空白页"},{"rotate","旋转"},{"imagesToPdf","图片建PDF"},{"scanEnhancePdf","扫描增强PDF"},{"scanEnhanceImage","扫描增强图片"},{"convertToPdf","分别转PDF"},{"render","转图片"},{"renderLong","长图"},{"markdownPdf","Markdown转PDF"},{"markdownImages","Markdown转图片"},{"scanPdf","扫描件PDF"},{"crop","裁剪"},{"resize","调整纸张"},{"watermark","水印"},{"pageNumber","页码"},{"nup","多合一"},{"booklet","小册子"},{"bookmarks","书签"},{"password","密码管理"},{"unlockEditing","解锁编辑"},{"optimize","压缩PDF"},{"attachments","附件"},{"text","提取文字"},{"info","文档信息"},{"officeToPdf","文档转PDF"},{"extractImages","提取原始图片"},{"pageSequence","页面整理"},{"duplexMerge","正背穿插"},{"autoCrop","自动裁白边"},{"imageWatermark","图片水印"},{"blankCheck","空白检查"},{"splitSpread","双页切分"},{"metadata","属性"}};
+ internal static readonly Dictionary<string,string> Labels=new Dictionary<string,string>{{"merge","合并"},{"extract","提取"},{"delete","删页"},{"split","拆分"},{"insertBlank","插入空白页"},{"rotate","旋转"},{"imagesToPdf","图片建PDF"},{"scanEnhancePdf","扫描增强PDF"},{"scanEnhanceImage","扫描增强图片"},{"convertToPdf","分别转PDF"},{"render","转图片"},{"renderLong","长图"},{"markdownPdf","Markdown转PDF"},{"markdownImages","Markdown转图片"},{"scanPdf","扫描件PDF"},{"crop","裁剪"},{"resize","调整纸张"},{"watermark","水印"},{"pageNumber","页码"},{"nup","多合一"},{"booklet","小册子"},{"bookmarks","书签"},{"password","密码管理"},{"unlockEditing","解锁编辑"},{"optimize","压缩PDF"},{"attachments","附件"},{"text","提取文字"},{"info","文档信息"},{"officeToPdf","文档转PDF"},{"extractImages","提取原始图片"},{"pageSequence","页面整理"},{"duplexMerge","正背穿插"},{"autoCrop","自动裁白边"},{"imageWatermark","图片水印"},{"blankCheck","空白检查"},{"splitSpread","双页切分"},{"metadata","属性"}};
 
 private sealed class InlineDependencyProgress:IProgress<QuickProgress>{
  private readonly Action<QuickProgress> report;
@@ -35,7 +47,7 @@ private sealed class WindowsResultShell:IResultShellNative{
  public int Open(IntPtr folderPidl,IntPtr[] children){return ResultSHOpenFolderAndSelectItems(folderPidl,(uint)(children==null?0:children.Length),children,0u);}
  public void Free(IntPtr pidl){Marshal.FreeCoTaskMem(pidl);}
 }
-private sealed class ExecutionOutputPolicy{
+internal sealed class ExecutionOutputPolicy{
  internal bool SourceFolders;
  internal readonly List<string> SourceScope=new List<string>();
  internal readonly Dictionary<string,string> Directories=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
