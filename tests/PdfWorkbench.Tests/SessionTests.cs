@@ -129,20 +129,10 @@ namespace PdfWorkbench.Tests
             string prefix = Path.Combine(root, "events", "s1");
             Directory.CreateDirectory(Path.GetDirectoryName(prefix));
             File.WriteAllText(prefix, "");
-            var cloud = new Dictionary<string, string>();
-            var json = new JavaScriptSerializer();
+            string cloud = Path.Combine(root, "cloud");
             var stop = new CancellationTokenSource();
-            // Quicker's side of the bridge: .sync.request {id, operation, key, value} -> .sync.<id>.result
-            var bridge = Task.Run(() => {
-                for (string request = prefix + ".sync.request"; !stop.IsCancellationRequested; Thread.Sleep(20)) {
-                    if (!File.Exists(request)) continue;
-                    var call = (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(request));
-                    File.Delete(request);
-                    string id = (string)call["id"], key = (string)call["key"], value;
-                    if ((string)call["operation"] == "write") cloud[key] = (string)call["value"];
-                    File.WriteAllText(prefix + ".sync." + id + ".result", json.Serialize(new { id, isSuccess = true, value = cloud.TryGetValue(key, out value) ? value : "" }));
-                }
-            });
+            // Quicker's side of the bridge: the stand-in's, keeping the cloud records in a folder of its own.
+            var bridge = Task.Run(() => new QuickerStandIn.QuickerBridge(prefix, cloud).Run(stop.Token));
             using (var session = Launch(new { eventPrefix = prefix }))
             {
                 Assert.False(session.SettingsSync.PrepareSyncAsync("cloud", CancellationToken.None).Result.Pending);
@@ -151,7 +141,7 @@ namespace PdfWorkbench.Tests
                 session.SaveSettings();
                 var upload = session.SettingsSync.PrepareSyncAsync("local", CancellationToken.None).Result;
                 Assert.True(upload.Success && !upload.Pending);
-                string uploaded = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(cloud.Single(entry => entry.Key.Contains(".r.")).Value));
+                string uploaded = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(Directory.GetFiles(cloud, "*.r.*").Single())));
                 Assert.Contains("\"theme\":\"dark\"", uploaded);
                 Assert.DoesNotContain("outputDirectory", uploaded);
                 session.Settings.Theme = "light";

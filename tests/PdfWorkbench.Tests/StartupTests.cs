@@ -106,6 +106,52 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public void SessionOcrIsAnsweredByQuickersBridge()
+        {
+            string prefix = Path.Combine(root, "events", "ocr"), task = Path.Combine(root, "native-tasks", "ocr-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.GetDirectoryName(prefix));
+            Directory.CreateDirectory(task);
+            File.WriteAllText(prefix, "");
+            string image = Path.Combine(task, "page-1.png");
+            using (var bitmap = new System.Drawing.Bitmap(900, 160))
+            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            using (var font = new System.Drawing.Font("Noto Sans CJK SC", 40))
+            {
+                graphics.Clear(System.Drawing.Color.White);
+                graphics.DrawString("工作台 OCR 2024", font, System.Drawing.Brushes.Black, 20, 40);
+                bitmap.Save(image);
+            }
+            string launch = Path.Combine(root, "launch-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(launch, new JavaScriptSerializer().Serialize(new { eventPrefix = prefix }));
+            var stop = new CancellationTokenSource();
+            var bridge = Task.Run(() => new QuickerStandIn.QuickerBridge(prefix, Path.Combine(root, "cloud")).Run(stop.Token));
+            try
+            {
+                using (var session = new QuickSession(root, launch))
+                {
+                    // The engine's OCR service (EngineServices.RecognizeImage) is this private method of the session.
+                    var recognize = typeof(QuickSession).GetMethod("RecognizeImageThroughQuicker", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    var job = new JobContext { TaskId = Path.GetFileName(task), TempDirectory = task, CancellationToken = CancellationToken.None };
+                    string text = ((string)recognize.Invoke(session, new object[] { image, job })).Replace(" ", "");
+                    Assert.Contains("工作台", text);
+                    Assert.Contains("OCR2024", text);
+                    Assert.False(File.Exists(prefix + ".ocr.request") || File.Exists(prefix + ".ocr.consumed"));
+                }
+            }
+            finally { stop.Cancel(); bridge.Wait(); }
+        }
+
+        [Fact]
+        public void ImagePdfRefusesAJpegPastTheImageSizeLimit()
+        {
+            // SOI, an 8-bit grey SOF0 of 40000 × 10 pixels, EOI.
+            string jpeg = Path.Combine(root, "wide.jpg"), pdf = Path.Combine(root, "wide.pdf");
+            File.WriteAllBytes(jpeg, new byte[] { 0xFF, 0xD8, 0xFF, 0xC0, 0, 11, 8, 0, 10, 0x9C, 0x40, 1, 1, 0x11, 0, 0xFF, 0xD9 });
+            var error = Assert.Throws<InvalidDataException>(() => PdfImageDocument.Write(new[] { jpeg }, new[] { new PdfPageSize { Width = 595, Height = 842 } }, pdf, CancellationToken.None));
+            Assert.Contains("30000", error.Message);
+        }
+
+        [Fact]
         public void ProcessIdentityNeedsThePidAndItsStartTime()
         {
             using (var me = Process.GetCurrentProcess())
