@@ -40,6 +40,10 @@ namespace PdfWorkbench {
             if (!scanCorrectionActive || busy) {
                 return;
             }
+            ScanPageDraft unconfirmed = CurrentScanPage();
+            if (unconfirmed != null && unconfirmed.RequiresReview && !unconfirmed.ReviewConfirmed) {
+                return;
+            }
             StopAutoClose(true);
             previewEffectMode = true;
             scanMaskMode = false;
@@ -182,6 +186,9 @@ namespace PdfWorkbench {
         }
 
         private async Task<bool> EnsureScanReviewReadyAsync() {
+            if (!scanCorrectionActive) {
+                return true;
+            }
             string[] pending = scanPaths.Where(path => !scanPages.ContainsKey(path)).ToArray();
             if (pending.Length > 0) {
                 CancelScanLoad();

@@ -2,27 +2,6 @@ using System;using System.Collections.Generic;using System.Text;using System.Lin
 namespace PdfWorkbench{
 public sealed partial class QuickWindow:Window
 {
- async Task ShowScanOriginalAsync(){ShowScanDraft(CurrentScanPage()); await Task.CompletedTask;}
- async Task ShowScanEffectAsync()
- {
-  var page=CurrentScanPage(); if(page==null||page.RequiresReview&&!page.ReviewConfirmed)return;
-  if(page.EffectRevision!=page.Revision){scanStatus.Text="正在更新增强效果…";await RenderScanEffectAsync();}
-  else
-  {
-   if((page.Effect==null||page.Effect.Width!=page.Width||page.Effect.Height!=page.Height)&&!string.IsNullOrWhiteSpace(page.EffectPath)&&System.IO.File.Exists(QuickSession.ScanIoPath(page.EffectPath)))page.Effect=LoadScanBitmap(page.EffectPath);
-   if(page.Effect==null){scanStatus.Text="增强效果需重新生成；点“应用”后会更新。";RefreshScanPreviewControls();}
-  }
- }
- async Task ShowScanMaskAsync()
- {
-  var page=CurrentScanPage(); if(page==null)return;
-  if(page.EffectRevision!=page.Revision){scanStatus.Text="边界改变，正在更新清理蒙版…";await RenderScanEffectAsync();}
-  else
-  {
-   if((page.Mask==null||page.Mask.PixelWidth!=page.Width||page.Mask.PixelHeight!=page.Height)&&!string.IsNullOrWhiteSpace(page.MaskPath)&&System.IO.File.Exists(QuickSession.ScanIoPath(page.MaskPath)))page.Mask=LoadScanBitmap(page.MaskPath);
-   if(page.Mask==null){scanStatus.Text="外沿清理蒙版需重新生成；切换边界后会自动更新。";RefreshScanPreviewControls();}
-  }
- }
  void ShowScanDraft(ScanPageDraft page)
  {
   if(page==null)return;
@@ -44,27 +23,6 @@ public sealed partial class QuickWindow:Window
    if(page.EffectRevision==page.Revision&&page.Mask==null){previewMessage.Text="本页未生成可显示的清理蒙版，可切换原件或效果继续。";previewMessage.Visibility=Visibility.Visible;}
   }
   scanStatus.ToolTip=page.DetectionReason;RefreshScanWarnings(page);RedrawScanOverlay();
- }
- async Task RenderScanEffectAsync()
- {
-  var page=CurrentScanPage(); if(page==null)return; CancelScanRender(); var token=scanRenderCancellation=new System.Threading.CancellationTokenSource(); var version=++scanRenderVersion;
-  var args=new Dictionary<string,object>(scanArguments,StringComparer.OrdinalIgnoreCase){["overlayDiagnostics"]=true,["strength"]=(int)scanStrength.Value,["brightness"]=(int)scanBrightness.Value,["contrast"]=(int)scanContrast.Value}; scanRendering=true;
-  RunningOperation preview=null;try
-  {
-   preview=await ApiAsync("poll","",new Dictionary<string,object>{["mode"]="prepareScan",["scanFile"]=scanCurrentPath,["scanArguments"]=args,["scanCorners"]=CopyScanCorners(page.Corners),["sourceSignature"]=page.SourceSignature,["revision"]=page.Revision,["previewMask"]=scanMaskMode,["asyncPreview"]=true},true);RequireOk(preview);
-   int checks=0;while(preview.Status=="running"){if(token.IsCancellationRequested||version!=scanRenderVersion||!scanCorrectionActive)throw new OperationCanceledException();if(++checks>240)throw new TimeoutException("增强效果预览超时。");await Task.Delay(500,token);preview=await ApiAsync("poll","",new Dictionary<string,object>{["operationId"]=preview.OperationId},true);RequireOk(preview);}
-   if(token.IsCancellationRequested||version!=scanRenderVersion||!scanCorrectionActive)throw new OperationCanceledException();var result=preview.Result;
-   foreach(var entry in page.Effects.Where(item=>!string.Equals(item.Key,scanCurrentPath,StringComparison.OrdinalIgnoreCase)).ToList())QuickSession.DeleteIfUnreferenced(entry.Value,page.Effects,page.Masks);
-   foreach(var entry in page.Masks.Where(item=>!string.Equals(item.Key,scanCurrentPath,StringComparison.OrdinalIgnoreCase)).ToList())QuickSession.DeleteIfUnreferenced(entry.Value,page.Effects,page.Masks);
-   var output=result["previewPath"] as string;var maskPath=scanMaskMode?(result["previewMaskPath"] as string):String.Empty;
-   page.Effect=String.IsNullOrWhiteSpace(output)?null:LoadScanBitmap(output);page.EffectPath=String.IsNullOrWhiteSpace(output)?null:output;
-   page.Mask=String.IsNullOrWhiteSpace(maskPath)?null:LoadScanBitmap(maskPath);page.MaskPath=String.IsNullOrWhiteSpace(maskPath)?null:maskPath;
-   page.EffectWarnings=(result["previewWarnings"] as object[]??new object[0]).Select(ScriptEvaluator.ToText).Where(value=>!String.IsNullOrWhiteSpace(value)).ToArray();page.ProcessingNotes=(result["processingNotes"] as object[]??new object[0]).Select(ScriptEvaluator.ToText).Where(value=>!String.IsNullOrWhiteSpace(value)).ToArray();QuickSession.DeleteIfUnreferenced(page.EffectPath,page.Effects,page.Masks);QuickSession.DeleteIfUnreferenced(page.MaskPath,page.Effects,page.Masks);page.EffectRevision=page.Revision;
-   scanStatus.Text=scanMaskMode?"清理蒙版 · 红色为将清除区域；切回“原件”或“效果”可查看":"当前增强效果 · 拖动四角会在松手后自动更新";RefreshScanWarnings(page);ShowScanDraft(page);
-  }
-  catch(OperationCanceledException){}
-  catch(TimeoutException ex){scanStatus.Text=ex.Message;}
-  finally{if(preview!=null&&preview.Status=="running")await ApiAsync("../cancelOperation","",new Dictionary<string,object>{["operationId"]=preview.OperationId},true);if(version==scanRenderVersion){scanRendering=false;RefreshScanPreviewControls();}}
  }
  void ScanToolsChanged()
  {
@@ -123,21 +81,6 @@ public sealed partial class QuickWindow:Window
   var page=CurrentScanPage();if(page==null||busy||scanLoading||!ValidScanCorners(corners))return;
   page.Corners=CopyScanCorners(corners);page.ManuallyAdjusted=manual;page.ReviewConfirmed=manual||!page.RequiresReview;page.Revision++;page.Effect=null;page.EffectPath=null;page.Mask=null;page.MaskPath=null;page.ProcessingNotes=new string[0];previewEffectMode=false;scanMaskMode=false;CancelScanRender();ShowScanDraft(page);RefreshScanPreviewControls();ScheduleScanRender();
  }
- async Task RedetectScanPageAsync()
- {
-  if(scanCurrentPath==null||busy||scanLoading)return;CancelScanLoad();var requests=new List<Dictionary<string,object>>();requests.Add(new Dictionary<string,object>{["path"]=scanCurrentPath,["index"]=previewPage});
-  for(int neighbor=Math.Max(1,previewPage-2);neighbor<=Math.Min(scanPaths.Count,previewPage+2);neighbor++)if(!object.Equals(scanPaths[neighbor-1],scanCurrentPath))requests.Add(new Dictionary<string,object>{["path"]=scanPaths[neighbor-1],["index"]=neighbor});
-  scanLoading=true;RefreshScanPreviewControls();scanStatus.Text="正在重新识别当前页边缘…";
-  RunningOperation detection=null;
-  try
-  {
-   var args=new Dictionary<string,object>(scanArguments??new Dictionary<string,object>(),StringComparer.OrdinalIgnoreCase);args["manualMode"]=false;args.Remove("scanCornersByPath");args.Remove("scanCorners");
-   detection=await ApiAsync("poll","",new Dictionary<string,object>{["mode"]="prepareScanPreviews",["files"]=requests.Select(item=>item["path"]).ToArray(),["scanArguments"]=args,["selectedFile"]=scanCurrentPath,["asyncPreview"]=true},true);RequireOk(detection);int checks=0;while(detection.Status=="running"){if(++checks>240)throw new TimeoutException("重新识别超时。");await Task.Delay(500);detection=await ApiAsync("poll","",new Dictionary<string,object>{["operationId"]=detection.OperationId},true);RequireOk(detection);}RequestPathMap(detection.Result);
-   foreach(var item in requests.Skip(1)){var path=Convert.ToString(item["path"]);if(!System.IO.File.Exists(QuickSession.ScanIoPath(path))||scanPages.ContainsKey(path))continue;scanPages[path]=await CreateScanPageDraftAsync(path,Convert.ToInt32(item["index"]),scanArguments);await Task.Yield();}
-  }
-  catch(OperationCanceledException){}catch(TimeoutException ex){scanStatus.Text=ex.Message;}catch(Exception ex){scanStatus.Text="重新识别失败："+ex.Message;}
-  finally{if(detection!=null&&detection.Status=="running")await ApiAsync("../cancelOperation","",new Dictionary<string,object>{["operationId"]=detection.OperationId},true);scanLoading=false;RefreshScanPreviewControls();}
- }
  void ScheduleScanRender(){if(scanRenderTimer==null||!scanCorrectionActive)return;scanRenderTimer.Stop();scanRenderTimer.Start();}
  Rect ScanImageRect(ScanPageDraft page)
  {
@@ -163,24 +106,6 @@ public sealed partial class QuickWindow:Window
  {
   var args=new Dictionary<string,object>(baseArgs??new Dictionary<string,object>());var corners=new Dictionary<string,object>(StringComparer.OrdinalIgnoreCase);var signatures=new Dictionary<string,object>(StringComparer.OrdinalIgnoreCase);foreach(var entry in scanPages.Where(item=>scanPaths.Contains(item.Key,StringComparer.OrdinalIgnoreCase))){if(entry.Value.RequiresReview&&!entry.Value.ReviewConfirmed)throw new InvalidOperationException("请先确认本批图片的建议四角。");corners[entry.Key]=CopyScanCorners(entry.Value.Corners);signatures[entry.Key]=entry.Value.SourceSignature;}
   args["scanCornersByPath"]=corners;args["scanSourceSignaturesByPath"]=signatures;args["scanManualConfirmed"]=true;args.Remove("maxEdge");return args;
- }
- async Task ExportScanCorrectionAsync()
- {
-  if(busy)return;var current=ActionGuidance(scanOperation,new List<string>(scanPaths));if(current!=null){SetStep(current.Type=="error"?"请补齐参数":"可以导出",current.Detail,3);System.Media.SystemSounds.Exclamation.Play();return;}
-  busy=true;RefreshScanPreviewControls();CancelScanRender();CancelScanLoad();
-  RunningOperation operation=null;
-  try
-  {
-   Dictionary<string,object> exportArgs=BuildScanExportArguments(scanArguments);SetStep("正在导出","正在应用 "+scanPaths.Count+" 张图片的四角修正和当前效果参数。",3);
-   operation=await ApiAsync("poll","",new Dictionary<string,object>{["scanFiles"]=scanPaths.ToArray(),["scanArguments"]=exportArgs,["operation"]=scanOperation.Key,["runInWorkbench"]=workbenchMode,["asyncProcess"]=true},true);RequireOk(operation);
-   int checks=0;while(operation.Status=="running"){if(++checks>720)throw new TimeoutException("处理仍在进行，请稍后到结果库查看。");await Task.Delay(500);operation=await ApiAsync("poll","",new Dictionary<string,object>{["operationId"]=operation.OperationId},true);RequireOk(operation);SetStep("正在导出","正在应用扫描修正和当前效果参数。",3);}
-   var result=operation.Result;var produced=result["produced"] as object[]??new object[0];if(produced.Length<1)throw new InvalidOperationException("这次没有产生可用输出，原文件保持不变。");
-   if(workbenchMode&&!object.ReferenceEquals(result["outputCategory"],null)){ShowResult(result);return;}
-   var outputs=await ReceiveOutputsAsync(result["token"] as string??"",produced,"scan");workbenchPath=workbenchAction=decorateOutput=null;workbenchMode=false;scanCorrectionActive=false;EndScanCorrection();cameraCaptureBack.Visibility=Visibility.Collapsed;partialResultAvailable=false;GeneratedResults.Clear();resultView.ItemsSource=GeneratedResults;ShowResultItems(outputs,false);ShowToolPage(Visibility.Collapsed,false);SetStep("已保存",(outputs.Count>1?"增强图片已保存（"+outputs.Count+" 个）":outputs[0].Title+" 已保存")+"到本机文件夹。点击即可直接使用。",3);ClearImageSourcePreview();
-  }
-  catch(TimeoutException ex){SetStep("仍在导出",ex.Message,3);MessageBox.Show(this,ex.Message,"Selberia",MessageBoxButton.OK,MessageBoxImage.Information);}
-  catch(Exception ex){SetStep("导出失败",ex.Message,3);MessageBox.Show(this,ex.Message,"Selberia",MessageBoxButton.OK,MessageBoxImage.Error);}
-  finally{if(operation!=null&&operation.Status=="running")await ApiAsync("../cancelOperation","",new Dictionary<string,object>{["operationId"]=operation.OperationId},true);busy=false;RefreshScanPreviewControls();Activate();}
  }
  void StopScanPreviewWork(){CancelScanLoad();CancelScanRender();scanLoading=scanRendering=false;if(scanStatus!=null)scanStatus.Text=scanCurrentPath==null?"已停止读取，可重新进入本功能继续。":"已停止预览，已有四角修正已保留；可点“重识别”或“效果”继续。";RefreshScanPreviewControls();}
  void CancelScanLoad(){scanLoadVersion++;if(scanLoadCancellation!=null){scanLoadCancellation.Cancel();scanLoadCancellation.Dispose();scanLoadCancellation=null;}}

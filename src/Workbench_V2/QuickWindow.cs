@@ -59,10 +59,10 @@ namespace PdfWorkbench {
             }
         }
 async void ScanRenderTimerTick(object sender,EventArgs e){scanRenderTimer.Stop();if(!scanCorrectionActive)return;await RenderScanEffectAsync();}
-async void RedetectScanPageClick(object sender,RoutedEventArgs e){await RedetectScanPageAsync();}
+async void RedetectScanPageClick(object sender,RoutedEventArgs e){await ResetScanCornersAsync();}
 async void ShowScanMaskClick(object sender,RoutedEventArgs e){await ShowScanMaskAsync();}
-async void ConfirmScanCornersClick(object sender,RoutedEventArgs e){await ConfirmScanCornersAsync();}
-async void ExportScanCorrectionClick(object sender,RoutedEventArgs e){await ExportScanCorrectionAsync();}
+async void ConfirmScanCornersClick(object sender,RoutedEventArgs e){await ConfirmScanPageAsync();}
+async void ExportScanCorrectionClick(object sender,RoutedEventArgs e){await ExportScanAsync();}
 async void CloseScanCorrectionClick(object sender,RoutedEventArgs e){EndScanCorrection();await LoadPreview(1);}
 async Task StartScanBatchAsync(Op operation,Dictionary<string,object> arguments,IEnumerable<string> inputs){
             if(busy||closed||operation==null||!IsScanOperation(operation.Key))return;

@@ -85,7 +85,7 @@ namespace PdfWorkbench
             if (inputsOverride == null && reason.Length > 0) { ShowMessage(reason, true); return; }
             bool parameterWindowVisible = ParametersOpen;
             var inputs = (inputsOverride ?? SelectedPaths()).ToList();
-            if (IsScanOperation(operation) && previousResult == null && retryRun == null && !(args.TryGetValue("scanManualConfirmed", out object confirmed) && Convert.ToBoolean(confirmed))) { await BeginScanCorrectionAsync(spec, args, inputs); return; }
+            if (IsScanOperation(operation) && previousResult == null && retryRun == null && !(args.TryGetValue("scanManualConfirmed", out object confirmed) && Convert.ToBoolean(confirmed))) { await StartScanBatchAsync(spec, args, inputs); return; }
             if (previousResult != null) { ImageGroupResume.CopyCheckpoint(previousResult.Arguments, args); QuickSession.CopyFolderGroupingSnapshot(previousResult.Arguments, args); }
             else { args.Remove("__imageGroupResume"); args.Remove("workbenchFolderGroups"); if (retryRun == null && IsScanOperation(operation) && scanCorrectionActive && scanOperation != null && scanOperation.Key == operation && scanArguments != null && inputs.SequenceEqual(scanPaths, StringComparer.OrdinalIgnoreCase)) QuickSession.CopyFolderGroupingSnapshot(scanArguments, args); }
             args["workbenchOutputScope"] = (retryRun == null ? inputs : retryRun.Inputs).ToArray();

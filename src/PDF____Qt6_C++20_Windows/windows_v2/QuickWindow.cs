@@ -144,40 +144,7 @@ namespace PdfWorkbench
             {
                 Interval = TimeSpan.FromMilliseconds(280)
             };
-            scanRenderTimer.Tick += async delegate {
-                ScanPageDraft page = CurrentScanPage();
-                if (!CanEditScanPage(page)) return;
-                int version = ++scanRenderVersion;
-                busy = true;
-                ApplyActionState();
-                scanWarning.Visibility = Visibility.Collapsed;
-                scanStatus.Text = "正在生成预览…";
-                try {
-                    await Task.Delay(80);
-                    if (closed || version != scanRenderVersion || !ReferenceEquals(page, CurrentScanPage()))
-                        return;
-                    Dictionary<string, object> args = ScanArguments(false);
-                    args["corners"] = CornersToArguments(page.Corners);
-                    string output = PreviewTempPath("preview_" + SafeJob(page.Source));
-                    await Task.Run(() => {
-                        RunProcess(Config.ScanCorrect, page.Source, output, args);
-                    });
-                    if (closed || version != scanRenderVersion ||
-                        !ReferenceEquals(page, CurrentScanPage())) {
-                        TryDelete(output);
-                        return;
-                    }
-                    page.EffectPreview = output;
-                    schema.AddPreviewTemp(output);
-                    ShowScanPage(page, true);
-                } catch (Exception exception) {
-                    if (!closed && version == scanRenderVersion)
-                        scanStatus.Text = "预览失败：" + Shorten(exception.Message, 180);
-                } finally {
-                    if (!closed && version == scanRenderVersion) busy = false;
-                    ApplyActionState();
-                }
-            };
+            scanRenderTimer.Tick += ScanRenderTimerTick;
         }
         FrameworkElement BuildScanPreviewTools()
         {
@@ -207,7 +174,8 @@ namespace PdfWorkbench
             grid.Children.Add(scrollViewer);
             var actions = new WrapPanel();
             scanRedetect = SmallButton("重识别", "重新识别当前图片边缘，替换本图的手动四角",
-                                       async delegate { await RedetectCurrentScanAsync(); });
+                                       delegate { });
+            scanRedetect.Click += RedetectScanPageClick;
             scanFullImage = SmallButton("全图", "保留当前图片的完整边界",
                                         delegate { SetScanCorners(FullScanCorners(), true); });
             scanRestore = SmallButton("恢复四角", "恢复本图最近一次自动识别的四角", delegate {
@@ -215,15 +183,17 @@ namespace PdfWorkbench
                 if (page != null) SetScanCorners(page.DetectedCorners, false);
             });
             scanMaskPreview = SmallButton("清理蒙版", "红色标出实际将清除的边缘；再点“原件”或“效果”返回",
-                                          async delegate { await ShowScanMaskPreviewAsync(); });
+                                          delegate { });
+            scanMaskPreview.Click += ShowScanMaskClick;
             scanConfirmCorners = SmallButton("确认本页四角", "检查建议四角后确认；不会立即导出",
-                                             async delegate { await ConfirmCurrentScanCornersAsync(); });
+                                             delegate { });
+            scanConfirmCorners.Click += ConfirmScanCornersClick;
             foreach (var b in new[] { scanRedetect, scanFullImage, scanRestore, scanMaskPreview }) {
                 b.FontSize = 13;
                 b.Margin = new Thickness(0, 0, 5, 5);
                 actions.Children.Add(b);
             }
-            scanConfirmCorners.Style = (Style)FindResource("Q.PrimaryButton");
+            scanConfirmCorners.SetResourceReference(StyleProperty, "Q.PrimaryButton");
             scanConfirmCorners.FontWeight = FontWeights.SemiBold;
             scanConfirmCorners.FontSize = 13;
             scanConfirmCorners.Margin = new Thickness(0, 0, 6, 4);
@@ -376,8 +346,9 @@ namespace PdfWorkbench
             var confirmed = new WrapPanel { Margin = new Thickness(0, 7, 0, 0) };
             confirmed.Children.Add(scanConfirmCorners);
             scanExport = SmallButton("导出", "先检查本批图片边缘；待确认的四角逐张核对后，再按当前参数导出",
-                                 async delegate { await ExportScanCorrectionAsync(); });
-            scanExport.Style = (Style)FindResource("Q.PrimaryButton");
+                                 delegate { });
+            scanExport.Click += ExportScanCorrectionClick;
+            scanExport.SetResourceReference(StyleProperty, "Q.PrimaryButton");
             scanExport.FontSize = 13;
             scanExport.Margin = new Thickness(0, 0, 6, 4);
             confirmed.Children.Add(scanExport);
@@ -387,7 +358,8 @@ namespace PdfWorkbench
             scanStop.Margin = new Thickness(0, 0, 6, 4);
             confirmed.Children.Add(scanStop);
             scanExit = SmallButton("结束修正", "回到普通文件预览，源图片不会修改",
-                                   async delegate { await ExitScanCorrectionAsync(false, true); });
+                                   delegate { });
+            scanExit.Click += CloseScanCorrectionClick;
             scanExit.FontSize = 13;
             scanExit.Margin = new Thickness(0, 0, 0, 4);
             confirmed.Children.Add(scanExit);
@@ -436,211 +408,6 @@ namespace PdfWorkbench
             slider.ValueChanged += delegate { ScanToolsChanged(); };
             panel.Children.Add(slider);
             return panel;
-        }
-        async Task BeginScanCorrectionAsync(Op operation, Dictionary<string, object> arguments,
-                                            IEnumerable<string> inputs = null)
-        {
-            List<string> candidates = inputs == null
-                ? selected()
-                : inputs.Where(path => !string.IsNullOrEmpty(path)).Distinct().ToList();
-            List<string> sources = candidates.Where(IsImage).ToList();
-            if (candidates.Count == 0
-                || sources.Count != candidates.Count)
-                throw new InvalidOperationException("文档和证书扫描修正只能处理已选择的图片文件。");
-            StopAutoClose(true);
-            scanCorrectionActive = true;
-            scanCreating = true;
-            scanLoadVersion++;
-            scanRenderVersion++;
-            scanPagesCollection.Clear();
-            scanSources = sources;
-            scanPages = new Dictionary<string, ScanPageDraft>(StringComparer.OrdinalIgnoreCase);
-            scanOrder = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            scanArguments = null;
-            ApplyFiles(sources.Select(path => new LocalFile(operation, path)).ToList(), false);
-            scanCreating = false;
-            if (files.Items.Count > 0) files.SelectedIndex = 0;
-            try {
-            scanCheckerboard.Visibility = Visibility.Visible;
-            ShowResultButton(false);
-            ShowFileTooltip(-1);
-            Clear();
-            view.Source = null;
-            result = null;
-            scanOriginal = null;
-            scanEffect = null;
-            if (arguments != null) ApplyScanPreviewPreset(arguments);
-            SetScanCorners(FullScanCorners(), false);
-            scanMaskToggle.IsChecked = false;
-            scanMaskShowing = false;
-            try {
-                string checkerboard = ScanCheckerboardOriginal(ScanCheckerboardMode);
-                string renderedBoard = schema.NamedPreview(checkerboard, ScanStyles.BaseStyle(arguments),
-                                                           preview.ActualWidth, preview.ActualHeight);
-                if (File.Exists(checkerboard)) Displeasing(checkerboard);
-                schema.AddPreviewTemp(renderedBoard);
-                scanCheckerboardPath = renderedBoard;
-                UpdateScanCheckerboard(null);
-                ReportScanRenderIfAligned();
-            } catch (Exception exception) {
-                scanCheckerboardPath = null;
-                UpdateScanCheckerboard(null, exception.Message);
-            }
-            string drawingLayout = result == null ? "" : new Options(result).value("layout", "");
-            if (preview.HasContent || preview.ImageLoaded || drawing.Shown || drawingLayout == "spectrum") {
-                preview.ResetView();
-                drawing.Clear();
-            }
-            previewWriting = false;
-            wrote = false;
-            preview.Visibility = Visibility.Collapsed;
-            view.SetResourceReference(System.Windows.Controls.Image.VisibilityProperty, "Q.PreviewVideoVisibility");
-            videoHost.Visibility = Visibility.Visible;
-            player.Visibility = Visibility.Collapsed;
-            videoPlaceholder.Visibility = Visibility.Collapsed;
-            videoFallback.Visibility = Visibility.Collapsed;
-            AudioButton.Visibility = Visibility.Collapsed;
-            statusHint.Text = ResultFileHint();
-            ResultPath.Text = sources.Count == 1
-                ? Name(sources[0]) + "\n扫描文档修正"
-                : sources.Count + " 张图片\n扫描文档修正";
-            ResultPath.ToolTip = sources.Count == 1 ? sources[0] : null;
-            Right.Visibility = Visibility.Visible;
-            SetScanToolsVisible(true);
-            ResultScroll.MinWidth = files.Items.Count <= 1 ? 460 : 860;
-            ResultScroll.MaxWidth = 1080;
-            ApplyResultScroll(true);
-            UpdateSelectionUi();
-            statusText.Text = "已完成文档裁剪与拉伸校正（" + PaperLabel(sources)
-                + "）。检查当前图片后点击“开始处理”导出";
-            ApplyActionState();
-            history.IsChecked = false;
-            ApplyLayout();
-            await LoadScanPreviewAsync(0);
-            } finally {
-                scanCreating = false;
-            }
-        }
-        async Task LoadScanPreviewAsync(int imageNumber)
-        {
-            if (scanSources.Count == 0 || imageNumber < 0
-                || imageNumber >= scanSources.Count) return;
-            int version = ++scanLoadVersion;
-            string source = scanSources[imageNumber];
-            scanCurrentPath = source;
-            ResultPath.Text = Name(source) + "\n扫描文档修正";
-            ResultPath.ToolTip = source;
-            ScanPageDraft page;
-            bool fresh = !scanPages.TryGetValue(source, out page) || page.Original == null;
-            if (page == null) page = new ScanPageDraft(source);
-            scanPages[source] = page;
-            ClearScanProcessed();
-            ShowScanPage(page, false);
-            scanLoading = true;
-            busy = true;
-            ApplyActionState();
-            try {
-                if (fresh) {
-                    var progress = ScanProgress(version);
-                    string corners = null;
-                    bool ready = false;
-                    while (!ready) {
-                        if (closed || !scanCorrectionActive || version != scanLoadVersion)
-                            return;
-                        scanLoadCancellation?.Dispose();
-                        scanLoadCancellation = new CancellationTokenSource();
-                        CancellationToken token = scanLoadCancellation.Token;
-                        scanStatus.Text = "正在生成原图预览…";
-                        string output = await Task.Run(() => {
-                            Dictionary<string, object> arguments = new Dictionary<string, object>();
-                            if (corners == null) {
-                                arguments["detect"] = "1";
-                                arguments["detection"] = "auto";
-                            } else {
-                                arguments["corners"] = corners;
-                            }
-                            arguments["detail"] = "off";
-                            arguments["brightness"] = 0;
-                            arguments["contrast"] = 0;
-                            arguments["shadow"] = "off";
-                            arguments["crease"] = "off";
-                            arguments["dewarp"] = "off";
-                            arguments["finish"] = "off";
-                            arguments["border"] = "off";
-                            string renderOutput = PreviewTempPath("scan_original_"
-                                + SafeJob(source) + "."
-                                + Guid.NewGuid().ToString("N").Substring(0, 8));
-                            RunCancellableProcess(Config.ScanCorrect, source, renderOutput,
-                                                  arguments, null,
-                                                  ScanVolatileAction(version), token);
-                            return renderOutput;
-                        });
-                        string raw = File.ReadAllText(output, Encoding.UTF8);
-                        TryDelete(output);
-                        if (closed || !scanCorrectionActive || version != scanLoadVersion)
-                            return;
-                        Dictionary<string, string> values = ParseKv(raw);
-                        corners = values.ContainsKey("detected_corners")
-                            ? values["detected_corners"]
-                            : (values.ContainsKey("effective_corners")
-                               ? values["effective_corners"]
-                               : CornersToArguments(page.DetectedCorners));
-                        ready = !(values.ContainsKey("originalsizepolicy")
-                            && values["originalsizepolicy"] == "recrop");
-                    }
-                    Dictionary<string, string> outputValues = ParseKv(corners);
-                    double source_width = 0, source_height = 0;
-                    double.TryParse(outputValues["source_width"], NumberStyles.Float,
-                                    CultureInfo.InvariantCulture, out source_width);
-                    double.TryParse(outputValues["source_height"], NumberStyles.Float,
-                                    CultureInfo.InvariantCulture, out source_height);
-                    page.SourceSize = new Drawing.Size((int)Math.Round(source_width),
-                                                       (int)Math.Round(source_height));
-                    page.DetectedCorners = ParseCorners(corners);
-                    page.Corners = page.DetectedCorners.Select(point => point.ToArray()).ToList();
-                    page.Original = await RenderScanPreviewAsync(source, 0, version);
-                }
-                if (!ScanLoadCurrent(version, scanLoadCancellation != null
-                    ? scanLoadCancellation.Token : CancellationToken.None)) return;
-                if (!ReferenceEquals(page, CurrentScanPage())) return;
-                page.Effect = null;
-                if (scanArguments == null) {
-                    scanHingeAdvice = false;
-                } else {
-                    scanHingeAdvice = await ProbeScanHingeAdviceAsync(source, version);
-                    if (!ScanLoadCurrent(version, scanLoadCancellation != null
-                        ? scanLoadCancellation.Token : CancellationToken.None)) return;
-                    if (!ReferenceEquals(page, CurrentScanPage())) return;
-                }
-                ShowScanPage(page, false);
-                if (scanArguments != null) {
-                    scanLoading = false;
-                    await ApplyScanPageCornersAsync(page.Corners);
-                    return;
-                }
-                scanStatus.Text = "已检查 "
-                    + (scanPages.Values.Count(item => item.CornersConfirmed)) + "/"
-                    + scanSources.Count
-                    + " 张。调整当前图四角，“重识别”只替换当前图；x/y 为中心，保证完整且长宽≥4%。处理设置全部结束当前页后应用。";
-                ReportScanRenderIfAligned();
-            } catch (OperationCanceledException) {
-                if (!closed && scanCorrectionActive && version == scanLoadVersion)
-                    scanStatus.Text = "预览已中断，当前图的已确认四角保持不变。";
-            } catch (Exception exception) {
-                if (!closed && scanCorrectionActive && version == scanLoadVersion) {
-                    scanStatus.Text = "识别/原图预览失败：" + Shorten(exception.Message, 180);
-                    page.Original = null;
-                    ApplyScanPageToWorkspace(page, false, false);
-                    view.Source = BrokenScanPlaceholder();
-                    UpdateScanCheckerboard(page);
-                }
-            } finally {
-                scanLoadCancellation = null;
-                scanLoading = false;
-                busy = false;
-                ApplyActionState();
-                ScheduleScanProcessingNoteUpdate();
-            }
         }
         bool ScanLoadCurrent(int version, CancellationToken token)
         {

@@ -200,40 +200,6 @@ namespace PdfWorkbench
                 ReviewConfirmed = !review };
     }
 
-    async Task ConfirmScanCornersAsync()
-    {
-        if (Keyboard.FocusedElement is TextBox focused)
-        {
-            focused.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
-            await Task.Delay(60);
-        }
-        var page = ActiveScanPreview; if (page == null) return; var paths = session.Paths.ToArray(); var signatures = session.FileSignatures.ToArray();
-        double[][] corners = page.Corners;
-        try { ValidateProcessInput(paths, signatures); }
-        catch (Exception error) { session.InvalidateChangedFiles(); RefreshFiles(new string[0]); Error(error.Message); return; }
-        await session.Run(session.Text("scan.apply", "正在应用扫描编辑…"), new Func<Task>(async () =>
-        {
-            await session.Service.ApplyCornersAsync(page.Path, corners); page.MarkReviewConfirmed();
-        }));
-    }
-
-    async Task<bool> EnsureScanReviewReadyAsync()
-    {
-        if(!session.IsImageScanOperation(activeSpec?.Key)||markdownWorkspaceActive) return true;
-        var pages=session.ScanPreviews.Where(page=>page.RequiresReview).ToArray(); if(pages.Length==0) return true;
-        if(parameterControls.TryGetValue("crop",out var crop)&&(!(bool)Get(crop))){EnsureParametersOpen();Info("已关闭四角裁切。已显示的四边图片不会被处理，请对照原件后再导出。");return false;}
-        const string alignmentDecision="smart";
-        double shift=Math.Max(0,Get<double>("borderWidth"));
-        TaskCompletionSource<bool> review = new TaskCompletionSource<bool>();
-        Action changed=delegate{if(pages.All(page=>page.ReviewConfirmed))review.TrySetResult(true);else if(pages.Any(page=>!page.IsAt(shift)))review.TrySetResult(false);};
-        foreach(var page in pages){page.PropertyChanged+=delegate{Dispatcher.Invoke(changed);};}
-        await Task.WhenAll(pages.Select(page=>page.PrepareAsync(alignmentDecision,shift)));
-        if (pages.All(page => page.ReviewConfirmed)) return true; changed();
-        EnsureParametersOpen(); ScanEnhanceTab?.Focus();
-        bool confirmed = await review.Task; if(confirmed) return true;
-        Info("已停止执行：四角或去边内容有变，请对照原件确认后再执行。"); session.InvalidateChangedFiles(); RefreshFiles(new string[0]); return false;
-    }
-
     bool IsMarkdownFeatureEnabled()
     {
         EnsureWorkbenchPreferences();
