@@ -208,5 +208,16 @@ namespace PdfWorkbench {
       [MethodImpl(MethodImplOptions.PreserveSig)] int PauseTimer();
       [MethodImpl(MethodImplOptions.PreserveSig)] int ResumeTimer();
     }
+
+    // IShellItem：只作为回收操作与进度回调之间传递的条目，这里不调用它的方法。
+    [ComImport, Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IRecycleShellItem {
+    }
+  }
+
+  // 一次移入回收站的结果：已移入的源文件，以及保留的源文件及原因。
+  internal sealed class SourceDeletionOutcome {
+    internal readonly List<QuickSourceFile> Deleted = new List<QuickSourceFile>();
+    internal readonly List<string> Issues = new List<string>();
   }
 }

@@ -24,7 +24,7 @@ namespace PdfWorkbench
 {
     public sealed partial class QuickWindow : Window
         {
-        private async void RunClick(object sender, RoutedEventArgs e)
+        private async Task SubmitParameters()
         {
             if (busy || activeOperation == null || !ParametersOpen) return;
             if (markdownWorkspaceActive && parameterPageScope == null && activeSpec != null && IsMarkdownOperation(activeOperation))

@@ -67,9 +67,9 @@ namespace PdfWorkbench
                 open.Content = label; open.HorizontalContentAlignment = HorizontalAlignment.Left; open.ToolTip = output.Path;
                 row.Children.Add(open);
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
-                actions.Children.Add(ToolButton("复制文件", "复制这份结果文件，不剪切", async delegate { await ClipboardResultFiles(new List<QuickOutput> { captured }); }));
+                actions.Children.Add(ToolButton("复制文件", "复制这份结果文件，不剪切", async delegate { await CopyOutputFilesAsync(new List<QuickOutput> { captured }); }));
                 if (string.Equals(Path.GetExtension(captured.Path), ".txt", StringComparison.OrdinalIgnoreCase))
-                    actions.Children.Add(ToolButton("复制文本", "复制这份 TXT 的文字内容", async delegate { await ClipboardResultText(new List<QuickOutput> { captured }); }));
+                    actions.Children.Add(ToolButton("复制文本", "复制这份 TXT 的文字内容", async delegate { await CopyOutputTextsAsync(new List<QuickOutput> { captured }); }));
                 Grid.SetColumn(actions, 1); row.Children.Add(actions);
                 list.Items.Add(row);
             }

@@ -18,7 +18,7 @@ namespace PdfWorkbench
 {
     public sealed partial class QuickWindow : Window
     {
-        private async Task ClipboardResultFiles(List<QuickOutput> outputs)
+        private async Task CopyOutputFilesAsync(List<QuickOutput> outputs)
         {
             StopAutoClose(true);
             var version = Interlocked.Increment(ref clipboardRequestVersion);
@@ -72,7 +72,7 @@ namespace PdfWorkbench
                 ReportClipboardIssues("文件未复制", issues, version);
             }
         }
-        private async Task ClipboardResultText(List<QuickOutput> outputs)
+        private async Task CopyOutputTextsAsync(List<QuickOutput> outputs)
         {
             StopAutoClose(true);
             var version = Interlocked.Increment(ref clipboardRequestVersion);
@@ -243,89 +243,6 @@ namespace PdfWorkbench
                 RenderOperations();
                 Activate();
                 ShowMessage("本次结果已作为输入；点击“返回上批”可恢复之前的文件清单。", false);
-            }
-        }
-        private async Task RetryWorkflowAsync(
-            WorkflowRun run, QuickResult previous, List<string> retry)
-        {
-            if (busy) return;
-            StopAutoClose(true);
-            var billable = false;
-            var replaced = false;
-            try
-            {
-                if (!buildOperationsResult().Ok) return;
-                var previousList = workflowInputs.Count > 0
-                    ? workflowInputs.Pop().ToList()
-                    : session.State.InputFiles
-                        .Select(file => file.Path).ToList();
-                operationCancellation = new CancellationTokenSource();
-                var token = operationCancellation.Token;
-                billable = true;
-                SetBusy(true);
-                ShowMessage("正在从失败步骤继续处理…", false);
-                var result = await Task.Run(() => Pike.RunWorkflow(
-                    retry,
-                    Math.Max(0, run.FailedOperation),
-                    run.Operations,
-                    Math.Max(0, run.FailedPage),
-                    Math.Max(1, run.FailedPageCount),
-                    Math.Max(0, run.FailedAnchor)));
-                if (token.IsCancellationRequested) return;
-                if (closed) return;
-                if (scanCorrectionActive) EndScanCorrection();
-                session.SetInputFiles(result.Outputs.Select(output => output.Path));
-                undo.Push(new QuickSnapshot
-                {
-                    State = previous.State,
-                    Selected = previous.Query(),
-                    Files = previous.Files.Select(file => file.Clone()).ToList(),
-                    OutputFiles = previous.OutputFiles.Select(file => file.Clone()).ToList(),
-                    QueryExpression = QueryBox.Text,
-                    RecentOperations = recentOperations.ToArray(),
-                    ChoiceValues = new Dictionary<QuickParameter, string>(choiceValues),
-                    CheckStates = new Dictionary<QuickParameter, bool>(checkStates),
-                    Before = previousList,
-                    Working = retry,
-                    After = result.Outputs.Select(output => output.Path).ToList(),
-                    OperationName = run.Name + "（继续）",
-                    FailedWorkflowRun = run,
-                    FailedWorkflowInputs = retry,
-                    FailedWorkflowResult = result,
-                    FailedWorkflowReplacedResult = previous,
-                    FailedWorkflowReplacedRun = run.Clone(),
-                    FailedWorkflowReplacedPaths = previousList
-                });
-                if (undo.Count > QuickSession.UndoLimit) undo.RemoveAt(0);
-                redo.Clear();
-                workflowRuns.Add(run.Clone());
-                RefreshFiles(result.Outputs.Select(output => output.Path));
-                replaced = true;
-            }
-            catch (OperationCanceledException) { }
-            catch (Exception ex) { ShowMessage("无法继续：" + ex.GetBaseException().Message, true); }
-            finally
-            {
-                if (billable)
-                {
-                    operationCancellation.Dispose();
-                    operationCancellation = null;
-                    SetBusy(false);
-                    if (closeAfterCancel && !closed)
-                    {
-                        closeAfterCancel = false;
-                        allowClose = true;
-                        Close();
-                    }
-                }
-            }
-            if (replaced)
-            {
-                if (LibraryOpen) HideOperationLibrary();
-                RenderOperations();
-                Activate();
-                if (!closed) ShowMessage("已从“" + run.OperationNames[run.FailedOperation] +
-                    "”继续完成。可用“返回上批”撤回这次继续操作。", false);
             }
         }
     }
