@@ -66,7 +66,7 @@ namespace PdfWorkbench
         }
 
         // 参数中带有输出设置（草稿、预设或本功能已保存的设置）时显示它，否则显示全局默认。
-        private void LoadParameterOutput(Op op)
+        private void LoadParameterOutput()
         {
             object value;
             Dictionary<string, object> output = suppliedArguments.TryGetValue(WorkbenchOutputKey, out value) && value != null ? PreferenceMap(value) : new Dictionary<string, object>
@@ -84,7 +84,6 @@ namespace PdfWorkbench
                 outputSourceFolders.IsChecked = output.TryGetValue("sourceFolders", out value) && value is bool && (bool)value;
             }
             finally { loadingParameterOutput = false; }
-            SetFieldVisible(outputDirectoryText, ChoiceValue(outputModeChoice) == "directory");
             parameterOutputError.Visibility = Visibility.Collapsed;
         }
 

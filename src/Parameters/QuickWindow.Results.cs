@@ -28,6 +28,10 @@ namespace PdfWorkbench
         }
 
         private int clipboardRequestVersion;
+        // “调整参数重试”打开的参数窗所对应的上次结果、处理记录和重试的文件。
+        private QuickResult editedRetryPrevious;
+        private WorkflowRun editedRetryRun;
+        private List<string> editedRetryPaths;
 
         private static Dictionary<string, object> CloneWorkflowArguments(Dictionary<string, object> arguments)
         {
