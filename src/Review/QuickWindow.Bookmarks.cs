@@ -40,7 +40,7 @@ namespace PdfWorkbench
             };
             tool("新增", "在选中项之后新增同级书签", delegate
             {
-                var node = new QuickBookmarkNode { Title = "新书签", Page = state.Selected != null && state.Selected.Page > 0 ? state.Selected.Page : 1 };
+                var node = new QuickBookmarkNode { Title = "新书签", Page = state.Selected == null ? 1 : Math.Max(1, state.Selected.Page) };
                 if (state.Selected == null) state.Document.Nodes.Add(node);
                 else { var siblings = BookmarkSiblings(state.Document.Nodes, state.Selected); siblings.Insert(siblings.IndexOf(state.Selected) + 1, node); }
                 EditBookmarks(state, node);
