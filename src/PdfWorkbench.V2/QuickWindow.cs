@@ -103,12 +103,13 @@ namespace PdfWorkbench
             var dialog = NewDialog("基础组件未就绪", "正在等待配置完成。您也可以不等待，直接选择离线完整包继续。");
             dialog.Width = 480; dialog.SizeToContent = SizeToContent.Height;
             dialog.MinHeight = 0;
-            (dialog.Content as Border).Padding = new Thickness(22, 20, 22, 16);
+            (dialog.Content as Grid).Margin = new Thickness(0, 2, 0, 0);
             var details = dialog.FindName("details") as TextBlock;
             if (details != null) { details.TextWrapping = TextWrapping.Wrap; details.Margin = new Thickness(0, 0, 0, 12); }
-            Button retry = null, offline = null, close = null;
+            Button retry = null, offline = null, close = null, local = null;
             var actions = dialog.FindName("actions") as StackPanel;
             if (actions != null) actions.Children.Add(DialogButton("退出工作台", "全程本地处理，随时可关闭", Brushes.Transparent, false, "left", out close));
+            if (actions != null) actions.Children.Add(DialogButton("本地组件…", "在设置中指定已有程序或组件路径", Brushes.Transparent, false, "left", out local));
             if (actions != null) actions.Children.Add(DialogButton("选择离线包…", "用官方 ZIP 恢复完整离线能力", Brushes.Transparent, false, "left", out offline));
             if (actions != null) actions.Children.Add(DialogButton("重试自动配置", "十分钟内将使用合法来源恢复", new SolidColorBrush(Color.FromRgb(37,99,235)), true, "left", out retry));
             close.Click += delegate { allowClose = true; dialog.DialogResult = false; dialog.Close(); Close(); };
@@ -116,9 +117,10 @@ namespace PdfWorkbench
             {
                 var open = new OpenFileDialog();
                 open.Filter = "完整离线依赖包|*.zip"; open.CheckFileExists = true;
-                if (open.ShowDialog(this) == true) await PrepareStartupComponents(open.FileName);
+                if (open.ShowDialog(this) == true) { dialog.Close(); await PrepareStartupComponents(open.FileName); }
             };
-            retry.Click += async delegate { ValidateToolsButton_Click(this, new RoutedEventArgs()); };
+            retry.Click += delegate { dialog.Close(); ValidateToolsButton_Click(this, new RoutedEventArgs()); };
+            local.Click += delegate { dialog.Close(); ShowSettings(); };
             dialog.ShowDialog();
         }
 
@@ -228,6 +230,7 @@ namespace PdfWorkbench
             Button save;
             var saveButton = DialogButton("保存设置", "保存全部改动", new SolidColorBrush(Color.FromRgb(37,99,235)), true, "right", out save);
             if (actions != null) actions.Children.Add(saveButton);
+            settingsSave = save;
             var centre = (dialog.Content as Grid).Children.OfType<Grid>().First(g => Grid.GetRow(g) == 1);
             centre.Children.Clear();
             AddSettingsSection(centre, "settings", "保存设置与结果位置",
@@ -247,7 +250,7 @@ namespace PdfWorkbench
                 Content = "选择…",
                 Height = 38,
                 Padding = new Thickness(14,0,14,0),
-                Style = TryFindResource("QuietButton") as Style
+                Style = TryFindResource("Q.Button") as Style
             };
             var directoryBar = new DockPanel{LastChildFill = true};
             DockPanel.SetDock(pathButton,Dock.Right);
@@ -327,25 +330,25 @@ namespace PdfWorkbench
             var sectionOffice = QuickWindow.SettingsSectionFor(office);
             if (sectionOffice != null) sections.Register("conversion",sectionOffice);
             InitializeSettingsSections(dialog, sections);
-            SelectChoice(modeChoice, s.DefaultOutputMode);
-            SelectChoice(conflictChoice, s.DefaultConflictPolicy);
-            SelectChoice(ocrEngine, s.DefaultOcrEngine);
+            SelectChoice(modeChoice, s.OutputMode);
+            SelectChoice(conflictChoice, s.Conflict);
+            SelectChoice(ocrEngine, s.OcrEngine);
             SelectChoice(theme, s.Theme);
-            SelectChoice(accentChoice, s.AccentChoice);
-            SelectChoice(panelPosition, s.PanelToolbarPosition);
-            SelectChoice(compactPosition, s.CompactWindowPosition);
-            SelectChoice(compactFavorites, s.CompactFavoriteCount);
+            SelectChoice(accentChoice, s.Accent);
+            SelectChoice(panelPosition, s.PanelPosition);
+            SelectChoice(compactPosition, s.CompactPanelPosition);
+            SelectChoice(compactFavorites, s.CompactFavoritesLayout);
             office.Text = Convert.ToString(session.ExtractOfficeDpi(), CultureInfo.InvariantCulture);
-            directoryText.Text = s.DefaultOutputDirectory ?? "";
-            patternText.Text = s.DefaultNamePattern ?? "{name}_{op}";
+            directoryText.Text = s.OutputDirectory ?? "";
+            patternText.Text = s.NamePattern ?? "{name}_{operation}";
             updateDirectory(); updateConflict();
-            confirmOverwrite.IsChecked = s.ConfirmBeforeOverwrite;
-            confirmDelete.IsChecked = s.ConfirmBeforeDeleteSource;
+            confirmOverwrite.IsChecked = s.ConfirmOverwrite;
+            confirmDelete.IsChecked = s.ConfirmDeleteSources;
             hideParameterIcons.IsChecked = s.HideParameterIcons;
             startupMode.SelectedIndex = s.DeferStartupDependencies ? 0 : 1;
-            retainProcess.IsChecked = s.RetainProcessWhenClosed;
+            retainProcess.IsChecked = s.RetainProcess;
             OcrResultText.UseCjkSpacing = s.Workspace == null || s.Workspace.UseCjkSpacing == null || s.Workspace.UseCjkSpacing == true;
-            markdownFeature.IsChecked=s.MarkdownFeatureEnabled;
+            markdownFeature.IsChecked=IsMarkdownFeatureEnabled();
             BuildDependencyRows(dialog);
             var cancel = (Button)dialog.FindName("closeButton");
             cancel.Click += delegate
@@ -372,25 +375,26 @@ namespace PdfWorkbench
                     }
                     save.IsEnabled=false; save.Content="正在保存…";
                     CancelSettingsRadarPreview(dialog);
-                    s.DefaultOutputMode = ChoiceValue(modeChoice);
-                    s.DefaultOutputDirectory = directoryText.Text.Trim();
-                    s.DefaultNamePattern = patternText.Text.Trim().Length==0?"{name}_{op}":patternText.Text.Trim();
-                    s.DefaultConflictPolicy = ChoiceValue(conflictChoice);
-                    s.DefaultOcrEngine = ChoiceValue(ocrEngine);
+                    s.OutputMode = ChoiceValue(modeChoice);
+                    s.OutputDirectory = directoryText.Text.Trim();
+                    s.NamePattern = patternText.Text.Trim().Length==0?"{name}_{operation}":patternText.Text.Trim();
+                    s.Conflict = ChoiceValue(conflictChoice);
+                    s.OcrEngine = ChoiceValue(ocrEngine);
                     s.Theme=ChoiceValue(theme);
-                    s.AccentChoice=ChoiceValue(accentChoice);
-                    savedAccent=s.AccentChoice;
-                    s.PanelToolbarPosition=ChoiceValue(panelPosition);
-                    s.CompactWindowPosition=ChoiceValue(compactPosition);
-                    s.CompactFavoriteCount=ChoiceValue(compactFavorites);
-                    s.ConfirmBeforeOverwrite = confirmOverwrite.IsChecked ?? true;
-                    s.ConfirmBeforeDeleteSource = confirmDelete.IsChecked == true;
+                    s.Accent=ChoiceValue(accentChoice);
+                    savedAccent=s.Accent;
+                    s.PanelPosition=ChoiceValue(panelPosition);
+                    s.CompactPanelPosition=ChoiceValue(compactPosition);
+                    s.CompactFavoritesLayout=ChoiceValue(compactFavorites);
+                    s.ConfirmOverwrite = confirmOverwrite.IsChecked ?? true;
+                    s.ConfirmDeleteSources = confirmDelete.IsChecked == true;
                     s.HideParameterIcons = hideParameterIcons.IsChecked == true;
                     if (s.Workspace==null) s.Workspace=new WorkspaceState();
                     s.Workspace.UseCjkSpacing = OcrResultText.UseCjkSpacing;
                     s.DeferStartupDependencies = ChoiceValue(startupMode)=="auto";
-                    s.RetainProcessWhenClosed = retainProcess.IsChecked == true;
-                    s.MarkdownFeatureEnabled = markdownFeature.IsChecked ?? true;
+                    s.RetainProcess = retainProcess.IsChecked == true;
+                    bool markdownEnabled = markdownFeature.IsChecked ?? true;
+                    UpdateWorkbenchPreferences(preferences => preferences[QuickMarkdownPreferences.FeatureEnabledKey] = markdownEnabled);
                     string officeDpi=office.Text.Trim();
                     await Task.Run(() =>
                     {
@@ -402,7 +406,8 @@ namespace PdfWorkbench
                     QuickTheme.Apply(this,workspaceTheme);
                     if (markdownViewer!=null) markdownViewer.CoreWebView2?.CallDevToolsProtocolMethodAsync("Emulation.setEmulatedMedia",
                         "{\"features\":[{\"name\":\"prefers-color-scheme\",\"value\":\""+(workspaceTheme=="dark"?"dark":"light")+"\"}]}");
-                    if (s.ActiveHost=="compact" && CanUseCompactMode) ApplyCompactWindow();
+                    ApplyMarkdownFeatureSetting();
+                    if (s.LastPanelMode=="compact" && CanUseCompactMode) ApplyCompactWindow();
                     else ApplyFullWindow();
                     ShowMessage("设置已保存。", false);
                     if (reopenSettingsAfter)

@@ -159,6 +159,8 @@ public sealed partial class QuickWindow : Window
         RefreshFiles(session.Paths);
         UpdateOutputSummary();
         InitializeDeferredLikeEntry();
+        session.ConfirmOfflineOcr = ConfirmOfflineOcr;
+        Closed += delegate { settingsSyncLifetime.Cancel(); };
         Loaded += delegate { ClampWindowToVisibleArea(this); };
         Deactivated += delegate { StopAutoClose(false); };
         Activated += delegate { ApplyWorkbenchTheme(session.Settings.Theme); };
@@ -211,7 +213,7 @@ public sealed partial class QuickWindow : Window
 
     private async void OnLikeRequested()
     {
-        await LikeAsync();
+        await RequestLikeAsync();
     }
 
     private async void OpenPreview()

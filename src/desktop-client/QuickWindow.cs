@@ -404,10 +404,11 @@ namespace PdfWorkbench
 					if (closed) return;
 					if (result.Ok) {
 						likeInitializationTimer.Stop();
+						RefreshDeferredLikeEntry();
 					} else if (!session.LikeAvailable) {
 						likeInitializationTimer.Stop();
 						MarkLikeEntryUnavailable(DateTime.UtcNow >= likeInitializationDeadline);
-						if (!String.IsNullOrEmpty(result.Error)) AppendLog("内置点赞入口暂不可用，其他功能不受影响：" + result.Error);
+						if (!String.IsNullOrEmpty(result.Error)) System.Diagnostics.Debug.WriteLine("内置点赞入口暂不可用，其他功能不受影响：" + result.Error);
 					}
 				};
 				likeInitializationTimer.Start();

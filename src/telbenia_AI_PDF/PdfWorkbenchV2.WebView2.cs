@@ -123,24 +123,6 @@ namespace PdfWorkbench
             RefreshParameterWindowState(); RefreshOperationLibrary(); RefreshEffectControls(); UpdatePageManagerState(); RenderOperations(); RefreshFavoritesBar(); RefreshFileActionButtons(); RefreshMarkdownWorkspaceState();
         }
 
-        private void ShowStartupRecovery()
-        {
-            if (closed) return;
-            resultPanel.Children.Clear(); resultPanel.Visibility = Visibility.Visible;
-            resultPanel.Children.Add(SmallButton("重试配置", "自动继续准备缺失组件，复用已完成部分", async delegate
-            {
-                Hide(); var proceed = await PrepareStartupComponents(null); if (proceed && !closed) Show();
-            }));
-            resultPanel.Children.Add(SmallButton("导入离线包", "选择 PDF工作台_离线依赖包.zip，无需手动解压", async delegate
-            {
-                Hide(); var proceed = await PrepareStartupComponents(""); if (proceed && !closed) Show();
-            }));
-            resultPanel.Children.Add(SmallButton("本地组件", "在设置中指定已有程序或组件路径", delegate { ShowSettings(); }));
-            hint.Text = "优先从 WPS 准备，失败自动尝试 GitHub；已完成部分复用。网络不可用时可导入离线包。";
-            hint.MaxHeight = 44;
-            hint.Visibility = Visibility.Visible;
-        }
-
         private void UpdateProgress(QuickProgress progress)
         {
             if (closed) return;

@@ -238,6 +238,7 @@ namespace PdfWorkbench {
                     document["compactFavoritesLayout"] = Settings.CompactFavoritesLayout;
                     document["deferStartupDependencies"] = Settings.DeferStartupDependencies;
                     document["retainProcess"] = Settings.RetainProcess;
+                    if (officeDpi.HasValue) document["officeDpi"] = officeDpi.Value;
                     document.Remove("previewEnabled"); document.Remove("PreviewEnabled");
                     // Once any saved copy or the current settings mark the entry hidden, it stays hidden.
                     bool likeHidden = HasHiddenMarker(savedSettings) || HasHiddenMarker(current) || Settings.LikeHidden;

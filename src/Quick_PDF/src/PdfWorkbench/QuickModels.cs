@@ -50,6 +50,7 @@ public sealed class QuickSettings
     public bool DeferStartupDependencies { get; set; }
     public bool RetainProcess { get; set; }
     public bool LikeHidden { get; set; }
+    public WorkspaceState Workspace { get; set; }
     // 本次执行的输出策略（ApplyExecutionOutputPolicy 的结果）与批次内结果编号的起点。
     internal QuickSession.ExecutionOutputPolicy OutputPolicy { get; set; }
     internal int GlobalIndex { get; set; }
