@@ -124,7 +124,7 @@ namespace PdfWorkbench
             dialog.ShowDialog();
         }
 
-        async Task LoadPreviewPageAsync(int page)
+        async Task LoadPreview(int page)
         {
             if (!previewOpen || closed) return;
             if (scanCorrectionActive)
@@ -167,7 +167,7 @@ namespace PdfWorkbench
                 }
                 if(markdownFilePreviewRequested)
                 {
-                    await ShowMarkdownFilePreviewAsync(file,page);
+                    await BeginPreviewAsync(file,page);
                     return;
                 }
                 CancelPreview();
