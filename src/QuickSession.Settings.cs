@@ -39,7 +39,7 @@ namespace PdfWorkbench
         }
 
         // 启动时 Quicker 尚未装好点赞入口（likePending）：等待它写入 .like.init.result，最多 30 秒，随后合并隐藏状态。
-        internal async Task<LaunchResult> InitializeDeferredLikeEntryAsync()
+        internal async Task<QuickLaunchReply> InitializeDeferredLikeEntryAsync()
         {
             LikeInitializationActive = true;
             try
@@ -48,26 +48,19 @@ namespace PdfWorkbench
                 Dictionary<string, object> result;
                 while (!TryReadLikeInitialization(out result))
                 {
-                    if (!LikeInitializationPending) return new LaunchResult { Ok = LikeAvailable };
+                    if (!LikeInitializationPending) return new QuickLaunchReply { Ok = LikeAvailable };
                     if (DateTime.UtcNow >= deadline) throw new TimeoutException("Quicker 未在 30 秒内完成点赞入口初始化。");
                     await Task.Delay(200, lifetime.Token);
                 }
                 if (CompleteLikeInitialization(result)) PersistMergedLikeHidden();
-                return new LaunchResult { Ok = !LikeInitializationFailed, Error = LikeInitializationFailed ? StringValue(result, "message", StringValue(result, "status", "")) : "" };
+                return new QuickLaunchReply { Ok = !LikeInitializationFailed, Error = LikeInitializationFailed ? StringValue(result, "message", StringValue(result, "status", "")) : "" };
             }
             catch (Exception error)
             {
                 FailLikeInitialization();
-                return new LaunchResult { Error = error.GetBaseException().Message };
+                return new QuickLaunchReply { Error = error.GetBaseException().Message };
             }
             finally { LikeInitializationActive = false; }
         }
-    }
-
-    // 点赞入口初始化的结果。
-    public sealed class LaunchResult
-    {
-        public bool Ok { get; set; }
-        public string Error { get; set; }
     }
 }

@@ -400,7 +400,7 @@ namespace PdfWorkbench
 						MarkLikeEntryUnavailable(true);
 						return;
 					}
-					LaunchResult result = await session.InitializeDeferredLikeEntryAsync();
+					QuickLaunchReply result = await session.InitializeDeferredLikeEntryAsync();
 					if (closed) return;
 					if (result.Ok) {
 						likeInitializationTimer.Stop();
