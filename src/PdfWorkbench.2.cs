@@ -138,19 +138,8 @@ namespace PdfWorkbench {
             message.TextWrapping = TextWrapping.Wrap; root.Children.Add(message);
             decision.ShowDialog();
             if (answer == 2) { ClosePageManager(); return true; }
-            if (answer == 1) _ = SavePageDraftsAndClose();
+            if (answer == 1) _ = SaveDirtyDocumentsAndClose();
             return false;
-        }
-
-        private async Task SavePageDraftsAndClose() {
-            for (var i = 0; i < pageDocuments.Count;) {
-                var document = pageDocuments[i];
-                if (document.Draft == null || !document.Draft.Dirty) { i++; continue; }
-                if (await ExportPageDocument(document, true)) { i++; continue; }
-                SelectPageDocument(document); return;
-            }
-            pageFinalSave = true;
-            ClosePageManager(); Close();
         }
 
         private void ClosePageManager() {

@@ -316,11 +316,13 @@ namespace PdfWorkbench
                             pageManagerWindow.Show();
                             pageManagerWindow.Activate();
                         }
+                        SelectPageDocument(item);
                         return;
                     }
                 }
                 pageFinalSave = false;
                 allowClose = true;
+                ClosePageManager();
                 Close();
             }
             finally

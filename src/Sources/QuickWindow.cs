@@ -137,7 +137,7 @@ namespace PdfWorkbench
 
         private async void InsertBlankPages()
         {
-            await InsertManagedBlankPages(null);
+            await InsertManagedBlankPagesAsync(null);
         }
 
         private async void ExportPageDocument()
@@ -167,7 +167,7 @@ namespace PdfWorkbench
             CancelPageThumbnails();
             pageDocument = document;
             RefreshPageDocuments();
-            await LoadManagedDocument(document);
+            await RefreshPageDocumentAsync(document);
         }
     }
 }

@@ -76,7 +76,7 @@ private Border BuildManagedPageCard(QuickPageRef reference, int index) {
         if (args.ClickCount == 2) {
             args.Handled = true;
             ChangePageSelection(item => item.Select(reference.Id, false, false));
-            PreviewManagedPage();
+            _ = ShowManagedPagePreview();
             return;
         }
         bool toggle = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
@@ -387,7 +387,7 @@ private void PageManagerKeyDown(object sender, KeyEventArgs args) {
     } else if (args.Key == Key.Delete) {
         ChangePageDraft(item => item.DeleteSelected());
     } else if (args.Key == Key.Return) {
-        PreviewManagedPage();
+        _ = ShowManagedPagePreview();
     } else if (args.Key == Key.Left || args.Key == Key.Right || args.Key == Key.Up || args.Key == Key.Down) {
         // 网格上下移动一整行；左右移动一页。
         int current = Math.Max(0, draft.IndexOf(draft.FocusId));

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {
-        async Task RunPageOperation(PageFavoriteScope scope, Dictionary<string, object> arguments) {
+        async Task ExecuteManagedFavorite(PageFavoriteScope scope, Dictionary<string, object> arguments) {
             if (busy || pageExportBusy || closed || closingWindows || !startupReady || scope == null ||
                 scope.Document == null || scope.Draft == null || scope.Pages.Count == 0) return;
             if (IsOperationRecycled(OperationIdentity(scope.Operation))) {
@@ -21,12 +21,11 @@ namespace PdfWorkbench {
             if (scope.Operation.Key == "rotate") {
                 if (!ReferenceEquals(pageDocument, scope.Document) ||
                     !ReferenceEquals(pageDocument.Draft, scope.Draft) ||
-                    !scope.Draft.Selected.SetEquals(scope.Pages.Select(page => page.Key))) {
+                    !scope.Draft.Selected.SetEquals(scope.Pages.Select(page => page.Id))) {
                     throw new InvalidOperationException("当前页面选择已变化，请重新选择旋转功能。");
                 }
                 var angle = Convert.ToInt32(arguments["angle"]);
-                ChangePageDraft(state =>
-                    RotateKeys(state, scope.Pages.Select(page => page.Key), angle));
+                ChangePageDraft(state => state.RotateSelected(angle));
                 RecordOperationUsage(scope.Operation, "pdf"); return;
             }
             ValidateManagedPageSources(scope.Pages);
@@ -38,12 +37,12 @@ namespace PdfWorkbench {
             SetBusy(true);
             UpdatePageManagerState();
             try {
-                foreach (var group in scope.Pages.GroupBy(page => page.Source, StringComparer.OrdinalIgnoreCase)) {
+                foreach (var group in scope.Pages.GroupBy(page => page.Path, StringComparer.OrdinalIgnoreCase)) {
                     var password = await EnsureDocumentPasswordAsync(group.Key, group.First().Password,
                         operationCancellation.Token);
                     foreach (var page in group) page.Password = password;
                 }
-                var progress = new Progress<QuickProgress>(item => title.Text = item.Title);
+                var progress = new Progress<QuickProgress>(ReportPageExportProgress);
                 var result = await session.ExecutePageOperationAsync(scope.Operation.Key, arguments,
                     scope.Pages, scope.Document.Path, progress, operationCancellation.Token);
                 AcceptAdvancedResult(result);
