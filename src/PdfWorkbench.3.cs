@@ -177,7 +177,7 @@ namespace PdfWorkbench
             if (pagePreviewWindow == null) {
                 pagePreviewWindow = new Window { Owner = pageManagerWindow, Title = "页面预览", Width = Math.Min(620, SystemParameters.WorkArea.Width - 30), Height = Math.Min(760, SystemParameters.WorkArea.Height - 30), WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false };
                 RegisterRememberedWindow(pagePreviewWindow, "pagePreview");
-                pagePreviewWindow.Closed += (s, e) => { if (pagePreviewCancellation != null) pagePreviewCancellation.Cancel(); };
+                pagePreviewWindow.Closed += (s, e) => { if (pagePreviewCancellation != null) pagePreviewCancellation.Cancel(); pagePreviewWindow = null; };
             }
             var preview = pagePreviewWindow;
             preview.Title = "第 " + (index + 1) + " 页 · " + (reference.IsBlank ? "空白页" : "来源第 " + reference.Page + " 页");
