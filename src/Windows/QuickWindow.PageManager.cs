@@ -342,14 +342,13 @@ private async void OpenManagedFavorite(Op op) {
         return;
     }
     CaptureDraft();
-    parameterFileOverride = new List<string> { scope.Document.Path };
+    parameterFileOverride = null;
     parameterPageScope = scope;
     ParameterDraft draft;
     drafts.TryGetValue(DraftKey(op), out draft);
     try {
         ShowParameters(op, IsPresetFunction(op) ? RebasePresetFunctionDraft(op, draft == null ? null : draft.Values) : null, true, IsPresetFunction(op));
     } catch (Exception error) {
-        parameterFileOverride = null;
         parameterPageScope = null;
         PageFeedback(error.GetBaseException().Message, true);
     }
