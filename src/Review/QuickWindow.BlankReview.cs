@@ -13,8 +13,8 @@ namespace PdfWorkbench
     // 空白检查的复核窗口：逐页预览疑似空白页，勾选确认后才另存删页副本。
     public sealed partial class QuickWindow
     {
-        // 报告（result.Details 中任意层级）：{path, pages 总页数, size 字节, modified 修改时间 UTC ticks,
-        // candidatePages: [{page, reason}]}。
+        // 报告（result.Details 中任意层级）：{path, pageCount, length, modified 最后写入时间的 UTC ticks,
+        // candidatePages 候选页码, pages 逐页结果 [{page, reason, …}]}。
         private void OpenBlankCheckResults(QuickResult result)
         {
             if (closed || closingWindows) return;
@@ -23,16 +23,18 @@ namespace PdfWorkbench
             foreach (QuickFileItem report in BlankReports(result.Details))
             {
                 reports++;
-                foreach (QuickFileItem candidate in ((IEnumerable)report["candidatePages"]).Cast<QuickFileItem>())
+                var checks = ((IEnumerable)report["pages"]).Cast<QuickFileItem>().ToList();
+                foreach (object candidate in (IEnumerable)report["candidatePages"])
                 {
+                    int page = Convert.ToInt32(candidate, CultureInfo.InvariantCulture);
                     state.Rows.Add(new BlankReviewRow
                     {
                         Path = Convert.ToString(report["path"], CultureInfo.InvariantCulture),
-                        PageCount = Convert.ToInt32(report["pages"], CultureInfo.InvariantCulture),
-                        Length = Convert.ToInt64(report["size"], CultureInfo.InvariantCulture),
+                        PageCount = Convert.ToInt32(report["pageCount"], CultureInfo.InvariantCulture),
+                        Length = Convert.ToInt64(report["length"], CultureInfo.InvariantCulture),
                         Modified = Convert.ToInt64(report["modified"], CultureInfo.InvariantCulture),
-                        Page = Convert.ToInt32(candidate["page"], CultureInfo.InvariantCulture),
-                        Reason = Convert.ToString(candidate["reason"], CultureInfo.InvariantCulture),
+                        Page = page,
+                        Reason = Convert.ToString(checks.First(check => Convert.ToInt32(check["page"], CultureInfo.InvariantCulture) == page)["reason"], CultureInfo.InvariantCulture),
                         Candidate = true,
                         Choice = new CheckBox { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) }
                     });
