@@ -41,10 +41,16 @@ namespace PdfWorkbench
                     return Refuse(operation);
 
                 // PDFium 图片、文字与页面内容操作（PdfEngine.Images.cs）
-                case "imagesToPdf": case "render": case "renderLong": case "text": case "blankCheck": case "autoCrop":
-                case "splitSpread": case "watermark": case "imageWatermark": case "pageNumber": case "scanPdf":
-                case "ocrPdf":
-                    return Refuse(operation);
+                case "imagesToPdf": return ImagesToPdf(args, context);
+                case "render": return Render(args, context);
+                case "renderLong": return RenderLong(args, context);
+                case "text": return ExtractText(args, context);
+                case "blankCheck": return BlankCheck(args, context);
+                case "autoCrop": return AutoCrop(args, context);
+                case "splitSpread": return SplitSpread(args, context);
+                case "watermark": case "pageNumber": return TextStamp(operation, args, context);
+                case "imageWatermark": return ImageWatermark(args, context);
+                case "scanPdf": return ScanPdf(args, context);
 
                 // Office 与 Markdown 转换（PdfEngine.Convert.cs）
                 case "officeToPdf": case "convertToPdf": case "markdownPdf": case "markdownImages":
@@ -86,10 +92,7 @@ namespace PdfWorkbench
         }
 
         public static List<object> BookmarkList(string path, string password, CancellationToken cancellation) { throw new NotImplementedException("PdfEngine.BookmarkList"); }
-        public QuickDocumentPreview BuildDocumentPreview(string operation, Dictionary<string, object> args, string pdf, int unit, int width, JobContext context) { throw new NotImplementedException("PdfEngine.BuildDocumentPreview"); }
-        public Dictionary<string, object> EstimateLongImagePlan(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.EstimateLongImagePlan"); }
         public string PrepareMarkdownPdf(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.PrepareMarkdownPdf"); }
-        public string PreviewEffect(string operation, Dictionary<string, object> args, string path, int page, int width, JobContext context) { throw new NotImplementedException("PdfEngine.PreviewEffect"); }
 
         private static object Refuse(string operation)
         {

@@ -301,14 +301,14 @@ internal static class PdfiumNative {
         }
     }
     static void RenderLoaded(IntPtr document, int pageNumber, string output, int targetWidth, double dpi, string format,
-                             int quality, CancellationToken token) {
+                             int quality, CancellationToken token, bool grayscale = false) {
         RenderLoaded(document, pageNumber, output, targetWidth, dpi, format, quality, token,
-            30000, 120000000L, false);
+            30000, 120000000L, false, grayscale);
     }
 
     static void RenderLoaded(IntPtr document, int pageNumber, string output, int targetWidth, double dpi, string format,
                              int quality, CancellationToken token, int maxEdge, long maxPixels,
-                             bool fitBounds) {
+                             bool fitBounds, bool grayscale = false) {
         if (pageNumber < 1 || pageNumber > FPDF_GetPageCount(document)) throw new ArgumentException("预览页码超出范围。");
         token.ThrowIfCancellationRequested();
         IntPtr page = LoadPage(document, pageNumber - 1);
@@ -334,7 +334,7 @@ internal static class PdfiumNative {
             if (bitmap == IntPtr.Zero) throw new InvalidOperationException("PDF 页面渲染内存不足。");
             try {
                 FPDFBitmap_FillRect(bitmap, 0, 0, w, h, 0xFFFFFFFFu);
-                FPDF_RenderPageBitmap(bitmap, page, 0, 0, w, h, 0, 1 | 2);
+                FPDF_RenderPageBitmap(bitmap, page, 0, 0, w, h, 0, 1 | 2 | (grayscale ? 8 : 0));
                 token.ThrowIfCancellationRequested();
                 using (Bitmap image = new Bitmap(w, h, FPDFBitmap_GetStride(bitmap), PixelFormat.Format32bppArgb, FPDFBitmap_GetBuffer(bitmap)))
                     SaveBitmap(image, output, format, quality);
@@ -361,7 +361,7 @@ internal static class PdfiumNative {
     static List<object>ReadBookmarks(IntPtr doc,IntPtr parent,int depth,HashSet<IntPtr>visited){if(depth>100)throw new InvalidOperationException("书签嵌套过深。");List<object>items=new List<object>();for(IntPtr bookmark=FPDFBookmark_GetFirstChild(doc,parent);bookmark!=IntPtr.Zero;bookmark=FPDFBookmark_GetNextSibling(doc,bookmark)){if(!visited.Add(bookmark)||visited.Count>50000)throw new InvalidOperationException("PDF 书签存在循环或数量异常。");
     uint length=FPDFBookmark_GetTitle(bookmark,null,0);byte[] title=new byte[Math.Min(length,1024U*1024U)];if(length>(uint)title.Length)throw new InvalidOperationException("PDF 书签标题过长。");if(length>0)FPDFBookmark_GetTitle(bookmark,title,length);IntPtr dest=FPDFBookmark_GetDest(doc,bookmark);IntPtr action;if(dest==IntPtr.Zero){action=FPDFBookmark_GetAction(bookmark);if(action!=IntPtr.Zero)dest=FPDFAction_GetDest(doc,action);}int pageIndex=dest==IntPtr.Zero?-1:FPDFDest_GetDestPageIndex(doc,dest);items.Add(new Dictionary<string,object>{{"title",DecodeWide(title)},{"page",pageIndex<0?null:(object)(pageIndex+1)},{"kids",ReadBookmarks(doc,bookmark,depth+1,visited)}});}return items;}
 	    public static List<object>Attachments(string input,string password,string directory,CancellationToken token){lock(Gate)using(Document d=new Document(input,password)){List<object>items=new List<object>();int count=FPDFDoc_GetAttachmentCount(d.Handle);if(count<0||count>50000)throw new InvalidOperationException("PDF 附件数量异常。");for(int i=0;i<count;i++){token.ThrowIfCancellationRequested();IntPtr attachment=FPDFDoc_GetAttachment(d.Handle,i);uint nameLength=FPDFAttachment_GetName(attachment,null,0);if(nameLength>1024U*1024U)throw new InvalidOperationException("PDF 附件名称过长。");byte[] nameBytes=new byte[nameLength];FPDFAttachment_GetName(attachment,nameBytes,nameLength);string name=DecodeWide(nameBytes);uint size;if(FPDFAttachment_GetFile(attachment,null,0,out size)==0)throw new InvalidOperationException("无法读取附件 "+name);Dictionary<string,object>item=new Dictionary<string,object>{{"name",name},{"size",size}};if(directory!=null){if(size>512U*1024U*1024U)throw new InvalidOperationException("单个附件超过 512 MiB，无法在当前引擎中提取。");byte[] bytes=new byte[size];uint actual;if(FPDFAttachment_GetFile(attachment,bytes,size,out actual)==0||actual!=size)throw new InvalidOperationException("附件读取不完整。");string clean=Path.GetFileName(name.Replace('/','\\'));foreach(char bad in Path.GetInvalidFileNameChars())clean=clean.Replace(bad,'_');clean=clean.Trim().TrimEnd('.');if(clean.Length==0)clean="attachment.bin";string path=Path.Combine(directory,(i+1).ToString("D3",System.Globalization.CultureInfo.InvariantCulture)+"_"+clean);using(FileStream stream=new FileStream(path,FileMode.CreateNew,FileAccess.Write))stream.Write(bytes,0,bytes.Length);item["path"]=path;}items.Add(item);}return items;}}
-	    public static void ImagesToPdf(IList<string> images, string output, double paperWidth, double paperHeight, double margin, double imageDpi, CancellationToken token, Action<int,string> progress) {
+	    public static void ImagesToPdf(IList<string> images, string output, double paperWidth, double paperHeight, double margin, double imageDpi, CancellationToken token, Action<int,string> progress, bool autoOrient = false) {
         lock (Gate) {
         IntPtr doc = FPDF_CreateNewDocument();
         if (doc == IntPtr.Zero) throw new InvalidOperationException("无法创建 PDF 文档。");
@@ -379,6 +379,7 @@ internal static class PdfiumNative {
                             using (Graphics g = Graphics.FromImage(source)) { g.Clear(Color.White); g.DrawImage(original, 0, 0, original.Width, original.Height); }
                             double w = paperWidth > 0 ? paperWidth : source.Width * 72.0 / imageDpi;
                             double h = paperHeight > 0 ? paperHeight : source.Height * 72.0 / imageDpi;
+                            if (autoOrient && (source.Width > source.Height) != (w > h)) { double turned = w; w = h; h = turned; }
                             if (w <= 2 * margin || h <= 2 * margin || w > 14400 || h > 14400) throw new ArgumentException("图片 PDF 的纸张尺寸或边距不合法。");
                             double scale = Math.Min((w - 2 * margin) / source.Width, (h - 2 * margin) / source.Height);
                             double drawW = source.Width * scale, drawH = source.Height * scale;
@@ -395,7 +396,7 @@ internal static class PdfiumNative {
         } finally { FPDF_CloseDocument(doc); }
         }
     }
-	    public static void TextOverlay(IList<PdfPageSize>sizes,ISet<int>selection,string output,Func<int,string>text,bool watermark,float fontSize,float opacity,float rotation,string position,string fontFamily,CancellationToken token){lock(Gate){IntPtr doc=FPDF_CreateNewDocument();try{for(int i=0;i<sizes.Count;i++){token.ThrowIfCancellationRequested();PdfPageSize s=sizes[i];IntPtr page=FPDFPage_New(doc,i,s.Width,s.Height);if(page==IntPtr.Zero)throw new InvalidOperationException("无法创建文字图层。");try{if(selection.Contains(i+1)){string watermarkText=text(i+1);using(Font font=new Font(fontFamily,fontSize*3,FontStyle.Regular,GraphicsUnit.Pixel)){using(Bitmap probeBitmap=new Bitmap(1,1)){using(Graphics probe=Graphics.FromImage(probeBitmap)){SizeF measured=probe.MeasureString(watermarkText,font);int tw=Math.Max(2,(int)Math.Ceiling(measured.Width)+12),th=Math.Max(2,(int)Math.Ceiling(measured.Height)+12);if((long)tw*th>16000000L)throw new ArgumentException("水印文字过长或字号过大。");using(Bitmap image=new Bitmap(tw,th,PixelFormat.Format32bppArgb)){using(Graphics g=Graphics.FromImage(image)){using(SolidBrush brush=new SolidBrush(Color.FromArgb((int)(255*opacity),60,60,60))){g.Clear(Color.Transparent);g.TextRenderingHint=System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;g.DrawString(watermarkText,font,brush,6,6);}}double wPt=tw/3.0,hPt=th/3.0;double fit=Math.Min(1,(s.Width-24)/wPt);wPt*=fit;hPt*=fit;double x=(s.Width-wPt)/2,y=watermark?(s.Height-hPt)/2:18;if(!watermark&&position!=null){if(position.EndsWith("left",StringComparison.OrdinalIgnoreCase)||position=="bl"||position=="tl")x=24;if(position.EndsWith("right",StringComparison.OrdinalIgnoreCase)||position=="br"||position=="tr")x=s.Width-wPt-24;if(position.StartsWith("top",StringComparison.OrdinalIgnoreCase)||position=="tl"||position=="tc"||position=="tr")y=s.Height-hPt-18;}AddImage(doc,page,image,wPt,hPt,x,y,watermark?rotation:0);}}}}}
+	    public static void TextOverlay(IList<PdfPageSize>sizes,ISet<int>selection,string output,Func<int,string>text,bool watermark,float fontSize,float opacity,float rotation,string position,string fontFamily,Color color,CancellationToken token){lock(Gate){IntPtr doc=FPDF_CreateNewDocument();try{for(int i=0;i<sizes.Count;i++){token.ThrowIfCancellationRequested();PdfPageSize s=sizes[i];IntPtr page=FPDFPage_New(doc,i,s.Width,s.Height);if(page==IntPtr.Zero)throw new InvalidOperationException("无法创建文字图层。");try{if(selection.Contains(i+1)){string watermarkText=text(i+1);using(Font font=new Font(fontFamily,fontSize*3,FontStyle.Regular,GraphicsUnit.Pixel)){using(Bitmap probeBitmap=new Bitmap(1,1)){using(Graphics probe=Graphics.FromImage(probeBitmap)){SizeF measured=probe.MeasureString(watermarkText,font);int tw=Math.Max(2,(int)Math.Ceiling(measured.Width)+12),th=Math.Max(2,(int)Math.Ceiling(measured.Height)+12);if((long)tw*th>16000000L)throw new ArgumentException("水印文字过长或字号过大。");using(Bitmap image=new Bitmap(tw,th,PixelFormat.Format32bppArgb)){using(Graphics g=Graphics.FromImage(image)){using(SolidBrush brush=new SolidBrush(Color.FromArgb((int)(255*opacity),color))){g.Clear(Color.Transparent);g.TextRenderingHint=System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;g.DrawString(watermarkText,font,brush,6,6);}}double wPt=tw/3.0,hPt=th/3.0;double fit=Math.Min(1,(s.Width-24)/wPt);wPt*=fit;hPt*=fit;double x=(s.Width-wPt)/2,y=watermark?(s.Height-hPt)/2:18;if(!watermark&&position!=null){if(position.EndsWith("left",StringComparison.OrdinalIgnoreCase)||position=="bl"||position=="tl")x=24;if(position.EndsWith("right",StringComparison.OrdinalIgnoreCase)||position=="br"||position=="tr")x=s.Width-wPt-24;if(position.StartsWith("top",StringComparison.OrdinalIgnoreCase)||position=="tl"||position=="tc"||position=="tr")y=s.Height-hPt-18;}AddImage(doc,page,image,wPt,hPt,x,y,watermark?rotation:0);}}}}}
                 Check(FPDFPage_GenerateContent(page),"文字图层生成失败。");}finally{FPDF_ClosePage(page);}}Save(doc,output);}finally{FPDF_CloseDocument(doc);}}}
     // Each page scaled, keeping its proportions, and centred on a new w×h page (the page manager's paper).
     internal static void FitPages(string input,string password,string output,double w,double h,CancellationToken token){lock(Gate)using(Document d=new Document(input,password)){IntPtr doc=FPDF_CreateNewDocument();if(doc==IntPtr.Zero)throw new InvalidOperationException("无法创建纸张页面。");try{for(int i=0;i<FPDF_GetPageCount(d.Handle);i++){token.ThrowIfCancellationRequested();PdfPageSize s;IntPtr source=LoadPage(d.Handle,i);try{s=GetSize(source);}finally{FPDF_ClosePage(source);}IntPtr page=FPDFPage_New(doc,i,w,h);if(page==IntPtr.Zero)throw new InvalidOperationException("无法创建纸张页面。");try{IntPtr xobject=FPDF_NewXObjectFromPage(doc,d.Handle,i);if(xobject==IntPtr.Zero)throw new InvalidOperationException("无法读取第 "+(i+1)+" 页内容。");try{IntPtr form=FPDF_NewFormObjectFromXObject(xobject);if(form==IntPtr.Zero)throw new InvalidOperationException("无法放置第 "+(i+1)+" 页内容。");double sw=s.Right-s.Left,sh=s.Top-s.Bottom,scale=Math.Min(w/sw,h/sh);FPDFPageObj_Transform(form,scale,0,0,scale,(w-sw*scale)/2-s.Left*scale,(h-sh*scale)/2-s.Bottom*scale);FPDFPage_InsertObject(page,form);}finally{FPDF_CloseXObject(xobject);}Check(FPDFPage_GenerateContent(page),"纸张页面内容生成失败。");}finally{FPDF_ClosePage(page);}}token.ThrowIfCancellationRequested();Save(doc,output);}finally{FPDF_CloseDocument(doc);}}}
@@ -573,7 +574,7 @@ internal static class PdfiumNative {
 
     public static void RenderManyWithWidth(string input, string password, IList<int> pages, IList<string> outputs,
         int targetWidth, double dpi, string format, int quality, CancellationToken token, Action<string> add,
-        Action<int,string> progress, ImageGroupResume resume = null) {
+        Action<int,string> progress, ImageGroupResume resume = null, bool grayscale = false) {
         if (pages==null||outputs==null||pages.Count!=outputs.Count) throw new ArgumentException("导出页码与输出数量不一致。");
         lock (Gate) using (Document d = new Document(input,password)) {
             for (int i=0;i<pages.Count;i++) {
@@ -585,7 +586,7 @@ internal static class PdfiumNative {
                 token.ThrowIfCancellationRequested();
                 string temporary=Path.Combine(Path.GetDirectoryName(outputs[i]),".img-"+Guid.NewGuid().ToString("N")+".part");
                 try {
-                    RenderLoaded(d.Handle,pages[i],temporary,targetWidth,dpi,format,quality,token);
+                    RenderLoaded(d.Handle,pages[i],temporary,targetWidth,dpi,format,quality,token,grayscale);
                     token.ThrowIfCancellationRequested();
                     File.Move(temporary,outputs[i]);
                     if(add!=null)add(outputs[i]);
@@ -733,6 +734,19 @@ internal static class PdfiumNative {
             }
         }
         return result;
+    }
+
+    // The pages keyed by number get these crop boxes (the halves of SpreadPageBoxes); the document is saved to output.
+    internal static void SetCropBoxes(string input, string password, string output, IDictionary<int,AutoCropBox> boxes, CancellationToken token) {
+        lock (Gate) using (Document document = new Document(input, password)) {
+            foreach (KeyValuePair<int,AutoCropBox> pair in boxes) {
+                token.ThrowIfCancellationRequested();
+                IntPtr page = LoadPage(document.Handle, pair.Key - 1);
+                try { AutoCropSetCropBox(page, (float)pair.Value.Left, (float)pair.Value.Bottom, (float)pair.Value.Right, (float)pair.Value.Top); }
+                finally { FPDF_ClosePage(page); }
+            }
+            Save(document.Handle, output);
+        }
     }
 
     internal static AutoCropReport AutoCropDocument(string input, string password, string output, ISet<int> selected,
