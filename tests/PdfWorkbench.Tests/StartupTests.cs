@@ -106,21 +106,14 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
-        public void SessionOcrIsAnsweredByQuickersBridge()
+        public async Task TextOfAPageWithoutATextLayerIsReadByQuickersOcr()
         {
-            string prefix = Path.Combine(root, "events", "ocr"), task = Path.Combine(root, "native-tasks", "ocr-" + Guid.NewGuid().ToString("N"));
+            // A blank page watermarked with Chinese text: an image without a text layer, so "auto" hands it to OCR.
+            string prefix = Path.Combine(root, "events", "ocr"), pdf = Path.Combine(root, "page.pdf"), pdfium = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so");
             Directory.CreateDirectory(Path.GetDirectoryName(prefix));
-            Directory.CreateDirectory(task);
             File.WriteAllText(prefix, "");
-            string image = Path.Combine(task, "page-1.png");
-            using (var bitmap = new System.Drawing.Bitmap(900, 160))
-            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
-            using (var font = new System.Drawing.Font("Noto Sans CJK SC", 40))
-            {
-                graphics.Clear(System.Drawing.Color.White);
-                graphics.DrawString("工作台 OCR 2024", font, System.Drawing.Brushes.Black, 20, 40);
-                bitmap.Save(image);
-            }
+            PdfiumNative.EnsureLoaded(pdfium);
+            PdfiumNative.WriteBlankPages(new[] { new PdfPageSize { Width = 600, Height = 200 } }, pdf, CancellationToken.None);
             string launch = Path.Combine(root, "launch-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(launch, new JavaScriptSerializer().Serialize(new { eventPrefix = prefix }));
             var stop = new CancellationTokenSource();
@@ -129,16 +122,20 @@ namespace PdfWorkbench.Tests
             {
                 using (var session = new QuickSession(root, launch))
                 {
-                    // The engine's OCR service (EngineServices.RecognizeImage) is this private method of the session.
-                    var recognize = typeof(QuickSession).GetMethod("RecognizeImageThroughQuicker", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                    var job = new JobContext { TaskId = Path.GetFileName(task), TempDirectory = task, CancellationToken = CancellationToken.None };
-                    string text = ((string)recognize.Invoke(session, new object[] { image, job })).Replace(" ", "");
+                    session.SetLocalTool("qpdf", "/usr/bin/qpdf");
+                    session.SetLocalTool("pdfium", pdfium);
+                    var marked = await session.ExecuteAsync("watermark", new System.Collections.Generic.Dictionary<string, object> {
+                        { "text", "工作台 OCR 2024" }, { "fontSize", 40 }, { "opacity", 1 }, { "rotation", 0 }, { "color", "#000000" } }, new[] { pdf }, null, CancellationToken.None);
+                    var read = await session.ExecuteAsync("text", new System.Collections.Generic.Dictionary<string, object> { { "textMode", "auto" } },
+                        new[] { marked.Outputs[0].Path }, null, CancellationToken.None);
+                    Assert.Equal("", read.Error);
+                    string text = File.ReadAllText(read.Outputs[0].Path).Replace(" ", "");
                     Assert.Contains("工作台", text);
                     Assert.Contains("OCR2024", text);
                     Assert.False(File.Exists(prefix + ".ocr.request") || File.Exists(prefix + ".ocr.consumed"));
                 }
             }
-            finally { stop.Cancel(); bridge.Wait(); }
+            finally { stop.Cancel(); await bridge; }
         }
 
         [Fact]
