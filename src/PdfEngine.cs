@@ -38,7 +38,7 @@ namespace PdfWorkbench
                 case "duplexMerge": case "password": case "unlockEditing": case "optimize": case "attachments":
                 case "metadata": case "bookmarks": case "crop": case "resize": case "nup": case "booklet":
                 case "extractImages":
-                    return Refuse(operation);
+                    return Documents(operation, args, context);
 
                 // PDFium 图片、文字与页面内容操作（PdfEngine.Images.cs）
                 case "imagesToPdf": case "render": case "renderLong": case "text": case "blankCheck": case "autoCrop":
@@ -85,7 +85,6 @@ namespace PdfWorkbench
             }
         }
 
-        public static List<object> BookmarkList(string path, string password, CancellationToken cancellation) { throw new NotImplementedException("PdfEngine.BookmarkList"); }
         public QuickDocumentPreview BuildDocumentPreview(string operation, Dictionary<string, object> args, string pdf, int unit, int width, JobContext context) { throw new NotImplementedException("PdfEngine.BuildDocumentPreview"); }
         public Dictionary<string, object> EstimateLongImagePlan(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.EstimateLongImagePlan"); }
         public string PrepareMarkdownPdf(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.PrepareMarkdownPdf"); }

@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace PdfWorkbench.Tests
+{
+    // The qpdf and pdfcpu document operations through QuickSession.ExecuteAsync, as the window runs them.
+    public class DocumentOperationTests : IDisposable
+    {
+        static readonly string Pdfium = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so");
+        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-documents-" + Guid.NewGuid().ToString("N"));
+        readonly QuickSession session;
+
+        public DocumentOperationTests()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "in"));
+            session = new QuickSession(root, null);
+            session.SetLocalTool("qpdf", "/usr/bin/qpdf");
+            session.SetLocalTool("pdfium", Pdfium);
+            session.SetLocalTool("pdfcpu", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/pdfcpu/pdfcpu")));
+        }
+
+        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
+
+        // Pages 400 points high, page i being widths[i] wide, each drawn from a small red image (one pixel per 10 points).
+        string Pdf(string name, params double[] widths)
+        {
+            string path = Path.Combine(root, "in", name);
+            var pictures = widths.Select((width, index) =>
+            {
+                string picture = Path.Combine(root, name + "-" + index + ".png");
+                using (var bitmap = new Bitmap((int)width / 10, 40)) { using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.Red); bitmap.Save(picture); }
+                return picture;
+            }).ToList();
+            PdfiumNative.EnsureLoaded(Pdfium);
+            PdfiumNative.ImagesToPdf(pictures, path, 0, 0, 0, 7.2, CancellationToken.None, null);
+            return path;
+        }
+
+        string Qpdf(string name, string source, string arguments)
+        {
+            string path = Path.Combine(root, "in", name);
+            using (var qpdf = Process.Start(new ProcessStartInfo("qpdf", "\"" + source + "\" \"" + path + "\" " + arguments) { UseShellExecute = false })) qpdf.WaitForExit();
+            return path;
+        }
+
+        Task<QuickResult> Run(string operation, Dictionary<string, object> args, params string[] paths)
+        {
+            return session.ExecuteAsync(operation, args, paths, null, CancellationToken.None);
+        }
+
+        static string[] Done(QuickResult result)
+        {
+            Assert.Equal("", result.Error);
+            return result.Outputs.Select(output => output.Path).ToArray();
+        }
+
+        // "width x height @ rotation" of each page.
+        async Task<string[]> Sizes(string path, string password = "")
+        {
+            var probe = await session.ProbeAsync(path, password, CancellationToken.None, true);
+            return ((IEnumerable<object>)probe["pageSizes"]).Cast<Dictionary<string, object>>()
+                .Select(size => Math.Round(Convert.ToDouble(size["width"])) + "x" + Math.Round(Convert.ToDouble(size["height"])) + "@" + size["rotation"]).ToArray();
+        }
+
+        static Dictionary<string, object> Args(params object[] pairs)
+        {
+            var args = new Dictionary<string, object>();
+            for (int index = 0; index < pairs.Length; index += 2) args[(string)pairs[index]] = pairs[index + 1];
+            return args;
+        }
+
+        static Dictionary<string, object> Json(string path)
+        {
+            return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject("{\"value\":" + File.ReadAllText(path) + "}");
+        }
+
+        [Fact]
+        public async Task MergeJoinsTheFilesAndDuplexMergeInterleavesTheReversedBackPaddingWithABlank()
+        {
+            string a = Pdf("a.pdf", 200, 210), b = Pdf("b.pdf", 300, 310, 320);
+            Assert.Equal(new[] { "200x400@0", "210x400@0", "300x400@0", "310x400@0", "320x400@0" }, await Sizes(Done(await Run("merge", Args(), a, b)).Single()));
+            Assert.Equal(new[] { "300x400@0", "210x400@0", "310x400@0", "200x400@0", "320x400@0", "320x400@0" },
+                await Sizes(Done(await Run("duplexMerge", Args("duplexReverseBack", true), b, a)).Single()));
+        }
+
+        [Fact]
+        public async Task PagesAreExtractedDeletedRotatedAndBlanksInserted()
+        {
+            string a = Pdf("a.pdf", 200, 210, 220);
+            Assert.Equal(new[] { "220x400@0", "200x400@0" }, await Sizes(Done(await Run("extract", Args("pages", "3,1"), a)).Single()));
+            Assert.Equal(new[] { "200x400@0", "220x400@0" }, await Sizes(Done(await Run("delete", Args("pages", "2"), a)).Single()));
+            Assert.Equal(new[] { "200x400@0", "400x210@90", "220x400@0" }, await Sizes(Done(await Run("rotate", Args("angle", 90, "pages", "2"), a)).Single()));
+            Assert.Equal(new[] { "595x420@0", "200x400@0", "210x400@0", "595x420@0", "220x400@0" }, await Sizes(Done(await Run("insertBlank",
+                Args("pages", "1,3", "blankPosition", "before", "blankCount", 1, "blankPaper", "A5", "blankOrientation", "landscape"), a)).Single()));
+            Assert.Equal(new[] { "200x400@0", "210x400@0", "210x400@0", "210x400@0", "220x400@0" }, await Sizes(Done(await Run("insertBlank",
+                Args("pages", "2", "blankPosition", "after", "blankCount", 2, "blankPaper", "match"), a)).Single()));
+        }
+
+        [Fact]
+        public async Task SplitCutsBySizeCountAndGroupsAndRefusesAGroupPastTheEnd()
+        {
+            string a = Pdf("a.pdf", 200, 210, 220, 230, 240);
+            Func<Dictionary<string, object>, Task<string>> parts = async args =>
+            {
+                var widths = new List<string>();
+                foreach (string part in Done(await Run("split", args, a))) widths.Add(string.Join(",", (await Sizes(part)).Select(size => size.Substring(0, 3))));
+                return string.Join(" | ", widths);
+            };
+            Assert.Equal("200,210 | 220,230 | 240", await parts(Args("mode", "pages", "size", 2)));
+            Assert.Equal("200,210 | 220,230,240", await parts(Args("mode", "count", "count", 2)));
+            Assert.Equal("240 | 200,220", await parts(Args("mode", "ranges", "groups", "5;1,3")));
+            var refused = await Run("split", Args("mode", "ranges", "groups", "1-2;4-6"), a);
+            Assert.Equal("a.pdf：页码 6 超出范围（共 5 页）。", refused.Error);
+            Assert.Empty(refused.Outputs);
+        }
+
+        [Fact]
+        public async Task PasswordIsSetChangedAndRemovedAndEditingUnlocked()
+        {
+            string a = Pdf("a.pdf", 200);
+            string locked = Done(await Run("password", Args("newPassword", "one"), a)).Single();
+            Assert.Equal(true, (await session.ProbeAsync(locked, "", CancellationToken.None))["passwordRequired"]);
+            string changed = Done(await Run("password", Args("newPassword", "two", "password", "one"), locked)).Single();
+            Assert.Equal(true, (await session.ProbeAsync(changed, "one", CancellationToken.None))["passwordRequired"]);
+            Assert.Equal(new[] { "200x400@0" }, await Sizes(changed, "two"));
+            string open = Done(await Run("password", Args("remove", true, "password", "two"), changed)).Single();
+            Assert.Equal(false, (await session.ProbeAsync(open, "", CancellationToken.None))["encrypted"]);
+            string restricted = Qpdf("restricted.pdf", a, "--encrypt \"\" owner 256 --modify=none --");
+            string unlocked = Done(await Run("unlockEditing", Args(), restricted)).Single();
+            Assert.Equal(false, (await session.ProbeAsync(unlocked, "", CancellationToken.None))["encrypted"]);
+        }
+
+        [Fact]
+        public async Task MetadataFieldsAreSetAndCleared()
+        {
+            Func<string, Task<Dictionary<string, object>>> metadata = async path =>
+                (Dictionary<string, object>)((Dictionary<string, object>)Json(Done(await Run("info", Args(), path)).Single())["value"])["metadata"];
+            string titled = Done(await Run("metadata", Args("metadataMode", "set", "setTitle", true, "metadataTitle", "季度报告", "setAuthor", false, "metadataAuthor", "张三"), Pdf("a.pdf", 200))).Single();
+            Assert.Equal("季度报告", (await metadata(titled))["Title"]);
+            Assert.Equal("", (await metadata(titled))["Author"]);
+            string cleared = Done(await Run("metadata", Args("metadataMode", "clear", "clearXmp", true), titled)).Single();
+            Assert.Equal("", (await metadata(cleared))["Title"]);
+        }
+
+        [Fact]
+        public async Task BookmarksAreImportedExportedReadBackAndRemoved()
+        {
+            var tree = new List<object> { new Dictionary<string, object> { { "title", "第一章" }, { "page", 1 }, { "kids", new List<object> {
+                new Dictionary<string, object> { { "title", "1.1" }, { "page", 3 }, { "bold", true } } } } } };
+            string marked = Done(await Run("bookmarks", Args("mode", "import", "tree", tree), Pdf("a.pdf", 200, 210, 220))).Single();
+            var read = await session.ReadBookmarksAsync(marked, "", CancellationToken.None);
+            Assert.Equal("第一章/1 1.1/3", string.Join(" ", QuickBookmarkNode.All(read.Nodes).Select(node => node.Title + "/" + node.Page)));
+            var exported = QuickBookmarkNode.ReadTree(Json(Done(await Run("bookmarks", Args("mode", "export"), marked)).Single())["value"]);
+            Assert.True(exported[0].Children[0].Bold);
+            string removed = Done(await Run("bookmarks", Args("mode", "remove"), marked)).Single();
+            Assert.Empty((await session.ReadBookmarksAsync(removed, "", CancellationToken.None)).Nodes);
+        }
+
+        [Fact]
+        public async Task AttachmentsAreListedAndOneIsExtractedByIndex()
+        {
+            string note = Path.Combine(root, "note.txt"), data = Path.Combine(root, "data.bin");
+            File.WriteAllText(note, "附件");
+            File.WriteAllBytes(data, new byte[] { 1, 2, 3 });
+            string a = Qpdf("attached.pdf", Pdf("a.pdf", 200), "--add-attachment \"" + note + "\" -- --add-attachment \"" + data + "\" --");
+            var list = (object[])Json(Done(await Run("attachments", Args("mode", "list"), a)).Single())["value"];
+            Assert.Equal("data.bin:3 note.txt:6", string.Join(" ", list.Cast<Dictionary<string, object>>().Select(item => item["name"] + ":" + item["size"])));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Done(await Run("attachments", Args("mode", "extract", "fileIndex", 1), a)).Single()));
+        }
+
+        [Fact]
+        public async Task PagesAreCroppedResizedAndLaidOutOnPaper()
+        {
+            string a = Pdf("a.pdf", 200, 210, 220, 230);
+            Assert.Equal(new[] { "150x360@0", "210x400@0" }, (await Sizes(Done(await Run("crop", Args("margins", "10,20,40,20", "pages", "1"), a)).Single())).Take(2));
+            Assert.Equal(new[] { "200x400@0", "420x595@0" }, (await Sizes(Done(await Run("resize", Args("paper", "A5", "scale", 0.5, "pages", "2"), a)).Single())).Take(2));
+            Assert.Equal(new[] { "595x842@0", "595x842@0" }, await Sizes(Done(await Run("nup", Args("paper", "A4", "rows", 1, "cols", 2), a)).Single()));
+            Assert.Equal(new[] { "595x842@0", "595x842@0" }, await Sizes(Done(await Run("booklet", Args("paper", "A4"), a)).Single()));
+        }
+
+        [Fact]
+        public async Task EveryCompressionPresetShrinksTheFileAndKeepsItsPages()
+        {
+            string a = Pdf("a.pdf", 200, 210);
+            foreach (string preset in new[] { "light", "standard", "strong" })
+            {
+                string smaller = Done(await Run("optimize", Args("compressionPreset", preset), a)).Single();
+                Assert.True(new FileInfo(smaller).Length < new FileInfo(a).Length, preset);
+                Assert.Equal(new[] { "200x400@0", "210x400@0" }, await Sizes(smaller));
+            }
+        }
+
+        [Fact]
+        public async Task ImagesOfTheChosenPagesAreExtracted()
+        {
+            string image = Done(await Run("extractImages", Args("pages", "2"), Pdf("a.pdf", 200, 300))).Single();
+            using (var bitmap = new Bitmap(image)) Assert.Equal(new Size(30, 40), bitmap.Size);
+        }
+    }
+}
