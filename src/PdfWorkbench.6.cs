@@ -137,6 +137,11 @@ namespace PdfWorkbench {
                 value is bool && (bool)value;
         }
 
+        internal static void SetClipboardAutoReadEnabled(
+            IDictionary<string, object> preferences, bool enabled) {
+            preferences[ClipboardAutoReadKey] = enabled;
+        }
+
         internal static void Validate(IDictionary<string, object> preferences) {
             object value;
             if (preferences.TryGetValue(ClipboardAutoReadKey, out value) &&

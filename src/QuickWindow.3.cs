@@ -202,7 +202,7 @@ namespace PdfWorkbench
 
         private async void MenuMarkdownClipboardRead_Click(object sender, RoutedEventArgs args)
         {
-            await RefreshMarkdownClipboardAsync(false);
+            await LoadMarkdownClipboardAfterEntryAsync(true);
         }
 
         private async void OnMarkdownWorkspacePreviewKeyDown(object sender, KeyEventArgs e)
@@ -218,7 +218,7 @@ namespace PdfWorkbench
                 Keyboard.FocusedElement is ComboBox)
                 return;
             e.Handled = true;
-            await RefreshMarkdownClipboardAsync(true);
+            await LoadMarkdownClipboardAfterEntryAsync(true);
         }
 
         private async void ToggleMarkdownWorkspace()
@@ -228,7 +228,7 @@ namespace PdfWorkbench
             if (markdownWorkspaceActive)
                 LeaveMarkdownWorkspace();
             else if (IsMarkdownFeatureEnabled())
-                await OpenRememberedMarkdownEntryAsync();
+                await InitializeMarkdownEntryAsync();
         }
     }
 }

@@ -160,7 +160,7 @@ public sealed partial class QuickWindow : Window
         }
     }
 
-    private async Task ParseCurrentMarkdownWorkspaceAsync(string operation, Op? requestedSpec)
+    private async Task RunMarkdownWorkspaceAsync(string operation, Op? requestedSpec)
     {
         if (busy || closed || closingWindows || !IsMarkdownFeatureEnabled())
         {
@@ -234,7 +234,7 @@ public sealed partial class QuickWindow : Window
         }
     }
 
-    private async Task RefreshMarkdownWorkspacePreviewAsync(int? requestedUnit)
+    private async Task ShowMarkdownWorkspacePreviewAsync(int? requestedUnit)
     {
         if (!IsMarkdownFeatureEnabled())
         {
@@ -345,9 +345,9 @@ public sealed partial class QuickWindow : Window
     private async Task LoadMarkdownWorkspacePreviewPageAsync(int page)
     {
         var document = markdownWorkspaceDocument;
-        if (document == null || document.TotalUnits == null || previewDocumentPath.Length == 0
-            || busy || closed || closingWindows || page < 0 || page >= document.TotalUnits.Value
-            || page == document.Unit || !document.ByteRangeReads || IsEmptyMarkdownSource(markdownWorkspaceSourcePath))
+        if (document == null || previewDocumentPath.Length == 0
+            || busy || closed || closingWindows || page < 1 || page > document.Total
+            || page == document.Unit || IsEmptyMarkdownSource(markdownWorkspaceSourcePath))
         {
             return;
         }
@@ -355,12 +355,14 @@ public sealed partial class QuickWindow : Window
         markdownWorkspaceCancellation?.Cancel();
         var cancellation = new CancellationTokenSource();
         markdownWorkspaceCancellation = cancellation;
+        markdownWorkspaceRendering = true;
+        RefreshMarkdownSharedPreviewControls();
         SetMarkdownWorkspaceFeedback("正在读取 Markdown 预览对应页…", false);
         try
         {
             await Task.Delay(120, cancellation.Token);
             var preview = await session.PreviewPreparedMarkdownDocumentAsync(markdownWorkspaceRenderedOperation, markdownWorkspaceRenderedArguments, previewDocumentPath, page, 900, cancellation.Token);
-            if (closed || version != markdownWorkspacePreviewVersion || cancellation.IsCancellationRequested)
+            if (closed || !markdownWorkspaceActive || !previewOpen || version != markdownWorkspacePreviewVersion || cancellation.IsCancellationRequested)
             {
                 return;
             }
@@ -382,8 +384,10 @@ public sealed partial class QuickWindow : Window
             if (ReferenceEquals(markdownWorkspaceCancellation, cancellation))
             {
                 markdownWorkspaceCancellation = null;
+                markdownWorkspaceRendering = false;
             }
             cancellation.Dispose();
+            RefreshMarkdownWorkspaceState();
         }
     }
 }

@@ -400,8 +400,6 @@ namespace PdfWorkbench
                     repositoryDependencyReport=null;
                     ApplyWorkbenchTheme(s.Theme);
                     QuickTheme.Apply(this,workspaceTheme);
-                    if (markdownViewer!=null) markdownViewer.CoreWebView2?.CallDevToolsProtocolMethodAsync("Emulation.setEmulatedMedia",
-                        "{\"features\":[{\"name\":\"prefers-color-scheme\",\"value\":\""+(workspaceTheme=="dark"?"dark":"light")+"\"}]}");
                     if (s.ActiveHost=="compact" && CanUseCompactMode) ApplyCompactWindow();
                     else ApplyFullWindow();
                     ShowMessage("设置已保存。", false);

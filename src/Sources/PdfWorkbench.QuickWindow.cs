@@ -160,6 +160,7 @@ public sealed partial class QuickWindow : Window
         RefreshFiles(session.Paths);
         UpdateOutputSummary();
         InitializeDeferredLikeEntry();
+        RefreshMarkdownModeToggleButton();
         Loaded += delegate { ClampWindowToVisibleArea(this); };
         Deactivated += delegate { StopAutoClose(false); };
         Activated += delegate { ApplyWorkbenchTheme(session.Settings.Theme); };
@@ -207,6 +208,7 @@ public sealed partial class QuickWindow : Window
                     ShowParameters(op, suppliedArguments, true, false);
                 }
             }
+            else await LoadMarkdownClipboardAfterEntryAsync();
         };
     }
 

@@ -28,36 +28,6 @@ using WinFormsUserControl=System.Windows.Forms.UserControl;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow:Window{
-        async Task RefreshMarkdownWorkspacePreviewAsync(int page){
-            if(closed || !markdownWorkspaceActive || IsCompactMode || !previewOpen)return;
-            if(markdownWorkspaceRenderedArguments==null || string.IsNullOrWhiteSpace(markdownWorkspaceRenderedSource)){
-                RefreshMarkdownSharedPreviewControls();
-                return;
-            }
-            if(busy || markdownWorkspaceRendering)return;
-            CancelMarkdownWorkspacePreview();
-            int version=++markdownWorkspacePreviewVersion;
-            CancellationTokenSource cancellation=new CancellationTokenSource();
-            markdownWorkspaceCancellation=cancellation;
-            markdownWorkspaceRendering=true;
-            RefreshMarkdownSharedPreviewControls();
-            RefreshMarkdownWorkspaceState();
-            try{
-                QuickDocumentPreview preview=await session.PreviewPreparedMarkdownDocumentAsync(markdownWorkspaceRenderedOperation,markdownWorkspaceRenderedArguments,markdownWorkspaceRenderedSource,page,900,cancellation.Token);
-                if(closed || !markdownWorkspaceActive || !previewOpen || version!=markdownWorkspacePreviewVersion || cancellation.IsCancellationRequested)return;
-                ApplyMarkdownWorkspacePreviewResult(preview);
-            }catch(OperationCanceledException){
-            }catch(Exception exception){
-                if(!closed && version==markdownWorkspacePreviewVersion)SetMarkdownWorkspaceFeedback(exception.GetBaseException().Message,true);
-            }finally{
-                if(ReferenceEquals(markdownWorkspaceCancellation,cancellation)){
-                    markdownWorkspaceCancellation=null;
-                    markdownWorkspaceRendering=false;
-                }
-                cancellation.Dispose();
-                RefreshMarkdownWorkspaceState();
-            }
-        }
 async void ScanRenderTimerTick(object sender,EventArgs e){scanRenderTimer.Stop();if(!scanCorrectionActive)return;await RenderScanEffectAsync();}
 async void RedetectScanPageClick(object sender,RoutedEventArgs e){await ResetScanCornersAsync();}
 async void ShowScanMaskClick(object sender,RoutedEventArgs e){await ShowScanMaskAsync();}

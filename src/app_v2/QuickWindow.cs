@@ -194,7 +194,7 @@ namespace PdfWorkbench {
         }
 
         async void MarkdownFilesOver(object sender, System.Windows.DragEventArgs e) {
-            await RefreshMarkdownClipboardAsync(true);
+            await LoadMarkdownClipboardAfterEntryAsync(true);
         }
         #endregion
 

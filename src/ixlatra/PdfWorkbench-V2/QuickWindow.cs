@@ -254,7 +254,7 @@ namespace PdfWorkbench
         automatic.Loaded += delegate
         {
             var scrollViewer = FindDescendant<ScrollViewer>(MainPanel);
-            if (scrollViewer != null && scrollViewer.ContentHorizontalAlignment == System.Windows.HorizontalAlignment.Center)
+            if (scrollViewer != null && scrollViewer.HorizontalContentAlignment == System.Windows.HorizontalAlignment.Center)
                 automatic.BringIntoView();
         };
         Action changed = delegate
@@ -302,7 +302,7 @@ namespace PdfWorkbench
             {
                 if (!closed && !closingWindows && markdownWorkspaceActive &&
                     edited == markdownWorkspaceEditVersion && loaded == markdownWorkspaceLoadVersion)
-                    ActivateTriggeredMarkdownFileAsync(initial);
+                    OpenMarkdownWorkspaceTriggeredByFileAsync(initial);
             }, DispatcherPriority.ApplicationIdle);
         };
     }
@@ -317,66 +317,12 @@ namespace PdfWorkbench
         var selected = session.Files.Where(file => names.Contains(file.Path)).ToList();
         if (IsMarkdownFeatureEnabled() && selected.Count == names.Count && selected.All(file => file.Kind == "markdown"))
         {
-            if (markdownWorkspaceActive) RememberMarkdownFileSelection();
-            ActivateTriggeredMarkdownFileAsync(selected[0]); return;
+            if (markdownWorkspaceActive) CaptureMarkdownWorkspaceDraft();
+            OpenMarkdownWorkspaceTriggeredByFileAsync(selected[0]); return;
         }
         if (!markdownWorkspaceActive) return;
         LeaveMarkdownWorkspace();
         if (!markdownWorkspaceActive) RefreshFiles(selected.Select(file => file.Path));
-    }
-
-    async Task<bool> RestoreMarkdownStoredDraftAsync()
-    {
-        if (session.TransientMarkdownPaths.Count == 0) return false;
-        QuickMarkdownDraftRecord record;
-        try
-        {
-            record = QuickMarkdownDraftStore.Read();
-            if (record == null) return false;
-            var transient = session.TransientMarkdownPaths;
-            Func<string, bool> validSource = path => record.SourcePath.Length > 0 && !transient.Contains(path) && File.Exists(path);
-            List<string> resources = new List<string>();
-            if (!record.SourceDirty && validSource(record.SourcePath)) resources.AddRange(await session.Service.MarkdownResourcesAsync(record.Text, record.SourcePath));
-            var restored = await QuickMarkdownConverter.ConvertAsync(record.Text, null, resources);
-            if (restored == null) return false;
-        }
-        catch (Exception error)
-        {
-            try { QuickMarkdownDraftStore.Delete(); }
-            catch { }
-            Notice(QuickUi.StandardError("MD 最近记录加载失败", "已清理不完整的瞬时草稿", "请重新粘贴或打开 Markdown 文档", error));
-            return false;
-        }
-        try
-        {
-            markdownDraftRestoring = true;
-            if (!await EnsureMarkdownWorkspaceAsync()) return false;
-            var draft = CurrentMarkdownWorkspaceDraft();
-            draft.Text = record.Text;
-            draft.Title = record.Title;
-            draft.Resources = record.Resources;
-            markdownWorkspaceDrafts[CurrentMarkdownWorkspaceKey()] = draft;
-            TextBox editor = EnsureMarkdownWorkspaceControl();
-            await LoadMarkdownWorkspaceDraftAsync(draft, editor, (markdownDraftPersistenceVersion), 0);
-            if (!markdownWorkspaceActive || markdownDraftPersistenceVersion != 0 ||
-                !string.Equals(editor.Text, record.Text, StringComparison.Ordinal)) return false;
-            markdownWorkspaceSourcePath = record.SourcePath ?? "";
-            if (markdownWorkspaceSourcePath.Length > 0 && session.IsTransientMarkdown(markdownWorkspaceSourcePath))
-                markdownWorkspaceSourcePath = "";
-            markdownDraftHasRecord = true;
-            markdownDraftEdited = false;
-            return true;
-        }
-        catch (Exception error)
-        {
-            Notice(QuickUi.StandardError("MD 瞬时草稿恢复失败", "并未应用损坏或预览状态不一致的草稿", "请重新粘贴或打开 Markdown 文档", error));
-            return false;
-        }
-        finally
-        {
-            markdownDraftRestoring = false;
-            RefreshMarkdownWorkspaceState();
-        }
     }
 
     bool HasMarkdownEditableDraft()
@@ -385,56 +331,24 @@ namespace PdfWorkbench
             markdownWorkspaceDrafts.Values.Any(draft => !string.IsNullOrWhiteSpace(draft.Text));
     }
 
-    async Task OpenRememberedMarkdownEntryAsync()
+    async Task<bool> OpenMarkdownWorkspaceForTriggeredFileAsync(QuickFile file)
     {
-        if (await RestoreMarkdownStoredDraftAsync() && markdownWorkspaceActive) return;
-        var previous = session.RememberedMarkdownEntry;
-        string state = session.RememberedMarkdownEntryState;
-        if (previous.Count == 0 && string.IsNullOrEmpty(state) && !session.TransientMarkdownPaths.Any())
-        {
-            await PasteMarkdownFromClipboardAsync();
-            return;
-        }
-        bool operationOpen=ParametersOpen;
-        if(operationOpen){var ready=await EnsureScanReviewReadyAsync();if(!ready)return;}
-        if(HasMarkdownEditableDraft()&&Dialog("确认操作","当前 MD 编辑区仍有未保存编辑。点击“进入”将按最近已确认文件返回；如需保存，请先使用“保存编辑”。",new Action(delegate{}))){await OpenMarkdownOperationWithConfirmationAsync();return;}
-        var purge = PurgeMarkdownWorkspaceDraftsFromMemory();
-        if (operationOpen) HideParameters();
-        if (purge.Contains(session.RememberedMarkdownEntry.FirstOrDefault())) session.RememberedMarkdownEntry = new string[0];
-        var target = ShowMarkdownWorkspace(true);
-        if (target == null)
-        {
-            bool newTransient = session.TransientMarkdownPaths.Any() || HasMarkdownEditableDraft();
-            if (previous.Count > 0) RefreshFiles(previous.ToArray());
-            if (!newTransient && string.Equals(state.Trim(), "single", StringComparison.OrdinalIgnoreCase)) { try { QuickMarkdownDraftStore.Delete(); } catch { } }
-            PurgeMarkdownWorkspaceDraftsFromMemory();
-            Notice(QuickUi.StandardError("MD 已进入", "没有可打开的最近 MD 记录", "请重新选择或粘贴 Markdown"));
-            return;
-        }
-        await target;
-    }
-
-    async Task ActivateTriggeredMarkdownFileAsync(QuickFile file)
-    {
-        if (file == null || markdownWorkspaceLoading) return;
+        if (file == null || markdownWorkspaceLoading) return false;
         bool operationOpen = ParametersOpen;
-        if(operationOpen){var ready=await EnsureScanReviewReadyAsync();if(!ready)return;}
+        if(operationOpen){var ready=await EnsureScanReviewReadyAsync();if(!ready)return false;}
         string selected = Path.GetFullPath(file.Path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         string currentSource = string.IsNullOrEmpty(markdownWorkspaceSourcePath) ? "" : Path.GetFullPath(markdownWorkspaceSourcePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         bool alreadyShowing = markdownWorkspaceActive && !ParametersOpen && string.Equals(selected, currentSource, StringComparison.OrdinalIgnoreCase);
         if (!alreadyShowing && HasMarkdownEditableDraft())
         {
-            string next = file.DisplayName;
+            string next = file.Name;
             if (!Dialog("确认操作", "当前 MD 编辑区仍有未保存编辑。点击“进入”将打开触发文件“" + next + "”并丢弃编辑区内容；如需保留，请先使用“保存编辑”。", delegate { }))
-            { RefreshMarkdownWorkspaceState(); return; }
+            { RefreshMarkdownWorkspaceState(); return false; }
         }
-        var purge = PurgeMarkdownWorkspaceDraftsFromMemory();
-        if (operationOpen && alreadyShowing) return;
+        PurgeMarkdownWorkspaceDraftsFromMemory();
+        if (operationOpen && alreadyShowing) return true;
         if (operationOpen) HideParameters();
-        if (purge.Contains(file.Path)) session.RememberedMarkdownEntry = new string[0];
-        var target = ShowMarkdownWorkspace(file);
-        if (target == null) return;
-        await target;
+        return await ReloadMarkdownWorkspaceFileAsync(file);
     }
 
     QuickMarkdownDraftRecord CaptureMarkdownPersistentRecord(bool force = false)
@@ -457,37 +371,7 @@ namespace PdfWorkbench
         if (markdownDraftSaveTimer == null)
         {
             markdownDraftSaveTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(500) };
-            markdownDraftSaveTimer.Tick += async delegate
-            {
-                markdownDraftSaveTimer.Stop();
-                if (closed || closingWindows || !markdownWorkspaceActive) return;
-                var record = markdownDraftPendingRecord;
-                try
-                {
-                    var assets = new List<QuickMarkdownAsset>(); const int limit = 8 * 1024 * 1024;
-                    var transient = session.TransientMarkdownPaths;
-                    bool sourceValid = record.SourcePath.Length > 0 && !transient.Contains(record.SourcePath) && File.Exists(record.SourcePath);
-                    foreach (string source in (record.SourceDirty || !sourceValid) ? new string[0] : await session.Service.MarkdownResourcesAsync(record.Text, record.SourcePath))
-                    {
-                        bool image = QuickMarkdownImages.IsImage(source);
-                        if ((image ? assets.Count(asset => QuickMarkdownImages.IsImage(asset.SourcePath)) : assets.Count(asset => !QuickMarkdownImages.IsImage(asset.SourcePath))) >= limit) break;
-                        if ((assets.Count(asset => QuickMarkdownImages.IsImage(asset.SourcePath)) == limit && image) ||
-                            (assets.Count(asset => !QuickMarkdownImages.IsImage(asset.SourcePath)) == limit && !image)) continue;
-                        FileInfo resource = new FileInfo(source);
-                        if (resource.Exists && resource.Length <= 64 * 1024 * 1024) assets.Add(new QuickMarkdownAsset { SourcePath = source, Data = File.ReadAllBytes(source) });
-                    }
-                    int version = markdownDraftPersistenceVersion;
-                    bool owned = await Dispatcher.InvokeAsync(delegate
-                    {
-                        if (ReferenceEquals(markdownDraftPendingRecord, record) && version == markdownDraftPersistenceVersion && markdownWorkspaceActive && !closed && !closingWindows)
-                        { record.Assets = assets; markdownDraftPendingRecord = null; return true; }
-                        return false;
-                    });
-                    if (!owned) return;
-                    await Task.Run(() => QuickMarkdownDraftStore.Write(record)); markdownDraftHasRecord = true; markdownDraftEdited = false;
-                }
-                catch (Exception error) { try { QuickMarkdownDraftStore.Delete(); } catch { } Notice(QuickUi.StandardError("MD 草稿已取消", "预览资源保持同一文档状态后才会写入本机", "本次文本仍在编辑区中，请重新编辑后再进入 MD", error)); }
-            };
+            markdownDraftSaveTimer.Tick += MarkdownDraftSaveTimer_Tick;
         }
         markdownDraftSaveTimer.Stop(); markdownDraftSaveTimer.Start();
     }
