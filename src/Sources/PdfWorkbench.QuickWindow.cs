@@ -161,6 +161,8 @@ public sealed partial class QuickWindow : Window
         UpdateOutputSummary();
         InitializeDeferredLikeEntry();
         RefreshMarkdownModeToggleButton();
+        session.ConfirmOfflineOcr = ConfirmOfflineOcr;
+        Closed += delegate { settingsSyncLifetime.Cancel(); };
         Loaded += delegate { ClampWindowToVisibleArea(this); };
         Deactivated += delegate { StopAutoClose(false); };
         Activated += delegate { ApplyWorkbenchTheme(session.Settings.Theme); };
@@ -214,7 +216,7 @@ public sealed partial class QuickWindow : Window
 
     private async void OnLikeRequested()
     {
-        await LikeAsync();
+        await RequestLikeAsync();
     }
 
     private async void OpenPreview()

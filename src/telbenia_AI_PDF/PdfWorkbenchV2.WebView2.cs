@@ -67,9 +67,9 @@ namespace PdfWorkbench
                 open.Content = label; open.HorizontalContentAlignment = HorizontalAlignment.Left; open.ToolTip = output.Path;
                 row.Children.Add(open);
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
-                actions.Children.Add(ToolButton("复制文件", "复制这份结果文件，不剪切", async delegate { await ClipboardResultFiles(new List<QuickOutput> { captured }); }));
+                actions.Children.Add(ToolButton("复制文件", "复制这份结果文件，不剪切", async delegate { await CopyOutputFilesAsync(new List<QuickOutput> { captured }); }));
                 if (string.Equals(Path.GetExtension(captured.Path), ".txt", StringComparison.OrdinalIgnoreCase))
-                    actions.Children.Add(ToolButton("复制文本", "复制这份 TXT 的文字内容", async delegate { await ClipboardResultText(new List<QuickOutput> { captured }); }));
+                    actions.Children.Add(ToolButton("复制文本", "复制这份 TXT 的文字内容", async delegate { await CopyOutputTextsAsync(new List<QuickOutput> { captured }); }));
                 Grid.SetColumn(actions, 1); row.Children.Add(actions);
                 list.Items.Add(row);
             }
@@ -121,24 +121,6 @@ namespace PdfWorkbench
             if (likeButton != null) likeButton.IsEnabled = !value && startupReady;
             if (hideLikeButton != null) hideLikeButton.IsEnabled = !value && startupReady;
             RefreshParameterWindowState(); RefreshOperationLibrary(); RefreshEffectControls(); UpdatePageManagerState(); RenderOperations(); RefreshFavoritesBar(); RefreshFileActionButtons(); RefreshMarkdownWorkspaceState();
-        }
-
-        private void ShowStartupRecovery()
-        {
-            if (closed) return;
-            resultPanel.Children.Clear(); resultPanel.Visibility = Visibility.Visible;
-            resultPanel.Children.Add(SmallButton("重试配置", "自动继续准备缺失组件，复用已完成部分", async delegate
-            {
-                Hide(); var proceed = await PrepareStartupComponents(null); if (proceed && !closed) Show();
-            }));
-            resultPanel.Children.Add(SmallButton("导入离线包", "选择 PDF工作台_离线依赖包.zip，无需手动解压", async delegate
-            {
-                Hide(); var proceed = await PrepareStartupComponents(""); if (proceed && !closed) Show();
-            }));
-            resultPanel.Children.Add(SmallButton("本地组件", "在设置中指定已有程序或组件路径", delegate { ShowSettings(); }));
-            hint.Text = "优先从 WPS 准备，失败自动尝试 GitHub；已完成部分复用。网络不可用时可导入离线包。";
-            hint.MaxHeight = 44;
-            hint.Visibility = Visibility.Visible;
         }
 
         private void UpdateProgress(QuickProgress progress)
