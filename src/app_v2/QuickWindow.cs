@@ -193,7 +193,7 @@ namespace PdfWorkbench {
         }
 
         async void MarkdownFilesOver(object sender, System.Windows.DragEventArgs e) {
-            await RefreshMarkdownClipboardAsync(true);
+            await LoadMarkdownClipboardAfterEntryAsync(true);
         }
         #endregion
 
