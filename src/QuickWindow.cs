@@ -264,7 +264,6 @@ public sealed partial class QuickWindow : Window
         {
             markdownWorkspaceExplicitExpansion = false;
         }
-        EnsureFullWorkspaceCreated();
         if (!previewOpen)
         {
             SetPreviewOpen(true, true);

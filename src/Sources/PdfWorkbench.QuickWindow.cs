@@ -188,7 +188,7 @@ public sealed partial class QuickWindow : Window
                 startupReady = true;
                 RefreshMarkdownWorkspaceState();
             }
-            else if (!IsCompactMode && !await PrepareStartupComponents())
+            else if (!await PrepareStartupComponents())
             {
                 return;
             }
