@@ -19,7 +19,6 @@ namespace PdfWorkbench
         public static List<object> BookmarkList(string path, string password, CancellationToken cancellation) { throw new NotImplementedException("PdfEngine.BookmarkList"); }
         public QuickDocumentPreview BuildDocumentPreview(string operation, Dictionary<string, object> args, string pdf, int unit, int width, JobContext context) { throw new NotImplementedException("PdfEngine.BuildDocumentPreview"); }
         public Dictionary<string, object> EstimateLongImagePlan(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.EstimateLongImagePlan"); }
-        public string PrepareMarkdownPdf(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.PrepareMarkdownPdf"); }
         public string PreviewEffect(string operation, Dictionary<string, object> args, string path, int page, int width, JobContext context) { throw new NotImplementedException("PdfEngine.PreviewEffect"); }
         public string PreparePageSequenceOverwrite(Dictionary<string, object> args, string source, string password, JobContext context) { throw new NotImplementedException("PdfEngine.PreparePageSequenceOverwrite"); }
         public void ValidatePageOverwrite(string candidate, string source, string password, int expectedPages, JobContext context) { throw new NotImplementedException("PdfEngine.ValidatePageOverwrite"); }
