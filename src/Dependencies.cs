@@ -49,9 +49,6 @@ namespace PdfWorkbench
             this.root = root;
         }
 
-        private string markdownShare;
-        public void ConfigureMarkdownDownloadSource(string share) { markdownShare = share; }
-
         public string Ensure(string id, Action<string, int> progress, CancellationToken cancellation)
         {
             Component item = Pinned(id);
@@ -202,8 +199,6 @@ namespace PdfWorkbench
             }
             return (id == "all" ? "PDF 基础组件" : items[0].name) + "已清理；外部本地组件保留。";
         }
-
-        public void PrepareMarkdownRuntime(string baseDirectory, Action<string, int> progress, CancellationToken cancellation) { throw new NotImplementedException("Dependencies.PrepareMarkdownRuntime"); }
 
         public static void DownloadScanArchive(string share, string destination, long bytes, Action<string, int> progress, CancellationToken cancellation)
         {

@@ -21,6 +21,7 @@ namespace PdfWorkbench {
                         ? "PowerPoint.Application"
                         : "";
             return progId.Length > 0
+                && System.Environment.OSVersion.Platform == System.PlatformID.Win32NT
                 && System.Type.GetTypeFromProgID(progId, false) != null
                 ? "office"
                 : "libreoffice";
