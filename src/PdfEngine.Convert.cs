@@ -6,35 +6,106 @@ using System.Runtime.InteropServices;
 
 namespace PdfWorkbench
 {
-    // 转换：Office 文档（Microsoft Office 或 LibreOffice）与 Markdown（WebView2 排版）转为 PDF。
+    // 转换：Office 文档（Microsoft Office 或 LibreOffice）与 Markdown（WebView2 排版）转为 PDF，以及按文件类型分别转 PDF。
     internal sealed partial class PdfEngine
     {
+        // Office 文档转 PDF：backend 为 office 时用已安装的 Microsoft Office，否则用 LibreOffice（QuickSession 按 officeBackend 选定）。
+        private Dictionary<string, object> OfficeToPdf(Dictionary<string, object> args, JobContext context)
+        {
+            var outcome = new Outcome(context);
+            string[] paths = Inputs(args);
+            string backend = Text(args, "backend", Text(args, "officeBackend", "libreoffice"));
+            for (int index = 0; index < paths.Length; index++)
+            {
+                Report(context, index * 100 / paths.Length, "转换 " + Path.GetFileName(paths[index]));
+                outcome.Emit(ConvertOffice(paths[index], backend, context));
+            }
+            Report(context, 100, "文档已转为 PDF");
+            return outcome.Result();
+        }
+
+        // 分别转 PDF：PDF 原样复制，图片、Markdown 与 Office 文档各按其转换输出一份 PDF。
+        private Dictionary<string, object> ConvertToPdf(Dictionary<string, object> args, JobContext context)
+        {
+            var outcome = new Outcome(context);
+            foreach (string path in Inputs(args))
+            {
+                string kind = QuickSession.Kind(path);
+                if (kind == "pdf")
+                {
+                    string copy = OutputPath(context, Path.GetFileName(path));
+                    File.Copy(path, copy);
+                    outcome.Emit(copy);
+                    continue;
+                }
+                var single = new Dictionary<string, object>(args) { ["paths"] = new[] { path }, ["path"] = path };
+                if (kind == "image") single["mode"] = "separate";
+                var converted = (Dictionary<string, object>)Execute(kind == "image" ? "imagesToPdf" : kind == "markdown" ? "markdownPdf" : "officeToPdf", single, context);
+                outcome.Outputs.AddRange(Items(converted["outputs"]).Select(output => Convert.ToString(output, Inv)));
+            }
+            return outcome.Result();
+        }
+
+        // Markdown 转 PDF：每份 Markdown 排版为一份同名 PDF。
+        private Dictionary<string, object> MarkdownPdf(Dictionary<string, object> args, JobContext context)
+        {
+            var outcome = new Outcome(context);
+            foreach (string path in Inputs(args)) outcome.Emit(MarkdownDocument(path, args, context));
+            return outcome.Result();
+        }
+
+        // Markdown 转图片：排版为 PDF 后如 render 导出分页图片（layout 为 long 时如 renderLong 拼接长图）；keepPdf 时一并输出 PDF。
+        private Dictionary<string, object> MarkdownImages(Dictionary<string, object> args, JobContext context)
+        {
+            var outcome = new Outcome(context);
+            foreach (string path in Inputs(args))
+            {
+                string pdf = MarkdownDocument(path, args, context);
+                var render = new Dictionary<string, object>(args) { ["paths"] = new[] { pdf }, ["path"] = pdf, ["password"] = "" };
+                render.Remove("passwordByFile");
+                var images = (Dictionary<string, object>)Execute(Text(args, "layout", "pages") == "long" ? "renderLong" : "render", render, context);
+                outcome.Outputs.AddRange(Items(images["outputs"]).Select(output => Convert.ToString(output, Inv)));
+                if (Flag(args, "keepPdf", false)) outcome.Emit(pdf);
+            }
+            return outcome.Result();
+        }
+
+        private string MarkdownDocument(string path, Dictionary<string, object> args, JobContext context)
+        {
+            string output = OutputPath(context, Path.GetFileNameWithoutExtension(path) + ".pdf");
+            File.Move(PrepareMarkdownPdf(path, args, context), output);
+            return output;
+        }
+
+        // Markdown 排版为任务目录中的 PDF（MarkdownRenderer，WebView2 打印）；pageNumbers 时由 pageNumber 在页脚加页码。
         public string PrepareMarkdownPdf(string path, Dictionary<string, object> args, JobContext context)
         {
             services.EnsureMarkdownResources(context);
-            return MarkdownRenderer.RenderPdf(path, args, context);
+            string pdf = MarkdownRenderer.RenderPdf(path, args, context);
+            if (!Flag(args, "pageNumbers", false)) return pdf;
+            var inner = new JobContext { TaskId = context.TaskId, TempDirectory = context.TempDirectory, CancellationToken = context.CancellationToken, Progress = context.Progress, Warn = context.Warn };
+            var numbered = (Dictionary<string, object>)Execute("pageNumber", new Dictionary<string, object> { { "path", pdf }, { "paths", new[] { pdf } } }, inner);
+            File.Delete(pdf);
+            return Convert.ToString(Items(numbered["outputs"]).Single(), Inv);
         }
 
-        // 在 directory 中生成与源文件同名的 PDF；backend 为 office 时用已安装的 Microsoft Office，否则用 LibreOffice。
-        private string ConvertOffice(string input, string backend, string directory, JobContext context)
+        // 在任务目录中生成与源文件同名的 PDF。
+        private string ConvertOffice(string input, string backend, JobContext context)
         {
-            Directory.CreateDirectory(directory);
-            string output = Path.Combine(directory, Path.GetFileNameWithoutExtension(input) + ".pdf");
-            if (backend == "office") ExportWithOffice(input, output);
-            else
+            string scratch = ScratchDirectory(context);
+            try
             {
-                string profile = Path.Combine(context.TempDirectory, "libreoffice-profile");
-                ProcessResult result = services.RunProcess(new ProcessSpec
-                {
-                    FileName = services.ResolveTool("libreoffice"),
-                    WorkingDirectory = directory,
-                    Arguments = new List<string> { "--headless", "--norestore", "--nolockcheck", "-env:UserInstallation=" + new Uri(profile).AbsoluteUri,
-                        "--convert-to", "pdf", "--outdir", directory, input }
-                }, context);
-                if (!File.Exists(output) || new FileInfo(output).Length == 0)
-                    throw new IOException("LibreOffice 未能转换 " + Path.GetFileName(input) + "：" + ((result.Stderr ?? "").Trim().Length > 0 ? result.Stderr.Trim() : "退出代码 " + result.ExitCode));
+                string converted = Path.Combine(scratch, Path.GetFileNameWithoutExtension(input) + ".pdf");
+                if (backend == "office") ExportWithOffice(input, converted);
+                else Run("libreoffice", context, new[] { "--headless", "--norestore", "--nolockcheck",
+                    "-env:UserInstallation=" + new Uri(Path.Combine(scratch, "profile")).AbsoluteUri, "--convert-to", "pdf", "--outdir", scratch, input });
+                if (!File.Exists(converted) || new FileInfo(converted).Length == 0)
+                    throw new IOException((backend == "office" ? "Microsoft Office" : "LibreOffice") + " 未能把 " + Path.GetFileName(input) + " 转为 PDF。");
+                string output = OutputPath(context, Path.GetFileName(converted));
+                File.Move(converted, output);
+                return output;
             }
-            return output;
+            finally { DeleteScratch(scratch); }
         }
 
         // Microsoft Office 经 COM 导出 PDF：Word、Excel、PowerPoint 按扩展名选择。
@@ -62,7 +133,6 @@ namespace PdfWorkbench
                 try { application.Quit(); } catch (COMException) { }
                 Marshal.FinalReleaseComObject(application);
             }
-            if (!File.Exists(output)) throw new IOException("Microsoft Office 未能导出 PDF：" + Path.GetFileName(input));
         }
     }
 }

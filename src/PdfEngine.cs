@@ -47,8 +47,10 @@ namespace PdfWorkbench
                     return Refuse(operation);
 
                 // Office 与 Markdown 转换（PdfEngine.Convert.cs）
-                case "officeToPdf": case "convertToPdf": case "markdownPdf": case "markdownImages":
-                    return Refuse(operation);
+                case "officeToPdf": return OfficeToPdf(args, context);
+                case "convertToPdf": return ConvertToPdf(args, context);
+                case "markdownPdf": return MarkdownPdf(args, context);
+                case "markdownImages": return MarkdownImages(args, context);
 
                 case "scanEnhancePdf": case "scanEnhanceImage":
                     throw new NotSupportedException("扫描增强由扫描组件处理，不经过 PDF 引擎。");

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace PdfWorkbench.Tests
+{
+    // Office and Markdown conversion through QuickSession; LibreOffice is Debian's soffice, set as a user on Linux sets it.
+    public class ConvertTests : IDisposable
+    {
+        const string Relationships = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-convert-" + Guid.NewGuid().ToString("N"));
+        readonly QuickSession session;
+
+        public ConvertTests()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "in"));
+            session = new QuickSession(root, null);
+            session.SetLocalTool("libreoffice", "/usr/bin/soffice");
+            session.SetLocalTool("qpdf", "/usr/bin/qpdf");
+            session.SetLocalTool("pdfium", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so"));
+        }
+
+        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
+
+        // An Office Open XML package with the given parts (name, XML) beside its content types and root relationship.
+        string Package(string name, string main, string contentType, params string[] parts)
+        {
+            string path = Path.Combine(root, "in", name);
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                var all = new List<string> {
+                    "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"
+                        + string.Concat(parts.Where((part, index) => index % 2 == 0 && !part.Contains("_rels")).Select(part => "<Override PartName=\"/" + part + "\" ContentType=\"application/vnd.openxmlformats-officedocument." + (part == main ? contentType : "spreadsheetml.worksheet+xml") + "\"/>")) + "</Types>",
+                    "_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + Relationships + "/officeDocument\" Target=\"" + main + "\"/></Relationships>" };
+                all.AddRange(parts);
+                for (int index = 0; index < all.Count; index += 2)
+                    using (var writer = new StreamWriter(zip.CreateEntry(all[index]).Open(), new UTF8Encoding(false))) writer.Write(all[index + 1]);
+            }
+            return path;
+        }
+
+        // A Word document of the given number of pages (page breaks between paragraphs).
+        string Docx(string name, int pages)
+        {
+            string body = string.Concat(Enumerable.Range(1, pages).Select(page => "<w:p><w:r>" + (page > 1 ? "<w:br w:type=\"page\"/>" : "") + "<w:t>第 " + page + " 页</w:t></w:r></w:p>"));
+            return Package(name, "word/document.xml", "wordprocessingml.document.main+xml",
+                "word/document.xml", "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>" + body + "</w:body></w:document>");
+        }
+
+        // A workbook of the given number of one-cell sheets; each sheet prints on its own page.
+        string Xlsx(string name, int sheets)
+        {
+            var ids = Enumerable.Range(1, sheets).ToArray();
+            var parts = new List<string> {
+                "xl/workbook.xml", "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"" + Relationships + "\"><sheets>" + string.Concat(ids.Select(id => "<sheet name=\"表" + id + "\" sheetId=\"" + id + "\" r:id=\"rId" + id + "\"/>")) + "</sheets></workbook>",
+                "xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" + string.Concat(ids.Select(id => "<Relationship Id=\"rId" + id + "\" Type=\"" + Relationships + "/worksheet\" Target=\"worksheets/sheet" + id + ".xml\"/>")) + "</Relationships>" };
+            foreach (int id in ids)
+                parts.AddRange(new[] { "xl/worksheets/sheet" + id + ".xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData><row r=\"1\"><c r=\"A1\" t=\"inlineStr\"><is><t>" + id + "</t></is></c></row></sheetData></worksheet>" });
+            return Package(name, "xl/workbook.xml", "spreadsheetml.sheet.main+xml", parts.ToArray());
+        }
+
+        string Markdown(string name)
+        {
+            string path = Path.Combine(root, "in", name);
+            File.WriteAllText(path, "# 标题\n\n正文。\n");
+            return path;
+        }
+
+        static int Pages(string pdf)
+        {
+            var qpdf = Process.Start(new ProcessStartInfo("qpdf", "--show-npages \"" + pdf + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            return int.Parse(qpdf.StandardOutput.ReadToEnd().Trim());
+        }
+
+        // The published PDF of a source (named after it, with the operation's label appended).
+        static string Output(QuickResult result, string source)
+        {
+            return result.Outputs.Single(output => Path.GetFileName(output.Path).StartsWith(source + "_") && output.Path.EndsWith(".pdf")).Path;
+        }
+
+        sealed class Labels : IProgress<QuickProgress>
+        {
+            public readonly List<string> Seen = new List<string>();
+            public void Report(QuickProgress value) { lock (Seen) Seen.Add(value.Message); }
+        }
+
+        [Fact]
+        public async Task WordAndExcelFilesBecomePdfsWithTheirPages()
+        {
+            var result = await session.ExecuteAsync("officeToPdf", new Dictionary<string, object> { { "officeBackend", "auto" } },
+                new[] { Docx("报告.docx", 3), Xlsx("table.xlsx", 2) }, null, CancellationToken.None);
+            Assert.Equal("", result.Error);
+            Assert.Equal(3, Pages(Output(result, "报告")));
+            Assert.Equal(2, Pages(Output(result, "table")));
+        }
+
+        [Fact]
+        public async Task ConvertToPdfSendsEachFileToItsBackend()
+        {
+            string pdf = Path.Combine(root, "in", "a.pdf");
+            File.Move(Output(await session.ExecuteAsync("officeToPdf", new Dictionary<string, object>(), new[] { Docx("a.docx", 1) }, null, CancellationToken.None), "a"), pdf);
+            var labels = new Labels();
+            var result = await session.ExecuteAsync("convertToPdf", new Dictionary<string, object> { { "officeBackend", "auto" } },
+                new[] { pdf, Docx("b.docx", 2), Markdown("c.md") }, labels, CancellationToken.None);
+            Assert.Equal(File.ReadAllBytes(pdf), File.ReadAllBytes(Output(result, "a")));
+            Assert.Equal(2, Pages(Output(result, "b")));
+            Assert.Contains("使用 LibreOffice 转换 b.docx", labels.Seen);
+            // Markdown goes to the Markdown renderer, whose page libraries are not beside the tests (nor is WebView2).
+            Assert.Equal(2, result.Outputs.Count);
+            Assert.StartsWith("c.md：Markdown 渲染组件不完整", result.Error);
+        }
+
+        [Fact]
+        public async Task MarkdownIsRefusedWhenTheFeatureIsOff()
+        {
+            session.MarkdownFeatureEnabled = false;
+            var result = await session.ExecuteAsync("markdownPdf", new Dictionary<string, object>(), new[] { Markdown("a.md") }, null, CancellationToken.None);
+            Assert.Equal("Markdown 功能已关闭，可在设置的功能管理中开启。", result.Error);
+            Assert.Empty(result.Outputs);
+        }
+
+        [Fact]
+        public async Task MarkdownComponentsMissingBesideTheProgramComeFromTheShare()
+        {
+            string package = Path.Combine(root, "md-render.zip"), program = Path.Combine(root, "program");
+            using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
+                foreach (string name in new[] { "renderer.html", "renderer.js", "renderer.css", "vendor/markdown-it.min.js", "vendor/markdown-it-footnote.min.js", "vendor/highlight.min.js", "vendor/purify.min.js", "vendor/katex.min.js", "vendor/katex.min.css", "vendor/mermaid.min.js" })
+                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(name);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            Task serving = Task.Run(() =>
+            {
+                HttpListenerContext request = server.GetContext();
+                byte[] body = File.ReadAllBytes(package);
+                request.Response.ContentLength64 = body.Length;
+                request.Response.OutputStream.Write(body, 0, body.Length);
+                request.Response.Close();
+            });
+            try
+            {
+                var dependencies = new Dependencies(root);
+                dependencies.ConfigureMarkdownDownloadSource("http://127.0.0.1:" + port + "/md-render.zip");
+                Directory.CreateDirectory(Path.Combine(program, "md-render"));
+                dependencies.PrepareMarkdownRuntime(program, null, CancellationToken.None);
+                Assert.Equal("vendor/mermaid.min.js", File.ReadAllText(Path.Combine(program, "md-render", "vendor", "mermaid.min.js")));
+                await serving;
+            }
+            finally { server.Close(); }
+        }
+    }
+}
