@@ -47,8 +47,10 @@ namespace PdfWorkbench
                     return Refuse(operation);
 
                 // Office 与 Markdown 转换（PdfEngine.Convert.cs）
-                case "officeToPdf": case "convertToPdf": case "markdownPdf": case "markdownImages":
-                    return Refuse(operation);
+                case "officeToPdf": return OfficeToPdf(args, context);
+                case "convertToPdf": return ConvertToPdf(args, context);
+                case "markdownPdf": return MarkdownPdf(args, context);
+                case "markdownImages": return MarkdownImages(args, context);
 
                 case "scanEnhancePdf": case "scanEnhanceImage":
                     throw new NotSupportedException("扫描增强由扫描组件处理，不经过 PDF 引擎。");
@@ -87,7 +89,6 @@ namespace PdfWorkbench
 
         public QuickDocumentPreview BuildDocumentPreview(string operation, Dictionary<string, object> args, string pdf, int unit, int width, JobContext context) { throw new NotImplementedException("PdfEngine.BuildDocumentPreview"); }
         public Dictionary<string, object> EstimateLongImagePlan(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.EstimateLongImagePlan"); }
-        public string PrepareMarkdownPdf(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.PrepareMarkdownPdf"); }
         public string PreviewEffect(string operation, Dictionary<string, object> args, string path, int page, int width, JobContext context) { throw new NotImplementedException("PdfEngine.PreviewEffect"); }
 
         private static object Refuse(string operation)
