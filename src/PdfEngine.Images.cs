@@ -38,61 +38,48 @@ namespace PdfWorkbench
             return outcome.Result();
         }
 
-        // 转图片：选中页逐页导出（见 RenderPageImages）。
+        // 转图片：选中页逐页导出，format 为 png、jpg 或 tiff，dpi、quality，colorMode=gray（或 grayscale）出灰度图；
+        // 已发布的页记入 ImageGroupResume，重试时沿用。
         private Dictionary<string, object> Render(Dictionary<string, object> args, JobContext context)
         {
+            string format = Text(args, "format", "png").ToLowerInvariant();
+            if (!new[] { "png", "jpg", "jpeg", "tif", "tiff" }.Contains(format)) throw new ArgumentException("不支持的图片格式：" + format);
             var outcome = new Outcome(context);
             Pdfium();
             foreach (string path in Inputs(args))
             {
                 string password = PasswordFor(args, path);
-                RenderPageImages(path, password, PageList(Text(args, "pages", ""), PdfiumPageCount(path, password, context)), args,
-                    Path.GetFileNameWithoutExtension(path), new ImageGroupResume(path, "render", args, context), context, outcome);
+                List<int> pages = PageList(Text(args, "pages", ""), PdfiumPageCount(path, password, context));
+                var resume = new ImageGroupResume(path, "render", args, context);
+                resume.BindPlan(pages.ToArray());
+                PdfiumNative.RenderManyWithWidth(path, password, pages,
+                    pages.Select(page => OutputPath(context, Path.GetFileNameWithoutExtension(path) + "_" + page.ToString(Inv) + "." + format)).ToList(),
+                    0, Number(args, "dpi", 144, 36, 1200), format, Integer(args, "quality", 90, 1, 100), context.CancellationToken,
+                    output => outcome.Emit(output), (percent, message) => Report(context, percent, message), resume,
+                    Text(args, "colorMode", "color") == "gray" || Flag(args, "grayscale", false));
             }
             Report(context, 100, "转图片完成");
             return outcome.Result();
         }
 
-        // 逐页转图（转图片与 Markdown 逐页图片共用）：format 为 png、jpg 或 tiff，dpi、quality，colorMode=gray（或 grayscale）出灰度图；
-        // 已发布的页记入 resume，重试时沿用。
-        private void RenderPageImages(string pdf, string password, IList<int> pages, IDictionary<string, object> args, string stem,
-            ImageGroupResume resume, JobContext context, Outcome outcome)
-        {
-            string format = Text(args, "format", "png").ToLowerInvariant();
-            if (!new[] { "png", "jpg", "jpeg", "tif", "tiff" }.Contains(format)) throw new ArgumentException("不支持的图片格式：" + format);
-            var outputs = pages.Select(page => OutputPath(context, stem + "_" + page.ToString(Inv) + "." + format)).ToList();
-            resume.BindPlan(pages.ToArray());
-            PdfiumNative.RenderManyWithWidth(pdf, password, pages, outputs, 0, Number(args, "dpi", 144, 36, 1200), format,
-                Integer(args, "quality", 90, 1, 100), context.CancellationToken, output => outcome.Emit(output),
-                (percent, message) => Report(context, percent, message), resume,
-                Text(args, "colorMode", "color") == "gray" || Flag(args, "grayscale", false));
-        }
-
-        // 长图：选中页按顺序纵向拼接，每张最多 pagesPerImage 页（见 RenderLongImages）。
+        // 长图：选中页按顺序纵向拼接，每张最多 pagesPerImage 页；已发布的组记入 ImageGroupResume。
         private Dictionary<string, object> RenderLong(Dictionary<string, object> args, JobContext context)
         {
+            string format = Text(args, "format", "png").ToLowerInvariant();
             var outcome = new Outcome(context);
             var details = new List<object>();
             Pdfium();
             foreach (string path in Inputs(args))
             {
                 string password = PasswordFor(args, path);
-                details.Add(RenderLongImages(path, password, PageList(Text(args, "pages", ""), PdfiumPageCount(path, password, context)), args,
-                    Path.GetFileNameWithoutExtension(path), new ImageGroupResume(path, "renderLong", args, context), context, outcome));
+                details.Add(PdfiumNative.RenderLongImages(path, password, PageList(Text(args, "pages", ""), PdfiumPageCount(path, password, context)),
+                    LongImageSettings(args), format, Integer(args, "quality", 90, 1, 100),
+                    group => OutputPath(context, Path.GetFileNameWithoutExtension(path) + "_" + group.ToString(Inv) + "." + format), context.CancellationToken,
+                    output => outcome.Emit(output), (percent, message) => Report(context, percent, message), new ImageGroupResume(path, "renderLong", args, context)));
             }
             Report(context, 100, "长图已生成");
             outcome.Details = details.ToArray();
             return outcome.Result();
-        }
-
-        // 长图的拼接与导出（长图与 Markdown 长图共用），返回分组计划与各张输出；已发布的组记入 resume。
-        private Dictionary<string, object> RenderLongImages(string pdf, string password, IList<int> pages, IDictionary<string, object> args,
-            string stem, ImageGroupResume resume, JobContext context, Outcome outcome)
-        {
-            string format = Text(args, "format", "png").ToLowerInvariant();
-            return PdfiumNative.RenderLongImages(pdf, password, pages, LongImageSettings(args), format, Integer(args, "quality", 90, 1, 100),
-                group => OutputPath(context, stem + "_" + group.ToString(Inv) + "." + format), context.CancellationToken,
-                output => outcome.Emit(output), (percent, message) => Report(context, percent, message), resume);
         }
 
         // 长图分组的估算（参数窗显示将生成几张、每张的页与尺寸）；调用方已载入 PDFium。

@@ -404,8 +404,6 @@ namespace PdfWorkbench
                     repositoryDependencyReport=null;
                     ApplyWorkbenchTheme(s.Theme);
                     QuickTheme.Apply(this,workspaceTheme);
-                    if (markdownViewer!=null) markdownViewer.CoreWebView2?.CallDevToolsProtocolMethodAsync("Emulation.setEmulatedMedia",
-                        "{\"features\":[{\"name\":\"prefers-color-scheme\",\"value\":\""+(workspaceTheme=="dark"?"dark":"light")+"\"}]}");
                     ApplyMarkdownFeatureSetting();
                     if (s.LastPanelMode=="compact" && CanUseCompactMode) ApplyCompactWindow();
                     else ApplyFullWindow();
