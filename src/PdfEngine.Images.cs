@@ -43,7 +43,6 @@ namespace PdfWorkbench
         private Dictionary<string, object> Render(Dictionary<string, object> args, JobContext context)
         {
             string format = Text(args, "format", "png").ToLowerInvariant();
-            if (!new[] { "png", "jpg", "jpeg", "tif", "tiff" }.Contains(format)) throw new ArgumentException("不支持的图片格式：" + format);
             var outcome = new Outcome(context);
             Pdfium();
             foreach (string path in Inputs(args))
@@ -118,7 +117,6 @@ namespace PdfWorkbench
         private Dictionary<string, object> ExtractText(Dictionary<string, object> args, JobContext context)
         {
             string mode = Text(args, "textMode", "auto");
-            if (mode != "auto" && mode != "text" && mode != "ocr") throw new ArgumentException("不支持的文字来源：" + mode);
             var outcome = new Outcome(context);
             var details = new List<object>();
             Pdfium();
@@ -137,7 +135,6 @@ namespace PdfWorkbench
                             string page = mode == "ocr" ? "" : document.ReadPageText(pages[index], context.CancellationToken);
                             if (mode != "text" && page.Trim().Length == 0)
                             {
-                                if (services.RecognizeImage == null) throw new InvalidOperationException("没有可用的 OCR，无法识别扫描页文字。");
                                 string image = Path.Combine(scratch, "page-" + pages[index].ToString(Inv) + ".png");
                                 document.RenderForOcr(pages[index], image, context.CancellationToken);
                                 page = services.RecognizeImage(image, context) ?? "";
@@ -291,12 +288,10 @@ namespace PdfWorkbench
         // 图片水印：图片按各页页框写成图层（PdfImageOverlayLayer），只画在选中页上，qpdf 把图层叠到原页面上。
         private Dictionary<string, object> ImageWatermark(Dictionary<string, object> args, JobContext context)
         {
-            string imagePath = Text(args, "imagePath", "").Trim();
-            if (imagePath.Length == 0) throw new ArgumentException("请选择水印图片。");
             string position = PdfImageOverlayLayer.Position(Text(args, "position", "bottom-right"));
             var outcome = new Outcome(context);
             Pdfium();
-            using (Bitmap image = PdfImageOverlayLayer.ReadImage(Path.GetFullPath(imagePath), context.CancellationToken))
+            using (Bitmap image = PdfImageOverlayLayer.ReadImage(Path.GetFullPath(Text(args, "imagePath", "")), context.CancellationToken))
                 foreach (string path in Inputs(args))
                 {
                     string password = PasswordFor(args, path), scratch = ScratchDirectory(context);
@@ -393,8 +388,6 @@ namespace PdfWorkbench
         // 小册子与统一裁边处理全部选中页，显示含该页的那一面；未选中的页原样显示。
         public string PreviewEffect(string operation, Dictionary<string, object> args, string path, int page, int width, JobContext context)
         {
-            if (!new[] { "watermark", "imageWatermark", "pageNumber", "crop", "autoCrop", "resize", "nup", "booklet", "rotate" }.Contains(operation))
-                throw new ArgumentException("“" + operation + "”没有效果预览。");
             Pdfium();
             path = Path.GetFullPath(path);
             string password = PasswordFor(args, path), image = OutputPath(context, "effect-" + page.ToString(Inv) + ".png");
