@@ -54,6 +54,7 @@ namespace QuickerStandIn {
             var start = new ProcessStartInfo("tesseract", "\"" + image + "\" stdout -l chi_sim+eng") {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8
             };
+            start.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1"; // tesseract's OpenMP threads slow it down many times on a busy machine
             using (var process = Process.Start(start)) {
                 var output = process.StandardOutput.ReadToEndAsync();
                 var error = process.StandardError.ReadToEndAsync();
