@@ -21,7 +21,7 @@ namespace PdfWorkbench
         }
 
         // 执行一项操作，返回 {outputs, warnings, details}（thumbnail 返回 {path}）。
-        // 各操作写在本类的分部文件中；接入新操作时把它的 case 从“尚未接入”改为调用自己的方法。
+        // 各操作写在本类的分部文件中。
         public object Execute(string operation, Dictionary<string, object> args, JobContext context)
         {
             args = args ?? new Dictionary<string, object>();
@@ -38,17 +38,25 @@ namespace PdfWorkbench
                 case "duplexMerge": case "password": case "unlockEditing": case "optimize": case "attachments":
                 case "metadata": case "bookmarks": case "crop": case "resize": case "nup": case "booklet":
                 case "extractImages":
-                    return Refuse(operation);
+                    return Documents(operation, args, context);
 
                 // PDFium 图片、文字与页面内容操作（PdfEngine.Images.cs）
-                case "imagesToPdf": case "render": case "renderLong": case "text": case "blankCheck": case "autoCrop":
-                case "splitSpread": case "watermark": case "imageWatermark": case "pageNumber": case "scanPdf":
-                case "ocrPdf":
-                    return Refuse(operation);
+                case "imagesToPdf": return ImagesToPdf(args, context);
+                case "render": return Render(args, context);
+                case "renderLong": return RenderLong(args, context);
+                case "text": return ExtractText(args, context);
+                case "blankCheck": return BlankCheck(args, context);
+                case "autoCrop": return AutoCrop(args, context);
+                case "splitSpread": return SplitSpread(args, context);
+                case "watermark": case "pageNumber": return TextStamp(operation, args, context);
+                case "imageWatermark": return ImageWatermark(args, context);
+                case "scanPdf": return ScanPdf(args, context);
 
                 // Office 与 Markdown 转换（PdfEngine.Convert.cs）
-                case "officeToPdf": case "convertToPdf": case "markdownPdf": case "markdownImages":
-                    return Refuse(operation);
+                case "officeToPdf": return OfficeToPdf(args, context);
+                case "convertToPdf": return ConvertToPdf(args, context);
+                case "markdownPdf": return MarkdownPdf(args, context);
+                case "markdownImages": return MarkdownImages(args, context);
 
                 case "scanEnhancePdf": case "scanEnhanceImage":
                     throw new NotSupportedException("扫描增强由扫描组件处理，不经过 PDF 引擎。");
@@ -83,17 +91,6 @@ namespace PdfWorkbench
             {
                 return new Dictionary<string, object> { { "pages", 0 }, { "encrypted", true }, { "passwordRequired", true } };
             }
-        }
-
-        public static List<object> BookmarkList(string path, string password, CancellationToken cancellation) { throw new NotImplementedException("PdfEngine.BookmarkList"); }
-        public QuickDocumentPreview BuildDocumentPreview(string operation, Dictionary<string, object> args, string pdf, int unit, int width, JobContext context) { throw new NotImplementedException("PdfEngine.BuildDocumentPreview"); }
-        public Dictionary<string, object> EstimateLongImagePlan(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.EstimateLongImagePlan"); }
-        public string PrepareMarkdownPdf(string path, Dictionary<string, object> args, JobContext context) { throw new NotImplementedException("PdfEngine.PrepareMarkdownPdf"); }
-        public string PreviewEffect(string operation, Dictionary<string, object> args, string path, int page, int width, JobContext context) { throw new NotImplementedException("PdfEngine.PreviewEffect"); }
-
-        private static object Refuse(string operation)
-        {
-            throw new NotSupportedException("“" + operation + "”尚未接入 PDF 引擎，本次未生成输出。");
         }
 
         // 文档信息：每份 PDF 的页数、页面尺寸、加密与元数据，写成 JSON 报告。

@@ -160,6 +160,7 @@ public sealed partial class QuickWindow : Window
         RefreshFiles(session.Paths);
         UpdateOutputSummary();
         InitializeDeferredLikeEntry();
+        RefreshMarkdownModeToggleButton();
         session.ConfirmOfflineOcr = ConfirmOfflineOcr;
         Closed += delegate { settingsSyncLifetime.Cancel(); };
         Loaded += delegate { ClampWindowToVisibleArea(this); };
@@ -190,7 +191,7 @@ public sealed partial class QuickWindow : Window
                 startupReady = true;
                 RefreshMarkdownWorkspaceState();
             }
-            else if (!IsCompactMode && !await PrepareStartupComponents())
+            else if (!await PrepareStartupComponents())
             {
                 return;
             }
@@ -209,6 +210,7 @@ public sealed partial class QuickWindow : Window
                     ShowParameters(op, suppliedArguments, true, false);
                 }
             }
+            else await LoadMarkdownClipboardAfterEntryAsync();
         };
     }
 
