@@ -51,7 +51,7 @@ namespace PdfWorkbench
         // 文档工具类功能的内置默认。
         private static void AddDocumentToolDefaults(string key, Dictionary<string, object> d)
         {
-            if (key == "renderLong") { d["format"] = "png"; d["dpi"] = 144; d["quality"] = 90; d["pagesPerImage"] = 5; d["widthMode"] = "dpi"; d["width"] = 1240; d["widthFit"] = "uniform"; d["gap"] = 0; d["margin"] = 0; d["background"] = "#FFFFFF"; d["pages"] = "all"; }
+            if (key == "renderLong") { d["format"] = "png"; d["dpi"] = 144; d["quality"] = 90; d["pagesPerImage"] = 5; d["widthMode"] = "dpi"; d["width"] = 1200; d["widthFit"] = "uniform"; d["gap"] = 0; d["margin"] = 0; d["background"] = "#FFFFFF"; d["pages"] = "all"; }
             if (key == "blankCheck") { d["blankThreshold"] = 245; d["blankMaxInkPercent"] = 0.1; d["pages"] = "all"; }
             if (key == "splitSpread") { d["splitDirection"] = "leftRight"; d["splitRatio"] = 0.5; d["splitReverse"] = false; d["splitKeepOthers"] = true; d["pages"] = "all"; }
             if (key == "metadata") { d["metadataMode"] = "set"; d["clearXmp"] = false; }

@@ -54,7 +54,7 @@ namespace PdfWorkbench
             d["style"] = "reading"; d["codeWrap"] = true; d["networkImages"] = true; d["missingResource"] = "fail"; d["pageNumbers"] = false; d["encoding"] = "utf-8";
             if (key != "markdownImages") return;
             d["layout"] = "pages"; d["keepPdf"] = false; d["pages"] = "all"; d["format"] = "png"; d["quality"] = 90; d["pagesPerImage"] = 5;
-            d["widthMode"] = "dpi"; d["dpi"] = 144; d["width"] = 1240; d["widthFit"] = "uniform"; d["gap"] = 0; d["margin"] = 0; d["background"] = "#FFFFFF"; d["includePages"] = false;
+            d["widthMode"] = "dpi"; d["dpi"] = 144; d["width"] = 1200; d["widthFit"] = "uniform"; d["gap"] = 0; d["margin"] = 0; d["background"] = "#FFFFFF"; d["includePages"] = false;
         }
 
         // 行：返回与来源、操作、剪贴板候选、编辑框、提示。

@@ -102,6 +102,14 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task EffectPreviewKeepsTheWindowsEdgeLimit()
+        {
+            var corners = new[] { new[] { 0.0, 0.0 }, new[] { 1.0, 0.0 }, new[] { 1.0, 1.0 }, new[] { 0.0, 1.0 } };
+            var preview = await session.ScanRenderAsync(Photo("photo.png"), corners, new Dictionary<string, object> { { "maxEdge", 100 } }, CancellationToken.None);
+            using (var effect = new Bitmap(preview.OutputPath)) Assert.Equal(new Size(100, 75), effect.Size);
+        }
+
+        [Fact]
         public async Task WorkerFailureSurfacesItsMessage()
         {
             string broken = Path.Combine(root, "broken.png");
