@@ -461,27 +461,7 @@ namespace PdfWorkbench {
                     return completion.Task;
                 }
             }
-            return System.Threading.Tasks.Task.Run(async () => {
-                for(int i = 0; i < 11; i++) {
-                    if(i > 0) await System.Threading.Tasks.Task.Delay(100 * i);
-                    lock(likeGate) {
-                        string result = eventPrefix + ".like.result";
-                        string failed = eventPrefix + ".like.failed";
-                        if(System.IO.File.Exists(result))
-                            return System.IO.File.ReadAllText(result, System.Text.Encoding.UTF8).Trim();
-                        if(System.IO.File.Exists(failed)) {
-                            string message = System.IO.File.ReadAllText(
-                                failed,
-                                System.Text.Encoding.UTF8
-                            ).Trim();
-                            throw new System.InvalidOperationException(
-                                string.IsNullOrWhiteSpace(message) ? "Quicker 点赞桥接失败。" : message
-                            );
-                        }
-                    }
-                }
-                return "Quicker 暂未返回确认，点赞可能已在后台打开。";
-            });
+            return WaitLikeAsync();
         }
 
         private void PersistLikeHidden() {

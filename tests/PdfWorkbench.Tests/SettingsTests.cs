@@ -50,6 +50,22 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task LikeRequestIsSignalledAndQuickersAnswerIsRead()
+        {
+            string prefix = Path.Combine(root, "events", "like"), file = Path.Combine(root, "like.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(prefix));
+            File.WriteAllText(file, new JavaScriptSerializer().Serialize(new { eventPrefix = prefix, likeAvailable = true }));
+            using (var session = new QuickSession(root, file))
+            {
+                var request = session.RequestLike();
+                Assert.Contains("\"action\":\"like\"", File.ReadAllText(prefix + ".like.request"));
+                File.WriteAllText(prefix + ".like.result", new JavaScriptSerializer().Serialize(new { rtn = "UNKNOWN" }));
+                Assert.Contains("不明", await request);
+                Assert.True(session.Settings.LikeHidden);
+            }
+        }
+
+        [Fact]
         public void OfficeDpiIsSavedWithTheSettingsAndChecked()
         {
             using (var session = new QuickSession(root, null))

@@ -41,6 +41,7 @@ public sealed partial class QuickSession:IDisposable {
         string path=eventPrefix+".like.result";
         while(DateTime.UtcNow<deadline){
             lifetime.Token.ThrowIfCancellationRequested();
+            if(File.Exists(eventPrefix+".like.failed")){string failed=File.ReadAllText(eventPrefix+".like.failed",Encoding.UTF8).Trim();throw new InvalidOperationException(string.IsNullOrWhiteSpace(failed)?"Quicker 点赞桥接失败。":failed);}
             if(File.Exists(path)){
                 try{
                     var o=ReadObject(path,1048576);

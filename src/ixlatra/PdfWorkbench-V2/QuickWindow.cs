@@ -250,7 +250,8 @@ namespace PdfWorkbench
         feedback.MaxHeight = 44;
         feedback.SetResourceReference(TextBlock.ForegroundProperty, "Q.Error");
         panel.Children.Add(feedback);
-        bool restoring = false;
+        var state = new ClipboardAutoReadState { automatic = automatic, feedback = feedback, owner = this };
+        automatic.Loaded += state.RestoreAutomatic;
         automatic.Loaded += delegate
         {
             var scrollViewer = FindDescendant<ScrollViewer>(MainPanel);
@@ -259,7 +260,7 @@ namespace PdfWorkbench
         };
         Action changed = delegate
         {
-            if (restoring) return;
+            if (state.restoring) return;
             bool enabled = automatic.IsChecked == true;
             string message = SaveWorkbenchPreferences(delegate
             {
@@ -276,9 +277,9 @@ namespace PdfWorkbench
                 }
                 return;
             }
-            restoring = true;
+            state.restoring = true;
             automatic.IsChecked = !enabled;
-            restoring = false;
+            state.restoring = false;
             feedback.Text = message;
             feedback.Visibility = Visibility.Visible;
         };
