@@ -33,7 +33,7 @@ namespace PdfWorkbench
                         case "insertBlank": outcome.Emit(InsertBlank(args, path, password, context)); break;
                         case "password": outcome.Emit(Password(args, path, password, context)); break;
                         case "unlockEditing": outcome.Emit(UnlockEditing(path, password, context)); break;
-                        case "optimize": outcome.Emit(Optimize(args, path, password, outcome, context)); break;
+                        case "optimize": Optimize(args, path, password, outcome, context); break;
                         case "attachments": Attachments(args, path, password, outcome, context); break;
                         case "metadata": outcome.Emit(Metadata(args, path, password, context)); break;
                         case "bookmarks": outcome.Emit(Bookmarks(args, path, password, context)); break;
@@ -235,22 +235,39 @@ namespace PdfWorkbench
             return output;
         }
 
-        // 压缩：各档位都重写对象流并重新压缩数据流；standard 与 strong 把图片改用 JPEG，strong 不论图片大小。
-        private string Optimize(Dictionary<string, object> args, string path, string password, Outcome outcome, JobContext context)
+        // 压缩档位：图片最高 DPI 与 JPEG 质量；custom 取参数 dpi、quality，structure 只做结构优化。
+        private static readonly Dictionary<string, int[]> CompressionTiers = new Dictionary<string, int[]>
         {
-            string preset = Text(args, "compressionPreset", "standard");
-            if (preset != "light" && preset != "standard" && preset != "strong") throw new ArgumentException("不支持的压缩档位：" + preset);
-            var options = new List<string>(PasswordArgument(password))
+            { "high", new[] { 220, 90 } }, { "standard", new[] { 150, 80 } }, { "medium", new[] { 120, 70 } }, { "low", new[] { 96, 55 } }
+        };
+
+        // 压缩：图片档位先由 PDFium 把高于档位 DPI 的图片缩小并重新编码为 JPEG，再由 qpdf 重写对象流、重新压缩数据流并去掉不再引用的资源；
+        // 结果不比原文件小时不输出，只给出提示。
+        private void Optimize(Dictionary<string, object> args, string path, string password, Outcome outcome, JobContext context)
+        {
+            string preset = Text(args, "compressionPreset", "standard"), scratch = ScratchDirectory(context), source = path;
+            int[] tier;
+            if (preset == "custom") tier = new[] { Integer(args, "dpi", 150, 36, 1200), Integer(args, "quality", 80, 20, 100) };
+            else if (!CompressionTiers.TryGetValue(preset, out tier) && preset != "structure") throw new ArgumentException("不支持的压缩档位：" + preset);
+            try
             {
-                path, "--object-streams=generate", "--compress-streams=y", "--recompress-flate", "--compression-level=9", "--remove-unreferenced-resources=yes"
-            };
-            if (preset != "light") options.Add("--optimize-images");
-            if (preset == "strong") options.AddRange(new[] { "--oi-min-width=0", "--oi-min-height=0", "--oi-min-area=0" });
-            string output = PdfOutput(context, path);
-            options.Add(output);
-            Qpdf(context, options.ToArray());
-            outcome.Details = new Dictionary<string, object> { { "before", new FileInfo(path).Length }, { "after", new FileInfo(output).Length } };
-            return output;
+                if (tier != null)
+                {
+                    Pdfium();
+                    source = Path.Combine(scratch, "images.pdf");
+                    PdfiumNative.CompressImages(path, password, source, tier[0], tier[1], context.CancellationToken);
+                }
+                string smaller = Path.Combine(scratch, "optimized.pdf");
+                Qpdf(context, PasswordArgument(password).Concat(new[] { source, "--object-streams=generate", "--compress-streams=y", "--recompress-flate",
+                    "--compression-level=9", "--remove-unreferenced-resources=yes", smaller }).ToArray());
+                long before = new FileInfo(path).Length, after = new FileInfo(smaller).Length;
+                outcome.Details = new Dictionary<string, object> { { "before", before }, { "after", after } };
+                if (after >= before) { outcome.Warn(Path.GetFileName(path) + "：压缩后没有变小，未生成新文件。"); return; }
+                string output = PdfOutput(context, path);
+                File.Move(smaller, output);
+                outcome.Emit(output);
+            }
+            finally { DeleteScratch(scratch); }
         }
 
         // 附件：list 写出附件清单（名称、字节数）；extract 提取全部附件，fileIndex（从 1 起）只取其中一个。

@@ -68,6 +68,14 @@ internal static class PdfiumNative {
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern IntPtr FPDF_NewXObjectFromPage(IntPtr destination, IntPtr source, int index);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern IntPtr FPDF_NewFormObjectFromXObject(IntPtr xobject);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern void FPDF_CloseXObject(IntPtr xobject);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFPage_CountObjects(IntPtr page);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern IntPtr FPDFPage_GetObject(IntPtr page, int index);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFPageObj_GetType(IntPtr obj);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFPageObj_GetMatrix(IntPtr obj, out PageMatrix matrix);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFPageObj_SetMatrix(IntPtr obj, ref PageMatrix matrix);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFImageObj_GetImageMetadata(IntPtr image, IntPtr page, out ImageMetadata metadata);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern IntPtr FPDFImageObj_GetRenderedBitmap(IntPtr document, IntPtr page, IntPtr image);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFImageObj_LoadJpegFileInline(IntPtr pages, int count, IntPtr image, ref JpegAccess access);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="FPDF_DeviceToPage")] static extern int AutoCropDeviceToPage(IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int deviceX, int deviceY, out double pageX, out double pageY);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="FPDFPage_SetCropBox")] static extern void AutoCropSetCropBox(IntPtr page, float left, float bottom, float right, float top);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="FPDFPage_GetTrimBox")] static extern int ImageOverlayGetTrimBox(IntPtr page, out float left, out float bottom, out float right, out float top);
@@ -423,6 +431,64 @@ internal static class PdfiumNative {
 	    static void AddImage(IntPtr doc,IntPtr page,Bitmap bitmap,double w,double h,double x,double y,double angle){BitmapData data=bitmap.LockBits(new Rectangle(0,0,bitmap.Width,bitmap.Height),ImageLockMode.ReadOnly,PixelFormat.Format32bppArgb);IntPtr nativeBitmap=IntPtr.Zero,image=IntPtr.Zero;try{nativeBitmap=FPDFBitmap_CreateEx(bitmap.Width,bitmap.Height,4,data.Scan0,data.Stride);if(nativeBitmap==IntPtr.Zero)throw new InvalidOperationException("无法创建 PDF 图片缓冲区。");image=FPDFPageObj_NewImageObj(doc);if(image==IntPtr.Zero)throw new InvalidOperationException("无法创建 PDF 图片对象。");Check(FPDFImageObj_SetBitmap(IntPtr.Zero,0,image,nativeBitmap),"无法嵌入图片。");double radians=angle*Math.PI/180;double a=w*Math.Cos(radians),b=w*Math.Sin(radians),c=-h*Math.Sin(radians),d=h*Math.Cos(radians);double tx=x+w/2-(a+c)/2,ty=y+h/2-(b+d)/2;FPDFPageObj_Transform(image,a,b,c,d,tx,ty);FPDFPage_InsertObject(page,image);image=IntPtr.Zero;}finally{if(image!=IntPtr.Zero)FPDFPageObj_Destroy(image);if(nativeBitmap!=IntPtr.Zero)FPDFBitmap_Destroy(nativeBitmap);bitmap.UnlockBits(data);}}
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int WriteBlock(IntPtr self, IntPtr data, uint size);
     struct FileWrite { public int version; public IntPtr writeBlock; }
+    struct PageMatrix { public float a, b, c, d, e, f; }
+    struct ImageMetadata { public uint width, height; public float horizontalDpi, verticalDpi; public uint bitsPerPixel; public int colorspace, markedContentId; }
+    // FPDF_FILEACCESS: unsigned long is 4 bytes on Windows and 8 on Linux; UIntPtr fills its pointer-aligned slot on either, and the callback reads only the low 32 bits.
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int ReadBlock(IntPtr param, UIntPtr position, IntPtr buffer, UIntPtr size);
+    struct JpegAccess { public UIntPtr length; public IntPtr getBlock; public IntPtr param; }
+    // 压缩图片：各页上高于 dpi 的不透明图片由 PDFium 按其颜色与遮罩渲染到 dpi 对应的像素，再以 quality 编码为 JPEG 换入；带透明的与已够小的图片、文字与矢量不动。
+    internal static void CompressImages(string input, string password, string output, double dpi, int quality, CancellationToken token) {
+        lock (Gate) using (Document d = new Document(input, password)) {
+            bool swapped = false;
+            for (int i = 0; i < FPDF_GetPageCount(d.Handle); i++) {
+                IntPtr page = LoadPage(d.Handle, i);
+                try {
+                    bool regenerate = false;
+                    for (int j = 0; j < FPDFPage_CountObjects(page); j++) {
+                        token.ThrowIfCancellationRequested();
+                        IntPtr image = FPDFPage_GetObject(page, j);
+                        ImageMetadata meta; PageMatrix matrix;
+                        if (FPDFPageObj_GetType(image) != 3 || FPDFImageObj_GetImageMetadata(image, page, out meta) == 0 || meta.bitsPerPixel < 8 || FPDFPageObj_GetMatrix(image, out matrix) == 0) continue;
+                        double scale = dpi / Math.Max(meta.horizontalDpi, meta.verticalDpi);
+                        int w = (int)Math.Round(meta.width * scale), h = (int)Math.Round(meta.height * scale);
+                        if (w >= 1 && h >= 1 && w < meta.width && h < meta.height) {
+                            PageMatrix pixels = new PageMatrix { a = w, d = h };
+                            FPDFPageObj_SetMatrix(image, ref pixels);
+                            byte[] jpeg = RenderedJpeg(d.Handle, page, image, w, h, quality, output + ".jpg");
+                            if (jpeg != null) {
+                                ReadBlock read = delegate(IntPtr param, UIntPtr position, IntPtr buffer, UIntPtr size) { Marshal.Copy(jpeg, (int)(position.ToUInt64() & 0xFFFFFFFF), buffer, (int)(size.ToUInt64() & 0xFFFFFFFF)); return 1; };
+                                JpegAccess access = new JpegAccess { length = new UIntPtr((uint)jpeg.Length), getBlock = Marshal.GetFunctionPointerForDelegate(read) };
+                                Check(FPDFImageObj_LoadJpegFileInline(IntPtr.Zero, 0, image, ref access), "无法换入压缩后的图片。");
+                                GC.KeepAlive(read);
+                                swapped = true;
+                            }
+                        }
+                        FPDFPageObj_SetMatrix(image, ref matrix);
+                        // 自第一张换入起，图片都标记为已改、其页重新生成内容，让与前页共用的图片也指向换入的 JPEG。
+                        if (swapped) FPDFPageObj_Transform(image, 1, 0, 0, 1, 0, 0);
+                        regenerate |= swapped;
+                    }
+                    if (regenerate) Check(FPDFPage_GenerateContent(page), "压缩后的页面内容生成失败。");
+                } finally { FPDF_ClosePage(page); }
+            }
+            Save(d.Handle, output);
+        }
+    }
+    // 图片按当前矩阵（宽 w、高 h 像素）渲染；全不透明时返回以 quality 编码的 JPEG，带透明时返回 null。
+    static byte[] RenderedJpeg(IntPtr document, IntPtr page, IntPtr image, int w, int h, int quality, string file) {
+        IntPtr bitmap = FPDFImageObj_GetRenderedBitmap(document, page, image);
+        if (bitmap == IntPtr.Zero) return null;
+        try {
+            int stride = FPDFBitmap_GetStride(bitmap);
+            byte[] bgra = new byte[stride * h];
+            Marshal.Copy(FPDFBitmap_GetBuffer(bitmap), bgra, 0, bgra.Length);
+            for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) if (bgra[y * stride + x * 4 + 3] != 255) return null;
+            using (Bitmap picture = new Bitmap(w, h, stride, PixelFormat.Format32bppRgb, FPDFBitmap_GetBuffer(bitmap))) SaveBitmap(picture, file, "jpg", quality);
+            byte[] jpeg = File.ReadAllBytes(file);
+            File.Delete(file);
+            return jpeg;
+        } finally { FPDFBitmap_Destroy(bitmap); }
+    }
     static void Save(IntPtr doc,string output){Exception failure=null;using(FileStream stream=new FileStream(output,FileMode.CreateNew,FileAccess.Write,FileShare.None)){WriteBlock callback=delegate(IntPtr self,IntPtr data,uint size){try{byte[]buffer=new byte[Math.Min(65536L,size)];long done=0;while(done<size){int count=(int)Math.Min(buffer.Length,size-done);Marshal.Copy(new IntPtr(data.ToInt64()+done),buffer,0,count);stream.Write(buffer,0,count);done+=count;}return 1;}catch(Exception ex){failure=ex;return 0;}};FileWrite writer=new FileWrite{version=1,writeBlock=Marshal.GetFunctionPointerForDelegate(callback)};int ok=FPDF_SaveAsCopy(doc,ref writer,2);GC.KeepAlive(callback);if(failure!=null)throw new IOException("保存 PDF 失败。",failure);Check(ok,"PDFium 未能保存 PDF。");stream.Flush();}}
     static string ReadMeta(IntPtr doc,string key){uint length=FPDF_GetMetaText(doc,Utf8Z(key),null,0);if(length==0)return "";if(length > 1024U*1024U)return "[字段过长]";byte[]buffer=new byte[length];FPDF_GetMetaText(doc,Utf8Z(key),buffer,length);return DecodeWide(buffer);}
     static string DecodeWide(byte[] value) {
