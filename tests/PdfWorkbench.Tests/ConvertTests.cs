@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,22 +11,15 @@ using Xunit;
 namespace PdfWorkbench.Tests
 {
     // Office and Markdown conversion through QuickSession; LibreOffice is Debian's soffice, set as a user on Linux sets it.
-    public class ConvertTests : IDisposable
+    public class ConvertTests : TestSession
     {
         const string Relationships = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-convert-" + Guid.NewGuid().ToString("N"));
-        readonly QuickSession session;
 
         public ConvertTests()
         {
-            Directory.CreateDirectory(Path.Combine(root, "in"));
-            session = new QuickSession(root, null);
+            session = LocalTools(new QuickSession(root, null));
             session.SetLocalTool("libreoffice", "/usr/bin/soffice");
-            session.SetLocalTool("qpdf", "/usr/bin/qpdf");
-            session.SetLocalTool("pdfium", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so"));
         }
-
-        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
 
         // An Office Open XML package with the given parts (name, XML) beside its content types and root relationship.
         string Package(string name, string main, string contentType, params string[] parts)
@@ -75,12 +65,6 @@ namespace PdfWorkbench.Tests
             return path;
         }
 
-        static int Pages(string pdf)
-        {
-            var qpdf = Process.Start(new ProcessStartInfo("qpdf", "--show-npages \"" + pdf + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            return int.Parse(qpdf.StandardOutput.ReadToEnd().Trim());
-        }
-
         // The published PDF of a source (named after it, with the operation's label appended).
         static string Output(QuickResult result, string source)
         {
@@ -106,8 +90,7 @@ namespace PdfWorkbench.Tests
         [Fact]
         public async Task ConvertToPdfSendsEachFileToItsBackend()
         {
-            string pdf = Path.Combine(root, "in", "a.pdf");
-            File.Move(Output(await session.ExecuteAsync("officeToPdf", new Dictionary<string, object>(), new[] { Docx("a.docx", 1) }, null, CancellationToken.None), "a"), pdf);
+            string pdf = Pdf("a.pdf", 200);
             var labels = new Labels();
             var result = await session.ExecuteAsync("convertToPdf", new Dictionary<string, object> { { "officeBackend", "auto" } },
                 new[] { pdf, Docx("b.docx", 2), Markdown("c.md") }, labels, CancellationToken.None);
@@ -126,40 +109,6 @@ namespace PdfWorkbench.Tests
             var result = await session.ExecuteAsync("markdownPdf", new Dictionary<string, object>(), new[] { Markdown("a.md") }, null, CancellationToken.None);
             Assert.Equal("Markdown 功能已关闭，可在设置的功能管理中开启。", result.Error);
             Assert.Empty(result.Outputs);
-        }
-
-        [Fact]
-        public async Task MarkdownComponentsMissingBesideTheProgramComeFromTheShare()
-        {
-            string package = Path.Combine(root, "md-render.zip"), program = Path.Combine(root, "program");
-            using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
-                foreach (string name in new[] { "renderer.html", "renderer.js", "renderer.css", "vendor/markdown-it.min.js", "vendor/markdown-it-footnote.min.js", "vendor/highlight.min.js", "vendor/purify.min.js", "vendor/katex.min.js", "vendor/katex.min.css", "vendor/mermaid.min.js" })
-                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(name);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var server = new HttpListener();
-            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            server.Start();
-            Task serving = Task.Run(() =>
-            {
-                HttpListenerContext request = server.GetContext();
-                byte[] body = File.ReadAllBytes(package);
-                request.Response.ContentLength64 = body.Length;
-                request.Response.OutputStream.Write(body, 0, body.Length);
-                request.Response.Close();
-            });
-            try
-            {
-                var dependencies = new Dependencies(root);
-                dependencies.ConfigureMarkdownDownloadSource("http://127.0.0.1:" + port + "/md-render.zip");
-                Directory.CreateDirectory(Path.Combine(program, "md-render"));
-                dependencies.PrepareMarkdownRuntime(program, null, CancellationToken.None);
-                Assert.Equal("vendor/mermaid.min.js", File.ReadAllText(Path.Combine(program, "md-render", "vendor", "mermaid.min.js")));
-                await serving;
-            }
-            finally { server.Close(); }
         }
     }
 }

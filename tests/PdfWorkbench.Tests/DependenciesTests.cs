@@ -12,22 +12,12 @@ using Xunit;
 
 namespace PdfWorkbench.Tests
 {
-    public class DependenciesTests : IDisposable
+    public class DependenciesTests : TestSession
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "deps-" + Guid.NewGuid().ToString("N"));
-        readonly QuickSession session;
+        HttpListener server;
+        Task serving;
 
-        public DependenciesTests()
-        {
-            Directory.CreateDirectory(root);
-            session = new QuickSession(root, null);
-        }
-
-        public void Dispose()
-        {
-            session.Dispose();
-            Directory.Delete(root, true);
-        }
+        public DependenciesTests() { session = new QuickSession(root, null); }
 
         bool Ready(string operation) => session.GetCapabilities().Single(c => c.Key == operation).Configured;
 
@@ -46,6 +36,30 @@ namespace PdfWorkbench.Tests
             return path;
         }
 
+        // Starts a loopback HTTP server that answers as many requests as asked with the data root's file named by each URL's last segment; gives its address.
+        string Serve(int requests)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            serving = Task.Run(() =>
+            {
+                for (int i = 0; i < requests; i++)
+                {
+                    HttpListenerContext request = server.GetContext();
+                    byte[] body = File.ReadAllBytes(Path.Combine(root, request.Request.Url.Segments.Last()));
+                    request.Response.ContentLength64 = body.Length;
+                    request.Response.OutputStream.Write(body, 0, body.Length);
+                    request.Response.Close();
+                }
+            });
+            return "http://127.0.0.1:" + port;
+        }
+
         [Fact]
         public async Task LocalToolsAreFoundAndReportedReadyAndPrepareStartup()
         {
@@ -56,9 +70,8 @@ namespace PdfWorkbench.Tests
             Assert.False(Ready("crop"));
             Assert.Equal("/usr/bin/qpdf", await session.EnsureDependencyAsync("qpdf", null, CancellationToken.None));
 
-            string pdfcpu = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/pdfcpu/pdfcpu"));
-            session.SetLocalTool("pdfcpu", pdfcpu);
-            session.SetLocalTool("pdfium", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so"));
+            session.SetLocalTool("pdfcpu", Pdfcpu);
+            session.SetLocalTool("pdfium", Pdfium);
             Assert.True(Ready("crop") && Ready("render") && Ready("optimize"));
             Assert.True(session.NeedsStartupDependencySetup());
             await session.PrepareStartupDependenciesAsync(null, CancellationToken.None);
@@ -100,25 +113,7 @@ namespace PdfWorkbench.Tests
         {
             string good = Archive("qpdf-11.9.1-msvc64.zip", "qpdf-11.9.1-msvc64/bin/qpdf.exe", "qpdf-11.9.1-msvc64/bin/qpdf29.dll");
             string bad = Archive("pdfcpu_0.11.0_Windows_x86_64.zip", "pdfcpu_0.11.0_Windows_x86_64/README.md");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var server = new HttpListener();
-            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            server.Start();
-            Task serving = Task.Run(() =>
-            {
-                for (int i = 0; i < 2; i++)
-                {
-                    HttpListenerContext request = server.GetContext();
-                    byte[] body = File.ReadAllBytes(Path.Combine(root, request.Request.Url.Segments.Last()));
-                    request.Response.ContentLength64 = body.Length;
-                    request.Response.OutputStream.Write(body, 0, body.Length);
-                    request.Response.Close();
-                }
-            });
-            Environment.SetEnvironmentVariable("PDFWORKBENCH_DEPENDENCY_SOURCE", "http://127.0.0.1:" + port);
+            Environment.SetEnvironmentVariable("PDFWORKBENCH_DEPENDENCY_SOURCE", Serve(2));
             try
             {
                 string qpdf = await session.EnsureDependencyAsync("qpdf", null, CancellationToken.None);
@@ -135,6 +130,26 @@ namespace PdfWorkbench.Tests
                 Environment.SetEnvironmentVariable("PDFWORKBENCH_DEPENDENCY_SOURCE", null);
                 server.Close();
             }
+        }
+
+        [Fact]
+        public async Task MarkdownComponentsMissingBesideTheProgramComeFromTheShare()
+        {
+            string package = Path.Combine(root, "md-render.zip"), program = Path.Combine(root, "program");
+            using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
+                foreach (string name in new[] { "renderer.html", "renderer.js", "renderer.css", "vendor/markdown-it.min.js", "vendor/markdown-it-footnote.min.js", "vendor/highlight.min.js", "vendor/purify.min.js", "vendor/katex.min.js", "vendor/katex.min.css", "vendor/mermaid.min.js" })
+                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(name);
+            string address = Serve(1);
+            try
+            {
+                var dependencies = new Dependencies(root);
+                dependencies.ConfigureMarkdownDownloadSource(address + "/md-render.zip");
+                Directory.CreateDirectory(Path.Combine(program, "md-render"));
+                dependencies.PrepareMarkdownRuntime(program, null, CancellationToken.None);
+                Assert.Equal("vendor/mermaid.min.js", File.ReadAllText(Path.Combine(program, "md-render", "vendor", "mermaid.min.js")));
+                await serving;
+            }
+            finally { server.Close(); }
         }
     }
 }

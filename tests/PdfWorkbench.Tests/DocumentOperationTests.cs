@@ -1,73 +1,21 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using Xunit;
 
 namespace PdfWorkbench.Tests
 {
     // The qpdf and pdfcpu document operations through QuickSession.ExecuteAsync, as the window runs them.
-    public class DocumentOperationTests : IDisposable
+    public class DocumentOperationTests : TestSession
     {
-        static readonly string Pdfium = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so");
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-documents-" + Guid.NewGuid().ToString("N"));
-        readonly QuickSession session;
-
         public DocumentOperationTests()
         {
-            Directory.CreateDirectory(Path.Combine(root, "in"));
-            session = new QuickSession(root, null);
-            session.SetLocalTool("qpdf", "/usr/bin/qpdf");
-            session.SetLocalTool("pdfium", Pdfium);
-            session.SetLocalTool("pdfcpu", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/pdfcpu/pdfcpu")));
-        }
-
-        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
-
-        // Pages 400 points high, page i being widths[i] wide, each drawn from a small red image (one pixel per 10 points).
-        string Pdf(string name, params double[] widths)
-        {
-            string path = Path.Combine(root, "in", name);
-            var pictures = widths.Select((width, index) =>
-            {
-                string picture = Path.Combine(root, name + "-" + index + ".png");
-                using (var bitmap = new Bitmap((int)width / 10, 40)) { using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.Red); bitmap.Save(picture); }
-                return picture;
-            }).ToList();
-            PdfiumNative.EnsureLoaded(Pdfium);
-            PdfiumNative.ImagesToPdf(pictures, path, 0, 0, 0, 7.2, CancellationToken.None, null);
-            return path;
-        }
-
-        string Qpdf(string name, string source, string arguments)
-        {
-            string path = Path.Combine(root, "in", name);
-            using (var qpdf = Process.Start(new ProcessStartInfo("qpdf", "\"" + source + "\" \"" + path + "\" " + arguments) { UseShellExecute = false })) qpdf.WaitForExit();
-            return path;
-        }
-
-        Task<QuickResult> Run(string operation, Dictionary<string, object> args, params string[] paths)
-        {
-            return session.ExecuteAsync(operation, args, paths, null, CancellationToken.None);
-        }
-
-        static string[] Done(QuickResult result)
-        {
-            Assert.Equal("", result.Error);
-            return result.Outputs.Select(output => output.Path).ToArray();
-        }
-
-        // "width x height @ rotation" of each page.
-        async Task<string[]> Sizes(string path, string password = "")
-        {
-            var probe = await session.ProbeAsync(path, password, CancellationToken.None, true);
-            return ((IEnumerable<object>)probe["pageSizes"]).Cast<Dictionary<string, object>>()
-                .Select(size => Math.Round(Convert.ToDouble(size["width"])) + "x" + Math.Round(Convert.ToDouble(size["height"])) + "@" + size["rotation"]).ToArray();
+            session = LocalTools(new QuickSession(root, null));
+            session.SetLocalTool("pdfcpu", Pdfcpu);
         }
 
         static Dictionary<string, object> Args(params object[] pairs)
@@ -75,11 +23,6 @@ namespace PdfWorkbench.Tests
             var args = new Dictionary<string, object>();
             for (int index = 0; index < pairs.Length; index += 2) args[(string)pairs[index]] = pairs[index + 1];
             return args;
-        }
-
-        static Dictionary<string, object> Json(string path)
-        {
-            return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject("{\"value\":" + File.ReadAllText(path) + "}");
         }
 
         [Fact]
@@ -142,7 +85,7 @@ namespace PdfWorkbench.Tests
         public async Task MetadataFieldsAreSetAndCleared()
         {
             Func<string, Task<Dictionary<string, object>>> metadata = async path =>
-                (Dictionary<string, object>)((Dictionary<string, object>)Json(Done(await Run("info", Args(), path)).Single())["value"])["metadata"];
+                (Dictionary<string, object>)((Dictionary<string, object>)Report(await Run("info", Args(), path)))["metadata"];
             string titled = Done(await Run("metadata", Args("metadataMode", "set", "setTitle", true, "metadataTitle", "季度报告", "setAuthor", false, "metadataAuthor", "张三"), Pdf("a.pdf", 200))).Single();
             Assert.Equal("季度报告", (await metadata(titled))["Title"]);
             Assert.Equal("", (await metadata(titled))["Author"]);
@@ -158,7 +101,7 @@ namespace PdfWorkbench.Tests
             string marked = Done(await Run("bookmarks", Args("mode", "import", "tree", tree), Pdf("a.pdf", 200, 210, 220))).Single();
             var read = await session.ReadBookmarksAsync(marked, "", CancellationToken.None);
             Assert.Equal("第一章/1 1.1/3", string.Join(" ", QuickBookmarkNode.All(read.Nodes).Select(node => node.Title + "/" + node.Page)));
-            var exported = QuickBookmarkNode.ReadTree(Json(Done(await Run("bookmarks", Args("mode", "export"), marked)).Single())["value"]);
+            var exported = QuickBookmarkNode.ReadTree(Report(await Run("bookmarks", Args("mode", "export"), marked)));
             Assert.True(exported[0].Children[0].Bold);
             string removed = Done(await Run("bookmarks", Args("mode", "remove"), marked)).Single();
             Assert.Empty((await session.ReadBookmarksAsync(removed, "", CancellationToken.None)).Nodes);
@@ -171,7 +114,7 @@ namespace PdfWorkbench.Tests
             File.WriteAllText(note, "附件");
             File.WriteAllBytes(data, new byte[] { 1, 2, 3 });
             string a = Qpdf("attached.pdf", Pdf("a.pdf", 200), "--add-attachment \"" + note + "\" -- --add-attachment \"" + data + "\" --");
-            var list = (object[])Json(Done(await Run("attachments", Args("mode", "list"), a)).Single())["value"];
+            var list = (object[])Report(await Run("attachments", Args("mode", "list"), a));
             Assert.Equal("data.bin:3 note.txt:6", string.Join(" ", list.Cast<Dictionary<string, object>>().Select(item => item["name"] + ":" + item["size"])));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Done(await Run("attachments", Args("mode", "extract", "fileIndex", 1), a)).Single()));
         }

@@ -1,66 +1,24 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using Xunit;
 
 namespace PdfWorkbench.Tests
 {
     // The engine's core jobs (probe, preview, the page manager) through QuickSession, with PDFium and qpdf set as local tools.
-    public class EngineTests : IDisposable
+    public class EngineTests : TestSession
     {
-        static readonly string Pdfium = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so");
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-engine-" + Guid.NewGuid().ToString("N"));
-        readonly QuickSession session;
+        public EngineTests() { session = LocalTools(new QuickSession(root, null)); }
 
-        public EngineTests()
-        {
-            Directory.CreateDirectory(Path.Combine(root, "in"));
-            session = new QuickSession(root, null);
-            session.SetLocalTool("qpdf", "/usr/bin/qpdf");
-            session.SetLocalTool("pdfium", Pdfium);
-        }
-
-        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
-
-        // Blank pages 400 points high, page i being widths[i] wide, so that each page is known by its width.
-        string Pdf(string name, params double[] widths)
-        {
-            string path = Path.Combine(root, "in", name);
-            PdfiumNative.EnsureLoaded(Pdfium);
-            PdfiumNative.WriteBlankPages(widths.Select(width => new PdfPageSize { Width = width, Height = 400 }).ToList(), path, CancellationToken.None);
-            return path;
-        }
-
-        string Encrypted(string name, params double[] widths)
-        {
-            string plain = Pdf("plain-" + name, widths), path = Path.Combine(root, "in", name);
-            using (var qpdf = Process.Start("qpdf", "--encrypt user owner 256 -- \"" + plain + "\" \"" + path + "\"")) qpdf.WaitForExit();
-            return path;
-        }
+        string Encrypted(string name, params double[] widths) => Qpdf(name, Pdf("plain-" + name, widths), "--encrypt user owner 256 --");
 
         static QuickPageRef Page(string path, int page, int rotation = 0, string paper = "", string password = "")
         {
             return new QuickPageRef { Id = Guid.NewGuid().ToString("N"), Path = path, Page = page, Rotation = rotation, Paper = paper, Password = password };
-        }
-
-        // "width x height @ rotation" of each page, as the page manager reads them.
-        async Task<string[]> Sizes(string path, string password = "")
-        {
-            var probe = await session.ProbeAsync(path, password, CancellationToken.None, true);
-            return ((IEnumerable<object>)probe["pageSizes"]).Cast<Dictionary<string, object>>()
-                .Select(size => Math.Round(Convert.ToDouble(size["width"])) + "x" + Math.Round(Convert.ToDouble(size["height"])) + "@" + size["rotation"]).ToArray();
-        }
-
-        static Dictionary<string, object> Report(QuickResult result)
-        {
-            Assert.Equal("", result.Error);
-            return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(result.Outputs.Single().Path));
         }
 
         [Fact]
@@ -128,7 +86,7 @@ namespace PdfWorkbench.Tests
         public async Task SelectedPagesAreGatheredBeforeTheOperation()
         {
             string a = Pdf("a.pdf", 200, 210, 220), b = Pdf("b.pdf", 300, 310);
-            var report = Report(await session.ExecutePageOperationAsync("info", new Dictionary<string, object>(), new[] { Page(b, 2), Page(a, 3) }, a, null, CancellationToken.None));
+            var report = (Dictionary<string, object>)Report(await session.ExecutePageOperationAsync("info", new Dictionary<string, object>(), new[] { Page(b, 2), Page(a, 3) }, a, null, CancellationToken.None));
             Assert.Equal(2, report["pages"]);
             Assert.Equal(new object[] { 310, 220 }, ((object[])report["pageSizes"]).Cast<Dictionary<string, object>>().Select(size => size["width"]));
         }
@@ -137,10 +95,10 @@ namespace PdfWorkbench.Tests
         public async Task DocumentInfoNeedsTheOpenPassword()
         {
             string locked = Encrypted("locked.pdf", 250, 260);
-            var refused = await session.ExecuteAsync("info", new Dictionary<string, object>(), new[] { locked }, null, CancellationToken.None);
+            var refused = await Run("info", new Dictionary<string, object>(), locked);
             Assert.Equal("locked.pdf：PDF 需要正确的打开密码。", refused.Error);
             Assert.Empty(refused.Outputs);
-            var report = Report(await session.ExecuteAsync("info", new Dictionary<string, object> { { "password", "user" } }, new[] { locked }, null, CancellationToken.None));
+            var report = (Dictionary<string, object>)Report(await Run("info", new Dictionary<string, object> { { "password", "user" } }, locked));
             Assert.Equal(2, report["pages"]);
             Assert.Equal(true, report["encrypted"]);
         }

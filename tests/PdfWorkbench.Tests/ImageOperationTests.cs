@@ -6,51 +6,14 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using Xunit;
 
 namespace PdfWorkbench.Tests
 {
     // The engine's PDFium image, text and page-content jobs through QuickSession.ExecuteAsync, with PDFium and qpdf set as local tools.
-    public class ImageOperationTests : IDisposable
+    public class ImageOperationTests : TestSession
     {
-        static readonly string Pdfium = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so");
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-images-" + Guid.NewGuid().ToString("N"));
-        readonly QuickSession session;
-
-        public ImageOperationTests()
-        {
-            Directory.CreateDirectory(Path.Combine(root, "in"));
-            session = new QuickSession(root, null);
-            session.SetLocalTool("qpdf", "/usr/bin/qpdf");
-            session.SetLocalTool("pdfium", Pdfium);
-        }
-
-        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
-
-        // A white PNG of width × height pixels with a black (or given colour) rectangle, when one is given.
-        string Image(string name, int width, int height, Rectangle mark = default(Rectangle), Color? colour = null)
-        {
-            string path = Path.Combine(root, "in", name);
-            using (var bitmap = new Bitmap(width, height))
-            using (var graphics = Graphics.FromImage(bitmap))
-            using (var brush = new SolidBrush(colour ?? Color.Black))
-            {
-                graphics.Clear(Color.White);
-                graphics.FillRectangle(brush, mark);
-                bitmap.Save(path);
-            }
-            return path;
-        }
-
-        // Each image on a page of its own pixel size in points (72 dpi).
-        string Pdf(string name, params string[] images)
-        {
-            string path = Path.Combine(root, "in", name);
-            PdfiumNative.EnsureLoaded(Pdfium);
-            PdfiumNative.ImagesToPdf(images, path, 0, 0, 0, 72, CancellationToken.None, null);
-            return path;
-        }
+        public ImageOperationTests() { session = LocalTools(new QuickSession(root, null)); }
 
         // One page of 300 × 200 points with a line of Helvetica text.
         string TextPdf(string text)
@@ -70,21 +33,6 @@ namespace PdfWorkbench.Tests
             return path;
         }
 
-        async Task<string[]> Run(string operation, string path, Dictionary<string, object> args)
-        {
-            QuickResult result = await session.ExecuteAsync(operation, args, new[] { path }, null, CancellationToken.None);
-            Assert.Equal("", result.Error);
-            return result.Outputs.Select(output => output.Path).ToArray();
-        }
-
-        // "width x height" of each page, rounded to points.
-        async Task<string[]> Sizes(string path)
-        {
-            var probe = await session.ProbeAsync(path, "", CancellationToken.None, true);
-            return ((IEnumerable<object>)probe["pageSizes"]).Cast<Dictionary<string, object>>()
-                .Select(size => Math.Round(Convert.ToDouble(size["width"])) + "x" + Math.Round(Convert.ToDouble(size["height"]))).ToArray();
-        }
-
         // Dark pixels in an area of the page rendered 400 pixels wide.
         async Task<int> Ink(string pdf, int page, Rectangle area, Func<Color, bool> counts = null)
         {
@@ -102,19 +50,17 @@ namespace PdfWorkbench.Tests
         public async Task ImagesMakeOnePdfOrOnePerImageOnThePaperAsked()
         {
             string wide = Image("wide.png", 300, 200), tall = Image("tall.png", 200, 300);
-            var merged = await session.ExecuteAsync("imagesToPdf", new Dictionary<string, object> { { "mode", "merge" }, { "paper", "original" }, { "dpi", 72 } },
-                new[] { wide, tall }, null, CancellationToken.None);
-            Assert.Equal(new[] { "300x200", "200x300" }, await Sizes(merged.Outputs.Single().Path));
-            var separate = await session.ExecuteAsync("imagesToPdf", new Dictionary<string, object> { { "mode", "separate" }, { "paper", "A4" } },
-                new[] { wide, tall }, null, CancellationToken.None);
-            Assert.Equal(new[] { "842x595", "595x842" }, (await Task.WhenAll(separate.Outputs.Select(output => Sizes(output.Path)))).Select(sizes => sizes.Single()));
+            var merged = await Run("imagesToPdf", new Dictionary<string, object> { { "mode", "merge" }, { "paper", "original" }, { "dpi", 72 } }, wide, tall);
+            Assert.Equal(new[] { "300x200@0", "200x300@0" }, await Sizes(merged.Outputs.Single().Path));
+            var separate = await Run("imagesToPdf", new Dictionary<string, object> { { "mode", "separate" }, { "paper", "A4" } }, wide, tall);
+            Assert.Equal(new[] { "842x595@0", "595x842@0" }, (await Task.WhenAll(separate.Outputs.Select(output => Sizes(output.Path)))).Select(sizes => sizes.Single()));
         }
 
         [Fact]
         public async Task RenderGivesAnImageOfEachSelectedPageAtTheDpiInGrey()
         {
             string pdf = Pdf("red.pdf", Image("a.png", 100, 50), Image("b.png", 120, 60, new Rectangle(0, 0, 120, 60), Color.Red));
-            string image = (await Run("render", pdf, new Dictionary<string, object> { { "pages", "2" }, { "format", "jpg" }, { "dpi", 144 }, { "colorMode", "gray" } })).Single();
+            string image = Done(await Run("render", new Dictionary<string, object> { { "pages", "2" }, { "format", "jpg" }, { "dpi", 144 }, { "colorMode", "gray" } }, pdf)).Single();
             using (var bitmap = new Bitmap(image))
             {
                 Assert.Equal(new Size(240, 120), bitmap.Size);
@@ -130,7 +76,7 @@ namespace PdfWorkbench.Tests
             var args = new Dictionary<string, object> { { "pagesPerImage", 2 }, { "dpi", 144 }, { "gap", 10 } };
             var plan = await session.EstimateLongImagesAsync(pdf, args, CancellationToken.None);
             Assert.Equal(2, plan["images"]);
-            string[] images = await Run("renderLong", pdf, args);
+            string[] images = Done(await Run("renderLong", args, pdf));
             using (var first = new Bitmap(images[0])) Assert.Equal(new Size(200, 100 + 10 + 160), first.Size);
             using (var second = new Bitmap(images[1])) Assert.Equal(new Size(200, 80), second.Size);
             var preview = await session.PreviewDocumentEffectAsync("renderLong", args, pdf, 2, 100, false, CancellationToken.None);
@@ -142,12 +88,12 @@ namespace PdfWorkbench.Tests
         public async Task TextComesFromTheTextLayerAndAScanPdfHasNone()
         {
             string pdf = TextPdf("Hello 2024");
-            Assert.Equal("Hello 2024", File.ReadAllText((await Run("text", pdf, new Dictionary<string, object> { { "textMode", "auto" } })).Single()).Trim());
-            string scan = (await Run("scanPdf", pdf, new Dictionary<string, object> { { "dpi", 72 } })).Single();
-            Assert.Equal(new[] { "300x200" }, await Sizes(scan));
-            Assert.Equal("", File.ReadAllText((await Run("text", scan, new Dictionary<string, object> { { "textMode", "text" } })).Single()).Trim());
+            Assert.Equal("Hello 2024", File.ReadAllText(Done(await Run("text", new Dictionary<string, object> { { "textMode", "auto" } }, pdf)).Single()).Trim());
+            string scan = Done(await Run("scanPdf", new Dictionary<string, object> { { "dpi", 72 } }, pdf)).Single();
+            Assert.Equal(new[] { "300x200@0" }, await Sizes(scan));
+            Assert.Equal("", File.ReadAllText(Done(await Run("text", new Dictionary<string, object> { { "textMode", "text" } }, scan)).Single()).Trim());
             // Without Quicker there is no OCR for the scanned page.
-            var refused = await session.ExecuteAsync("text", new Dictionary<string, object> { { "textMode", "auto" } }, new[] { scan }, null, CancellationToken.None);
+            var refused = await Run("text", new Dictionary<string, object> { { "textMode", "auto" } }, scan);
             Assert.Contains("没有连接 Quicker OCR", refused.Error);
         }
 
@@ -155,8 +101,7 @@ namespace PdfWorkbench.Tests
         public async Task BlankCheckReportsTheNearlyWhitePage()
         {
             string pdf = Pdf("blank.pdf", Image("white.png", 200, 200), Image("marked.png", 200, 200, new Rectangle(50, 50, 40, 40)));
-            var result = await session.ExecuteAsync("blankCheck", new Dictionary<string, object>(), new[] { pdf }, null, CancellationToken.None);
-            var report = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(result.Outputs.Single().Path));
+            var report = (Dictionary<string, object>)Report(await Run("blankCheck", new Dictionary<string, object>(), pdf));
             Assert.Equal(new object[] { 1 }, (object[])report["candidatePages"]);
             Assert.Equal(2, report["pageCount"]);
             Assert.Equal(new FileInfo(pdf).LastWriteTimeUtc.Ticks, Convert.ToInt64(report["modified"]));
@@ -166,13 +111,13 @@ namespace PdfWorkbench.Tests
         public async Task AutoCropCutsTheWhiteBorderToTheMargin()
         {
             string pdf = Pdf("square.pdf", Image("square.png", 400, 300, new Rectangle(100, 50, 200, 100)));
-            string cropped = (await Run("autoCrop", pdf, new Dictionary<string, object> { { "cropMargin", 10 } })).Single();
+            string cropped = Done(await Run("autoCrop", new Dictionary<string, object> { { "cropMargin", 10 } }, pdf)).Single();
             var box = (Dictionary<string, object>)((IEnumerable<object>)(await session.ProbeAsync(cropped, "", CancellationToken.None, true))["pageSizes"]).Single();
             // The content spans 100–300 × 150–250 points; the box keeps the margin and a pixel or two of slack.
             var expected = new Dictionary<string, double> { { "left", 90 }, { "bottom", 140 }, { "right", 310 }, { "top", 260 } };
             Assert.All(expected, edge => Assert.InRange(Convert.ToDouble(box[edge.Key]), edge.Value - 4, edge.Value + 4));
             string full = Pdf("full.pdf", Image("full.png", 100, 100, new Rectangle(0, 0, 100, 100)));
-            var untouched = await session.ExecuteAsync("autoCrop", new Dictionary<string, object>(), new[] { full }, null, CancellationToken.None);
+            var untouched = await Run("autoCrop", new Dictionary<string, object>(), full);
             Assert.Empty(untouched.Outputs);
             Assert.Contains("没有可裁掉的白边", untouched.Warnings.Single());
         }
@@ -182,20 +127,20 @@ namespace PdfWorkbench.Tests
         {
             string pdf = Pdf("spread.pdf", Image("a.png", 400, 200), Image("b.png", 300, 100));
             var args = new Dictionary<string, object> { { "pages", "1" }, { "splitRatio", 0.25 }, { "splitReverse", true } };
-            Assert.Equal(new[] { "300x200", "100x200", "300x100" }, await Sizes((await Run("splitSpread", pdf, args)).Single()));
+            Assert.Equal(new[] { "300x200@0", "100x200@0", "300x100@0" }, await Sizes(Done(await Run("splitSpread", args, pdf)).Single()));
             args["splitKeepOthers"] = false; args["splitDirection"] = "topBottom"; args["splitRatio"] = 0.5;
-            Assert.Equal(new[] { "400x100", "400x100" }, await Sizes((await Run("splitSpread", pdf, args)).Single()));
+            Assert.Equal(new[] { "400x100@0", "400x100@0" }, await Sizes(Done(await Run("splitSpread", args, pdf)).Single()));
         }
 
         [Fact]
         public async Task WatermarkAndPageNumberAreDrawnOnTheSelectedPagesWhereAsked()
         {
             string pdf = Pdf("two.pdf", Image("a.png", 400, 400), Image("b.png", 400, 400));
-            string marked = (await Run("watermark", pdf, new Dictionary<string, object> { { "text", "机密文件" }, { "pages", "1" }, { "opacity", 1 }, { "color", "#000000" } })).Single();
-            Assert.Equal(new[] { "400x400", "400x400" }, await Sizes(marked));
+            string marked = Done(await Run("watermark", new Dictionary<string, object> { { "text", "机密文件" }, { "pages", "1" }, { "opacity", 1 }, { "color", "#000000" } }, pdf)).Single();
+            Assert.Equal(new[] { "400x400@0", "400x400@0" }, await Sizes(marked));
             Assert.True(await Ink(marked, 1, new Rectangle(100, 150, 200, 100)) > 100);
             Assert.Equal(0, await Ink(marked, 2, new Rectangle(0, 0, 400, 400)));
-            string numbered = (await Run("pageNumber", pdf, new Dictionary<string, object> { { "position", "top-right" }, { "fontSize", 20 }, { "color", "#000000" } })).Single();
+            string numbered = Done(await Run("pageNumber", new Dictionary<string, object> { { "position", "top-right" }, { "fontSize", 20 }, { "color", "#000000" } }, pdf)).Single();
             Assert.True(await Ink(numbered, 2, new Rectangle(300, 0, 100, 60)) > 10);
             Assert.Equal(0, await Ink(numbered, 2, new Rectangle(0, 100, 400, 300)));
         }
@@ -205,7 +150,7 @@ namespace PdfWorkbench.Tests
         {
             string pdf = Pdf("page.pdf", Image("a.png", 400, 400));
             var args = new Dictionary<string, object> { { "imagePath", Image("stamp.png", 40, 40, new Rectangle(0, 0, 40, 40), Color.Red) }, { "imageWidth", 25 }, { "position", "top-left" } };
-            string stamped = (await Run("imageWatermark", pdf, args)).Single();
+            string stamped = Done(await Run("imageWatermark", args, pdf)).Single();
             Func<Color, bool> red = colour => colour.R > 200 && colour.G < 80;
             Assert.True(await Ink(stamped, 1, new Rectangle(0, 0, 100, 100), red) > 9000);
             Assert.Equal(0, await Ink(stamped, 1, new Rectangle(100, 100, 300, 300), red));

@@ -8,13 +8,8 @@ using Xunit;
 namespace PdfWorkbench.Tests
 {
     // The Markdown workspace's session side: the editor's draft kept in the data root, and the text handed to a run.
-    public class MarkdownWorkspaceTests : IDisposable
+    public class MarkdownWorkspaceTests : TestSession
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-markdown-" + Guid.NewGuid().ToString("N"));
-
-        public MarkdownWorkspaceTests() { Directory.CreateDirectory(root); }
-        public void Dispose() { Directory.Delete(root, true); }
-
         [Fact]
         public async Task DraftIsRestoredByTheNextSession()
         {

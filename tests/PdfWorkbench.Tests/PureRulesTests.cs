@@ -9,24 +9,18 @@ using Xunit;
 
 namespace PdfWorkbench.Tests
 {
-    public class PureRulesTests
+    public class PureRulesTests : TestSession
     {
         [Fact]
         public void FileSortOrdersNamesNaturallyAndSizesWithUnreadableLast()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "qfs-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                string Write(string name, int bytes) { string path = Path.Combine(dir, name); File.WriteAllBytes(path, new byte[bytes]); return path; }
-                string p10 = Write("page10.pdf", 1), p2 = Write("Page2.pdf", 30), p1 = Write("page1.pdf", 20), missing = Path.Combine(dir, "gone.pdf");
-                Assert.Equal(new[] { p1, p2, p10 }, QuickFileSort.Order(new[] { p10, p2, p1 }, "name", false));
-                string warning = null;
-                Assert.Equal(new[] { p2, p1, p10, missing }, QuickFileSort.Order(new[] { missing, p10, p2, p1 }, "size", true, text => warning = text));
-                Assert.Contains("1 项", warning);
-                Assert.Throws<ArgumentException>(() => QuickFileSort.Order(new[] { p1 }, "random", false));
-            }
-            finally { Directory.Delete(dir, true); }
+            string Write(string name, int bytes) { string path = Path.Combine(root, "in", name); File.WriteAllBytes(path, new byte[bytes]); return path; }
+            string p10 = Write("page10.pdf", 1), p2 = Write("Page2.pdf", 30), p1 = Write("page1.pdf", 20), missing = Path.Combine(root, "in", "gone.pdf");
+            Assert.Equal(new[] { p1, p2, p10 }, QuickFileSort.Order(new[] { p10, p2, p1 }, "name", false));
+            string warning = null;
+            Assert.Equal(new[] { p2, p1, p10, missing }, QuickFileSort.Order(new[] { missing, p10, p2, p1 }, "size", true, text => warning = text));
+            Assert.Contains("1 项", warning);
+            Assert.Throws<ArgumentException>(() => QuickFileSort.Order(new[] { p1 }, "random", false));
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -12,14 +11,10 @@ namespace PdfWorkbench.Tests
 {
     // The scan jobs through QuickSession, run by the worker stand-in (stubs/scan-worker); each scan store
     // points at the stand-in package beside the tests, as a user points it at an unpacked archive.
-    public class ScanTests : IDisposable
+    public class ScanTests : TestSession
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-scan-" + Guid.NewGuid().ToString("N"));
-        readonly QuickSession session;
-
         public ScanTests()
         {
-            Directory.CreateDirectory(root);
             session = new QuickSession(root, null);
             string packages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scan-packages");
             session.SetLocalTool("scan", Path.Combine(packages, "scan", "PdfScanWorker.exe"));
@@ -27,13 +22,10 @@ namespace PdfWorkbench.Tests
                 session.SetLocalTool(store, Path.Combine(packages, store == "scanAi" ? "scan-ai" : store == "scanShadow" ? "scan-shadow" : "scan-mask"));
         }
 
-        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
-
         // A light 280×220 page at (60, 40) on a dark 400×300 photo, with a line of "text".
         string Photo(string name)
         {
             string path = Path.Combine(root, "in", name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var image = new Bitmap(400, 300))
             using (var graphics = Graphics.FromImage(image))
             {
@@ -45,17 +37,10 @@ namespace PdfWorkbench.Tests
             return path;
         }
 
-        Task<QuickResult> Run(string operation, Dictionary<string, object> arguments, params string[] paths)
-        {
-            return session.ExecuteAsync(operation, arguments, paths, null, CancellationToken.None);
-        }
-
         [Fact]
         public async Task EnhancedImageIsCroppedToThePage()
         {
-            var result = await Run("scanEnhanceImage", new Dictionary<string, object> { { "format", "png" } }, Photo("photo.png"));
-            Assert.Equal("", result.Error);
-            using (var image = new Bitmap(result.Outputs.Single().Path))
+            using (var image = new Bitmap(Done(await Run("scanEnhanceImage", new Dictionary<string, object> { { "format", "png" } }, Photo("photo.png"))).Single()))
             {
                 Assert.Equal(new Size(280, 220), image.Size);
                 Assert.True(image.GetPixel(140, 30).GetBrightness() > 0.8);
@@ -66,12 +51,9 @@ namespace PdfWorkbench.Tests
         [Fact]
         public async Task EnhancedPdfHoldsOnePagePerImage()
         {
-            var result = await Run("scanEnhancePdf", new Dictionary<string, object>(), Photo("a.png"), Photo("b.png"));
-            Assert.Equal("", result.Error);
-            string pdf = result.Outputs.Single().Path;
+            string pdf = Done(await Run("scanEnhancePdf", new Dictionary<string, object>(), Photo("a.png"), Photo("b.png"))).Single();
             Assert.EndsWith(".pdf", pdf);
-            var qpdf = Process.Start(new ProcessStartInfo("qpdf", "--show-npages \"" + pdf + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            Assert.Equal("2", qpdf.StandardOutput.ReadToEnd().Trim());
+            Assert.Equal(2, Pages(pdf));
         }
 
         [Fact]

@@ -3,33 +3,19 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
 namespace PdfWorkbench.Tests
 {
     // QuickSession as the window drives it: a data root and the launch file Quicker writes.
-    public class SessionTests : IDisposable
+    public class SessionTests : TestSession
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-session-" + Guid.NewGuid().ToString("N"));
-
-        public SessionTests() { Directory.CreateDirectory(root); }
-        public void Dispose() { Directory.Delete(root, true); }
-
         string Touch(string name)
         {
             string path = Path.Combine(root, "in", name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, name);
             return path;
-        }
-
-        QuickSession Launch(object launch)
-        {
-            string file = Path.Combine(root, "launch-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(file, new JavaScriptSerializer().Serialize(launch));
-            return new QuickSession(root, file);
         }
 
         [Fact]
@@ -62,28 +48,6 @@ namespace PdfWorkbench.Tests
                 Assert.Throws<FileNotFoundException>(() => session.AddFiles(new[] { Path.Combine(root, "missing.pdf") }));
                 session.ClearFiles();
                 Assert.Empty(session.Files);
-            }
-        }
-
-        [Fact]
-        public void SavedSettingsAreReadBackByANewSession()
-        {
-            using (var session = new QuickSession(root, null))
-            {
-                session.Settings.Theme = "dark";
-                session.Settings.Accent = "Purple";
-                session.Settings.Conflict = "skip";
-                session.Settings.Continuous = true;
-                session.SaveSettings();
-                session.Settings.Theme = "sepia";
-                Assert.Throws<InvalidDataException>(() => session.SaveSettings());
-            }
-            using (var session = new QuickSession(root, null))
-            {
-                Assert.Equal("dark", session.Settings.Theme);
-                Assert.Equal("purple", session.Settings.Accent);
-                Assert.Equal("skip", session.Settings.Conflict);
-                Assert.True(session.Settings.Continuous);
             }
         }
 
@@ -126,14 +90,8 @@ namespace PdfWorkbench.Tests
         [Fact]
         public void SettingsSyncUploadsAndAppliesPortableSettingsOnly()
         {
-            string prefix = Path.Combine(root, "events", "s1");
-            Directory.CreateDirectory(Path.GetDirectoryName(prefix));
-            File.WriteAllText(prefix, "");
             string cloud = Path.Combine(root, "cloud");
-            var stop = new CancellationTokenSource();
-            // Quicker's side of the bridge: the stand-in's, keeping the cloud records in a folder of its own.
-            var bridge = Task.Run(() => new QuickerStandIn.QuickerBridge(prefix, cloud).Run(stop.Token));
-            using (var session = Launch(new { eventPrefix = prefix }))
+            using (var session = Launch(new { eventPrefix = Quicker() }))
             {
                 Assert.False(session.SettingsSync.PrepareSyncAsync("cloud", CancellationToken.None).Result.Pending);
                 session.Settings.Theme = "dark";
@@ -153,8 +111,6 @@ namespace PdfWorkbench.Tests
                 Assert.Equal("dark", session.Settings.Theme);
                 Assert.Equal(Path.Combine(root, "local"), session.Settings.OutputDirectory);
             }
-            stop.Cancel();
-            bridge.Wait();
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Web.Script.Serialization;
 using System.Threading.Tasks;
@@ -7,20 +6,14 @@ using Xunit;
 namespace PdfWorkbench.Tests
 {
     // The session members the settings window and the like entry use.
-    public class SettingsTests : IDisposable
+    public class SettingsTests : TestSession
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-settings-" + Guid.NewGuid().ToString("N"));
-
-        public SettingsTests() { Directory.CreateDirectory(root); }
-        public void Dispose() { Directory.Delete(root, true); }
-
         QuickSession LaunchWithPendingLike(string name, object initResult)
         {
-            string prefix = Path.Combine(root, "events", name), file = Path.Combine(root, name + ".json");
+            string prefix = Path.Combine(root, "events", name);
             Directory.CreateDirectory(Path.GetDirectoryName(prefix));
-            File.WriteAllText(file, new JavaScriptSerializer().Serialize(new { eventPrefix = prefix, likePending = true, likeAvailable = true }));
             File.WriteAllText(prefix + ".like.init.result", new JavaScriptSerializer().Serialize(initResult));
-            return new QuickSession(root, file);
+            return Launch(new { eventPrefix = prefix, likePending = true, likeAvailable = true });
         }
 
         [Fact]
@@ -50,17 +43,30 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
-        public void OfficeDpiIsSavedWithTheSettingsAndChecked()
+        public void SavedSettingsAreReadBackByANewSession()
         {
             using (var session = new QuickSession(root, null))
             {
                 Assert.Equal(0, session.ExtractOfficeDpi());
+                session.Settings.Theme = "dark";
+                session.Settings.Accent = "Purple";
+                session.Settings.Conflict = "skip";
+                session.Settings.Continuous = true;
                 session.SetOfficeDpi(" 300 ");
                 session.SaveSettings();
                 Assert.Throws<InvalidDataException>(() => session.SetOfficeDpi("50"));
                 Assert.Throws<InvalidDataException>(() => session.SetOfficeDpi("高"));
+                session.Settings.Theme = "sepia";
+                Assert.Throws<InvalidDataException>(() => session.SaveSettings());
             }
-            using (var session = new QuickSession(root, null)) Assert.Equal(300, session.ExtractOfficeDpi());
+            using (var session = new QuickSession(root, null))
+            {
+                Assert.Equal("dark", session.Settings.Theme);
+                Assert.Equal("purple", session.Settings.Accent);
+                Assert.Equal("skip", session.Settings.Conflict);
+                Assert.True(session.Settings.Continuous);
+                Assert.Equal(300, session.ExtractOfficeDpi());
+            }
         }
     }
 }
