@@ -43,6 +43,21 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task LikeRequestIsSignalledAndQuickersAnswerIsRead()
+        {
+            string prefix = Path.Combine(root, "events", "like");
+            Directory.CreateDirectory(Path.GetDirectoryName(prefix));
+            using (var session = Launch(new { eventPrefix = prefix, likeAvailable = true }))
+            {
+                var request = session.RequestLike();
+                Assert.Contains("\"action\":\"like\"", File.ReadAllText(prefix + ".like.request"));
+                File.WriteAllText(prefix + ".like.result", new JavaScriptSerializer().Serialize(new { rtn = "UNKNOWN" }));
+                Assert.Contains("不明", await request);
+                Assert.True(session.Settings.LikeHidden);
+            }
+        }
+
+        [Fact]
         public void SavedSettingsAreReadBackByANewSession()
         {
             using (var session = new QuickSession(root, null))
