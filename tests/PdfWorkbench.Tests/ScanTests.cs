@@ -69,7 +69,7 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
-        public async Task EffectPreviewFollowsTheCornersAndMarksTheClearedBorder()
+        public async Task EffectPreviewFollowsTheCornersMarksTheClearedBorderAndKeepsTheEdgeLimit()
         {
             var corners = new[] { new[] { 0.25, 0.0 }, new[] { 0.75, 0.0 }, new[] { 0.75, 1.0 }, new[] { 0.25, 1.0 } };
             var arguments = new Dictionary<string, object> { { "borderMode", "light" }, { "borderWidth", 3 } };
@@ -81,14 +81,10 @@ namespace PdfWorkbench.Tests
                 Assert.Equal(255, mask.GetPixel(100, 2).R);
                 Assert.Equal(0, mask.GetPixel(100, 150).A);
             }
-        }
-
-        [Fact]
-        public async Task EffectPreviewKeepsTheWindowsEdgeLimit()
-        {
-            var corners = new[] { new[] { 0.0, 0.0 }, new[] { 1.0, 0.0 }, new[] { 1.0, 1.0 }, new[] { 0.0, 1.0 } };
-            var preview = await session.ScanRenderAsync(Photo("photo.png"), corners, new Dictionary<string, object> { { "maxEdge", 100 } }, CancellationToken.None);
-            using (var effect = new Bitmap(preview.OutputPath)) Assert.Equal(new Size(100, 75), effect.Size);
+            // The window's edge limit holds for the effect preview.
+            var whole = new[] { new[] { 0.0, 0.0 }, new[] { 1.0, 0.0 }, new[] { 1.0, 1.0 }, new[] { 0.0, 1.0 } };
+            var limited = await session.ScanRenderAsync(Photo("photo.png"), whole, new Dictionary<string, object> { { "maxEdge", 100 } }, CancellationToken.None);
+            using (var effect = new Bitmap(limited.OutputPath)) Assert.Equal(new Size(100, 75), effect.Size);
         }
 
         [Fact]
