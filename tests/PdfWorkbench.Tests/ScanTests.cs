@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -12,14 +11,10 @@ namespace PdfWorkbench.Tests
 {
     // The scan jobs through QuickSession, run by the worker stand-in (stubs/scan-worker); each scan store
     // points at the stand-in package beside the tests, as a user points it at an unpacked archive.
-    public class ScanTests : IDisposable
+    public class ScanTests : TestSession
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "pdfworkbench-scan-" + Guid.NewGuid().ToString("N"));
-        readonly QuickSession session;
-
         public ScanTests()
         {
-            Directory.CreateDirectory(root);
             session = new QuickSession(root, null);
             string packages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scan-packages");
             session.SetLocalTool("scan", Path.Combine(packages, "scan", "PdfScanWorker.exe"));
@@ -27,13 +22,10 @@ namespace PdfWorkbench.Tests
                 session.SetLocalTool(store, Path.Combine(packages, store == "scanAi" ? "scan-ai" : store == "scanShadow" ? "scan-shadow" : "scan-mask"));
         }
 
-        public void Dispose() { session.Dispose(); Directory.Delete(root, true); }
-
         // A light 280×220 page at (60, 40) on a dark 400×300 photo, with a line of "text".
         string Photo(string name)
         {
             string path = Path.Combine(root, "in", name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var image = new Bitmap(400, 300))
             using (var graphics = Graphics.FromImage(image))
             {
@@ -45,17 +37,10 @@ namespace PdfWorkbench.Tests
             return path;
         }
 
-        Task<QuickResult> Run(string operation, Dictionary<string, object> arguments, params string[] paths)
-        {
-            return session.ExecuteAsync(operation, arguments, paths, null, CancellationToken.None);
-        }
-
         [Fact]
         public async Task EnhancedImageIsCroppedToThePage()
         {
-            var result = await Run("scanEnhanceImage", new Dictionary<string, object> { { "format", "png" } }, Photo("photo.png"));
-            Assert.Equal("", result.Error);
-            using (var image = new Bitmap(result.Outputs.Single().Path))
+            using (var image = new Bitmap(Done(await Run("scanEnhanceImage", new Dictionary<string, object> { { "format", "png" } }, Photo("photo.png"))).Single()))
             {
                 Assert.Equal(new Size(280, 220), image.Size);
                 Assert.True(image.GetPixel(140, 30).GetBrightness() > 0.8);
@@ -66,12 +51,9 @@ namespace PdfWorkbench.Tests
         [Fact]
         public async Task EnhancedPdfHoldsOnePagePerImage()
         {
-            var result = await Run("scanEnhancePdf", new Dictionary<string, object>(), Photo("a.png"), Photo("b.png"));
-            Assert.Equal("", result.Error);
-            string pdf = result.Outputs.Single().Path;
+            string pdf = Done(await Run("scanEnhancePdf", new Dictionary<string, object>(), Photo("a.png"), Photo("b.png"))).Single();
             Assert.EndsWith(".pdf", pdf);
-            var qpdf = Process.Start(new ProcessStartInfo("qpdf", "--show-npages \"" + pdf + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            Assert.Equal("2", qpdf.StandardOutput.ReadToEnd().Trim());
+            Assert.Equal(2, Pages(pdf));
         }
 
         [Fact]
@@ -87,7 +69,7 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
-        public async Task EffectPreviewFollowsTheCornersAndMarksTheClearedBorder()
+        public async Task EffectPreviewFollowsTheCornersMarksTheClearedBorderAndKeepsTheEdgeLimit()
         {
             var corners = new[] { new[] { 0.25, 0.0 }, new[] { 0.75, 0.0 }, new[] { 0.75, 1.0 }, new[] { 0.25, 1.0 } };
             var arguments = new Dictionary<string, object> { { "borderMode", "light" }, { "borderWidth", 3 } };
@@ -99,14 +81,10 @@ namespace PdfWorkbench.Tests
                 Assert.Equal(255, mask.GetPixel(100, 2).R);
                 Assert.Equal(0, mask.GetPixel(100, 150).A);
             }
-        }
-
-        [Fact]
-        public async Task EffectPreviewKeepsTheWindowsEdgeLimit()
-        {
-            var corners = new[] { new[] { 0.0, 0.0 }, new[] { 1.0, 0.0 }, new[] { 1.0, 1.0 }, new[] { 0.0, 1.0 } };
-            var preview = await session.ScanRenderAsync(Photo("photo.png"), corners, new Dictionary<string, object> { { "maxEdge", 100 } }, CancellationToken.None);
-            using (var effect = new Bitmap(preview.OutputPath)) Assert.Equal(new Size(100, 75), effect.Size);
+            // The window's edge limit holds for the effect preview.
+            var whole = new[] { new[] { 0.0, 0.0 }, new[] { 1.0, 0.0 }, new[] { 1.0, 1.0 }, new[] { 0.0, 1.0 } };
+            var limited = await session.ScanRenderAsync(Photo("photo.png"), whole, new Dictionary<string, object> { { "maxEdge", 100 } }, CancellationToken.None);
+            using (var effect = new Bitmap(limited.OutputPath)) Assert.Equal(new Size(100, 75), effect.Size);
         }
 
         [Fact]
