@@ -138,14 +138,13 @@ namespace PdfWorkbench.Tests
                 for (int y = 0; y < 1200; y++) for (int x = 0; x < 900; x++) bitmap.SetPixel(x, y, Color.FromArgb(x * 255 / 900, y * 255 / 1200, x * y % 256));
                 bitmap.Save(photo);
             }
-            string a = Path.Combine(root, "in", "a.pdf");
-            PdfiumNative.EnsureLoaded(Pdfium);
-            PdfiumNative.ImagesToPdf(new[] { photo, photo }, a, 0, 0, 0, 300, CancellationToken.None, null);
-            string smaller = Done(await Run("optimize", Args("compressionPreset", "standard"), a)).Single();
+            string a = Pdf("a.pdf", photo, photo);
+            var custom = Args("compressionPreset", "custom", "dpi", 36, "quality", 80);
+            string smaller = Done(await Run("optimize", custom, a)).Single();
             Assert.True(new FileInfo(smaller).Length < new FileInfo(a).Length / 10);
-            Assert.Equal(new[] { "216x288@0", "216x288@0" }, await Sizes(smaller));
+            Assert.Equal(new[] { "900x1200@0", "900x1200@0" }, await Sizes(smaller));
             using (var image = new Bitmap(Done(await Run("extractImages", Args("pages", "2"), smaller)).Single())) Assert.Equal(new Size(450, 600), image.Size);
-            var again = await Run("optimize", Args("compressionPreset", "standard"), smaller);
+            var again = await Run("optimize", custom, smaller);
             Assert.Empty(Done(again));
             Assert.Equal(new[] { Path.GetFileName(smaller) + "：压缩后没有变小，未生成新文件。" }, again.Warnings);
         }
