@@ -6,7 +6,8 @@ using System.Runtime.InteropServices;
 
 namespace PdfWorkbench
 {
-    // 转换：Office 文档（Microsoft Office 或 LibreOffice）与 Markdown（WebView2 排版）转为 PDF，以及按文件类型分别转 PDF。
+    // 转换：Office 文档（Microsoft Office 或 LibreOffice）与 Markdown（WebView2 排版）转为 PDF。
+    // 分别转 PDF（convertToPdf）由 QuickSession 按文件类型拆成这些操作，不经过引擎。
     internal sealed partial class PdfEngine
     {
         // Office 文档转 PDF：backend 为 office 时用已安装的 Microsoft Office，否则用 LibreOffice（QuickSession 按 officeBackend 选定）。
@@ -21,28 +22,6 @@ namespace PdfWorkbench
                 outcome.Emit(ConvertOffice(paths[index], backend, context));
             }
             Report(context, 100, "文档已转为 PDF");
-            return outcome.Result();
-        }
-
-        // 分别转 PDF：PDF 原样复制，图片、Markdown 与 Office 文档各按其转换输出一份 PDF。
-        private Dictionary<string, object> ConvertToPdf(Dictionary<string, object> args, JobContext context)
-        {
-            var outcome = new Outcome(context);
-            foreach (string path in Inputs(args))
-            {
-                string kind = QuickSession.Kind(path);
-                if (kind == "pdf")
-                {
-                    string copy = OutputPath(context, Path.GetFileName(path));
-                    File.Copy(path, copy);
-                    outcome.Emit(copy);
-                    continue;
-                }
-                var single = new Dictionary<string, object>(args) { ["paths"] = new[] { path }, ["path"] = path };
-                if (kind == "image") single["mode"] = "separate";
-                var converted = (Dictionary<string, object>)Execute(kind == "image" ? "imagesToPdf" : kind == "markdown" ? "markdownPdf" : "officeToPdf", single, context);
-                outcome.Outputs.AddRange(Items(converted["outputs"]).Select(output => Convert.ToString(output, Inv)));
-            }
             return outcome.Result();
         }
 

@@ -54,7 +54,6 @@ namespace PdfWorkbench
 
                 // Office 与 Markdown 转换（PdfEngine.Convert.cs）
                 case "officeToPdf": return OfficeToPdf(args, context);
-                case "convertToPdf": return ConvertToPdf(args, context);
                 case "markdownPdf": return MarkdownPdf(args, context);
                 case "markdownImages": return MarkdownImages(args, context);
 
