@@ -87,13 +87,12 @@ namespace PdfWorkbench
             finally { DeleteScratch(scratch); }
         }
 
-        // Microsoft Office 经 COM 导出 PDF：Word、Excel、PowerPoint 按扩展名选择。
+        // Microsoft Office 经 COM 导出 PDF：Word、Excel、PowerPoint 按扩展名选择（QuickSession.OfficeProgId）。
         private static void ExportWithOffice(string input, string output)
         {
-            string extension = Path.GetExtension(input).ToLowerInvariant();
-            bool word = new[] { ".doc", ".docx", ".docm", ".rtf" }.Contains(extension), excel = new[] { ".xls", ".xlsx", ".xlsm" }.Contains(extension);
-            string progId = word ? "Word.Application" : excel ? "Excel.Application" : new[] { ".ppt", ".pptx", ".pptm" }.Contains(extension) ? "PowerPoint.Application" : null;
-            Type type = progId == null ? null : Type.GetTypeFromProgID(progId, false);
+            string progId = QuickSession.OfficeProgId(input);
+            bool word = progId == "Word.Application", excel = progId == "Excel.Application";
+            Type type = progId.Length == 0 ? null : Type.GetTypeFromProgID(progId, false);
             if (type == null) throw new InvalidOperationException("没有找到可转换此文件的 Microsoft Office，请改用 LibreOffice。");
             dynamic application = Activator.CreateInstance(type), document = null;
             try

@@ -12,19 +12,24 @@ namespace PdfWorkbench {
                 StringValue(args, "officeBackend", "auto")
             );
             if(configured != "auto") return configured;
+            string progId = OfficeProgId(source);
+            return progId.Length > 0
+                && System.Environment.OSVersion.Platform == System.PlatformID.Win32NT
+                && System.Type.GetTypeFromProgID(progId, false) != null
+                ? "office"
+                : "libreoffice";
+        }
+
+        // The Microsoft Office application that opens this file (Word, Excel or PowerPoint), or "".
+        internal static string OfficeProgId(string source) {
             string extension = System.IO.Path.GetExtension(source).ToLowerInvariant();
-            string progId = new[] { ".doc", ".docx", ".docm", ".rtf" }.Contains(extension)
+            return new[] { ".doc", ".docx", ".docm", ".rtf" }.Contains(extension)
                 ? "Word.Application"
                 : new[] { ".xls", ".xlsx", ".xlsm" }.Contains(extension)
                     ? "Excel.Application"
                     : new[] { ".ppt", ".pptx", ".pptm" }.Contains(extension)
                         ? "PowerPoint.Application"
                         : "";
-            return progId.Length > 0
-                && System.Environment.OSVersion.Platform == System.PlatformID.Win32NT
-                && System.Type.GetTypeFromProgID(progId, false) != null
-                ? "office"
-                : "libreoffice";
         }
 
         private static string CopyPdfToTask(
