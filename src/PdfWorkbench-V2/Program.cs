@@ -613,7 +613,7 @@ namespace PdfWorkbench {
             System.Collections.Generic.IDictionary<string, object> value
         ) { return AsMap(Serializer().DeserializeObject(Serializer().Serialize(value))); }
 
-        private static System.Collections.Generic.List<object> Values(object value) {
+        internal static System.Collections.Generic.List<object> Values(object value) {
             System.Collections.Generic.List<object> values = new System.Collections.Generic.List<object>();
             if(value == null) return values;
             if(value is string) { values.Add(value); return values; }
@@ -623,7 +623,7 @@ namespace PdfWorkbench {
             return values;
         }
 
-        private static string StringValue(
+        internal static string StringValue(
             System.Collections.Generic.IDictionary<string, object> source,
             string key,
             string fallback
@@ -670,7 +670,7 @@ namespace PdfWorkbench {
                 : "\\\\?\\" + full;
         }
 
-        private static bool Within(string directory, string path) {
+        internal static bool Within(string directory, string path) {
             if(string.IsNullOrWhiteSpace(path)) return false;
             string root = System.IO.Path.GetFullPath(directory).TrimEnd('\\', '/')
                 + System.IO.Path.DirectorySeparatorChar;

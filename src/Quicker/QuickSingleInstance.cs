@@ -1,9 +1,9 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -44,15 +44,15 @@ namespace PdfWorkbench {
             try { document = new JavaScriptSerializer().DeserializeObject(new UTF8Encoding(false).GetString(bytes)) as Dictionary<string, object>; }
             catch (ArgumentException error) { throw new InvalidDataException("配置文件损坏，已保留原文件：" + Path.GetFileName(path), error); }
             if (document == null) throw new InvalidDataException("需要 JSON 对象。");
-            var id = Text(document, "id");
+            var id = QuickSession.StringValue(document, "id", "");
             Guid parsed;
             if (!Guid.TryParseExact(id, "N", out parsed) || !string.Equals(Path.GetFileName(path), "launch-" + id + ".json", StringComparison.Ordinal))
                 throw new InvalidDataException("启动文件名与请求中的会话标识不匹配。");
-            var expected = Text(document, "expectedExecutable");
+            var expected = QuickSession.StringValue(document, "expectedExecutable", "");
             if (expected.Length == 0 || !string.Equals(Path.GetFullPath(expected), Path.GetFullPath(currentExe), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("启动文件指定的程序与当前程序不一致，请重新触发动作。");
-            var prefix = Text(document, "eventPrefix");
-            if (prefix.Length > 0 && !Within(root, prefix)) throw new InvalidDataException("当前会话的交互信号路径不在动作数据目录中。");
+            var prefix = QuickSession.StringValue(document, "eventPrefix", "");
+            if (prefix.Length > 0 && !QuickSession.Within(root, prefix)) throw new InvalidDataException("当前会话的交互信号路径不在动作数据目录中。");
             bool prepare;
             if (!bool.TryParse(document.ContainsKey("prepare") ? Convert.ToString(document["prepare"]) : "false", out prepare))
                 throw new InvalidDataException("prepare 需要 true 或 false。");
@@ -60,17 +60,11 @@ namespace PdfWorkbench {
                 Id = id, PrepareOnly = prepare, StartupPath = path, ExpectedExecutable = Path.GetFullPath(expected),
                 HostPid = Convert.ToInt32(document.ContainsKey("hostPid") ? document["hostPid"] : 0),
                 HostStartedUtcTicks = Convert.ToInt64(document.ContainsKey("hostStartedUtcTicks") ? document["hostStartedUtcTicks"] : 0L),
-                Command = Text(document, "input").Trim(), Paths = new string[0]
+                Command = QuickSession.StringValue(document, "input", "").Trim(), Paths = new string[0]
             };
             if (request.HostPid <= 0 || request.HostStartedUtcTicks <= 0) throw new InvalidDataException("启动文件缺少 Quicker 进程信息。");
             object paths;
-            if (document.TryGetValue("paths", out paths) && paths != null) {
-                var list = new List<string>();
-                if (paths is string) list.Add((string)paths);
-                else if (paths is IEnumerable) foreach (var item in (IEnumerable)paths) list.Add(Convert.ToString(item));
-                else throw new InvalidDataException("参数需要数组。");
-                request.Paths = list.ToArray();
-            }
+            if (document.TryGetValue("paths", out paths)) request.Paths = QuickSession.Values(paths).Select(item => Convert.ToString(item)).ToArray();
             using (var sha = SHA256.Create()) request.Fingerprint = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");
             return request;
         }
@@ -131,7 +125,7 @@ namespace PdfWorkbench {
                     var reader = new StreamReader(pipe, new UTF8Encoding(false), false, 4096, true);
                     var message = serializer.DeserializeObject(reader.ReadLine() ?? "null") as Dictionary<string, object>;
                     if (message == null) return;
-                    try { reply = handler(ReadStartupInvocation(Text(message, "startupPath"), Text(message, "executable"))); }
+                    try { reply = handler(ReadStartupInvocation(QuickSession.StringValue(message, "startupPath", ""), QuickSession.StringValue(message, "executable", ""))); }
                     catch (Exception ex) { reply = new QuickLaunchReply { Ok = false, Error = ex.GetBaseException().Message }; }
                     var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, true);
                     writer.WriteLine(serializer.Serialize(reply.ToPacket()));
@@ -152,16 +146,6 @@ namespace PdfWorkbench {
             } catch (ArgumentException) { return false; }
             catch (InvalidOperationException) { return false; }
             catch (System.ComponentModel.Win32Exception) { return false; }
-        }
-
-        private static string Text(Dictionary<string, object> source, string key) {
-            object value;
-            return source.TryGetValue(key, out value) && value != null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : "";
-        }
-
-        private static bool Within(string directory, string path) {
-            string parent = Path.GetFullPath(directory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            return Path.GetFullPath(path).StartsWith(parent, StringComparison.OrdinalIgnoreCase);
         }
 
         public void Dispose() {
