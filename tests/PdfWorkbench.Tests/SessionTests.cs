@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -76,28 +77,28 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
-        public void RunIsRefusedForAFileOfTheWrongKind()
+        public async Task RunIsRefusedForAFileOfTheWrongKind()
         {
             string image = Touch("b.png");
             using (var session = new QuickSession(root, null))
             {
                 session.AddFiles(new[] { image });
-                var error = Assert.ThrowsAsync<QuickValidationException>(() => session.ExecuteAsync("rotate", new Dictionary<string, object> { { "angle", 90 } }, null, null, CancellationToken.None)).Result;
+                var error = await Assert.ThrowsAsync<QuickValidationException>(() => session.ExecuteAsync("rotate", new Dictionary<string, object> { { "angle", 90 } }, null, null, CancellationToken.None));
                 Assert.Contains("b.png", error.Message);
             }
         }
 
         [Fact]
-        public void SettingsSyncUploadsAndAppliesPortableSettingsOnly()
+        public async Task SettingsSyncUploadsAndAppliesPortableSettingsOnly()
         {
             string cloud = Path.Combine(root, "cloud");
             using (var session = Launch(new { eventPrefix = Quicker() }))
             {
-                Assert.False(session.SettingsSync.PrepareSyncAsync("cloud", CancellationToken.None).Result.Pending);
+                Assert.False((await session.SettingsSync.PrepareSyncAsync("cloud", CancellationToken.None)).Pending);
                 session.Settings.Theme = "dark";
                 session.Settings.OutputDirectory = Path.Combine(root, "out");
                 session.SaveSettings();
-                var upload = session.SettingsSync.PrepareSyncAsync("local", CancellationToken.None).Result;
+                var upload = await session.SettingsSync.PrepareSyncAsync("local", CancellationToken.None);
                 Assert.True(upload.Success && !upload.Pending);
                 string uploaded = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(Directory.GetFiles(cloud, "*.r.*").Single())));
                 Assert.Contains("\"theme\":\"dark\"", uploaded);
@@ -105,7 +106,7 @@ namespace PdfWorkbench.Tests
                 session.Settings.Theme = "light";
                 session.Settings.OutputDirectory = Path.Combine(root, "local");
                 session.SaveSettings();
-                var download = session.SettingsSync.PrepareSyncAsync("cloud", CancellationToken.None).Result;
+                var download = await session.SettingsSync.PrepareSyncAsync("cloud", CancellationToken.None);
                 Assert.True(download.Pending);
                 Assert.True(session.SettingsSync.ApplyPrepared(download, true).Applied);
                 Assert.Equal("dark", session.Settings.Theme);
