@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace PdfWorkbench
 {
@@ -86,16 +85,7 @@ namespace PdfWorkbench
             var preview = new DockPanel();
             Grid.SetColumn(preview, 1);
             workspace.Children.Add(preview);
-            state.Caption = Text("", 12);
-            state.Caption.Margin = new Thickness(0, 6, 0, 0);
-            state.Caption.TextWrapping = TextWrapping.Wrap;
-            Muted(state.Caption);
-            DockPanel.SetDock(state.Caption, Dock.Bottom);
-            preview.Children.Add(state.Caption);
-            state.Image = new Image { Stretch = Stretch.Uniform };
-            var frame = new Border { Child = state.Image, BorderThickness = new Thickness(1) };
-            frame.SetResourceReference(Border.BorderBrushProperty, "Q.Line");
-            preview.Children.Add(frame);
+            state.Image = AddPagePreview(preview, out state.Caption);
             state.Window.Content = root;
             state.Window.Closing += delegate(object sender, System.ComponentModel.CancelEventArgs args) { CancelReviewOnClose(state, args); };
             state.Window.Closed += delegate { DisposeReviewOnClosed(state); };

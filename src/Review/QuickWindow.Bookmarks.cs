@@ -7,7 +7,6 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace PdfWorkbench
 {
@@ -205,15 +204,7 @@ namespace PdfWorkbench
             };
             state.Bold.Click += delegate { edit(node => node.Bold = state.Bold.IsChecked == true); };
             state.Italic.Click += delegate { edit(node => node.Italic = state.Italic.IsChecked == true); };
-            state.PreviewCaption = Text("", 12);
-            state.PreviewCaption.Margin = new Thickness(0, 6, 0, 0);
-            Muted(state.PreviewCaption);
-            DockPanel.SetDock(state.PreviewCaption, Dock.Bottom);
-            side.Children.Add(state.PreviewCaption);
-            state.Preview = new Image { Stretch = Stretch.Uniform };
-            var frame = new Border { Child = state.Preview, BorderThickness = new Thickness(1) };
-            frame.SetResourceReference(Border.BorderBrushProperty, "Q.Line");
-            side.Children.Add(frame);
+            state.Preview = AddPagePreview(side, out state.PreviewCaption);
 
             state.Window.Content = root;
             state.Window.Closing += delegate(object sender, System.ComponentModel.CancelEventArgs args)
