@@ -271,7 +271,7 @@ public sealed partial class QuickWindow : Window
             return;
         }
         // Markdown and password ask for their input in the parameter window when no file is selected.
-        if (!options && (IsMarkdownOperation(op.Key) && op.Key != "markdownToImage" || op.Key == "password") && InputReason(op) == "请先选中要处理的文件。")
+        if (!options && (IsMarkdownOperation(op.Key) || op.Key == "password") && InputReason(op) == "请先选中要处理的文件。")
             options = true;
         if (TryOpenMarkdownWorkspaceOperation(op, options)) return;
         CaptureDraft();
@@ -297,9 +297,9 @@ public sealed partial class QuickWindow : Window
                     ShowMessage(ex.GetBaseException().Message, true);
                 }
             }
-            else if (ParameterDefinitions(op.Key).Count == 0 && !IsMarkdownOperation(op.Key) && !new[] { "password", "imageWatermark", "nup", "booklet", "scanPdf", "resize", "autoCrop", "rotate", "pageNumber", "crop", "ocrPdf" }.Contains(op.Key))
+            else if (ParameterDefinitions(op.Key).Count == 0)
             {
-                ShowMessage(MergeOperations.Contains(op.Key) ? "合并属于动作：保存会采用列表顺序直接执行，撤销会移除最后一次结果；它不生成成品专属参数。" : "该操作没有可配置参数。", false);
+                ShowMessage("该操作没有可配置参数。", false);
             }
             else
             {
