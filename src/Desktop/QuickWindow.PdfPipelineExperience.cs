@@ -51,7 +51,7 @@ namespace PdfWorkbench {
                     ShowMarkdownWorkspace();
                     if (hadCurrentOrEditing) SetMarkdownClipboardCandidate(incoming);
                     else {
-                        SetMarkdownWorkspaceClipboard(incoming, false);
+                        SetMarkdownWorkspaceClipboard(incoming, edit);
                         if (string.Equals(markdownWorkspaceEditor.Text, incoming, StringComparison.Ordinal)) ClearMarkdownClipboardCandidate();
                     }
                 } else if (edit && IsMarkdownFeatureEnabled()) { ShowMarkdownWorkspace(); SetMarkdownWorkspaceFeedback("可在文本框中输入或粘贴 Markdown。", false); }

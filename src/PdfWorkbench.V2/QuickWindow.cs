@@ -405,6 +405,7 @@ namespace PdfWorkbench
                     ApplyWorkbenchTheme(s.Theme);
                     QuickTheme.Apply(this,workspaceTheme);
                     ApplyMarkdownFeatureSetting();
+                    UpdateOutputSummary();
                     if (s.LastPanelMode=="compact" && CanUseCompactMode) ApplyCompactWindow();
                     else ApplyFullWindow();
                     ShowMessage("设置已保存。", false);

@@ -349,7 +349,7 @@ namespace PdfWorkbench
                 op.Label + "\n" + OperationDescription(op) +
                     "\n点击使用默认参数；长按可拖动排序。" +
                     (reason.Length == 0 ? "" : "\n" + reason),
-                () => InvokeOperation(op, false));
+                () => { if (!favoriteSortMode) InvokeOperation(op, false); });
             action.Content = QuickWindowVisuals.Icon(
                 OperationIconKey(op),
                 16,

@@ -51,6 +51,7 @@ namespace PdfWorkbench
                 string reason = activeSpec == null ? "没有选择功能。" : InputReason(activeSpec, ParameterInputFiles());
                 if (reason.Length > 0) throw new ArgumentException(reason);
                 var args = ReadCurrentParameterArguments(true, true);
+                if (activeOperation == "imageWatermark") ValidateImageWatermarkSelection(args);
                 Dictionary<string, string> perFile = null;
                 if (separateRanges != null && separateRanges.IsChecked == true)
                 {
