@@ -245,6 +245,8 @@ namespace PdfWorkbench
             long expected = Convert.ToInt64(dependency["archiveBytes"], Inv);
             ZipArchiveEntry[] entries = zip.Entries
               .Where(e => e.FullName.Replace('\\', '/') == "archives/" + name).ToArray();
+            // 锁清单未给出体积时按归档本身的长度接收，内容由 ImportOfflinePackage 检查。
+            if (dependency["archiveBytes"] == null && entries.Length == 1) expected = entries[0].Length;
             if (entries.Length != 1 || entries[0].Length != expected)
               throw new InvalidDataException("离线整包缺少匹配的原始发行归档：" + name);
             string path = Path.Combine(temp, name);

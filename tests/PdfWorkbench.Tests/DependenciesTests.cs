@@ -109,6 +109,34 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task AWholeOfflinePackageIsTakenAtAnyArchiveSizeWhereTheLockGivesNone()
+        {
+            // qpdf.exe is a managed program that hands its arguments on to Debian's qpdf (Mono runs it, as Windows runs the real one).
+            string content = Path.Combine(root, "qpdf-content", "qpdf-11.9.1-msvc64", "bin");
+            Directory.CreateDirectory(content);
+            var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll" }) { GenerateExecutable = true, OutputAssembly = Path.Combine(content, "qpdf.exe") },
+                "class Qpdf { static int Main(string[] a) { var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(\"qpdf\", \"\\\"\" + string.Join(\"\\\" \\\"\", a) + \"\\\"\") { UseShellExecute = false }); p.WaitForExit(); return p.ExitCode; } }");
+            Assert.Empty(compiled.Errors);
+            string qpdf = Path.Combine(root, "qpdf-11.9.1-msvc64.zip");
+            ZipFile.CreateFromDirectory(Path.Combine(root, "qpdf-content"), qpdf);
+            string[] archives = { qpdf, Archive("pdfcpu_0.11.0_Windows_x86_64.zip", "pdfcpu_0.11.0_Windows_x86_64/pdfcpu.exe"), Archive("pdfium-win-x64.tgz", "bin/pdfium.dll") };
+            Func<int, string> bundle = count =>
+            {
+                string path = Path.Combine(root, "offline-" + count + ".zip");
+                using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+                    foreach (string archive in archives.Take(count)) zip.CreateEntryFromFile(archive, "archives/" + Path.GetFileName(archive));
+                return path;
+            };
+
+            var refused = await Assert.ThrowsAsync<InvalidDataException>(() => session.ImportDependencyAsync("all", bundle(2), null, CancellationToken.None));
+            Assert.Contains("pdfium-win-x64.tgz", refused.Message);
+            await session.ImportDependencyAsync("all", bundle(3), null, CancellationToken.None);
+            Assert.True(Ready("merge") && Ready("crop") && Ready("render"));
+            var merged = await Run("merge", new System.Collections.Generic.Dictionary<string, object>(), Pdf("a.pdf", 100), Pdf("b.pdf", 200));
+            Assert.Equal(2, Pages(Done(merged).Single()));
+        }
+
+        [Fact]
         public async Task DownloadsFromTheConfiguredSourceAndRefusesWhatTheLockDoesNotPin()
         {
             string good = Archive("qpdf-11.9.1-msvc64.zip", "qpdf-11.9.1-msvc64/bin/qpdf.exe", "qpdf-11.9.1-msvc64/bin/qpdf29.dll");
