@@ -38,6 +38,20 @@ namespace PdfWorkbench
             return outcome.Result();
         }
 
+        // 图片文件的预览：如图片建 PDF 读取图片并按 EXIF 方向摆正，缩放到 width 像素宽，写成 PNG。
+        private static void ImagePreview(string path, string output, int width)
+        {
+            using (Image original = Image.FromFile(path))
+            {
+                PdfiumNative.ApplyImageOrientation(original);
+                using (var bitmap = new Bitmap(width, Math.Max(1, (int)Math.Round((double)original.Height * width / original.Width))))
+                {
+                    using (Graphics graphics = Graphics.FromImage(bitmap)) { graphics.Clear(Color.White); graphics.DrawImage(original, 0, 0, bitmap.Width, bitmap.Height); }
+                    bitmap.Save(output, System.Drawing.Imaging.ImageFormat.Png);
+                }
+            }
+        }
+
         // 转图片：选中页逐页导出，format 为 png、jpg 或 tiff，dpi、quality，colorMode=gray（或 grayscale）出灰度图；
         // 已发布的页记入 ImageGroupResume，重试时沿用。
         private Dictionary<string, object> Render(Dictionary<string, object> args, JobContext context)

@@ -64,7 +64,7 @@ namespace PdfWorkbench
             }
         }
 
-        // 组件直达：PDFium 的 info（页数、是否需要密码、页面尺寸）与 render（单页位图）。
+        // 组件直达：PDFium 的 info（页数、是否需要密码、页面尺寸）与 render（单页位图；图片文件给出按宽度缩放的图片本身）。
         public object Execute(string componentId, string operation, Dictionary<string, object> args, JobContext context)
         {
             if (componentId != DependencyCatalog.PdfiumId || operation != "info" && operation != "render")
@@ -77,7 +77,8 @@ namespace PdfWorkbench
             {
                 int page = Integer(args, "page", 1, 1, int.MaxValue);
                 string output = OutputPath(context, "page-" + page.ToString(Inv) + ".png");
-                PdfiumNative.Render(path, password, page, output, Integer(args, "width", 640, 1, 30000), 0, "png", 90, context.CancellationToken);
+                if (QuickSession.Kind(path) == "image") ImagePreview(path, output, Integer(args, "width", 640, 1, 30000));
+                else PdfiumNative.Render(path, password, page, output, Integer(args, "width", 640, 1, 30000), 0, "png", 90, context.CancellationToken);
                 return new Dictionary<string, object> { { "outputs", new[] { output } } };
             }
             try

@@ -57,6 +57,18 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task AnImageFilePreviewsAsItsPictureAtTheAskedWidth()
+        {
+            string photo = Image("photo.png", 400, 200, new Rectangle(300, 20, 60, 40), Color.Red);
+            using (var bitmap = new Bitmap(await session.PreviewAsync(photo, 1, 200, "", CancellationToken.None)))
+            {
+                Assert.Equal(new Size(200, 100), bitmap.Size);
+                Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(165, 20).ToArgb());
+                Assert.Equal(Color.White.ToArgb(), bitmap.GetPixel(50, 50).ToArgb());
+            }
+        }
+
+        [Fact]
         public async Task RenderGivesAnImageOfEachSelectedPageAtTheDpiInGrey()
         {
             string pdf = Pdf("red.pdf", Image("a.png", 100, 50), Image("b.png", 120, 60, new Rectangle(0, 0, 120, 60), Color.Red));
