@@ -405,16 +405,24 @@ namespace PdfWorkbench
             finally { DeleteScratch(scratch); }
         }
 
-        // 裁剪：margins 为 “左,下,右,上”（pt），pdfcpu 的边距顺序是上、右、下、左。
+        // 裁剪：margins 为页面显示方向上的 “左,下,右,上”（pt），pdfcpu 的边距顺序是上、右、下、左。
+        // pdfcpu 裁的是未旋转的页框：顺时针 /Rotate 90×k 的页，显示的第 i 边是页框的第 (i+k)%4 边，同旋转的页一起裁。
         private string Crop(Dictionary<string, object> args, string path, string password, JobContext context)
         {
             string[] margins = Text(args, "margins", "").Split(new[] { ',', '，', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             double number;
             if (margins.Length != 4 || margins.Any(margin => !double.TryParse(margin, NumberStyles.Float, Inv, out number) || number < 0))
                 throw new ArgumentException("裁剪边距应为 左,下,右,上 四个不小于 0 的数值（pt）。");
-            string output = PdfOutput(context, path);
-            Pdfcpu(context, "crop", password, PdfcpuPages(args, path, password, context),
-                string.Join(" ", margins[3], margins[2], margins[1], margins[0], "abs"), path, output);
+            string output = PdfOutput(context, path), input = path;
+            Pdfium();
+            List<PdfPageSize> sizes = PdfiumNative.GetSizes(path, password, context.CancellationToken);
+            foreach (IGrouping<int, int> turn in Selected(args, path, password, context).GroupBy(page => sizes[page - 1].Rotation))
+            {
+                Func<int, string> side = box => margins[(box + 4 - turn.Key) % 4];
+                Pdfcpu(context, "crop", password, new[] { "-p", Ranges(turn.ToList()) },
+                    string.Join(" ", side(3), side(2), side(1), side(0), "abs"), input, output);
+                input = output;
+            }
             return output;
         }
 

@@ -130,6 +130,15 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task CropCutsEachMarginFromTheSideAsShownWhateverThePageRotation()
+        {
+            string turned = Qpdf("turned.pdf", Pdf("a.pdf", 200, 300), "--rotate=+90:2");
+            var probe = await session.ProbeAsync(Done(await Run("crop", Args("margins", "10,0,0,0"), turned)).Single(), "", CancellationToken.None, true);
+            Assert.Equal(new[] { "10,0,200,400", "0,10,300,400" }, ((IEnumerable<object>)probe["pageSizes"]).Cast<Dictionary<string, object>>()
+                .Select(box => string.Join(",", new[] { "left", "bottom", "right", "top" }.Select(side => Math.Round(Convert.ToDouble(box[side]))))));
+        }
+
+        [Fact]
         public async Task CompressionDownsamplesALargePhotoAndGivesNoOutputForAFileThatCannotShrink()
         {
             string photo = Path.Combine(root, "photo.png");
