@@ -10,7 +10,8 @@ namespace PdfWorkbench
     // 分别转 PDF（convertToPdf）由 QuickSession 按文件类型拆成这些操作，不经过引擎。
     internal sealed partial class PdfEngine
     {
-        // Office 文档转 PDF：backend 为 office 时用已安装的 Microsoft Office，否则用 LibreOffice（QuickSession 按 officeBackend 选定）。
+        // Office 文档转 PDF：backend 为 office 时用已安装的 Microsoft Office，否则用 LibreOffice（QuickSession 按 officeBackend 选定）；
+        // officeDpi（设置中的 Office 文档清晰度）不为 0 时，LibreOffice 把图片降到该分辨率，Microsoft Office 的导出没有此选项。
         private Dictionary<string, object> OfficeToPdf(Dictionary<string, object> args, JobContext context)
         {
             var outcome = new Outcome(context);
@@ -19,7 +20,7 @@ namespace PdfWorkbench
             for (int index = 0; index < paths.Length; index++)
             {
                 Report(context, index * 100 / paths.Length, "转换 " + Path.GetFileName(paths[index]));
-                outcome.Emit(ConvertOffice(paths[index], backend, context));
+                outcome.Emit(ConvertOffice(paths[index], backend, Integer(args, "officeDpi", 0, 0, 1200), context));
             }
             Report(context, 100, "文档已转为 PDF");
             return outcome.Result();
@@ -69,15 +70,18 @@ namespace PdfWorkbench
         }
 
         // 在任务目录中生成与源文件同名的 PDF。
-        private string ConvertOffice(string input, string backend, JobContext context)
+        private string ConvertOffice(string input, string backend, int dpi, JobContext context)
         {
             string scratch = ScratchDirectory(context);
             try
             {
                 string converted = Path.Combine(scratch, Path.GetFileNameWithoutExtension(input) + ".pdf");
+                string progId = QuickSession.OfficeProgId(input), extension = Path.GetExtension(input).ToLowerInvariant();
+                string filter = progId == "Excel.Application" || extension == ".ods" ? "calc" : progId == "PowerPoint.Application" || extension == ".odp" ? "impress" : "writer";
+                string format = dpi == 0 ? "pdf" : "pdf:" + filter + "_pdf_Export:{\"ReduceImageResolution\":{\"type\":\"boolean\",\"value\":\"true\"},\"MaxImageResolution\":{\"type\":\"long\",\"value\":\"" + dpi.ToString(Inv) + "\"}}";
                 if (backend == "office") ExportWithOffice(input, converted);
                 else Run("libreoffice", context, new[] { "--headless", "--norestore", "--nolockcheck",
-                    "-env:UserInstallation=" + new Uri(Path.Combine(scratch, "profile")).AbsoluteUri, "--convert-to", "pdf", "--outdir", scratch, input });
+                    "-env:UserInstallation=" + new Uri(Path.Combine(scratch, "profile")).AbsoluteUri, "--convert-to", format, "--outdir", scratch, input });
                 if (!File.Exists(converted) || new FileInfo(converted).Length == 0)
                     throw new IOException((backend == "office" ? "Microsoft Office" : "LibreOffice") + " 未能把 " + Path.GetFileName(input) + " 转为 PDF。");
                 string output = OutputPath(context, Path.GetFileName(converted));

@@ -453,6 +453,7 @@ namespace PdfWorkbench
         {
           string backend = OfficeBackend(source, args);
           operationArgs["backend"] = backend;
+          operationArgs["officeDpi"] = ExtractOfficeDpi();
           warn("混合合并中的“" + Path.GetFileName(source) + "”使用 " +
             (backend == "office" ? "Microsoft Office" : "LibreOffice") + " 转为 PDF。");
         }

@@ -88,6 +88,22 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task TheOfficeDpiSettingLimitsTheImagesOfTheConvertedPdf()
+        {
+            // A Word (RTF) document with a 2400-pixel-wide picture shown 3 inches wide.
+            string picture = Image("picture.png", 2400, 1200, new System.Drawing.Rectangle(0, 0, 1200, 600), System.Drawing.Color.Blue), rtf = Path.Combine(root, "in", "photo.rtf");
+            File.WriteAllText(rtf, @"{\rtf1{\pict\pngblip\picw2400\pich1200\picwgoal4320\pichgoal2160 " + BitConverter.ToString(File.ReadAllBytes(picture)).Replace("-", "") + "}}");
+            Func<string, Task<int>> imageWidth = async dpi =>
+            {
+                session.SetOfficeDpi(dpi);
+                var result = await session.ExecuteAsync("officeToPdf", new Dictionary<string, object> { { "officeBackend", "libreoffice" } }, new[] { rtf }, null, CancellationToken.None);
+                string json = Qpdf("json-" + dpi + ".txt", Output(result, "photo"), "--json");
+                return System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(json), "\"/Width\": (\\d+)").Cast<System.Text.RegularExpressions.Match>().Max(match => int.Parse(match.Groups[1].Value));
+            };
+            Assert.True(await imageWidth("72") < await imageWidth("0"));
+        }
+
+        [Fact]
         public async Task ConvertToPdfSendsEachFileToItsBackend()
         {
             string pdf = Pdf("a.pdf", 200);

@@ -152,7 +152,7 @@ namespace PdfWorkbench
                                 else if (Kind(input) == "markdown") operationLocal = "markdownPdf";
                                 else { operationLocal = "officeToPdf"; groupArgs["backend"] = OfficeBackend(input, groupArgs); }
                             }
-                            if (operationLocal == "officeToPdf") { string backend = OfficeBackend(input, groupArgs); groupArgs["backend"] = backend; groupProgress(-1, "使用 " + (backend == "office" ? "Microsoft Office" : "LibreOffice") + " 转换 " + Path.GetFileName(input)); }
+                            if (operationLocal == "officeToPdf") { string backend = OfficeBackend(input, groupArgs); groupArgs["backend"] = backend; groupArgs["officeDpi"] = ExtractOfficeDpi(); groupProgress(-1, "使用 " + (backend == "office" ? "Microsoft Office" : "LibreOffice") + " 转换 " + Path.GetFileName(input)); }
                             if (Kind(input) == "markdown") { string resourceDirectory = MarkdownResourceDirectory(input); if (!string.IsNullOrWhiteSpace(resourceDirectory)) groupArgs["resourceDirectory"] = resourceDirectory; if (IsTransientMarkdown(input)) groupArgs["encoding"] = "utf-8"; }
                             result_ = AsMap(Engine(context, settings).Execute(operationLocal, groupArgs, context));
                         }
