@@ -416,7 +416,7 @@ namespace PdfWorkbench
             string output = PdfOutput(context, path), input = path;
             Pdfium();
             List<PdfPageSize> sizes = PdfiumNative.GetSizes(path, password, context.CancellationToken);
-            foreach (IGrouping<int, int> turn in Selected(args, path, password, context).GroupBy(page => sizes[page - 1].Rotation))
+            foreach (IGrouping<int, int> turn in PageList(Text(args, "pages", ""), sizes.Count).GroupBy(page => sizes[page - 1].Rotation))
             {
                 Func<int, string> side = box => margins[(box + 4 - turn.Key) % 4];
                 Pdfcpu(context, "crop", password, new[] { "-p", Ranges(turn.ToList()) },
