@@ -166,10 +166,10 @@ public sealed partial class QuickWindow : Window
         Loaded += delegate { ClampWindowToVisibleArea(this); };
         Deactivated += delegate { StopAutoClose(false); };
         Activated += delegate { ApplyWorkbenchTheme(session.Settings.Theme); };
-        // T4.3.28b.2: the search field may be created after Loaded and must win a stolen focus.
+        // The search field may be created after Loaded and must win a stolen focus.
         Activated += delegate {
             if (session.Settings.Theme == "system") ApplyWorkbenchTheme("system");
-            // T4.3.28 App B.2: a startup-started workbench claims focus when the reveal
+            // A startup-started workbench claims focus when the reveal
             // completes, so the very first search keystroke reaches the field.
             QueueWorkbenchSearchFocus();
         };
