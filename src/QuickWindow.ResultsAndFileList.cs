@@ -188,7 +188,7 @@ namespace PdfWorkbench
                 EndScanCorrection();
                 if (markdownWorkspaceActive) CancelMarkdownWorkspacePreview();
                 markdownFilePreviewRequested = false;
-                if (!preserveWindowSize && WindowState == WindowState.Normal) compactWidth = Math.Max(Math.Min(720, MaxWidth), Width - desiredWidth - 14);
+                if (!preserveWindowSize && WindowState == WindowState.Normal) widthWithoutPreview = Math.Max(Math.Min(720, MaxWidth), Width - desiredWidth - 14);
                 previewOpen = false; previewVersion++; CancelPreview();
                 previewImage.Source = null; previewPath = null; ResetEffectPreview(false);
                 if (!markdownWorkspaceActive) session.ClearPreviewCache();
@@ -196,17 +196,17 @@ namespace PdfWorkbench
                 previewColumn.MinWidth = 0; previewColumn.Width = new GridLength(0);
                 previewToggle.Content = QuickWindowVisuals.ButtonContent("", "preview", 17); previewToggle.ToolTip = "展开预览";
                 MinWidth = Math.Min(720, MaxWidth);
-                if (!preserveWindowSize && WindowState == WindowState.Normal) Width = Math.Min(compactWidth, MaxWidth);
+                if (!preserveWindowSize && WindowState == WindowState.Normal) Width = Math.Min(widthWithoutPreview, MaxWidth);
             }
             else
             {
-                if (!preserveWindowSize && WindowState == WindowState.Normal) compactWidth = Width;
+                if (!preserveWindowSize && WindowState == WindowState.Normal) widthWithoutPreview = Width;
                 previewOpen = true;
                 previewBorder.Visibility = Visibility.Visible; previewSplitter.Visibility = Visibility.Visible;
                 previewColumn.MaxWidth = 720; previewColumn.MinWidth = 220;
                 previewColumn.Width = new GridLength(desiredWidth);
                 MinWidth = Math.Min(preserveWindowSize && WindowState == WindowState.Normal ? Math.Max(720, Width) : 1000, Math.Min(1000, MaxWidth));
-                if (!preserveWindowSize && WindowState == WindowState.Normal) Width = Math.Min(MaxWidth, compactWidth + desiredWidth + 14);
+                if (!preserveWindowSize && WindowState == WindowState.Normal) Width = Math.Min(MaxWidth, widthWithoutPreview + desiredWidth + 14);
                 previewToggle.Content = QuickWindowVisuals.ButtonContent("", "preview", 17); previewToggle.ToolTip = "收起预览";
                 BeginPreview(1);
             }
