@@ -379,7 +379,7 @@ namespace PdfWorkbench
                         incompleteReasons.Add("已保留 " + result.Outputs.Count + " 项结果。");
                     }
                     Window owner = parameterWindow != null && parameterWindow.IsVisible
-                        ? (Window)parameterWindow : this;
+                        ? parameterWindow : this;
                     MessageBox.Show(owner,
                         string.Join("\n", incompleteReasons.Distinct().ToArray()),
                         "PDF 工作台 · 处理未完成", MessageBoxButton.OK, MessageBoxImage.Warning);
