@@ -57,19 +57,18 @@ namespace PdfWorkbench
             ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
             foreach (var output in ResultOutputs(result))
             {
-                var captured = output;
                 var label = Text(output.Name + (output.Status == "skipped" ? "  · 已有文件，已跳过" : output.Temporary ? "  · 待另存" : "  · 新生成") + "   " + FormatSize(output.Size), 13);
                 label.TextWrapping = TextWrapping.Wrap;
                 var row = new Grid { Margin = new Thickness(0, 2, 0, 5) };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                var open = MakeButton("", delegate { OpenOutput(captured, false); });
+                var open = MakeButton("", delegate { OpenOutput(output, false); });
                 open.Content = label; open.HorizontalContentAlignment = HorizontalAlignment.Left; open.ToolTip = output.Path;
                 row.Children.Add(open);
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
-                actions.Children.Add(ToolButton("复制文件", "复制这份结果文件，不剪切", async delegate { await CopyOutputFilesAsync(new List<QuickOutput> { captured }); }));
-                if (string.Equals(Path.GetExtension(captured.Path), ".txt", StringComparison.OrdinalIgnoreCase))
-                    actions.Children.Add(ToolButton("复制文本", "复制这份 TXT 的文字内容", async delegate { await CopyOutputTextsAsync(new List<QuickOutput> { captured }); }));
+                actions.Children.Add(ToolButton("复制文件", "复制这份结果文件，不剪切", async delegate { await CopyOutputFilesAsync(new List<QuickOutput> { output }); }));
+                if (string.Equals(Path.GetExtension(output.Path), ".txt", StringComparison.OrdinalIgnoreCase))
+                    actions.Children.Add(ToolButton("复制文本", "复制这份 TXT 的文字内容", async delegate { await CopyOutputTextsAsync(new List<QuickOutput> { output }); }));
                 Grid.SetColumn(actions, 1); row.Children.Add(actions);
                 list.Items.Add(row);
             }
