@@ -46,13 +46,10 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using NetPath = System.IO.FileInfo;
-using FormsApplication = System.Windows.Application;
 using WindowsMessageBox = System.Windows.MessageBox;
 using WindowsMessageBoxButton = System.Windows.MessageBoxButton;
 using WindowsMessageBoxImage = System.Windows.MessageBoxImage;
 using WindowsMessageBoxResult = System.Windows.MessageBoxResult;
-using Forms = System.Windows;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {
