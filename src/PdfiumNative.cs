@@ -76,9 +76,9 @@ internal static class PdfiumNative {
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFImageObj_GetImageMetadata(IntPtr image, IntPtr page, out ImageMetadata metadata);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern IntPtr FPDFImageObj_GetRenderedBitmap(IntPtr document, IntPtr page, IntPtr image);
     [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFImageObj_LoadJpegFileInline(IntPtr pages, int count, IntPtr image, ref JpegAccess access);
-    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="FPDF_DeviceToPage")] static extern int AutoCropDeviceToPage(IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int deviceX, int deviceY, out double pageX, out double pageY);
-    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="FPDFPage_SetCropBox")] static extern void AutoCropSetCropBox(IntPtr page, float left, float bottom, float right, float top);
-    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="FPDFPage_GetTrimBox")] static extern int ImageOverlayGetTrimBox(IntPtr page, out float left, out float bottom, out float right, out float top);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDF_DeviceToPage(IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int deviceX, int deviceY, out double pageX, out double pageY);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern void FPDFPage_SetCropBox(IntPtr page, float left, float bottom, float right, float top);
+    [DllImport("pdfium.dll", CallingConvention=CallingConvention.StdCall)] static extern int FPDFPage_GetTrimBox(IntPtr page, out float left, out float bottom, out float right, out float top);
     private sealed class Document : IDisposable {
         public IntPtr Handle;
         GCHandle Data;
@@ -808,7 +808,7 @@ internal static class PdfiumNative {
             foreach (KeyValuePair<int,AutoCropBox> pair in boxes) {
                 token.ThrowIfCancellationRequested();
                 IntPtr page = LoadPage(document.Handle, pair.Key - 1);
-                try { AutoCropSetCropBox(page, (float)pair.Value.Left, (float)pair.Value.Bottom, (float)pair.Value.Right, (float)pair.Value.Top); }
+                try { FPDFPage_SetCropBox(page, (float)pair.Value.Left, (float)pair.Value.Bottom, (float)pair.Value.Right, (float)pair.Value.Top); }
                 finally { FPDF_ClosePage(page); }
             }
             Save(document.Handle, output);
@@ -851,7 +851,7 @@ internal static class PdfiumNative {
 	                token.ThrowIfCancellationRequested();
 		                if (!AutoCropChanges(plan.Original, plan.Proposed)) { report.Unchanged++; continue; }
 	                IntPtr page = LoadPage(document.Handle,plan.Page-1);
-	                try { AutoCropBox p=plan.Proposed;AutoCropSetCropBox(page,(float)p.Left,(float)p.Bottom,(float)p.Right,(float)p.Top);report.Changed++;}
+	                try { AutoCropBox p=plan.Proposed;FPDFPage_SetCropBox(page,(float)p.Left,(float)p.Bottom,(float)p.Right,(float)p.Top);report.Changed++;}
 	                finally { FPDF_ClosePage(page); }
 	            }
             token.ThrowIfCancellationRequested();
@@ -904,7 +904,7 @@ internal static class PdfiumNative {
         }finally{FPDFBitmap_Destroy(bitmap);}
     }
 
-    static AutoCropBox AutoCropDeviceBox(IntPtr page,int width,int height,int left,int top,int right,int bottom){double minX=double.PositiveInfinity,minY=double.PositiveInfinity,maxX=double.NegativeInfinity,maxY=double.NegativeInfinity;foreach(int[] point in new[]{new[]{left,top},new[]{right,top},new[]{left,bottom},new[]{right,bottom}}){double x,y;if(AutoCropDeviceToPage(page,0,0,width,height,0,point[0],point[1],out x,out y)==0||!AutoCropFinite(x)||!AutoCropFinite(y))return null;minX=Math.Min(minX,x);minY=Math.Min(minY,y);maxX=Math.Max(maxX,x);maxY=Math.Max(maxY,y);}return new AutoCropBox{Left=minX,Bottom=minY,Right=maxX,Top=maxY};}
+    static AutoCropBox AutoCropDeviceBox(IntPtr page,int width,int height,int left,int top,int right,int bottom){double minX=double.PositiveInfinity,minY=double.PositiveInfinity,maxX=double.NegativeInfinity,maxY=double.NegativeInfinity;foreach(int[] point in new[]{new[]{left,top},new[]{right,top},new[]{left,bottom},new[]{right,bottom}}){double x,y;if(FPDF_DeviceToPage(page,0,0,width,height,0,point[0],point[1],out x,out y)==0||!AutoCropFinite(x)||!AutoCropFinite(y))return null;minX=Math.Min(minX,x);minY=Math.Min(minY,y);maxX=Math.Max(maxX,x);maxY=Math.Max(maxY,y);}return new AutoCropBox{Left=minX,Bottom=minY,Right=maxX,Top=maxY};}
 
     static void ApplyUniformAutoCrop(IntPtr document,IList<AutoCropPlan>plans,CancellationToken token){
         double left=plans.Min(plan=>plan.Left*plan.DisplayWidth/plan.PixelWidth);
@@ -966,7 +966,7 @@ internal static class PdfiumNative {
                     float[] crop=new[]{l,b,r,t};
                     geometry.Crop=new[]{Math.Max(crop[0],geometry.Media[0]),Math.Max(crop[1],geometry.Media[1]),
                         Math.Min(crop[2],geometry.Media[2]),Math.Min(crop[3],geometry.Media[3])};
-                    geometry.HasTrim=ImageOverlayGetTrimBox(page,out l,out b,out r,out t)!=0;
+                    geometry.HasTrim=FPDFPage_GetTrimBox(page,out l,out b,out r,out t)!=0;
 	            geometry.Trim=geometry.HasTrim?new[]{l,b,r,t}:crop;
                     PdfImageOverlayLayer.ValidateBox(geometry.Media);PdfImageOverlayLayer.ValidateBox(geometry.Crop);PdfImageOverlayLayer.ValidateBox(geometry.Trim);
                     if(geometry.Rotation<0||geometry.Rotation>3)throw new ArgumentException("第 "+(index+1)+" 页的旋转信息无效。");
