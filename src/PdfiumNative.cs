@@ -88,8 +88,8 @@ internal static class PdfiumNative {
                 throw new InvalidOperationException("当前预览引擎一次载入最多 1 GiB 的 PDF，请先拆分较大的文件。");
             byte[] bytes = File.ReadAllBytes(path);
             Data = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            byte[] bare = Utf8Z(password ?? "");
-            Handle = FPDF_LoadMemDocument64(Data.AddrOfPinnedObject(), new UIntPtr((ulong)bytes.LongLength), bare);
+            byte[] passwordBytes = Utf8Z(password ?? "");
+            Handle = FPDF_LoadMemDocument64(Data.AddrOfPinnedObject(), new UIntPtr((ulong)bytes.LongLength), passwordBytes);
             if (Handle == IntPtr.Zero) { uint error = FPDF_GetLastError(); Data.Free(); throw new PdfOpenException(error); }
         }
         public void Dispose() {
@@ -732,24 +732,24 @@ internal static class PdfiumNative {
                         finally { FPDFText_ClosePage(textPage); }
                     }
                     double width = FPDF_GetPageWidth(page), height = FPDF_GetPageHeight(page);
-                    if (!AutoCropFinite(width) || !AutoCropFinite(height) || width <= 0 || height <= 0)
+                    if (!Finite(width) || !Finite(height) || width <= 0 || height <= 0)
                         throw new InvalidDataException("第 " + number + " 页的页面尺寸无效。");
                     double scale = Math.Min(4.0/3.0, Math.Min(1800/width, 1800/height));
                     scale = Math.Min(scale, Math.Sqrt(2400000 / width / height));
-                    int pixels_w = Math.Max(1,(int)Math.Ceiling(width*scale)), pixels_h = Math.Max(1,(int)Math.Ceiling(height*scale));
-                    IntPtr bitmap = FPDFBitmap_Create(pixels_w,pixels_h,1);
+                    int pixelWidth = Math.Max(1,(int)Math.Ceiling(width*scale)), pixelHeight = Math.Max(1,(int)Math.Ceiling(height*scale));
+                    IntPtr bitmap = FPDFBitmap_Create(pixelWidth,pixelHeight,1);
                     if (bitmap == IntPtr.Zero) throw new InvalidOperationException("空白页检查内存不足。");
                     long ink;
                     try {
-                        FPDFBitmap_FillRect(bitmap,0,0,pixels_w,pixels_h,0xFFFFFFFFu);
-                        FPDF_RenderPageBitmap(bitmap,page,0,0,pixels_w,pixels_h,0,1|2);
+                        FPDFBitmap_FillRect(bitmap,0,0,pixelWidth,pixelHeight,0xFFFFFFFFu);
+                        FPDF_RenderPageBitmap(bitmap,page,0,0,pixelWidth,pixelHeight,0,1|2);
                         token.ThrowIfCancellationRequested();
                         IntPtr buffer=FPDFBitmap_GetBuffer(bitmap);int stride=FPDFBitmap_GetStride(bitmap);
-                        if(buffer==IntPtr.Zero||stride<pixels_w*4)throw new InvalidDataException("空白页检查图像缓冲区无效。");
-                        byte[] row=new byte[pixels_w*4];ink=0;
-                        for(int y=0;y<pixels_h;y++){if((y&31)==0)token.ThrowIfCancellationRequested();Marshal.Copy(new IntPtr(buffer.ToInt64()+(long)y*stride),row,0,row.Length);ink+=CountBlankCheckInk(row,pixels_w,threshold);}
+                        if(buffer==IntPtr.Zero||stride<pixelWidth*4)throw new InvalidDataException("空白页检查图像缓冲区无效。");
+                        byte[] row=new byte[pixelWidth*4];ink=0;
+                        for(int y=0;y<pixelHeight;y++){if((y&31)==0)token.ThrowIfCancellationRequested();Marshal.Copy(new IntPtr(buffer.ToInt64()+(long)y*stride),row,0,row.Length);ink+=CountBlankCheckInk(row,pixelWidth,threshold);}
                     } finally { FPDFBitmap_Destroy(bitmap); }
-                    double percent = ink*100.0/((long)pixels_w*pixels_h);
+                    double percent = ink*100.0/((long)pixelWidth*pixelHeight);
                     bool candidate = !formFields && textKnown && !hasText && percent <= maximumInkPercent;
                     string state = formFields ? "含交互表单，排除自动候选" :
                         !textKnown ? "文字层状态不明，保留" :
@@ -777,7 +777,7 @@ internal static class PdfiumNative {
 
     internal static Dictionary<int,AutoCropBox[]> SpreadPageBoxes(string input, string password,
         IList<int> selected, bool leftRight, double ratio, bool reverse, CancellationToken token) {
-        if (selected == null || selected.Count == 0 || !AutoCropFinite(ratio) || ratio < 0.1 || ratio > 0.9)
+        if (selected == null || selected.Count == 0 || !Finite(ratio) || ratio < 0.1 || ratio > 0.9)
             throw new ArgumentException("双页切分参数无效。");
         Dictionary<int,AutoCropBox[]> result = new Dictionary<int,AutoCropBox[]>();
         lock (Gate) using (Document document = new Document(input, password)) {
@@ -819,7 +819,7 @@ internal static class PdfiumNative {
         double margin, int threshold, bool uniform, CancellationToken token, Action<int,string> progress,
         IDictionary<int,double> pageUserUnits = null) {
         if (selected == null || selected.Count == 0) throw new ArgumentException("请指定需要自动裁边的页面。");
-        if (!AutoCropFinite(margin) || margin < 0 || margin > 200 || threshold < 200 || threshold > 254)
+        if (!Finite(margin) || margin < 0 || margin > 200 || threshold < 200 || threshold > 254)
             throw new ArgumentException("自动裁边参数超出范围。");
         AutoCropReport report = new AutoCropReport();
         lock (Gate) using (Document document = new Document(input, password)) {
@@ -837,7 +837,7 @@ internal static class PdfiumNative {
                     double pageUnit=1;
                     if(pageUserUnits!=null&&!pageUserUnits.TryGetValue(number,out pageUnit))
                         throw new ArgumentException("自动裁边页面单位缺失，未生成结果。");
-                    if(!AutoCropFinite(pageUnit)||pageUnit<=0||pageUnit>75000)
+                    if(!Finite(pageUnit)||pageUnit<=0||pageUnit>75000)
                         throw new ArgumentException("自动裁边页面单位无效，未生成结果。");
                     AutoCropPlan plan;
                     if (TryAnalyzeAutoCrop(page, margin, threshold, pageUnit, token, out plan)) { plan.Page=number; plans.Add(plan); }
@@ -865,9 +865,9 @@ internal static class PdfiumNative {
     static bool TryAnalyzeAutoCrop(IntPtr page, double margin, int threshold, double unit, CancellationToken token, out AutoCropPlan plan) {
         plan = null;
         double pageWidth=FPDF_GetPageWidth(page),pageHeight=FPDF_GetPageHeight(page);
-        if(!AutoCropFinite(pageWidth)||!AutoCropFinite(pageHeight)||pageWidth<=0||pageHeight<=0)return false;
+        if(!Finite(pageWidth)||!Finite(pageHeight)||pageWidth<=0||pageHeight<=0)return false;
         double displayWidth=pageWidth*unit,displayHeight=pageHeight*unit;
-        if(!AutoCropFinite(displayWidth)||!AutoCropFinite(displayHeight))return false;
+        if(!Finite(displayWidth)||!Finite(displayHeight))return false;
         double scale=Math.Min(4.0/3.0*unit,Math.Min(1800/pageWidth,1800/pageHeight));
         scale=Math.Min(scale,Math.Sqrt(2400000/pageWidth/pageHeight));
         int width=Math.Max(1,(int)Math.Ceiling(pageWidth*scale)),height=Math.Max(1,(int)Math.Ceiling(pageHeight*scale));
@@ -904,7 +904,7 @@ internal static class PdfiumNative {
         }finally{FPDFBitmap_Destroy(bitmap);}
     }
 
-    static AutoCropBox AutoCropDeviceBox(IntPtr page,int width,int height,int left,int top,int right,int bottom){double minX=double.PositiveInfinity,minY=double.PositiveInfinity,maxX=double.NegativeInfinity,maxY=double.NegativeInfinity;foreach(int[] point in new[]{new[]{left,top},new[]{right,top},new[]{left,bottom},new[]{right,bottom}}){double x,y;if(FPDF_DeviceToPage(page,0,0,width,height,0,point[0],point[1],out x,out y)==0||!AutoCropFinite(x)||!AutoCropFinite(y))return null;minX=Math.Min(minX,x);minY=Math.Min(minY,y);maxX=Math.Max(maxX,x);maxY=Math.Max(maxY,y);}return new AutoCropBox{Left=minX,Bottom=minY,Right=maxX,Top=maxY};}
+    static AutoCropBox AutoCropDeviceBox(IntPtr page,int width,int height,int left,int top,int right,int bottom){double minX=double.PositiveInfinity,minY=double.PositiveInfinity,maxX=double.NegativeInfinity,maxY=double.NegativeInfinity;foreach(int[] point in new[]{new[]{left,top},new[]{right,top},new[]{left,bottom},new[]{right,bottom}}){double x,y;if(FPDF_DeviceToPage(page,0,0,width,height,0,point[0],point[1],out x,out y)==0||!Finite(x)||!Finite(y))return null;minX=Math.Min(minX,x);minY=Math.Min(minY,y);maxX=Math.Max(maxX,x);maxY=Math.Max(maxY,y);}return new AutoCropBox{Left=minX,Bottom=minY,Right=maxX,Top=maxY};}
 
     static void ApplyUniformAutoCrop(IntPtr document,IList<AutoCropPlan>plans,CancellationToken token){
         double left=plans.Min(plan=>plan.Left*plan.DisplayWidth/plan.PixelWidth);
@@ -941,11 +941,11 @@ internal static class PdfiumNative {
     }
 
     static bool ValidAutoCropBox(AutoCropBox box){
-        return box!=null&&AutoCropFinite(box.Left)&&AutoCropFinite(box.Bottom)&&AutoCropFinite(box.Right)&&AutoCropFinite(box.Top)&&
+        return box!=null&&Finite(box.Left)&&Finite(box.Bottom)&&Finite(box.Right)&&Finite(box.Top)&&
             box.Width>1&&box.Height>1;
     }
 
-    static bool AutoCropFinite(double value){return !double.IsNaN(value)&&!double.IsInfinity(value);}
+    static bool Finite(double value){return !double.IsNaN(value)&&!double.IsInfinity(value);}
 
     internal static List<PdfImageOverlayPage> ImageOverlayGeometry(string input, string password, CancellationToken token) {
         lock (Gate) using (Document document = new Document(input, password)) {
