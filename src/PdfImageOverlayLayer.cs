@@ -70,25 +70,25 @@ namespace PdfWorkbench {
             double footprintHeight=footprint*pixelHeight/pixelWidth;
             double radians=rotation*Math.PI/180;
             double a=footprint*Math.Cos(radians),b=footprint*Math.Sin(radians);
-            double abHeight=-footprintHeight*Math.Sin(radians),bdHeight=footprintHeight*Math.Cos(radians);
+            double c=-footprintHeight*Math.Sin(radians),d=footprintHeight*Math.Cos(radians);
             // Fit the rotated rectangle's axis-aligned extents before position/offsets.
-            double rectangleWidth=Math.Abs(a)+Math.Abs(abHeight),graphicHeight=Math.Abs(b)+Math.Abs(bdHeight);
-            double scale=Math.Min(1,Math.Min(visibleWidth/rectangleWidth,visibleHeight/graphicHeight));
-            a*=scale;b*=scale;abHeight*=scale;bdHeight*=scale;rectangleWidth*=scale;graphicHeight*=scale;
-            double left=position.EndsWith("-left",StringComparison.Ordinal)?0:(position.EndsWith("-right",StringComparison.Ordinal)?visibleWidth-rectangleWidth:(visibleWidth-rectangleWidth)/2);
-            double bottom=position.StartsWith("bottom-",StringComparison.Ordinal)?0:(position.StartsWith("top-",StringComparison.Ordinal)?visibleHeight-graphicHeight:(visibleHeight-graphicHeight)/2);
+            double extentWidth=Math.Abs(a)+Math.Abs(c),extentHeight=Math.Abs(b)+Math.Abs(d);
+            double scale=Math.Min(1,Math.Min(visibleWidth/extentWidth,visibleHeight/extentHeight));
+            a*=scale;b*=scale;c*=scale;d*=scale;extentWidth*=scale;extentHeight*=scale;
+            double left=position.EndsWith("-left",StringComparison.Ordinal)?0:(position.EndsWith("-right",StringComparison.Ordinal)?visibleWidth-extentWidth:(visibleWidth-extentWidth)/2);
+            double bottom=position.StartsWith("bottom-",StringComparison.Ordinal)?0:(position.StartsWith("top-",StringComparison.Ordinal)?visibleHeight-extentHeight:(visibleHeight-extentHeight)/2);
             left+=offsetX/page.UserUnit;bottom+=offsetY/page.UserUnit;
-            if(left+rectangleWidth<=0||bottom+graphicHeight<=0||left>=visibleWidth||bottom>=visibleHeight)throw new ArgumentException("图片整体位于页面可见范围外，请减小偏移或更换位置。");
-            clipped=left<-.0001||bottom<-.0001||left+rectangleWidth>visibleWidth+.0001||bottom+graphicHeight>visibleHeight+.0001;
-            double centerX=left+rectangleWidth/2-(a+abHeight)/2;
-            double centerY=bottom+graphicHeight/2-(b+bdHeight)/2;
-            double matrixA=1,matrixE=0,dxBasis=0,dyBasis=1,origin=page.Crop[0],secondOrigin=page.Crop[1];
-            if(page.Rotation==1){matrixA=0;matrixE=-1;dxBasis=1;dyBasis=0;origin=page.Crop[2];}
-            else if(page.Rotation==2){matrixA=-1;matrixE=0;dxBasis=0;dyBasis=-1;origin=page.Crop[2];secondOrigin=page.Crop[3];}
-            else if(page.Rotation==3){matrixA=0;matrixE=1;dxBasis=-1;dyBasis=0;secondOrigin=page.Crop[3];}
+            if(left+extentWidth<=0||bottom+extentHeight<=0||left>=visibleWidth||bottom>=visibleHeight)throw new ArgumentException("图片整体位于页面可见范围外，请减小偏移或更换位置。");
+            clipped=left<-.0001||bottom<-.0001||left+extentWidth>visibleWidth+.0001||bottom+extentHeight>visibleHeight+.0001;
+            double centerX=left+extentWidth/2-(a+c)/2;
+            double centerY=bottom+extentHeight/2-(b+d)/2;
+            double xFromX=1,xFromY=0,yFromX=0,yFromY=1,originX=page.Crop[0],originY=page.Crop[1];
+            if(page.Rotation==1){xFromX=0;xFromY=-1;yFromX=1;yFromY=0;originX=page.Crop[2];}
+            else if(page.Rotation==2){xFromX=-1;xFromY=0;yFromX=0;yFromY=-1;originX=page.Crop[2];originY=page.Crop[3];}
+            else if(page.Rotation==3){xFromX=0;xFromY=1;yFromX=-1;yFromY=0;originY=page.Crop[3];}
             return new[]{
-                matrixA*a+matrixE*b,dxBasis*a+dyBasis*b,matrixA*abHeight+matrixE*bdHeight,dxBasis*abHeight+dyBasis*bdHeight,
-                origin+matrixA*centerX+matrixE*centerY,secondOrigin+dxBasis*centerX+dyBasis*centerY
+                xFromX*a+xFromY*b,yFromX*a+yFromY*b,xFromX*c+xFromY*d,yFromX*c+yFromY*d,
+                originX+xFromX*centerX+xFromY*centerY,originY+yFromX*centerX+yFromY*centerY
             };
         }
         internal static void Write(Bitmap image,IList<PdfImageOverlayPage> pages,ISet<int> selection,string output,double percent,string position,double offsetX,double offsetY,double opacity,double rotation,CancellationToken token,out bool clipped){
@@ -103,15 +103,15 @@ namespace PdfWorkbench {
                 StreamObject(stream,offsets,3,"/Type /XObject /Subtype /Image /ColorSpace /DeviceRGB /SMask 4 0 R"+metadata,rgb,token);
                 StreamObject(stream,offsets,4,"/Type /XObject /Subtype /Image /ColorSpace /DeviceGray"+metadata,alpha,token);
                 for(int i=0;i<pages.Count;i++){
-                    token.ThrowIfCancellationRequested();var page=pages[i];int pageNumber=5+i*2;
-                    Begin(stream,offsets,pageNumber);
-                    Ascii(stream,"<< /Type /Page /Parent 2 0 R /MediaBox "+Box(page.Media)+" /CropBox "+Box(page.Crop)+" /TrimBox "+Box(page.Crop)+" /Rotate "+(page.Rotation*90).ToString(Inv)+" /UserUnit "+Number(page.UserUnit)+" /Resources << /XObject << /Stamp 3 0 R >> >> /Contents "+(pageNumber+1)+" 0 R >>\nendobj\n");
+                    token.ThrowIfCancellationRequested();var page=pages[i];int pageObject=5+i*2;
+                    Begin(stream,offsets,pageObject);
+                    Ascii(stream,"<< /Type /Page /Parent 2 0 R /MediaBox "+Box(page.Media)+" /CropBox "+Box(page.Crop)+" /TrimBox "+Box(page.Crop)+" /Rotate "+(page.Rotation*90).ToString(Inv)+" /UserUnit "+Number(page.UserUnit)+" /Resources << /XObject << /Stamp 3 0 R >> >> /Contents "+(pageObject+1)+" 0 R >>\nendobj\n");
                     string content="";
                     if(selection.Contains(i+1)){
                         bool pageClipped;double[] m=Matrix(page,image.Width,image.Height,percent,position,offsetX,offsetY,rotation,out pageClipped);clipped|=pageClipped;
                         content="q\n"+string.Join(" ",m.Select(Number).ToArray())+" cm\n/Stamp Do\nQ\n";
                     }
-                    StreamObject(stream,offsets,pageNumber+1,"",Encoding.ASCII.GetBytes(content),token);
+                    StreamObject(stream,offsets,pageObject+1,"",Encoding.ASCII.GetBytes(content),token);
                 }
                 token.ThrowIfCancellationRequested();long xref=stream.Position;Ascii(stream,"xref\n0 "+offsets.Length.ToString(Inv)+"\n0000000000 65535 f \n");
                 for(int i=1;i<offsets.Length;i++)Ascii(stream,offsets[i].ToString("D10",Inv)+" 00000 n \n");
