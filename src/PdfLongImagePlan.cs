@@ -53,24 +53,24 @@ namespace PdfWorkbench
                 rendered.Add(item);
                 contentWidth = Math.Max(contentWidth, item.Width);
             }
-            long groupWidthValue = (long)contentWidth + 2L * settings.Margin;
-            if (groupWidthValue > 30000L) throw new ArgumentException("长图总宽度过大，请减小宽度或外边距。");
+            long groupWidth = (long)contentWidth + 2L * settings.Margin;
+            if (groupWidth > 30000L) throw new ArgumentException("长图总宽度过大，请减小宽度或外边距。");
             var plan = new PdfLongImagePlan();
             PdfLongImageGroup current = null;
             foreach (PdfLongImagePage page in rendered)
             {
                 token.ThrowIfCancellationRequested();
                 long pageHeight = (long)page.Height + 2L * settings.Margin;
-                if (!Fits(groupWidthValue, pageHeight))
+                if (!Fits(groupWidth, pageHeight))
                     throw new ArgumentException("第 " + page.Number + " 页自身超过长图尺寸上限，请降低 DPI、宽度或外边距。");
-                if (current == null) current = NewGroup(plan, (int)groupWidthValue, settings.Margin);
+                if (current == null) current = NewGroup(plan, (int)groupWidth, settings.Margin);
                 long nextHeight = (long)current.Height + page.Height + (current.Pages.Count == 0 ? 0 : settings.Gap);
                 bool pageLimit = settings.PagesPerImage > 0 && current.Pages.Count >= settings.PagesPerImage;
-                bool heightLimit = !Fits(groupWidthValue, nextHeight);
+                bool heightLimit = !Fits(groupWidth, nextHeight);
                 if (current.Pages.Count > 0 && (pageLimit || heightLimit))
                 {
                     if (!pageLimit && heightLimit) plan.SplitForLimits = true;
-                    current = NewGroup(plan, (int)groupWidthValue, settings.Margin);
+                    current = NewGroup(plan, (int)groupWidth, settings.Margin);
                     nextHeight = (long)current.Height + page.Height;
                 }
                 current.Pages.Add(page);
