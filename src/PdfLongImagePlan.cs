@@ -31,7 +31,7 @@ namespace PdfWorkbench
             ValidateSize(sizes[firstNumber - 1]);
             double referenceWidth = settings.WidthMode == "width" ? settings.Width
                 : Math.Ceiling(sizes[firstNumber - 1].Width * settings.Dpi / 72.0);
-            if (referenceWidth < 1 || referenceWidth > 30000)
+            if (referenceWidth < 1 || referenceWidth > PdfLongImageSettings.MaximumEdge)
                 throw new ArgumentException("参考页宽度过大，请降低 DPI 或指定较小宽度。");
             var rendered = new List<PdfLongImagePage>();
             int contentWidth = (int)referenceWidth;
@@ -47,14 +47,14 @@ namespace PdfWorkbench
                     if (settings.WidthMode == "width") width = Math.Min(width, referenceWidth);
                 }
                 double height = Math.Max(1.0, Math.Ceiling(size.Height * width / size.Width));
-                if (width < 1 || height < 1 || width > 30000 || height > 30000)
+                if (width < 1 || height < 1 || width > PdfLongImageSettings.MaximumEdge || height > PdfLongImageSettings.MaximumEdge)
                     throw new ArgumentException("第 " + number + " 页转图尺寸过大，请降低 DPI 或指定较小宽度。");
                 var item = new PdfLongImagePage { Number = number, Width = (int)width, Height = (int)height };
                 rendered.Add(item);
                 contentWidth = Math.Max(contentWidth, item.Width);
             }
             long groupWidth = (long)contentWidth + 2L * settings.Margin;
-            if (groupWidth > 30000L) throw new ArgumentException("长图总宽度过大，请减小宽度或外边距。");
+            if (groupWidth > PdfLongImageSettings.MaximumEdge) throw new ArgumentException("长图总宽度过大，请减小宽度或外边距。");
             var plan = new PdfLongImagePlan();
             PdfLongImageGroup current = null;
             foreach (PdfLongImagePage page in rendered)
@@ -86,8 +86,8 @@ namespace PdfWorkbench
         }
         private static bool Fits(long width, long height)
         {
-            return width >= 1 && height >= 1 && width <= 30000L && height <= 30000L &&
-                width * height <= 60000000L;
+            return width >= 1 && height >= 1 && width <= PdfLongImageSettings.MaximumEdge && height <= PdfLongImageSettings.MaximumEdge &&
+                width * height <= PdfLongImageSettings.MaximumPixels;
         }
         private static void ValidateSize(PdfPageSize size)
         {
