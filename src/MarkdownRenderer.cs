@@ -188,8 +188,7 @@ namespace PdfWorkbench
                 {
                     var completed = await Task.WhenAny(task, timeout).ConfigureAwait(true);
                     if (!ReferenceEquals(completed, task)) { token.ThrowIfCancellationRequested(); throw new TimeoutException(); }
-                    T value = await task.ConfigureAwait(true);
-                    return value;
+                    return await task.ConfigureAwait(true);
                 }
                 finally { stop.Cancel(); }
             }
