@@ -145,11 +145,11 @@ namespace PdfWorkbench
                 }
                 return data;
             }
-            var array = value as IEnumerable;
-            if (array != null && !(value is string))
+            var sequence = value as IEnumerable;
+            if (sequence != null && !(value is string))
             {
                 var values = new List<object>();
-                foreach (var item in array) values.Add(Canonical(item, false));
+                foreach (var item in sequence) values.Add(Canonical(item, false));
                 return values;
             }
             return value;
