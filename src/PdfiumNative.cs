@@ -886,11 +886,11 @@ internal static class PdfiumNative {
             if(!bounds.IsReliable)return false;
             int left=(int)Math.Floor(Math.Max(0,bounds.Left-2-margin/displayWidth*width)),top=(int)Math.Floor(Math.Max(0,bounds.Top-2-margin/displayHeight*height));
             int right=(int)Math.Ceiling(Math.Min(width,bounds.Right+3+margin/displayWidth*width)),bottom=(int)Math.Ceiling(Math.Min(height,bounds.Bottom+3+margin/displayHeight*height));
-            AutoCropBox proposedRaw=ClampAutoCropBox(AutoCropDeviceBox(page,width,height,left,top,right,bottom),original);
-            if(!ValidAutoCropBox(proposedRaw))return false;
+            AutoCropBox proposed=ClampAutoCropBox(AutoCropDeviceBox(page,width,height,left,top,right,bottom),original);
+            if(!ValidAutoCropBox(proposed))return false;
             plan=new AutoCropPlan{
                 Original=original,
-                Proposed=proposedRaw,
+                Proposed=proposed,
                 PixelWidth=width,
                 PixelHeight=height,
                 Left=left,
