@@ -9,38 +9,38 @@ namespace PdfWorkbench
 {
     public sealed partial class QuickWindow : System.Windows.Window
     {
-        private sealed partial class fc
+        private sealed partial class DependencyActions
         {
-            internal sealed partial class fe
+            internal sealed partial class DependencyRow
             {
                 public async void ImportArchive()
                 {
-                    var import = new ff();
-                    import.bvy = this;
-                    import.bvz = bvr;
+                    var import = new ArchiveImport();
+                    import.row = this;
+                    import.actions = actions;
                     var pick = new Microsoft.Win32.OpenFileDialog();
                     pick.Filter = "组件原始归档|*.zip;*.tgz;*.gz|所有文件|*.*";
                     pick.CheckFileExists = true;
                     import.pick = pick;
-                    bool? picked = import.pick.ShowDialog(bvr.dialog);
+                    bool? picked = import.pick.ShowDialog(actions.dialog);
                     if (picked == true)
                     {
-                        await bvr.buy.RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
-                            import.bwa),
+                        await actions.owner.RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
+                            import.Run),
                             "导入 " + (name.Length > 0 ? name : id));
                     }
                 }
 
                 public async void RemoveDependency()
                 {
-                    await bvr.buy.RemoveDependencyFromSettings(id, name.Length > 0 ? name : id);
+                    await actions.owner.RemoveDependencyFromSettings(id, name.Length > 0 ? name : id);
                 }
             }
 
             public async void ImportOfflinePackage()
             {
-                var import = new fd();
-                import.bvp = this;
+                var import = new OfflinePackageImport();
+                import.actions = this;
                 var pick = new Microsoft.Win32.OpenFileDialog();
                 pick.Filter = "基础 PDF 离线依赖包|*.zip";
                 pick.CheckFileExists = true;
@@ -48,8 +48,8 @@ namespace PdfWorkbench
                 bool? picked = import.pick.ShowDialog(dialog);
                 if (picked == true)
                 {
-                    await buy.RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
-                        import.bvq),
+                    await owner.RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
+                        import.Run),
                         "导入离线包");
                 }
             }
@@ -57,7 +57,7 @@ namespace PdfWorkbench
 
         private sealed class LikeHider
         {
-            public fc context;
+            public DependencyActions actions;
             public Button hide;
             public LikeHider()
             {
@@ -66,15 +66,15 @@ namespace PdfWorkbench
             {
                 try
                 {
-                    context.buy.session.HideLike();
-                    if (context.buy.likeButton != null) context.buy.likeButton.Visibility = Visibility.Collapsed;
-                    if (context.buy.hideLikeButton != null) context.buy.hideLikeButton.Visibility = Visibility.Collapsed;
+                    actions.owner.session.HideLike();
+                    if (actions.owner.likeButton != null) actions.owner.likeButton.Visibility = Visibility.Collapsed;
+                    if (actions.owner.hideLikeButton != null) actions.owner.hideLikeButton.Visibility = Visibility.Collapsed;
                     hide.Visibility = Visibility.Collapsed;
-                    context.buy.SettingsFeedback("", false);
+                    actions.owner.SettingsFeedback("", false);
                 }
                 catch (Exception x)
                 {
-                    context.buy.SettingsFeedback("隐藏状态未保存：" + x.Message, true);
+                    actions.owner.SettingsFeedback("隐藏状态未保存：" + x.Message, true);
                 }
             }
         }
