@@ -293,12 +293,12 @@ namespace PdfWorkbench
             await SubmitParameters();
         }
 
-        private sealed partial class go
+        private sealed partial class ResultCopyButtons
         {
             public List<QuickOutput> outputs;
             public List<QuickOutput> textOutputs;
             public QuickWindow owner;
-            public go()
+            public ResultCopyButtons()
             {
             }
             public async void CopyFiles()

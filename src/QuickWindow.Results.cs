@@ -62,7 +62,7 @@ namespace PdfWorkbench
 
         private void AddClipboardButtons(WrapPanel target, QuickResult result)
         {
-            var copy = new go { owner = this, outputs = ResultOutputs(result) };
+            var copy = new ResultCopyButtons { owner = this, outputs = ResultOutputs(result) };
             copy.textOutputs = copy.outputs.Where(IsClipboardTextOutput).ToList();
             if (copy.outputs.Count == 0) return;
             target.Children.Add(SmallButton("复制文件", "把结果文件复制到剪贴板，可在资源管理器或聊天窗口粘贴", copy.CopyFiles));
