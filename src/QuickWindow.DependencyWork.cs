@@ -25,8 +25,8 @@ namespace PdfWorkbench
                     bool? picked = import.pick.ShowDialog(actions.dialog);
                     if (picked == true)
                     {
-                        await actions.owner.RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
-                            import.Run),
+                        await actions.owner.RunDependencyWork(
+                            import.Run,
                             "导入 " + (name.Length > 0 ? name : id));
                     }
                 }
@@ -48,8 +48,8 @@ namespace PdfWorkbench
                 bool? picked = import.pick.ShowDialog(dialog);
                 if (picked == true)
                 {
-                    await owner.RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
-                        import.Run),
+                    await owner.RunDependencyWork(
+                        import.Run,
                         "导入离线包");
                 }
             }
@@ -59,9 +59,6 @@ namespace PdfWorkbench
         {
             public DependencyActions actions;
             public Button hide;
-            public LikeHider()
-            {
-            }
             public void OnHideClick(object sender, RoutedEventArgs e)
             {
                 try
@@ -88,8 +85,8 @@ namespace PdfWorkbench
 
         private async void ConfigureAllDependencies()
         {
-            await RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
-                ConfigureAllDependenciesWork), "配置全部依赖");
+            await RunDependencyWork(
+                ConfigureAllDependenciesWork, "配置全部依赖");
         }
 
         private async void RemoveAllDependencies()
@@ -298,9 +295,6 @@ namespace PdfWorkbench
             public List<QuickOutput> outputs;
             public List<QuickOutput> textOutputs;
             public QuickWindow owner;
-            public ResultCopyButtons()
-            {
-            }
             public async void CopyFiles()
             {
                 await owner.CopyOutputFilesAsync(outputs);
