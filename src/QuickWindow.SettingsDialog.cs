@@ -221,7 +221,7 @@ namespace PdfWorkbench
 
         void ShowSettings()
         {
-            var s = session.Settings;
+            var settings = session.Settings;
             var dialog = NewDialog("设置", "保存后将对之后的工作立即生效。");
             dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             dialog.Width = 980; dialog.Height = 710; dialog.MinWidth = 900; dialog.MinHeight = 640;
@@ -330,24 +330,24 @@ namespace PdfWorkbench
             var sectionOffice = QuickWindow.SettingsSectionFor(office);
             if (sectionOffice != null) sections.Register("conversion",sectionOffice);
             InitializeSettingsSections(dialog, sections);
-            SelectChoice(modeChoice, s.OutputMode);
-            SelectChoice(conflictChoice, s.Conflict);
-            SelectChoice(ocrEngine, s.OcrEngine);
-            SelectChoice(theme, s.Theme);
-            SelectChoice(accentChoice, s.Accent);
-            SelectChoice(panelPosition, s.PanelPosition);
-            SelectChoice(compactPosition, s.CompactPanelPosition);
-            SelectChoice(compactFavorites, s.CompactFavoritesLayout);
+            SelectChoice(modeChoice, settings.OutputMode);
+            SelectChoice(conflictChoice, settings.Conflict);
+            SelectChoice(ocrEngine, settings.OcrEngine);
+            SelectChoice(theme, settings.Theme);
+            SelectChoice(accentChoice, settings.Accent);
+            SelectChoice(panelPosition, settings.PanelPosition);
+            SelectChoice(compactPosition, settings.CompactPanelPosition);
+            SelectChoice(compactFavorites, settings.CompactFavoritesLayout);
             office.Text = Convert.ToString(session.ExtractOfficeDpi(), CultureInfo.InvariantCulture);
-            directoryText.Text = s.OutputDirectory ?? "";
-            patternText.Text = s.NamePattern ?? "{name}_{operation}";
+            directoryText.Text = settings.OutputDirectory ?? "";
+            patternText.Text = settings.NamePattern ?? "{name}_{operation}";
             updateDirectory(); updateConflict();
-            confirmOverwrite.IsChecked = s.ConfirmOverwrite;
-            confirmDelete.IsChecked = s.ConfirmDeleteSources;
-            hideParameterIcons.IsChecked = s.HideParameterIcons;
-            startupMode.SelectedIndex = s.DeferStartupDependencies ? 0 : 1;
-            retainProcess.IsChecked = s.RetainProcess;
-            OcrResultText.UseCjkSpacing = s.Workspace == null || s.Workspace.UseCjkSpacing == null || s.Workspace.UseCjkSpacing == true;
+            confirmOverwrite.IsChecked = settings.ConfirmOverwrite;
+            confirmDelete.IsChecked = settings.ConfirmDeleteSources;
+            hideParameterIcons.IsChecked = settings.HideParameterIcons;
+            startupMode.SelectedIndex = settings.DeferStartupDependencies ? 0 : 1;
+            retainProcess.IsChecked = settings.RetainProcess;
+            OcrResultText.UseCjkSpacing = settings.Workspace == null || settings.Workspace.UseCjkSpacing == null || settings.Workspace.UseCjkSpacing == true;
             markdownFeature.IsChecked=IsMarkdownFeatureEnabled();
             BuildDependencyRows(dialog);
             var cancel = (Button)dialog.FindName("closeButton");
@@ -371,28 +371,28 @@ namespace PdfWorkbench
                     if (changedTheme!=null)
                     {
                         ApplyWorkbenchTheme(changedTheme);
-                        s.Theme=changedTheme;
+                        settings.Theme=changedTheme;
                     }
                     save.IsEnabled=false; save.Content="正在保存…";
                     CancelSettingsRadarPreview(dialog);
-                    s.OutputMode = ChoiceValue(modeChoice);
-                    s.OutputDirectory = directoryText.Text.Trim();
-                    s.NamePattern = patternText.Text.Trim().Length==0?"{name}_{operation}":patternText.Text.Trim();
-                    s.Conflict = ChoiceValue(conflictChoice);
-                    s.OcrEngine = ChoiceValue(ocrEngine);
-                    s.Theme=ChoiceValue(theme);
-                    s.Accent=ChoiceValue(accentChoice);
-                    savedAccent=s.Accent;
-                    s.PanelPosition=ChoiceValue(panelPosition);
-                    s.CompactPanelPosition=ChoiceValue(compactPosition);
-                    s.CompactFavoritesLayout=ChoiceValue(compactFavorites);
-                    s.ConfirmOverwrite = confirmOverwrite.IsChecked ?? true;
-                    s.ConfirmDeleteSources = confirmDelete.IsChecked == true;
-                    s.HideParameterIcons = hideParameterIcons.IsChecked == true;
-                    if (s.Workspace==null) s.Workspace=new WorkspaceState();
-                    s.Workspace.UseCjkSpacing = OcrResultText.UseCjkSpacing;
-                    s.DeferStartupDependencies = ChoiceValue(startupMode)=="auto";
-                    s.RetainProcess = retainProcess.IsChecked == true;
+                    settings.OutputMode = ChoiceValue(modeChoice);
+                    settings.OutputDirectory = directoryText.Text.Trim();
+                    settings.NamePattern = patternText.Text.Trim().Length==0?"{name}_{operation}":patternText.Text.Trim();
+                    settings.Conflict = ChoiceValue(conflictChoice);
+                    settings.OcrEngine = ChoiceValue(ocrEngine);
+                    settings.Theme=ChoiceValue(theme);
+                    settings.Accent=ChoiceValue(accentChoice);
+                    savedAccent=settings.Accent;
+                    settings.PanelPosition=ChoiceValue(panelPosition);
+                    settings.CompactPanelPosition=ChoiceValue(compactPosition);
+                    settings.CompactFavoritesLayout=ChoiceValue(compactFavorites);
+                    settings.ConfirmOverwrite = confirmOverwrite.IsChecked ?? true;
+                    settings.ConfirmDeleteSources = confirmDelete.IsChecked == true;
+                    settings.HideParameterIcons = hideParameterIcons.IsChecked == true;
+                    if (settings.Workspace==null) settings.Workspace=new WorkspaceState();
+                    settings.Workspace.UseCjkSpacing = OcrResultText.UseCjkSpacing;
+                    settings.DeferStartupDependencies = ChoiceValue(startupMode)=="auto";
+                    settings.RetainProcess = retainProcess.IsChecked == true;
                     bool markdownEnabled = markdownFeature.IsChecked ?? true;
                     UpdateWorkbenchPreferences(preferences => preferences[QuickMarkdownPreferences.FeatureEnabledKey] = markdownEnabled);
                     string officeDpi=office.Text.Trim();
@@ -402,11 +402,11 @@ namespace PdfWorkbench
                         session.SaveSettings();
                     });
                     repositoryDependencyReport=null;
-                    ApplyWorkbenchTheme(s.Theme);
+                    ApplyWorkbenchTheme(settings.Theme);
                     QuickTheme.Apply(this,workspaceTheme);
                     ApplyMarkdownFeatureSetting();
                     UpdateOutputSummary();
-                    if (s.LastPanelMode=="compact" && CanUseCompactMode) ApplyCompactWindow();
+                    if (settings.LastPanelMode=="compact" && CanUseCompactMode) ApplyCompactWindow();
                     else ApplyFullWindow();
                     ShowMessage("设置已保存。", false);
                     if (reopenSettingsAfter)
