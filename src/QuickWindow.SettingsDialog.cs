@@ -353,7 +353,7 @@ namespace PdfWorkbench
             var cancel = (Button)dialog.FindName("closeButton");
             cancel.Click += delegate
             {
-                CancelSettingsRadarPreview(dialog);
+                CancelSettingsThemePreview(dialog);
                 sections.Dispose();
             };
             save.Click += async delegate
@@ -374,7 +374,7 @@ namespace PdfWorkbench
                         settings.Theme=changedTheme;
                     }
                     save.IsEnabled=false; save.Content="正在保存…";
-                    CancelSettingsRadarPreview(dialog);
+                    CancelSettingsThemePreview(dialog);
                     settings.OutputMode = ChoiceValue(modeChoice);
                     settings.OutputDirectory = directoryText.Text.Trim();
                     settings.NamePattern = patternText.Text.Trim().Length==0?"{name}_{operation}":patternText.Text.Trim();
