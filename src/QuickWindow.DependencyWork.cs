@@ -69,9 +69,9 @@ namespace PdfWorkbench
                     hide.Visibility = Visibility.Collapsed;
                     actions.owner.SettingsFeedback("", false);
                 }
-                catch (Exception x)
+                catch (Exception error)
                 {
-                    actions.owner.SettingsFeedback("隐藏状态未保存：" + x.Message, true);
+                    actions.owner.SettingsFeedback("隐藏状态未保存：" + error.Message, true);
                 }
             }
         }

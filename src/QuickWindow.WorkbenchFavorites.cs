@@ -19,8 +19,8 @@ namespace PdfWorkbench {
             action.ToolTip = Convert.ToString(action.ToolTip) + "\n拖到收藏可添加；重复收藏只高亮原项。";
             row.PreviewMouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs args) {
                 if (busy || closed || closingWindows || compactOperationDragging) return;
-                var formPoint = args.GetPosition(action);
-                if (formPoint.X < 0 || formPoint.Y < 0 || formPoint.X > action.ActualWidth || formPoint.Y > action.ActualHeight) return;
+                var pressPoint = args.GetPosition(action);
+                if (pressPoint.X < 0 || pressPoint.Y < 0 || pressPoint.X > action.ActualWidth || pressPoint.Y > action.ActualHeight) return;
                 StopAutoClose(true);
                 compactArmedDragSource = row;
                 compactArmedDragOperation = original;
