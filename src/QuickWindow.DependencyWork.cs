@@ -9,38 +9,38 @@ namespace PdfWorkbench
 {
     public sealed partial class QuickWindow : System.Windows.Window
     {
-        private sealed partial class fc
+        private sealed partial class DependencyActions
         {
-            internal sealed partial class fe
+            internal sealed partial class DependencyRow
             {
                 public async void ImportArchive()
                 {
-                    var import = new ff();
-                    import.bvy = this;
-                    import.bvz = bvr;
+                    var import = new ArchiveImport();
+                    import.row = this;
+                    import.actions = actions;
                     var pick = new Microsoft.Win32.OpenFileDialog();
                     pick.Filter = "组件原始归档|*.zip;*.tgz;*.gz|所有文件|*.*";
                     pick.CheckFileExists = true;
                     import.pick = pick;
-                    bool? picked = import.pick.ShowDialog(bvr.dialog);
+                    bool? picked = import.pick.ShowDialog(actions.dialog);
                     if (picked == true)
                     {
-                        await bvr.buy.RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
-                            import.bwa),
+                        await actions.owner.RunDependencyWork(
+                            import.Run,
                             "导入 " + (name.Length > 0 ? name : id));
                     }
                 }
 
                 public async void RemoveDependency()
                 {
-                    await bvr.buy.RemoveDependencyFromSettings(id, name.Length > 0 ? name : id);
+                    await actions.owner.RemoveDependencyFromSettings(id, name.Length > 0 ? name : id);
                 }
             }
 
             public async void ImportOfflinePackage()
             {
-                var import = new fd();
-                import.bvp = this;
+                var import = new OfflinePackageImport();
+                import.actions = this;
                 var pick = new Microsoft.Win32.OpenFileDialog();
                 pick.Filter = "基础 PDF 离线依赖包|*.zip";
                 pick.CheckFileExists = true;
@@ -48,8 +48,8 @@ namespace PdfWorkbench
                 bool? picked = import.pick.ShowDialog(dialog);
                 if (picked == true)
                 {
-                    await buy.RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
-                        import.bvq),
+                    await owner.RunDependencyWork(
+                        import.Run,
                         "导入离线包");
                 }
             }
@@ -57,24 +57,21 @@ namespace PdfWorkbench
 
         private sealed class LikeHider
         {
-            public fc context;
+            public DependencyActions actions;
             public Button hide;
-            public LikeHider()
-            {
-            }
             public void OnHideClick(object sender, RoutedEventArgs e)
             {
                 try
                 {
-                    context.buy.session.HideLike();
-                    if (context.buy.likeButton != null) context.buy.likeButton.Visibility = Visibility.Collapsed;
-                    if (context.buy.hideLikeButton != null) context.buy.hideLikeButton.Visibility = Visibility.Collapsed;
+                    actions.owner.session.HideLike();
+                    if (actions.owner.likeButton != null) actions.owner.likeButton.Visibility = Visibility.Collapsed;
+                    if (actions.owner.hideLikeButton != null) actions.owner.hideLikeButton.Visibility = Visibility.Collapsed;
                     hide.Visibility = Visibility.Collapsed;
-                    context.buy.SettingsFeedback("", false);
+                    actions.owner.SettingsFeedback("", false);
                 }
-                catch (Exception x)
+                catch (Exception error)
                 {
-                    context.buy.SettingsFeedback("隐藏状态未保存：" + x.Message, true);
+                    actions.owner.SettingsFeedback("隐藏状态未保存：" + error.Message, true);
                 }
             }
         }
@@ -88,8 +85,8 @@ namespace PdfWorkbench
 
         private async void ConfigureAllDependencies()
         {
-            await RunDependencyWork(new Func<IProgress<QuickProgress>, CancellationToken, Task>(
-                ConfigureAllDependenciesWork), "配置全部依赖");
+            await RunDependencyWork(
+                ConfigureAllDependenciesWork, "配置全部依赖");
         }
 
         private async void RemoveAllDependencies()
@@ -293,14 +290,11 @@ namespace PdfWorkbench
             await SubmitParameters();
         }
 
-        private sealed partial class go
+        private sealed partial class ResultCopyButtons
         {
             public List<QuickOutput> outputs;
             public List<QuickOutput> textOutputs;
             public QuickWindow owner;
-            public go()
-            {
-            }
             public async void CopyFiles()
             {
                 await owner.CopyOutputFilesAsync(outputs);
