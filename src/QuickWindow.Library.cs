@@ -14,7 +14,7 @@ namespace PdfWorkbench
     {
         private FrameworkElement CreateLibraryCard(Op op)
         {
-            string reason = busy ? "\u5F53\u524D\u4EFB\u52A1\u6B63\u5728\u5904\u7406" : InputReason(op);
+            string reason = busy ? "当前任务正在处理" : InputReason(op);
             bool available = reason.Length == 0;
             var stack = new StackPanel { Margin = new Thickness(0, 0, 8, 8) };
             var card = new Border
@@ -66,24 +66,24 @@ namespace PdfWorkbench
                 op,
                 () => ActivateLibraryOperation(op, true));
             string primaryAction = op.Key == "pageManager"
-                ? "\u6253\u5F00\u9875\u9762\u7BA1\u7406"
+                ? "打开页面管理"
                 : IsPresetFunction(op)
-                    ? "\u4F7F\u7528\u5173\u8054\u9884\u8BBE"
-                    : "\u4F7F\u7528\u9ED8\u8BA4\u53C2\u6570";
-            AutomationProperties.SetName(main, op.Label + "\uFF0C" + primaryAction);
+                    ? "使用关联预设"
+                    : "使用默认参数";
+            AutomationProperties.SetName(main, op.Label + "，" + primaryAction);
             grid.Children.Add(main);
 
             var remove = ToolButton(
                 "×",
                 IsPresetFunction(op)
-                    ? "\u76F4\u63A5\u5220\u9664\u72EC\u7ACB\u529F\u80FD\u201C"
+                    ? "直接删除独立功能“"
                       + op.Label
-                      + "\u201D\uFF1B\u539F\u9884\u8BBE\u4FDD\u7559"
-                    : "\u5C06\u201C"
+                      + "”；原预设保留"
+                    : "将“"
                       + op.Label
-                      + "\u201D\u79FB\u5165\u529F\u80FD\u56DE\u6536\u7AD9\uFF1B"
-                      + "\u6062\u590D\u524D\u4F1A\u4ECE\u6240\u6709\u64CD\u4F5C"
-                      + "\u533A\u57DF\u9690\u85CF",
+                      + "”移入功能回收站；"
+                      + "恢复前会从所有操作"
+                      + "区域隐藏",
                 () => RecycleOperation(op));
             remove.FontSize = 16;
             remove.MinHeight = 22;
@@ -98,8 +98,8 @@ namespace PdfWorkbench
             AutomationProperties.SetName(
                 remove,
                 IsPresetFunction(op)
-                    ? "\u5220\u9664\u72EC\u7ACB\u529F\u80FD" + op.Label
-                    : "\u5C06" + op.Label + "\u79FB\u5165\u529F\u80FD\u56DE\u6536\u7AD9");
+                    ? "删除独立功能" + op.Label
+                    : "将" + op.Label + "移入功能回收站");
             Action<bool> showRemove = show =>
             {
                 remove.Opacity = show ? 1 : 0;
@@ -151,9 +151,9 @@ namespace PdfWorkbench
             if (IsPresetFunction(op))
             {
                 var rename = ToolButton(
-                    "\u91CD\u547D\u540D",
-                    "\u4FEE\u6539\u72EC\u7ACB\u529F\u80FD\u540D\u79F0"
-                    + "\uFF0C\u4E0D\u4FEE\u6539\u539F\u9884\u8BBE",
+                    "重命名",
+                    "修改独立功能名称"
+                    + "，不修改原预设",
                     () => RenamePresetFunction(op));
                 rename.FontSize = 11;
                 rename.MinHeight = 22;
@@ -170,9 +170,9 @@ namespace PdfWorkbench
             if (parameterToolVisible)
             {
                 var parameterButton = ToolButton(
-                    "\u53C2\u6570",
-                    "\u8C03\u6574\u201C" + op.Label + "\u201D\u7684"
-                    + "\u672C\u6B21\u9009\u9879",
+                    "参数",
+                    "调整“" + op.Label + "”的"
+                    + "本次选项",
                     () => ActivateLibraryOperation(op, true));
                 parameterButton.Content = QuickWindowVisuals.Icon("settings", 13, "Q.Muted");
                 parameterButton.FontSize = 11;
@@ -186,10 +186,10 @@ namespace PdfWorkbench
             }
             bool favorite = IsFavoriteOperation(OperationIdentity(op));
             var favoriteButton = ToolButton(
-                favorite ? "\u2605" : "\u2606",
-                (favorite ? "\u4ECE\u5168\u5C40\u6536\u85CF\u79FB\u9664\u201C" : "\u5C06\u201C")
+                favorite ? "★" : "☆",
+                (favorite ? "从全局收藏移除“" : "将“")
                 + op.Label
-                + (favorite ? "\u201D" : "\u201D\u52A0\u5165\u5168\u5C40\u6536\u85CF"),
+                + (favorite ? "”" : "”加入全局收藏"),
                 () => ToggleFavoriteOperation(
                     OperationIdentity(op)));
             favoriteButton.FontSize = 15;
@@ -207,7 +207,7 @@ namespace PdfWorkbench
             }
             AutomationProperties.SetName(
                 favoriteButton,
-                (favorite ? "\u53D6\u6D88\u6536\u85CF" : "\u6536\u85CF")
+                (favorite ? "取消收藏" : "收藏")
                 + op.Label
             );
             Grid.SetColumn(
@@ -297,46 +297,46 @@ namespace PdfWorkbench
             string reason)
         {
             if (reason.IndexOf(
-                    "\u6B63\u5728\u5904\u7406",
+                    "正在处理",
                     StringComparison.Ordinal) >= 0)
             {
-                return "\u5F53\u524D\u4EFB\u52A1\u6B63\u5728\u5904\u7406";
+                return "当前任务正在处理";
             }
             if (reason.IndexOf(
-                    "\u57FA\u7840\u7EC4\u4EF6",
+                    "基础组件",
                     StringComparison.Ordinal) >= 0)
             {
-                return "\u57FA\u7840\u7EC4\u4EF6\u5C1A\u672A\u5C31\u7EEA";
+                return "基础组件尚未就绪";
             }
             if (reason.IndexOf(
-                    "\u8BF7\u5148\u6DFB\u52A0",
+                    "请先添加",
                     StringComparison.Ordinal) >= 0)
             {
-                return "\u8BF7\u5148\u6DFB\u52A0\u6587\u4EF6";
+                return "请先添加文件";
             }
             if (reason.IndexOf(
-                    "\u81F3\u5C11\u4E24\u4EFD",
+                    "至少两份",
                     StringComparison.Ordinal) >= 0)
             {
-                return "\u81F3\u5C11\u9700\u8981\u4E24\u4EFD\u6587\u4EF6";
+                return "至少需要两份文件";
             }
             if (reason.IndexOf(
-                    "\u4E0D\u652F\u6301",
+                    "不支持",
                     StringComparison.Ordinal) >= 0)
             {
-                return "\u5217\u8868\u5305\u542B\u4E0D\u652F\u6301\u7684\u6587\u4EF6";
+                return "列表包含不支持的文件";
             }
             if (reason.IndexOf(
-                    "\u6B64\u64CD\u4F5C\u9700\u8981",
+                    "此操作需要",
                     StringComparison.Ordinal) >= 0)
             {
-                return "\u9700\u8981" + (op.Kind == "pdf"
+                return "需要" + (op.Kind == "pdf"
                     ? " PDF"
                     : op.Kind == "image"
-                        ? "\u56FE\u7247"
+                        ? "图片"
                         : op.Kind == "markdown"
                             ? " Markdown"
-                            : " Office") + " \u6587\u4EF6";
+                            : " Office") + " 文件";
             }
             return reason;
         }
@@ -476,7 +476,7 @@ namespace PdfWorkbench
             }
             StopAutoClose(true);
             var dialog = NewDialog(
-                "PDF \u5DE5\u4F5C\u53F0 \u00B7 \u5728\u7EBF OCR \u672A\u5B8C\u6210",
+                "PDF 工作台 · 在线 OCR 未完成",
                 550,
                 session.IsV1 ? 510 : 450,
                 "ocrFallback");
@@ -488,7 +488,7 @@ namespace PdfWorkbench
 
             var body = new StackPanel { Margin = new Thickness(0, 0, 4, 0) };
             var title = Text(
-                "\u662F\u5426\u914D\u7F6E\u5E76\u4F7F\u7528\u79BB\u7EBF\u8BC6\u522B\uFF1F",
+                "是否配置并使用离线识别？",
                 18,
                 true);
             title.Margin = new Thickness(0, 0, 0, 10);
@@ -499,19 +499,19 @@ namespace PdfWorkbench
                 + "可以改用本机识别继续当前页面和本批次后续页面，"
                 + "或取消本次处理。已完成的文字会保留。");
             var detailLabel = Text(
-                "\u5728\u7EBF\u8FD4\u56DE\u7684\u4FE1\u606F",
+                "在线返回的信息",
                 12,
                 true);
             detailLabel.Margin = new Thickness(0, 8, 0, 6);
             body.Children.Add(detailLabel);
             string detail = String.IsNullOrWhiteSpace(reason)
-                ? "\u5728\u7EBF OCR "
-                  + "\u6CA1\u6709\u8FD4\u56DE"
-                  + "\u6210\u529F\u72B6\u6001\u3002"
+                ? "在线 OCR "
+                  + "没有返回"
+                  + "成功状态。"
                 : reason;
             if (detail.Length > 1000)
             {
-                detail = detail.Substring(0, 1000) + "\u2026";
+                detail = detail.Substring(0, 1000) + "…";
             }
             var detailBox = new TextBox
             {
@@ -538,7 +538,7 @@ namespace PdfWorkbench
                     body,
                     "可点击下方“配置说明”查看安装方法；"
                     + "配置完成后回到这里，"
-                    + "选择“\u5DF2\u914D\u7F6E，改用离线”。");
+                    + "选择“已配置，改用离线”。");
             }
             else
             {
@@ -610,9 +610,9 @@ namespace PdfWorkbench
 
             var continueButton = SmallButton(
                 session.IsV1
-                    ? "\u5DF2\u914D\u7F6E\uFF0C"
-                      + "\u6539\u7528\u79BB\u7EBF"
-                    : "\u914D\u7F6E\u5E76\u4F7F\u7528\u79BB\u7EBF",
+                    ? "已配置，"
+                      + "改用离线"
+                    : "配置并使用离线",
                 "仅本批次改用离线，重新识别当前页面并继续后续页面",
                 () =>
                 {
