@@ -55,7 +55,7 @@ namespace PdfWorkbench
                 Dictionary<string, string> perFile = null;
                 if (separateRanges != null && separateRanges.IsChecked == true)
                 {
-                    if (ParameterInputPaths().Any(path => !scanByFile.ContainsKey(PanelOutputPath(path)))) throw new ArgumentException("文件选择已变化，请重新选择此操作并填写每份的页码范围。");
+                    if (ParameterInputPaths().Any(path => !fileRangeChips.ContainsKey(FileRangeKey(path)))) throw new ArgumentException("文件选择已变化，请重新选择此操作并填写每份的页码范围。");
                     perFile = ParameterInputPaths().ToDictionary(path => path, path => ReadFileRangeInput(InputChip(path)), StringComparer.OrdinalIgnoreCase);
                     if (perFile.Any(item => string.IsNullOrEmpty(item.Value))) throw new ArgumentException("请填写每份文件的页码范围；需要全部页时填 all。");
                 }
