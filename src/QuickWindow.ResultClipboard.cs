@@ -23,14 +23,13 @@ namespace PdfWorkbench
             StopAutoClose(true);
             var version = Interlocked.Increment(ref clipboardRequestVersion);
             var issues = new List<string>();
-            var outputList = outputs;
             try
             {
                 var paths = await Task.Run(() =>
                 {
                     var result = new List<string>();
                     var identities = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var output in outputList)
+                    foreach (var output in outputs)
                     {
                         try
                         {
@@ -77,14 +76,13 @@ namespace PdfWorkbench
             StopAutoClose(true);
             var version = Interlocked.Increment(ref clipboardRequestVersion);
             var issues = new List<string>();
-            var outputList = outputs;
             try
             {
                 var parts = await Task.Run(() =>
                 {
                     var result = new List<ClipboardTextPart>();
                     var identities = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var output in outputList)
+                    foreach (var output in outputs)
                     {
                         try
                         {
