@@ -150,15 +150,15 @@ namespace PdfWorkbench
         {
             if (busy) return;
             StopAutoClose(true);
-            var billable = false;
+            var busyStarted = false;
             var replaced = false;
             try
             {
-                var hadWorkflowFiles = result.Outputs
+                var workflowOutputs = result.Outputs
                     .Where(output => output != null && IsWorkflowFile(output.Path)).ToList();
-                if (hadWorkflowFiles.Count == 0) return;
+                if (workflowOutputs.Count == 0) return;
                 string directory = null;
-                if (hadWorkflowFiles.Any(output => output.Temporary))
+                if (workflowOutputs.Any(output => output.Temporary))
                 {
                     using (var dialog = new FolderBrowserDialog
                     {
@@ -173,14 +173,13 @@ namespace PdfWorkbench
                 var previous = session.Paths.ToList();
                 operationCancellation = new CancellationTokenSource();
                 var token = operationCancellation.Token;
-                billable = true;
+                busyStarted = true;
                 SetBusy(true);
                 ShowMessage("正在准备下一次处理的文件…", false);
-                var outputs = hadWorkflowFiles;
                 var copied = await Task.Run(() =>
                 {
                     var paths = new List<string>();
-                    foreach (var output in outputs)
+                    foreach (var output in workflowOutputs)
                     {
                         token.ThrowIfCancellationRequested();
                         if (!File.Exists(output.Path))
@@ -222,7 +221,7 @@ namespace PdfWorkbench
             catch (Exception ex) { ShowMessage("无法继续处理：" + ex.GetBaseException().Message, true); }
             finally
             {
-                if (billable)
+                if (busyStarted)
                 {
                     operationCancellation.Dispose();
                     operationCancellation = null;
