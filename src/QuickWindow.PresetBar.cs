@@ -205,13 +205,13 @@ namespace PdfWorkbench {
         if (preset == null || busy || closed || version != presetUiVersion || !object.ReferenceEquals(host, presetBarHost)) return;
         try {
           CaptureDraft();
-          ParameterDraft current; var doc = drafts.TryGetValue(DraftKey(op), out current) ? new Dictionary<string, object>(current.Values) : GetOperationDefaults(op);
-          doc[WorkbenchOutputKey] = ReadParameterOutputSettings(false);
-          foreach (var pair in StablePresetArguments(op.Key, PreferenceMap(preset["params"]))) doc[pair.Key] = pair.Value;
-          CopyPresetOutputToArguments(preset, doc);
+          ParameterDraft current; var arguments = drafts.TryGetValue(DraftKey(op), out current) ? new Dictionary<string, object>(current.Values) : GetOperationDefaults(op);
+          arguments[WorkbenchOutputKey] = ReadParameterOutputSettings(false);
+          foreach (var pair in StablePresetArguments(op.Key, PreferenceMap(preset["params"]))) arguments[pair.Key] = pair.Value;
+          CopyPresetOutputToArguments(preset, arguments);
           appliedPresets[DraftKey(op)] = new AppliedPresetState { Id = PreferenceString(preset, "id"), Name = PreferenceString(preset, "name") };
           PrepareParameterOutputPresetApply(op, preset.ContainsKey("output"));
-          ShowParameters(op, doc, true, true);
+          ShowParameters(op, arguments, true, true);
         } catch (Exception exception) { ShowPresetError(exception.GetBaseException().Message); }
       };
       choice.DropDownOpened += delegate { cancelSelection = false; };
