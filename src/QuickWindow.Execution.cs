@@ -115,13 +115,13 @@ namespace PdfWorkbench
                         string pages; var fileArgs = new Dictionary<string, object>(args); fileArgs["pages"] = perFile.TryGetValue(input, out pages) && !string.IsNullOrWhiteSpace(pages) ? pages : "all";
                         int progressIndex = index;
                         var fileProgress = new Progress<QuickProgress>(p => UpdateProgress(new QuickProgress { Percent = (progressIndex * 100 + p.Percent) / inputs.Count, Message = (progressIndex + 1) + "/" + inputs.Count + " · " + p.Message }));
-                        var one = await session.ExecuteAsync(operation, fileArgs, new[] { input }, fileProgress, cancellation);
-                        if (one.Details != null) details.Add(one.Details);
-                        ImageGroupResume.MergeCheckpoint(one.Arguments, result.Arguments); ImageGroupResume.MergeCheckpoint(one.Arguments, args);
-                        if (one.Outputs != null) result.Outputs.AddRange(one.Outputs); if (one.SkippedOutputs != null) result.SkippedOutputs.AddRange(one.SkippedOutputs); if (one.Warnings != null) result.Warnings.AddRange(one.Warnings); if (one.DeletableSources != null) result.DeletableSources.AddRange(one.DeletableSources);
-                        result.FailedInputs.AddRange(one.FailedInputs); result.UnfinishedInputs.AddRange(one.UnfinishedInputs);
-                        if (one.Cancelled) { result.Cancelled = true; result.UnfinishedInputs.AddRange(inputs.Skip(index + 1)); break; }
-                        if (!string.IsNullOrWhiteSpace(one.Error)) result.Error = string.IsNullOrWhiteSpace(result.Error) ? one.Error : result.Error + Environment.NewLine + one.Error;
+                        var fileResult = await session.ExecuteAsync(operation, fileArgs, new[] { input }, fileProgress, cancellation);
+                        if (fileResult.Details != null) details.Add(fileResult.Details);
+                        ImageGroupResume.MergeCheckpoint(fileResult.Arguments, result.Arguments); ImageGroupResume.MergeCheckpoint(fileResult.Arguments, args);
+                        if (fileResult.Outputs != null) result.Outputs.AddRange(fileResult.Outputs); if (fileResult.SkippedOutputs != null) result.SkippedOutputs.AddRange(fileResult.SkippedOutputs); if (fileResult.Warnings != null) result.Warnings.AddRange(fileResult.Warnings); if (fileResult.DeletableSources != null) result.DeletableSources.AddRange(fileResult.DeletableSources);
+                        result.FailedInputs.AddRange(fileResult.FailedInputs); result.UnfinishedInputs.AddRange(fileResult.UnfinishedInputs);
+                        if (fileResult.Cancelled) { result.Cancelled = true; result.UnfinishedInputs.AddRange(inputs.Skip(index + 1)); break; }
+                        if (!string.IsNullOrWhiteSpace(fileResult.Error)) result.Error = string.IsNullOrWhiteSpace(result.Error) ? fileResult.Error : result.Error + Environment.NewLine + fileResult.Error;
                     }
                 }
             }
