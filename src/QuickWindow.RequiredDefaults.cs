@@ -344,11 +344,11 @@ namespace PdfWorkbench
                 {
                     CaptureDraft();
                     ParameterDraft ownDraft;
-                    Dictionary<string, object> presetDefaults = drafts.TryGetValue(DraftKey(operation), out ownDraft) && ownDraft != null
+                    Dictionary<string, object> draftValues = drafts.TryGetValue(DraftKey(operation), out ownDraft) && ownDraft != null
                         ? ownDraft.Values
                         : null;
                     Dictionary<string, object> seed = IsPresetFunction(operation)
-                        ? RebasePresetFunctionDraft(operation, presetDefaults)
+                        ? RebasePresetFunctionDraft(operation, draftValues)
                         : null;
                     parameterFileOverride = new List<string> { selectedFile.Path };
                     parameterPageScope = null;
