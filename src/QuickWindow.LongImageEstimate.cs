@@ -28,8 +28,8 @@ namespace PdfWorkbench {
                         QuickFile file = ParameterPreviewFile();
                         if (file == null || file.Kind != "pdf") { status.Text = "请选择具体 PDF 查看分组估计。"; return; }
                         Dictionary<string, object> args = ReadCurrentParameterArguments(false, false);
-                        TextBox rangeBox;
-                        if (separateRanges != null && separateRanges.IsChecked == true && fileRanges.TryGetValue(file.Path, out rangeBox)) args["pages"] = rangeBox.Text.Trim();
+                        TextBox fileRange;
+                        if (separateRanges != null && separateRanges.IsChecked == true && fileRanges.TryGetValue(file.Path, out fileRange)) args["pages"] = fileRange.Text.Trim();
                         Dictionary<string, object> result = await session.EstimateLongImagesAsync(file.Path, args, cancel.Token);
                         if (closed || version != generation || cancel.IsCancellationRequested || !status.IsLoaded || activeOperation != "renderLong") return;
                         List<Dictionary<string, object>> groups = ((IEnumerable<object>)result["groups"]).Select(item => (Dictionary<string, object>)item).ToList();

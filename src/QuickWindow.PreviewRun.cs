@@ -22,7 +22,7 @@ namespace PdfWorkbench {
                 source = ParameterPreviewFile();
                 if (!EffectPreviewFileAvailable()) throw new ArgumentException(IsMarkdownOperation(activeOperation) ? "请先添加或粘贴 Markdown 文本。" : "请选择一份 PDF 预览长图。");
                 var operationArguments = ReadCurrentParameterArguments(true, false);
-                if (separateRanges != null && separateRanges.IsChecked == true && fileRanges.TryGetValue(source.Path, out TextBox rangeBox)) operationArguments["pages"] = rangeBox.Text.Trim();
+                if (separateRanges != null && separateRanges.IsChecked == true && fileRanges.TryGetValue(source.Path, out TextBox fileRange)) operationArguments["pages"] = fileRange.Text.Trim();
                 var effectOperation = activeOperation;
                 int entryPage = requestedUnit ?? (string.Equals(source.Path, previewPath, StringComparison.OrdinalIgnoreCase) && previewEffectMode ? previewPage : 1);
                 if (!previewOpen) {
