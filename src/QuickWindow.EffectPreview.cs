@@ -95,12 +95,12 @@ namespace PdfWorkbench
                 if (pages < 1)
                     throw new System.IO.InvalidDataException("未取得有效页数，请检查文件和打开密码。");
                 targetPage = System.Math.Min(System.Math.Max(targetPage, 1), pages);
-                string id = await session.PreviewEffectAsync(operation, effectArguments, sourceFile.Path, targetPage, 720, token);
+                string imagePath = await session.PreviewEffectAsync(operation, effectArguments, sourceFile.Path, targetPage, 720, token);
                 if (closed || !previewOpen || renderVersion != previewVersion || token.IsCancellationRequested) return;
                 BitmapImage bitmap = new BitmapImage();
                 bitmap.BeginInit();
                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.UriSource = new System.Uri(id, System.UriKind.Absolute);
+                bitmap.UriSource = new System.Uri(imagePath, System.UriKind.Absolute);
                 bitmap.EndInit();
                 bitmap.Freeze();
                 previewImage.Source = bitmap;
