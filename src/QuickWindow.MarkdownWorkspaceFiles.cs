@@ -87,8 +87,8 @@ public sealed partial class QuickWindow : Window
         markdownWorkspaceSourceReads++;
         try
         {
-            var operation = GetMarkdownWorkspaceArguments(markdownWorkspaceOperation, null);
-            var encodingName = operation.ContainsKey("encoding") ? Convert.ToString(operation["encoding"]) : "utf-8";
+            var arguments = GetMarkdownWorkspaceArguments(markdownWorkspaceOperation, null);
+            var encodingName = arguments.ContainsKey("encoding") ? Convert.ToString(arguments["encoding"]) : "utf-8";
             var text = await Task.Run(() =>
             {
                 var info = new FileInfo(source);
