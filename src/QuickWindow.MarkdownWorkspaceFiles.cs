@@ -227,10 +227,9 @@ public sealed partial class QuickWindow : Window
             }
             await ShowMarkdownWorkspacePreviewAsync(null);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // The fixed placeholder remains available when automatic post-expansion rendering fails.
-            _ = ex;
         }
     }
 
