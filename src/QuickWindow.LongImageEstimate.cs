@@ -8,7 +8,7 @@ using System.Windows.Threading;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {
-        Action AttachLongImageEstimate(TextBlock status, DispatcherTimer timer, ComboBox mode, TextBox longMaxHeight, TextBox quality, TextBox gap) {
+        Action AttachLongImageEstimate(TextBlock status, DispatcherTimer timer, ComboBox mode, TextBox pagesPerImage, TextBox quality, TextBox gap) {
                 CancellationTokenSource pending = null;
                 var generation = 0;
                 Action queue = () => {
@@ -48,7 +48,7 @@ namespace PdfWorkbench {
                 mode.Unloaded += delegate { generation++; timer.Stop(); if (pending != null) { pending.Cancel(); pending = null; } };
                 Action refresh = () => queue();
                 TextChangedEventHandler changed = delegate { queue(); };
-                longMaxHeight.TextChanged += changed;
+                pagesPerImage.TextChanged += changed;
                 quality.TextChanged += changed;
                 gap.TextChanged += changed;
                 mode.SelectionChanged += delegate { queue(); };
