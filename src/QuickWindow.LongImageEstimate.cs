@@ -8,7 +8,7 @@ using System.Windows.Threading;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {
-        Action AttachLongImageEstimate(TextBlock status, DispatcherTimer timer, ComboBox mode, TextBox longMaxHeight, TextBox quality, TextBox gap) {
+        Action AttachLongImageEstimate(TextBlock status, DispatcherTimer timer, ComboBox mode, TextBox pagesPerImage, TextBox quality, TextBox gap) {
                 CancellationTokenSource pending = null;
                 var generation = 0;
                 Action queue = () => {
@@ -28,8 +28,8 @@ namespace PdfWorkbench {
                         QuickFile file = ParameterPreviewFile();
                         if (file == null || file.Kind != "pdf") { status.Text = "请选择具体 PDF 查看分组估计。"; return; }
                         Dictionary<string, object> args = ReadCurrentParameterArguments(false, false);
-                        TextBox rangeBox;
-                        if (separateRanges != null && separateRanges.IsChecked == true && fileRanges.TryGetValue(file.Path, out rangeBox)) args["pages"] = rangeBox.Text.Trim();
+                        TextBox fileRange;
+                        if (separateRanges != null && separateRanges.IsChecked == true && fileRanges.TryGetValue(file.Path, out fileRange)) args["pages"] = fileRange.Text.Trim();
                         Dictionary<string, object> result = await session.EstimateLongImagesAsync(file.Path, args, cancel.Token);
                         if (closed || version != generation || cancel.IsCancellationRequested || !status.IsLoaded || activeOperation != "renderLong") return;
                         List<Dictionary<string, object>> groups = ((IEnumerable<object>)result["groups"]).Select(item => (Dictionary<string, object>)item).ToList();
@@ -48,7 +48,7 @@ namespace PdfWorkbench {
                 mode.Unloaded += delegate { generation++; timer.Stop(); if (pending != null) { pending.Cancel(); pending = null; } };
                 Action refresh = () => queue();
                 TextChangedEventHandler changed = delegate { queue(); };
-                longMaxHeight.TextChanged += changed;
+                pagesPerImage.TextChanged += changed;
                 quality.TextChanged += changed;
                 gap.TextChanged += changed;
                 mode.SelectionChanged += delegate { queue(); };
