@@ -318,9 +318,9 @@ namespace PdfWorkbench {
             var layout = new QuickPageLayout(pages.Count);
             double x = Margin, top = Margin, maxWidth = Margin, maxRowHeight = 0; int rowFirst = 0;
             for (int i = 0; i < pages.Count; i++) {
-                double page, height;
-                pages[i].DisplaySize(out page, out height);
-                double itemWidth = Math.Max(112, Math.Max(1, page * scale) + 14);
+                double width, height;
+                pages[i].DisplaySize(out width, out height);
+                double itemWidth = Math.Max(112, Math.Max(1, width * scale) + 14);
                 double itemHeight = Math.Max(1, height * scale) + 14 + CaptionHeight;
                 if (i > rowFirst && x + itemWidth > viewportWidth - Margin) {
                     layout.FinishRow(rowFirst, i - rowFirst, top, maxRowHeight);
