@@ -55,8 +55,8 @@ namespace PdfWorkbench {
         internal static void EnsureConfiguredManagerSelection(
             string root, string path, IInterop interop) {
             if (interop == null) throw new ArgumentNullException("interop");
-            string command = interop.ConfiguredExecutable();
-            if (String.IsNullOrEmpty(command)) return; // Not requested; do not touch another program.
+            string executable = interop.ConfiguredExecutable();
+            if (String.IsNullOrEmpty(executable)) return; // Not requested; do not touch another program.
             string target = Canonical(path);
             string folder = Path.GetDirectoryName(target.TrimEnd('\\'));
             if (String.IsNullOrEmpty(folder)) return;
@@ -64,19 +64,19 @@ namespace PdfWorkbench {
             long deadline = interop.Milliseconds + TotalMilliseconds;
             Tab tab = null;
             while (tab == null) {
-                tab = ChooseTab(Parse(interop.Query(command, root, "paths",
+                tab = ChooseTab(Parse(interop.Query(executable, root, "paths",
                     Budget(interop, deadline))), folder);
                 if (tab == null) Pause(interop, deadline);
             }
             while (true) {
-                string command2 = "list," + tab.Handle;
+                string listCommand = "list," + tab.Handle;
                 // A stale earlier response cannot prove that the requested entry is current.
-                Item item = FindItem(Parse(interop.Query(command, root, command2,
+                Item item = FindItem(Parse(interop.Query(executable, root, listCommand,
                     Budget(interop, deadline))), tab.Handle, folder, target);
                 if (item != null && item.Selected) return;
                 if (item == null) { Pause(interop, deadline); continue; }
-                interop.Select(command, tab.Handle, item.Id, Budget(interop, deadline));
-                Item after = FindItem(Parse(interop.Query(command, root, command2,
+                interop.Select(executable, tab.Handle, item.Id, Budget(interop, deadline));
+                Item after = FindItem(Parse(interop.Query(executable, root, listCommand,
                     Budget(interop, deadline))), tab.Handle, folder, target);
                 if (after != null && after.Selected) return;
                 Pause(interop, deadline); // Do not retry at the IPC work rate.
