@@ -103,7 +103,7 @@ namespace PdfWorkbench
     }
     public static class ScanAiResources
     {
-        private static readonly ScanModelResourceStore Store = new ScanModelResourceStore("PdfWorkbench.ScanAi.resources.lock.json", "scan-ai", "scanAi", "智能四角定位", "onnxruntime.dll", new[] { "Microsoft.ML.OnnxRuntime.dll", "onnxruntime.dll", "onnxruntime_providers_shared.dll", "models/lc100.onnx", "msvcp140.dll", "msvcp140_1.dll", "vcruntime140.dll", "vcruntime140_1.dll" }, new ScanModelResourceStore.Download(Dependencies.DownloadScanAiArchive));
+        private static readonly ScanModelResourceStore Store = new ScanModelResourceStore("PdfWorkbench.ScanAi.resources.lock.json", "scan-ai", "scanAi", "智能四角定位", "onnxruntime.dll", new[] { "Microsoft.ML.OnnxRuntime.dll", "onnxruntime.dll", "onnxruntime_providers_shared.dll", "models/lc100.onnx", "msvcp140.dll", "msvcp140_1.dll", "vcruntime140.dll", "vcruntime140_1.dll" }, Dependencies.DownloadScanAiArchive);
         public static string Ensure(string root, string source, CancellationToken cancellation, Action<string, int> progress) { return Store.Ensure(root, source, cancellation, progress); }
         public static string Find(string root) { return Store.Find(root); }
         public static Dictionary<string, object> GetStatus(string root) { return Store.GetStatus(root); }
