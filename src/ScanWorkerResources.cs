@@ -17,10 +17,10 @@ namespace PdfWorkbench
         {
             var exact = new SortedDictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             foreach (var name in new[] { "PdfScanWorker.exe", "PdfScanWorker.exe.config" })
-            using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("PdfWorkbench.ScanWorker." + name))
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PdfWorkbench.ScanWorker." + name))
             {
-                if (s == null || s.Length > 2097152) throw new InvalidDataException("缺少新版扫描处理程序，请更新 PDF 工作台。");
-                using (var m = new MemoryStream()) { s.CopyTo(m); exact.Add(name, m.ToArray()); }
+                if (stream == null || stream.Length > 2097152) throw new InvalidDataException("缺少新版扫描处理程序，请更新 PDF 工作台。");
+                using (var copy = new MemoryStream()) { stream.CopyTo(copy); exact.Add(name, copy.ToArray()); }
             }
             // OpenCvSharp and its native libraries are published into the same
             // content-addressed directory as the helper.
