@@ -172,8 +172,8 @@ namespace PdfWorkbench
             if (local != null)
             {
                 try { VerifyDirectory(local, item, false, CancellationToken.None); return local; }
-                catch (InvalidDataException ex) { return null; }
-                catch (IOException ex) { return null; }
+                catch (InvalidDataException) { return null; }
+                catch (IOException) { return null; }
                 catch (UnauthorizedAccessException) { return null; }
             }
             string path = Child(basePath, item.version);
@@ -401,8 +401,8 @@ namespace PdfWorkbench
         {
             if (!Directory.Exists(directory)) return false;
             try { VerifyDirectory(directory, item, true, cancellation); return true; }
-            catch (InvalidDataException ex) { return false; }
-            catch (IOException ex) { return false; }
+            catch (InvalidDataException) { return false; }
+            catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }
         }
 
