@@ -13,7 +13,7 @@ namespace PdfWorkbench
         private double lastConstraintWidth = double.NaN;
         private double measuredWidth = double.NaN;
         private double arrangedMeasureWidth = double.NaN;
-        internal static int ColumnsForWidth(double width) { return Math.Max(2, Math.Min(4, (int)Math.Floor((Math.Max(0, width) + 8) / (144 + 8)))); }
+        internal static int ColumnsForWidth(double width) { return Math.Max(2, Math.Min(4, (int)Math.Floor((Math.Max(0, width) + 8) / (ColumnBaseWidth + 8)))); }
         internal static int[] BalancedColumns(double[] itemHeights, int columns, double gap)
         {
             if (itemHeights == null) throw new ArgumentNullException("itemHeights");
