@@ -38,11 +38,11 @@ namespace PdfWorkbench
             foreach (var item in items)
             {
                 if (++count > 50000) throw new InvalidDataException("书签总数超过 50000 项。");
-                var obj = item as System.Collections.Generic.IDictionary<string, object>;
-                if (obj == null) throw new InvalidDataException("每项书签需要标题和目标页码。");
+                var fields = item as System.Collections.Generic.IDictionary<string, object>;
+                if (fields == null) throw new InvalidDataException("每项书签需要标题和目标页码。");
                 object title, page, kids, bold, italic, color, oldPage;
-                obj.TryGetValue("title", out title);
-                obj.TryGetValue("page", out page);
+                fields.TryGetValue("title", out title);
+                fields.TryGetValue("page", out page);
                 string titleText = Convert.ToString(title, CultureInfo.InvariantCulture) ?? "";
                 if (titleText.Length > 10000) throw new InvalidDataException("书签标题过长。");
                 int pageNumber = 0;
@@ -51,20 +51,20 @@ namespace PdfWorkbench
                     throw new InvalidDataException("书签目标页码需要整数。");
                 var node = new QuickBookmarkNode { Title = titleText, Page = pageNumber };
                 { int parsedOldPage;
-                    if (pageNumber < 1 && obj.TryGetValue("originalPage", out oldPage) && oldPage != null &&
+                    if (pageNumber < 1 && fields.TryGetValue("originalPage", out oldPage) && oldPage != null &&
                         int.TryParse(Convert.ToString(oldPage, CultureInfo.InvariantCulture), NumberStyles.Integer,
                             CultureInfo.InvariantCulture, out parsedOldPage) && parsedOldPage > 0) node.OriginalPage = parsedOldPage;
                 }
-                if (obj.TryGetValue("bold", out bold))
+                if (fields.TryGetValue("bold", out bold))
                 {
                     node.Bold = string.Equals(Convert.ToString(bold), "true", StringComparison.OrdinalIgnoreCase);
                 }
-                if (obj.TryGetValue("italic", out italic))
+                if (fields.TryGetValue("italic", out italic))
                 {
                     node.Italic = string.Equals(Convert.ToString(italic), "true", StringComparison.OrdinalIgnoreCase);
                 }
-                if (obj.TryGetValue("color", out color) && color != null) node.Color = ReadColor(color);
-                if (obj.TryGetValue("kids", out kids) || obj.TryGetValue("children", out kids))
+                if (fields.TryGetValue("color", out color) && color != null) node.Color = ReadColor(color);
+                if (fields.TryGetValue("kids", out kids) || fields.TryGetValue("children", out kids))
                     if (kids != null) node.Children.AddRange(ReadNodes(kids, depth + 1, ref count));
                 result.Add(node);
             }
