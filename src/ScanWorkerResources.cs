@@ -17,10 +17,10 @@ namespace PdfWorkbench
         {
             var exact = new SortedDictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             foreach (var name in new[] { "PdfScanWorker.exe", "PdfScanWorker.exe.config" })
-            using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("PdfWorkbench.ScanWorker." + name))
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PdfWorkbench.ScanWorker." + name))
             {
-                if (s == null || s.Length > 2097152) throw new InvalidDataException("缺少新版扫描处理程序，请更新 PDF 工作台。");
-                using (var m = new MemoryStream()) { s.CopyTo(m); exact.Add(name, m.ToArray()); }
+                if (stream == null || stream.Length > 2097152) throw new InvalidDataException("缺少新版扫描处理程序，请更新 PDF 工作台。");
+                using (var copy = new MemoryStream()) { stream.CopyTo(copy); exact.Add(name, copy.ToArray()); }
             }
             // OpenCvSharp and its native libraries are published into the same
             // content-addressed directory as the helper.
@@ -103,7 +103,7 @@ namespace PdfWorkbench
     }
     public static class ScanAiResources
     {
-        private static readonly ScanModelResourceStore Store = new ScanModelResourceStore("PdfWorkbench.ScanAi.resources.lock.json", "scan-ai", "scanAi", "智能四角定位", "onnxruntime.dll", new[] { "Microsoft.ML.OnnxRuntime.dll", "onnxruntime.dll", "onnxruntime_providers_shared.dll", "models/lc100.onnx", "msvcp140.dll", "msvcp140_1.dll", "vcruntime140.dll", "vcruntime140_1.dll" }, new ScanModelResourceStore.Download(Dependencies.DownloadScanAiArchive));
+        private static readonly ScanModelResourceStore Store = new ScanModelResourceStore("PdfWorkbench.ScanAi.resources.lock.json", "scan-ai", "scanAi", "智能四角定位", "onnxruntime.dll", new[] { "Microsoft.ML.OnnxRuntime.dll", "onnxruntime.dll", "onnxruntime_providers_shared.dll", "models/lc100.onnx", "msvcp140.dll", "msvcp140_1.dll", "vcruntime140.dll", "vcruntime140_1.dll" }, Dependencies.DownloadScanAiArchive);
         public static string Ensure(string root, string source, CancellationToken cancellation, Action<string, int> progress) { return Store.Ensure(root, source, cancellation, progress); }
         public static string Find(string root) { return Store.Find(root); }
         public static Dictionary<string, object> GetStatus(string root) { return Store.GetStatus(root); }
