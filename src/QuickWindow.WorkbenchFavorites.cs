@@ -201,8 +201,8 @@ namespace PdfWorkbench {
             if (object.ReferenceEquals(categoryModelPreferences, workbenchPreferences)) return;
             var records = QuickOperationCategoryPreferences.ReadCategories(workbenchPreferences);
             categoryNames = records.ToDictionary(record => (string)record["id"], record => (string)record["name"], StringComparer.Ordinal);
-            categoryNames["__uncategorized"] = "未分类";
-            categoryIds = records.Select(record => (string)record["id"]).Concat(new[] { "__uncategorized" }).ToArray();
+            categoryNames[QuickOperationCategoryPreferences.Uncategorized] = "未分类";
+            categoryIds = records.Select(record => (string)record["id"]).Concat(new[] { QuickOperationCategoryPreferences.Uncategorized }).ToArray();
             categoryAssignments = QuickOperationCategoryPreferences.ReadAssignments(workbenchPreferences);
             categoryModelPreferences = workbenchPreferences;
         }
