@@ -180,7 +180,6 @@ namespace PdfWorkbench {
             }
         }
 
-#region Application markdown
         async void ShowMarkdownWorkspacePreview(object sender, RoutedEventArgs e) {
             await ShowMarkdownWorkspacePreviewAsync(null);
         }
@@ -195,9 +194,7 @@ namespace PdfWorkbench {
         async void MarkdownFilesOver(object sender, System.Windows.DragEventArgs e) {
             await LoadMarkdownClipboardAfterEntryAsync(true);
         }
-        #endregion
 
-        #region Advanced tools
         async void RunMarkdownWorkspacePdf(object sender, RoutedEventArgs e) {
             await RunMarkdownWorkspaceAsync("markdownPdf", null);
         }
@@ -205,6 +202,5 @@ namespace PdfWorkbench {
         async void RunMarkdownWorkspaceImages(object sender, RoutedEventArgs e) {
             await RunMarkdownWorkspaceAsync("markdownImages", null);
         }
-#endregion
     }
 }
