@@ -208,7 +208,7 @@ namespace PdfWorkbench {
             }
             left = Math.Max(area.Left, Math.Min(area.Right - width, left));
             top = Math.Max(area.Top, Math.Min(area.Bottom - height, top));
-            MemoryNativeSetWindowPos(handle, IntPtr.Zero, left, top, 0, 0, MemorySwNoSize | MemorySwNoZOrder | MemorySwNoActivate);
+            MemoryNativeSetWindowPos(handle, IntPtr.Zero, left, top, 0, 0, MemorySwpNoSize | MemorySwpNoZOrder | MemorySwpNoActivate);
         }
         static void DetachRememberedWindow(WindowMemoryEntry entry) {
             var window = entry.Window;
