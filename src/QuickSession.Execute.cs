@@ -88,7 +88,7 @@ namespace PdfWorkbench
                     // Each output the engine hands back is published once, however often it is reported.
                     JobContext context = null;
                     var emitted = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    Action<string> groupAddDetail = text => {
+                    Action<string> groupAddOutput = text => {
                         if (!string.IsNullOrWhiteSpace(text)) context.PublishedOutputPath(text);
                     };
                     string PublishOutput(string path, QuickSettings publishSettings, string source, int index, string name, List<string> sources, int globalIndex, string directory)
@@ -110,8 +110,8 @@ namespace PdfWorkbench
                             throw new IOException("结果未能全部保存，已完成文件会保留：" + error.GetBaseException().Message, error);
                         }
                     }
-                    context = Context(temp, linked.Token, groupProgress, groupAddDetail, warn);
-                    context.PublishedOutputPath = path => { string normalized = Path.GetFullPath(path); if (emitted.TryGetValue(normalized, out var again)) return again; if (result.SkippedOutputs.Any(output => string.Equals(Path.GetFullPath(output.Path), normalized, StringComparison.OrdinalIgnoreCase))) return null; string result_ = PublishOutput(path, settings, input, outputIndex++, groupName, group, settings.GlobalIndex, groupDirectory); emitted[normalized] = result_; if (result_ != null) { published.Add(Path.GetFullPath(result_)); try { publicationReceipts[Path.GetFullPath(result_)] = QuickSourceFile.HashResult(result_, linked.Token); } catch { } } return result_; };
+                    context = Context(temp, linked.Token, groupProgress, groupAddOutput, warn);
+                    context.PublishedOutputPath = path => { string normalized = Path.GetFullPath(path); if (emitted.TryGetValue(normalized, out var again)) return again; if (result.SkippedOutputs.Any(output => string.Equals(Path.GetFullPath(output.Path), normalized, StringComparison.OrdinalIgnoreCase))) return null; string publishedPath = PublishOutput(path, settings, input, outputIndex++, groupName, group, settings.GlobalIndex, groupDirectory); emitted[normalized] = publishedPath; if (publishedPath != null) { published.Add(Path.GetFullPath(publishedPath)); try { publicationReceipts[Path.GetFullPath(publishedPath)] = QuickSourceFile.HashResult(publishedPath, linked.Token); } catch { } } return publishedPath; };
                     context.ImageGroupCheckpoint = checkpoint => result.AddImageGroup(checkpoint);
                     context.ImageGroupSkippedOutput = () => { reusedImageGroups = true; string normalized = Path.GetFullPath(group[0]); if (!result.ImageGroupSkipped.Any(value => string.Equals(Path.GetFullPath(value), normalized, StringComparison.OrdinalIgnoreCase))) result.ImageGroupSkipped.Add(normalized); };
                     context.ImageGroupOutputSignature = string.Join("\n", settings.OutputMode, settings.OutputDirectory ?? "", settings.NamePattern, settings.Conflict, settings.OutputPolicy.SourceFolders ? "folders" : "flat");
@@ -135,30 +135,30 @@ namespace PdfWorkbench
                         groupArgs["path"] = paths[0];
                         groupArgs["outputDirectory"] = temp;
                         Report(progress, (groupIndex * 100) / groups.Count, "处理 " + Path.GetFileName(input));
-                        Dictionary<string, object> result_;
+                        Dictionary<string, object> engineResult;
                         if (operation == "scanEnhancePdf" || operation == "scanEnhanceImage")
-                            result_ = ExecuteScanImages(group, operation, groupArgs, context);
+                            engineResult = ExecuteScanImages(group, operation, groupArgs, context);
                         else if (operation == "convertToPdf" && Kind(input) == "pdf")
                         {
                             string copied = CopyPdfToTask(input, temp, linked.Token, groupProgress);
-                            result_ = new Dictionary<string, object> { { "outputs", new[] { copied } }, { "details", new { path = input, copied = true } } };
+                            engineResult = new Dictionary<string, object> { { "outputs", new[] { copied } }, { "details", new { path = input, copied = true } } };
                         }
                         else
                         {
-                            string operationLocal = operation;
+                            string engineOperation = operation;
                             if (operation == "convertToPdf")
                             {
-                                if (Kind(input) == "image") { operationLocal = "imagesToPdf"; groupArgs["mode"] = "separate"; }
-                                else if (Kind(input) == "markdown") operationLocal = "markdownPdf";
-                                else { operationLocal = "officeToPdf"; groupArgs["backend"] = OfficeBackend(input, groupArgs); }
+                                if (Kind(input) == "image") { engineOperation = "imagesToPdf"; groupArgs["mode"] = "separate"; }
+                                else if (Kind(input) == "markdown") engineOperation = "markdownPdf";
+                                else { engineOperation = "officeToPdf"; groupArgs["backend"] = OfficeBackend(input, groupArgs); }
                             }
-                            if (operationLocal == "officeToPdf") { string backend = OfficeBackend(input, groupArgs); groupArgs["backend"] = backend; groupArgs["officeDpi"] = ExtractOfficeDpi(); groupProgress(-1, "使用 " + (backend == "office" ? "Microsoft Office" : "LibreOffice") + " 转换 " + Path.GetFileName(input)); }
+                            if (engineOperation == "officeToPdf") { string backend = OfficeBackend(input, groupArgs); groupArgs["backend"] = backend; groupArgs["officeDpi"] = ExtractOfficeDpi(); groupProgress(-1, "使用 " + (backend == "office" ? "Microsoft Office" : "LibreOffice") + " 转换 " + Path.GetFileName(input)); }
                             if (Kind(input) == "markdown") { string resourceDirectory = MarkdownResourceDirectory(input); if (!string.IsNullOrWhiteSpace(resourceDirectory)) groupArgs["resourceDirectory"] = resourceDirectory; if (IsTransientMarkdown(input)) groupArgs["encoding"] = "utf-8"; }
-                            result_ = AsMap(Engine(context, settings).Execute(operationLocal, groupArgs, context));
+                            engineResult = AsMap(Engine(context, settings).Execute(engineOperation, groupArgs, context));
                         }
-                        if (result_.TryGetValue("outputs", out var raw)) foreach (var output in Values(raw)) groupAddDetail(Convert.ToString(output, Inv));
-                        if (result_.TryGetValue("warnings", out raw)) foreach (var warning in Values(raw)) warn(Convert.ToString(warning, Inv));
-                        if (result_.TryGetValue("details", out raw)) details.Add(raw);
+                        if (engineResult.TryGetValue("outputs", out var raw)) foreach (var output in Values(raw)) groupAddOutput(Convert.ToString(output, Inv));
+                        if (engineResult.TryGetValue("warnings", out raw)) foreach (var warning in Values(raw)) warn(Convert.ToString(warning, Inv));
+                        if (engineResult.TryGetValue("details", out raw)) details.Add(raw);
                         MarkInputGroup(result, group, groupFailed);
 
                         // Record a deletion boundary only after this original group's output is
