@@ -194,9 +194,9 @@ namespace PdfWorkbench
         {
             if (string.Equals(paper, "original", StringComparison.OrdinalIgnoreCase) || string.Equals(paper, "auto", StringComparison.OrdinalIgnoreCase))
                 return new PdfPageSize { Width = width * 72.0 / dpi, Height = height * 72.0 / dpi };
-            PdfEngine.Paper(paper, out var size, out var half);
-            if (string.Equals(paper, "A4", StringComparison.OrdinalIgnoreCase) && width > height) { var temp = size; size = half; half = temp; }
-            return new PdfPageSize { Width = size, Height = half };
+            PdfEngine.Paper(paper, out var paperWidth, out var paperHeight);
+            if (string.Equals(paper, "A4", StringComparison.OrdinalIgnoreCase) && width > height) { var temp = paperWidth; paperWidth = paperHeight; paperHeight = temp; }
+            return new PdfPageSize { Width = paperWidth, Height = paperHeight };
         }
         private static double[][] ScanPoints(object raw)
         {
