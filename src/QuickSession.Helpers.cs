@@ -56,11 +56,11 @@ namespace PdfWorkbench {
             )) {
                 byte[] buffer = new byte[1 << 20];
                 long copied = 0;
-                int result;
-                while((result = input.Read(buffer, 0, buffer.Length)) != 0) {
+                int read;
+                while((read = input.Read(buffer, 0, buffer.Length)) != 0) {
                     token.ThrowIfCancellationRequested();
-                    output.Write(buffer, 0, result);
-                    copied += result;
+                    output.Write(buffer, 0, read);
+                    copied += read;
                     if(report != null) report(
                         (int)(copied * 100 / System.Math.Max(1, input.Length)),
                         "原样复制 " + System.IO.Path.GetFileName(source)
