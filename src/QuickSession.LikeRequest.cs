@@ -44,9 +44,9 @@ public sealed partial class QuickSession:IDisposable {
             if(File.Exists(eventPrefix+".like.failed")){string failed=File.ReadAllText(eventPrefix+".like.failed",Encoding.UTF8).Trim();throw new InvalidOperationException(string.IsNullOrWhiteSpace(failed)?"Quicker 点赞桥接失败。":failed);}
             if(File.Exists(path)){
                 try{
-                    var o=ReadObject(path,1048576);
-                    string rtn=StringValue(o,"rtn",""),message=StringValue(o,"message","");
-                    if(o.ContainsKey("supported"))LikeAvailable=BooleanValue(o,"supported",false);
+                    var reply=ReadObject(path,1048576);
+                    string rtn=StringValue(reply,"rtn",""),message=StringValue(reply,"message","");
+                    if(reply.ContainsKey("supported"))LikeAvailable=BooleanValue(reply,"supported",false);
                     if(rtn=="OK")return string.IsNullOrWhiteSpace(message)?"点赞已确认成功。":message;
                     if(rtn.StartsWith("SENT",StringComparison.Ordinal))return string.IsNullOrWhiteSpace(message)?"点赞请求已提交，尚未确认成功，请以 Quicker 原生提示为准。":message;
                     if(rtn.StartsWith("UNKNOWN",StringComparison.Ordinal))return string.IsNullOrWhiteSpace(message)?"点赞结果不明，入口保持隐藏，不会自动重试。":message;
