@@ -102,8 +102,8 @@ namespace PdfWorkbench {
         }
         private static string CanonicalOutputDirectory(string path) {
             string full = Path.GetFullPath(path);
-            string configuredRoot = Path.GetPathRoot(full);
-            if (full.Length <= configuredRoot.Length) return configuredRoot;
+            string pathRoot = Path.GetPathRoot(full);
+            if (full.Length <= pathRoot.Length) return pathRoot;
             return full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
         private static void PersistOutputFolderMap(string path, object registry, CancellationToken cancellation) {
