@@ -196,8 +196,8 @@ namespace PdfWorkbench {
                     normalized["path"] = prepared;
                     normalized["password"] = "";
                     normalized["passwordByFile"] = new Dictionary<string, object> { { prepared, "" } };
-                    string enginePath = operation == "convertToPdf" ? "extract" : operation;
-                    Dictionary<string, object> processed = AsMap(Engine(context, settings).Execute(enginePath, normalized, context));
+                    string engineOperation = operation == "convertToPdf" ? "extract" : operation;
+                    Dictionary<string, object> processed = AsMap(Engine(context, settings).Execute(engineOperation, normalized, context));
                     object outputs;
                     if (processed.TryGetValue("outputs", out outputs)) {
                         foreach (object output in Values(outputs)) { onGenerated(Convert.ToString(output, Inv)); }
