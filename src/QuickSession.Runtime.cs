@@ -266,7 +266,7 @@ namespace PdfWorkbench
             if (File.Exists(request) || File.Exists(consumed)) throw new InvalidOperationException("上一页 OCR 尚未结束，请稍后再试。");
             string id = Guid.NewGuid().ToString("N");
             string prefix = eventPrefix + ".ocr." + id;
-            string result = prefix + ".result", cancelFile = prefix + ".cancel";
+            string resultFile = prefix + ".result", cancelFile = prefix + ".cancel";
             bool detachedRequest = false, cancelSent = false;
             try
             {
@@ -283,9 +283,9 @@ namespace PdfWorkbench
                         cancelSent = true;
                         if (job.Progress != null) job.Progress(-1, "正在等待当前页 OCR 安全结束，随后取消…");
                     }
-                    if (File.Exists(result) && !File.Exists(consumed))
+                    if (File.Exists(resultFile) && !File.Exists(consumed))
                     {
-                        var document = ReadObject(result, 16777216);
+                        var document = ReadObject(resultFile, 16777216);
                         if (StringValue(document, "id", "") != id || StringValue(document, "engine", "") != engine)
                             throw new InvalidDataException("OCR 返回的页面标识或引擎不一致，请更新完整动作后重试。");
                         job.CancellationToken.ThrowIfCancellationRequested();
@@ -299,7 +299,7 @@ namespace PdfWorkbench
             }
             finally
             {
-                if (File.Exists(result)) { try { File.Delete(result); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+                if (File.Exists(resultFile)) { try { File.Delete(resultFile); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
                 if (!detachedRequest || (!File.Exists(request) && !File.Exists(consumed)))
                     try { if (File.Exists(cancelFile)) File.Delete(cancelFile); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
