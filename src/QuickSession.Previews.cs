@@ -26,10 +26,10 @@ public sealed partial class QuickSession : IDisposable
                     RegisterPreview(scanPreviewDirectory);
                 }
                 var nonce = Guid.NewGuid().ToString("N");
-                var result = detect ? string.Empty : Path.Combine(scanPreviewDirectory, "scan-result-" + nonce + ".png");
-                var source = detect ? Path.Combine(scanPreviewDirectory, "scan-source-" + nonce + ".png") : string.Empty;
+                var resultPath = detect ? string.Empty : Path.Combine(scanPreviewDirectory, "scan-result-" + nonce + ".png");
+                var sourcePath = detect ? Path.Combine(scanPreviewDirectory, "scan-source-" + nonce + ".png") : string.Empty;
                 var childContext = Context(scanPreviewDirectory, linked.Token, progress);
-                var preview = RunScanHelper(input, points, snapshot, result, source, detect, ScanNumber(snapshot, "maxEdge", 1200, 1, 30000), childContext);
+                var preview = RunScanHelper(input, points, snapshot, resultPath, sourcePath, detect, ScanNumber(snapshot, "maxEdge", 1200, 1, 30000), childContext);
                 linked.Token.ThrowIfCancellationRequested();
                 foreach (var file in new DirectoryInfo(ScanIoPath(scanPreviewDirectory)).GetFiles("scan-result-*.png").OrderByDescending(file => file.LastWriteTimeUtc).Skip(32)) { try { file.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
                 foreach (var file in new DirectoryInfo(ScanIoPath(scanPreviewDirectory)).GetFiles("scan-mask-*.png").OrderByDescending(file => file.LastWriteTimeUtc).Skip(32)) { if (!string.Equals(ScanPlainPath(file.FullName), preview.MaskPreviewPath, StringComparison.OrdinalIgnoreCase)) { try { file.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { } } }
