@@ -146,33 +146,33 @@ namespace PdfWorkbench
                 };
                 QuickTheme.Apply(decision, workbenchThemePreference ?? session.Settings.Theme);
                 RegisterRememberedWindow(decision, "overwriteConfirm");
-                DockPanel dockPanel = new DockPanel
+                DockPanel layout = new DockPanel
                 {
                     Margin = new Thickness(16.0)
                 };
-                decision.Content = dockPanel;
-                WrapPanel wrapPanel = new WrapPanel
+                decision.Content = layout;
+                WrapPanel buttons = new WrapPanel
                 {
                     HorizontalAlignment = HorizontalAlignment.Right,
                     Margin = new Thickness(0.0, 14.0, 0.0, 0.0)
                 };
-                DockPanel.SetDock(wrapPanel, Dock.Bottom);
-                dockPanel.Children.Add(wrapPanel);
-                Button button = SmallButton("取消", "返回草稿，不更改文件", () => decision.Close());
-                button.IsCancel = true;
-                wrapPanel.Children.Add(button);
-                Button button2 = MakeButton("确认覆盖", () =>
+                DockPanel.SetDock(buttons, Dock.Bottom);
+                layout.Children.Add(buttons);
+                Button cancelOverwrite = SmallButton("取消", "返回草稿，不更改文件", () => decision.Close());
+                cancelOverwrite.IsCancel = true;
+                buttons.Children.Add(cancelOverwrite);
+                Button confirmOverwrite = MakeButton("确认覆盖", () =>
                 {
                     overwrite = true;
                     decision.Close();
                 });
-                button2.Style = (Style)decision.FindResource("Q.PrimaryButton");
-                wrapPanel.Children.Add(button2);
-                TextBlock textBlock = Text("将用当前页面草稿替换：\n" + document.Path + "\n\n不额外保留原文件备份。原加密、密码和权限会保留。文档级书签与交互表单不保证继承，原证书签名会失效。\n\n只有此 PDF 会被覆盖，其它文档不会改变。", 12.0, false);
-                textBlock.TextWrapping = TextWrapping.Wrap;
-                dockPanel.Children.Add(new ScrollViewer
+                confirmOverwrite.Style = (Style)decision.FindResource("Q.PrimaryButton");
+                buttons.Children.Add(confirmOverwrite);
+                TextBlock notice = Text("将用当前页面草稿替换：\n" + document.Path + "\n\n不额外保留原文件备份。原加密、密码和权限会保留。文档级书签与交互表单不保证继承，原证书签名会失效。\n\n只有此 PDF 会被覆盖，其它文档不会改变。", 12.0, false);
+                notice.TextWrapping = TextWrapping.Wrap;
+                layout.Children.Add(new ScrollViewer
                 {
-                    Content = textBlock,
+                    Content = notice,
                     VerticalScrollBarVisibility = ScrollBarVisibility.Auto
                 });
                 decision.ShowDialog();
