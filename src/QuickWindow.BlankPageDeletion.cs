@@ -69,24 +69,24 @@ namespace PdfWorkbench
                         parameters["blankReviewLength"] = row.Length;
                         parameters["blankReviewModified"] = row.Modified;
                         Progress<QuickProgress> progress = new Progress<QuickProgress>(reportProgress);
-                        QuickResult group_result = await session.ExecuteAsync(
+                        QuickResult groupResult = await session.ExecuteAsync(
                             "delete", parameters, new[] { row.Path }, progress, operationCancellation.Token);
-                        result.InputPaths.AddRange(group_result.InputPaths);
-                        result.Outputs.AddRange(group_result.Outputs);
-                        result.SkippedOutputs.AddRange(group_result.SkippedOutputs);
-                        result.Warnings.AddRange(group_result.Warnings);
-                        result.FailedInputs.AddRange(group_result.FailedInputs);
-                        result.UnfinishedInputs.AddRange(group_result.UnfinishedInputs);
-                        if (!String.IsNullOrEmpty(group_result.Error))
+                        result.InputPaths.AddRange(groupResult.InputPaths);
+                        result.Outputs.AddRange(groupResult.Outputs);
+                        result.SkippedOutputs.AddRange(groupResult.SkippedOutputs);
+                        result.Warnings.AddRange(groupResult.Warnings);
+                        result.FailedInputs.AddRange(groupResult.FailedInputs);
+                        result.UnfinishedInputs.AddRange(groupResult.UnfinishedInputs);
+                        if (!String.IsNullOrEmpty(groupResult.Error))
                         {
-                            result.Error = (result.Error ?? "") + group_result.Error + Environment.NewLine;
+                            result.Error = (result.Error ?? "") + groupResult.Error + Environment.NewLine;
                         }
-                        if (group_result.Cancelled)
+                        if (groupResult.Cancelled)
                         {
                             result.Cancelled = true;
                             break;
                         }
-                        if (String.IsNullOrEmpty(group_result.Error) && group_result.Outputs.Any(output =>
+                        if (String.IsNullOrEmpty(groupResult.Error) && groupResult.Outputs.Any(output =>
                             !output.Temporary && output.Status != "skipped"))
                         {
                             foreach (BlankReviewRow item in group)
@@ -160,14 +160,14 @@ namespace PdfWorkbench
             try
             {
                 ValidateBlankReviewRow(row);
-                string key = await EnsureDocumentPasswordAsync(row.Path, "", token).ConfigureAwait(true);
-                string image = await session.PreviewAsync(row.Path, row.Page, 900, key, token).ConfigureAwait(true);
+                string password = await EnsureDocumentPasswordAsync(row.Path, "", token).ConfigureAwait(true);
+                string imagePath = await session.PreviewAsync(row.Path, row.Page, 900, password, token).ConfigureAwait(true);
                 if (state.Disposed || token.IsCancellationRequested || version != state.PreviewVersion)
                 {
                     return;
                 }
                 ValidateBlankReviewRow(row);
-                state.Image.Source = LoadPageImage(image, 900);
+                state.Image.Source = LoadPageImage(imagePath, 900);
                 state.Caption.Text = Path.GetFileName(row.Path) + " · 第 " + row.Page + " 页";
             }
             catch (OperationCanceledException)

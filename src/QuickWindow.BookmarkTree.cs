@@ -43,9 +43,9 @@ namespace PdfWorkbench
             var token = state.PreviewCancellation.Token; int version = ++state.PreviewVersion; state.PreviewCaption.Text = "正在读取第 " + page + " 页…";
             try
             {
-                var pdf = await session.PreviewAsync(state.Path, page, 900, state.Password, token);
+                var imagePath = await session.PreviewAsync(state.Path, page, 900, state.Password, token);
                 if (!BookmarkStateAlive(state) || token.IsCancellationRequested || version != state.PreviewVersion) return;
-                state.Document.ValidateSource(); state.Preview.Source = LoadPageImage(pdf, 900); state.PreviewCaption.Text = "第 " + page + " / " + state.Document.PageCount + " 页";
+                state.Document.ValidateSource(); state.Preview.Source = LoadPageImage(imagePath, 900); state.PreviewCaption.Text = "第 " + page + " / " + state.Document.PageCount + " 页";
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { if (BookmarkStateAlive(state) && version == state.PreviewVersion) { state.Preview.Source = null; state.PreviewCaption.Text = "页面预览失败；可点击“定位页面”重试。"; BookmarkFeedback(state, ex.GetBaseException().Message, true); } }

@@ -81,8 +81,8 @@ namespace PdfWorkbench
                     if (target == null) break;
                     string key = PageThumbnailKey(target);
                     try {
-                        var draft = FindPageSource(target.Path);
-                        if (draft == null || !PageSourceMatches(draft)) {
+                        var source = FindPageSource(target.Path);
+                        if (source == null || !PageSourceMatches(source)) {
                             pageThumbnailErrors.Add(key);
                             PageFeedback(ChangedPageSourceMessage(target.Path), true);
                             RefreshPageDocuments();
