@@ -23,9 +23,9 @@ namespace PdfWorkbench {
                 if (item.ContainsKey("candidatePages") && item.ContainsKey("path")) yield return item;
                 yield break;
             }
-            var array = value as IEnumerable;
-            if (array == null || value is string) yield break;
-            foreach (var child in array) foreach (var report in BlankReports(child)) yield return report;
+            var sequence = value as IEnumerable;
+            if (sequence == null || value is string) yield break;
+            foreach (var child in sequence) foreach (var report in BlankReports(child)) yield return report;
         }
 
         private void SelectAll(BlankReviewState state) {

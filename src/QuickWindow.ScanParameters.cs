@@ -144,7 +144,7 @@ namespace PdfWorkbench
             {
                 try
                 {
-                    double saved, savedHeight; PdfEngine.Paper(savedPaper, out saved, out savedHeight);
+                    double savedWidth, savedHeight; PdfEngine.Paper(savedPaper, out savedWidth, out savedHeight);
                     papers.Add(savedPaper); paperLabels.Add(savedPaper + "（已保存）");
                 }
                 catch (ArgumentException) { }

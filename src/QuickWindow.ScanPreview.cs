@@ -188,10 +188,10 @@ namespace PdfWorkbench
             scanConfirmCorners = SmallButton("确认本页四角", "检查建议四角后确认；不会立即导出",
                                              delegate { });
             scanConfirmCorners.Click += ConfirmScanCornersClick;
-            foreach (var b in new[] { scanRedetect, scanFullImage, scanRestore, scanMaskPreview }) {
-                b.FontSize = 13;
-                b.Margin = new Thickness(0, 0, 5, 5);
-                actions.Children.Add(b);
+            foreach (var button in new[] { scanRedetect, scanFullImage, scanRestore, scanMaskPreview }) {
+                button.FontSize = 13;
+                button.Margin = new Thickness(0, 0, 5, 5);
+                actions.Children.Add(button);
             }
             scanConfirmCorners.SetResourceReference(StyleProperty, "Q.PrimaryButton");
             scanConfirmCorners.FontWeight = FontWeights.SemiBold;
