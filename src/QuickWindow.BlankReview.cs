@@ -1,6 +1,6 @@
-using QuickFileItem = System.Collections.Generic.IDictionary<string, object>;
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -19,10 +19,10 @@ namespace PdfWorkbench
             if (closed || closingWindows) return;
             var state = new BlankReviewState();
             int reports = 0;
-            foreach (QuickFileItem report in BlankReports(result.Details))
+            foreach (IDictionary<string, object> report in BlankReports(result.Details))
             {
                 reports++;
-                var checks = ((IEnumerable)report["pages"]).Cast<QuickFileItem>().ToList();
+                var checks = ((IEnumerable)report["pages"]).Cast<IDictionary<string, object>>().ToList();
                 foreach (object candidate in (IEnumerable)report["candidatePages"])
                 {
                     int page = Convert.ToInt32(candidate, CultureInfo.InvariantCulture);

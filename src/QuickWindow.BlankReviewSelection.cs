@@ -1,4 +1,3 @@
-using QuickFileItem = System.Collections.Generic.IDictionary<string, object>;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,8 +16,8 @@ using WpfPoint = System.Windows.Point;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {
-        private static IEnumerable<QuickFileItem> BlankReports(object value) {
-            var item = value as QuickFileItem;
+        private static IEnumerable<IDictionary<string, object>> BlankReports(object value) {
+            var item = value as IDictionary<string, object>;
             if (item != null) {
                 if (item.ContainsKey("candidatePages") && item.ContainsKey("path")) yield return item;
                 yield break;
