@@ -32,8 +32,7 @@ namespace PdfWorkbench
             List<IGrouping<string, BlankReviewRow>> groups = marked.GroupBy(
                 row => row.Path, StringComparer.OrdinalIgnoreCase).ToList();
             QuickResult result = new QuickResult { Operation = "delete", IsAggregate = false };
-            System.Action<QuickProgress> reportProgress = null;
-            reportProgress = value =>
+            System.Action<QuickProgress> reportProgress = value =>
             {
                 if (!state.Disposed)
                 {

@@ -469,11 +469,7 @@ private void PageFeedback(string message, bool error) {
 
 // 先在已加载文档中查找来源，再回退到快照来源。
 private PageDocument FindPageSource(string path) {
-    PageDocument loaded = pageDocuments.FirstOrDefault(document => string.Equals(document.Path, path, StringComparison.OrdinalIgnoreCase)) ?? (pageSnapshotSources.TryGetValue(path, out PageDocument snapshot) ? snapshot : null);
-    if (loaded == null) {
-        return null;
-    }
-    return loaded;
+    return pageDocuments.FirstOrDefault(document => string.Equals(document.Path, path, StringComparison.OrdinalIgnoreCase)) ?? (pageSnapshotSources.TryGetValue(path, out PageDocument snapshot) ? snapshot : null);
 }
 
 private bool PageSourceMatches(PageDocument document) {

@@ -38,8 +38,7 @@ namespace PdfWorkbench
                 Dictionary<string, object> probe = await session.ProbeAsync(document.Path, document.Password, token, true);
                 if (version != pageReadVersion || token.IsCancellationRequested || pageManagerDisposing || !ReferenceEquals(pageDocument, document)) return;
                 if (probe.TryGetValue("passwordRequired", out object required) && Convert.ToBoolean(required, System.Globalization.CultureInfo.InvariantCulture)) {
-                    string typedPassword = await EnsureDocumentPasswordAsync(document.Path, document.Password, token);
-                    document.Password = typedPassword;
+                    document.Password = await EnsureDocumentPasswordAsync(document.Path, document.Password, token);
                     if (version != pageReadVersion || token.IsCancellationRequested || pageManagerDisposing || !ReferenceEquals(pageDocument, document)) return;
                     probe = await session.ProbeAsync(document.Path, document.Password, token, true);
                     if (version != pageReadVersion || token.IsCancellationRequested || pageManagerDisposing || !ReferenceEquals(pageDocument, document)) return;

@@ -252,12 +252,10 @@ namespace PdfWorkbench {
             public bool restoring;
             public Action changed;
             public QuickWindow owner;
-            public ClipboardAutoReadState() {
-            }
             public void RestoreAutomatic(object sender, RoutedEventArgs e) {
                 restoring = true;
                 try {
-                    automatic.IsChecked = new bool?(owner.IsMarkdownClipboardAutoReadEnabled());
+                    automatic.IsChecked = owner.IsMarkdownClipboardAutoReadEnabled();
                 }
                 finally {
                     restoring = false;
