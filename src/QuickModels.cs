@@ -90,7 +90,7 @@ public sealed class QuickSourceFile
     internal static string HashResult(string path, CancellationToken cancellation)
     {
         using (var stream = new FileStream(
-            QuickSession.ScanIoPath(path), FileMode.Open, FileAccess.Read, FileShare.Read))
+            QuickSession.IoPath(path), FileMode.Open, FileAccess.Read, FileShare.Read))
         using (var hash = SHA256.Create())
         {
             var buffer = new byte[1048576];
@@ -110,8 +110,8 @@ public sealed class QuickSourceFile
     {
         try
         {
-            var plain = QuickSession.ScanPlainPath(path);
-            var file = new FileInfo(QuickSession.ScanIoPath(plain));
+            var plain = QuickSession.PlainPath(path);
+            var file = new FileInfo(QuickSession.IoPath(plain));
             file.Refresh();
             if (!file.Exists || (file.Attributes & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
                 return null;

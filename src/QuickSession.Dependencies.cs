@@ -402,7 +402,7 @@ namespace PdfWorkbench
     {
       if (!Within(Path.Combine(root, "native-tasks"), directory) || !Path.GetFileName(directory).StartsWith(prefix, StringComparison.Ordinal))
         return false;
-      try { if (Directory.Exists(ScanIoPath(directory))) Directory.Delete(ScanIoPath(directory), true); return true; }
+      try { if (Directory.Exists(IoPath(directory))) Directory.Delete(IoPath(directory), true); return true; }
       catch (IOException) { return false; }
       catch (UnauthorizedAccessException) { return false; }
     }
@@ -426,7 +426,7 @@ namespace PdfWorkbench
     {
       if (!Labels.ContainsKey(operation)) return null;
       foreach (string path in sources)
-        if (File.Exists(ScanIoPath(path)) && !AcceptsInput(operation, path))
+        if (File.Exists(IoPath(path)) && !AcceptsInput(operation, path))
           return "“" + Path.GetFileName(path) + "”不适用于“" + Labels[operation] + "”，请移除后再执行。";
       return null;
     }

@@ -53,7 +53,7 @@ namespace PdfWorkbench
 
                 // Selected missing inputs remain visible as blocking rows; they are
                 // intentionally retained even though no result can be produced.
-                foreach (string missing in chosen.Where(p => !File.Exists(ScanIoPath(p)) && !Directory.Exists(ScanIoPath(p))).Distinct(StringComparer.OrdinalIgnoreCase))
+                foreach (string missing in chosen.Where(p => !File.Exists(IoPath(p)) && !Directory.Exists(IoPath(p))).Distinct(StringComparer.OrdinalIgnoreCase))
                 {
                     if (!result.InputPaths.Contains(missing, StringComparer.OrdinalIgnoreCase)) result.InputPaths.Add(missing);
                     if (!result.FailedInputs.Contains(missing, StringComparer.OrdinalIgnoreCase)) result.FailedInputs.Add(missing);
@@ -73,7 +73,7 @@ namespace PdfWorkbench
                     linked.Token.ThrowIfCancellationRequested();
                     List<string> group = groups[groupIndex];
                     string temp = Path.Combine(temporaryDirectory, groupIndex.ToString("D4", Inv));
-                    Directory.CreateDirectory(ScanIoPath(temp));
+                    Directory.CreateDirectory(IoPath(temp));
 
                     // Capture representative details before merge/enhancement can mutate inputs.
                     var capturedSources = group.Select(QuickSourceFile.Capture).Where(source => source != null).ToList();
@@ -118,7 +118,7 @@ namespace PdfWorkbench
                     try
                     {
                         Dictionary<string, object> groupArgs = CloneMap(args); groupArgs.Remove("workbenchOutput"); groupArgs.Remove("workbenchOutputScope"); groupArgs.Remove(FolderGroupSnapshotKey);
-                        foreach (var groupPath in group) if (!File.Exists(ScanIoPath(groupPath))) throw new FileNotFoundException("找不到本组输入文件：" + Path.GetFileName(groupPath));
+                        foreach (var groupPath in group) if (!File.Exists(IoPath(groupPath))) throw new FileNotFoundException("找不到本组输入文件：" + Path.GetFileName(groupPath));
                         var groupPasswords = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                         var suppliedGroup = groupArgs.TryGetValue("passwordByFile", out var rawPasswords) ? rawPasswords as System.Collections.Generic.IDictionary<string, object> : null;
                         Func<string, string, CancellationToken, string> resolver = ResolveDocumentPassword;

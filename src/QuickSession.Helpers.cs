@@ -96,8 +96,8 @@ namespace PdfWorkbench {
             foreach(string raw in selected) {
                 token.ThrowIfCancellationRequested();
                 string path = System.IO.Path.GetFullPath(raw);
-                if(!System.IO.Directory.Exists(ScanIoPath(path))) {
-                    if(System.IO.File.Exists(ScanIoPath(path))) {
+                if(!System.IO.Directory.Exists(IoPath(path))) {
+                    if(System.IO.File.Exists(IoPath(path))) {
                         if(accepts(path)) add(path);
                         else warn("已跳过不适用于当前操作的文件：" + System.IO.Path.GetFileName(path));
                     } else warn("已跳过不存在的文件：" + path);
@@ -165,7 +165,7 @@ namespace PdfWorkbench {
             string groupName = null,
             string groupDirectory = null
         ) {
-            System.IO.FileInfo candidate = new System.IO.FileInfo(ScanIoPath(source));
+            System.IO.FileInfo candidate = new System.IO.FileInfo(IoPath(source));
             if(!candidate.Exists || candidate.Length == 0)
                 throw new System.IO.IOException("处理组件未生成有效结果。");
             string directory = settings.OutputMode == "source" && !string.IsNullOrEmpty(
@@ -190,9 +190,9 @@ namespace PdfWorkbench {
                 System.IO.Path.GetFullPath(final)
             );
             string selectedPolicy = overwritesOriginalInput ? "rename" : settings.Conflict;
-            if(System.IO.File.Exists(ScanIoPath(final)) && selectedPolicy == "skip")
+            if(System.IO.File.Exists(IoPath(final)) && selectedPolicy == "skip")
                 return Output(final, false, "skipped");
-            if(System.IO.File.Exists(ScanIoPath(final)) && selectedPolicy == "rename")
+            if(System.IO.File.Exists(IoPath(final)) && selectedPolicy == "rename")
                 final = FreeName(final);
             RejectOutputLink(final);
             string temporary = System.IO.Path.Combine(
@@ -201,13 +201,13 @@ namespace PdfWorkbench {
             );
             try {
                 using(System.IO.FileStream inputStream = new System.IO.FileStream(
-                    ScanIoPath(source),
+                    IoPath(source),
                     System.IO.FileMode.Open,
                     System.IO.FileAccess.Read,
                     System.IO.FileShare.Read
                 ))
                 using(System.IO.FileStream output = new System.IO.FileStream(
-                    ScanIoPath(temporary),
+                    IoPath(temporary),
                     System.IO.FileMode.CreateNew,
                     System.IO.FileAccess.Write,
                     System.IO.FileShare.None
@@ -223,29 +223,29 @@ namespace PdfWorkbench {
                 token.ThrowIfCancellationRequested();
                 RequireOutputDirectory(directory, false);
                 RejectOutputLink(final);
-                if(selectedPolicy == "overwrite" && System.IO.File.Exists(ScanIoPath(final)))
-                    System.IO.File.Replace(ScanIoPath(temporary), ScanIoPath(final), null);
+                if(selectedPolicy == "overwrite" && System.IO.File.Exists(IoPath(final)))
+                    System.IO.File.Replace(IoPath(temporary), IoPath(final), null);
                 else while(true) {
                     token.ThrowIfCancellationRequested();
-                    try { System.IO.File.Move(ScanIoPath(temporary), ScanIoPath(final)); break; }
+                    try { System.IO.File.Move(IoPath(temporary), IoPath(final)); break; }
                     catch(System.IO.IOException) {
-                        if(!System.IO.File.Exists(ScanIoPath(final))) throw;
+                        if(!System.IO.File.Exists(IoPath(final))) throw;
                         if(selectedPolicy == "skip") return Output(final, false, "skipped");
                         final = FreeName(final);
                     }
                 }
                 return Output(final, false, "completed");
             } finally {
-                if(System.IO.File.Exists(ScanIoPath(temporary))) {
-                    System.IO.File.Delete(ScanIoPath(temporary));
+                if(System.IO.File.Exists(IoPath(temporary))) {
+                    System.IO.File.Delete(IoPath(temporary));
                 }
             }
         }
 
         private static QuickOutput Output(string path, bool temporary, string status) {
-            System.IO.FileInfo info = new System.IO.FileInfo(ScanIoPath(path));
+            System.IO.FileInfo info = new System.IO.FileInfo(IoPath(path));
             return new QuickOutput {
-                Path = ScanPlainPath(info.FullName),
+                Path = PlainPath(info.FullName),
                 Name = info.Name,
                 Size = info.Length,
                 Temporary = temporary,
@@ -259,7 +259,7 @@ namespace PdfWorkbench {
             string extension = System.IO.Path.GetExtension(path);
             int number = 2;
             string candidate = path;
-            while(System.IO.File.Exists(ScanIoPath(candidate)) || System.IO.Directory.Exists(ScanIoPath(candidate)))
+            while(System.IO.File.Exists(IoPath(candidate)) || System.IO.Directory.Exists(IoPath(candidate)))
                 candidate = System.IO.Path.Combine(
                     directory,
                     stem + " (" + (number++).ToString(Inv) + ")" + extension
@@ -359,7 +359,7 @@ namespace PdfWorkbench {
                 "native-tasks",
                 kind + "-" + System.Guid.NewGuid().ToString("N")
             );
-            System.IO.Directory.CreateDirectory(ScanIoPath(directory));
+            System.IO.Directory.CreateDirectory(IoPath(directory));
             return directory;
         }
 
@@ -647,7 +647,7 @@ namespace PdfWorkbench {
             return result;
         }
 
-        internal static string ScanPlainPath(string path) {
+        internal static string PlainPath(string path) {
             if(string.IsNullOrWhiteSpace(path))
                 throw new System.ArgumentException("文件路径不能为空。");
             if(path.StartsWith("\\\\?\\UNC\\", System.StringComparison.OrdinalIgnoreCase))
@@ -662,8 +662,8 @@ namespace PdfWorkbench {
             return System.IO.Path.GetFullPath(path);
         }
 
-        internal static string ScanIoPath(string path) {
-            string full = ScanPlainPath(path);
+        internal static string IoPath(string path) {
+            string full = PlainPath(path);
             if(System.IO.Path.DirectorySeparatorChar == '/') return full;
             return full.StartsWith("\\\\", System.StringComparison.Ordinal)
                 ? "\\\\?\\UNC\\" + full.Substring(2)

@@ -127,18 +127,18 @@ namespace PdfWorkbench {
             string full = Path.GetFullPath(directory);
             for (string cursor = full; !string.IsNullOrEmpty(cursor); cursor = Path.GetDirectoryName(cursor)) {
                 RejectOutputLink(cursor);
-                if (File.Exists(ScanIoPath(cursor)) && !Directory.Exists(ScanIoPath(cursor)))
+                if (File.Exists(IoPath(cursor)) && !Directory.Exists(IoPath(cursor)))
                     throw new IOException("输出目录路径被同名文件占用。");
                 string parent = Path.GetDirectoryName(cursor);
                 if (string.Equals(parent, cursor, StringComparison.OrdinalIgnoreCase)) break;
             }
-            if (create) Directory.CreateDirectory(ScanIoPath(full));
-            if (!Directory.Exists(ScanIoPath(full))) throw new DirectoryNotFoundException("输出文件夹已不存在。");
+            if (create) Directory.CreateDirectory(IoPath(full));
+            if (!Directory.Exists(IoPath(full))) throw new DirectoryNotFoundException("输出文件夹已不存在。");
             RejectOutputLink(full);
         }
         private static void RejectOutputLink(string path) {
             try {
-                if ((File.GetAttributes(ScanIoPath(path)) & FileAttributes.ReparsePoint) != 0)
+                if ((File.GetAttributes(IoPath(path)) & FileAttributes.ReparsePoint) != 0)
                     throw new IOException("输出位置包含链接，未向该位置写入结果。");
             }
             catch (FileNotFoundException) { }
@@ -296,7 +296,7 @@ namespace PdfWorkbench {
                                                          bool detect, CancellationToken cancellation, Action<int, string> progress) {
             ThrowIfDisposed();
             // Normalize synchronously each queued command receives its own immutable snapshot.
-            var input = ScanPlainPath(path);
+            var input = PlainPath(path);
             var snapshot = ScanStyles.Normalize(CloneMap(args ?? new Dictionary<string,object>()));
             var points = corners == null ? null : corners.Select(point => point.ToArray()).ToArray();
             return RefreshScanMaskPreviewAsync(input, points, snapshot, detect, cancellation, progress);

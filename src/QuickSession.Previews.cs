@@ -19,8 +19,8 @@ public sealed partial class QuickSession : IDisposable
             await scanPreviewGate.WaitAsync(linked.Token).ConfigureAwait(false);
             try
             {
-                if (Kind(input) != "image" || !File.Exists(ScanIoPath(input))) { throw new ArgumentException("扫描增强需要有效的图片文件。"); }
-                if (string.IsNullOrEmpty(scanPreviewDirectory) || !Directory.Exists(ScanIoPath(scanPreviewDirectory)))
+                if (Kind(input) != "image" || !File.Exists(IoPath(input))) { throw new ArgumentException("扫描增强需要有效的图片文件。"); }
+                if (string.IsNullOrEmpty(scanPreviewDirectory) || !Directory.Exists(IoPath(scanPreviewDirectory)))
                 {
                     scanPreviewDirectory = CreateTaskDirectory("preview");
                     RegisterPreview(scanPreviewDirectory);
@@ -31,8 +31,8 @@ public sealed partial class QuickSession : IDisposable
                 var childContext = Context(scanPreviewDirectory, linked.Token, progress);
                 var preview = RunScanHelper(input, points, snapshot, resultPath, sourcePath, detect, ScanNumber(snapshot, "maxEdge", 1200, 1, 30000), childContext);
                 linked.Token.ThrowIfCancellationRequested();
-                foreach (var file in new DirectoryInfo(ScanIoPath(scanPreviewDirectory)).GetFiles("scan-result-*.png").OrderByDescending(file => file.LastWriteTimeUtc).Skip(32)) { try { file.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
-                foreach (var file in new DirectoryInfo(ScanIoPath(scanPreviewDirectory)).GetFiles("scan-mask-*.png").OrderByDescending(file => file.LastWriteTimeUtc).Skip(32)) { if (!string.Equals(ScanPlainPath(file.FullName), preview.MaskPreviewPath, StringComparison.OrdinalIgnoreCase)) { try { file.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { } } }
+                foreach (var file in new DirectoryInfo(IoPath(scanPreviewDirectory)).GetFiles("scan-result-*.png").OrderByDescending(file => file.LastWriteTimeUtc).Skip(32)) { try { file.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+                foreach (var file in new DirectoryInfo(IoPath(scanPreviewDirectory)).GetFiles("scan-mask-*.png").OrderByDescending(file => file.LastWriteTimeUtc).Skip(32)) { if (!string.Equals(PlainPath(file.FullName), preview.MaskPreviewPath, StringComparison.OrdinalIgnoreCase)) { try { file.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { } } }
                 return preview;
             }
             finally { scanPreviewGate.Release(); }

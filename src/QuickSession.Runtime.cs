@@ -57,7 +57,7 @@ namespace PdfWorkbench
         private static void WriteAtomic(string path, object data, bool backup, CancellationToken cancellation)
         {
             cancellation.ThrowIfCancellationRequested();
-            string absolute = ScanIoPath(path);
+            string absolute = IoPath(path);
             string temp = absolute + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try {
                 using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -314,7 +314,7 @@ namespace PdfWorkbench
         {
             if (shell == null) throw new ArgumentNullException(nameof(shell));
             if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path)) throw new ArgumentException("结果定位需要完整文件路径。", nameof(path));
-            path = ScanPlainPath(path);
+            path = PlainPath(path);
             string pathRoot = Path.GetPathRoot(path), comparableRoot = pathRoot.TrimEnd('\\', '/'), comparablePath = path.TrimEnd('\\', '/');
             bool isVolumeRoot = string.Equals(comparablePath, comparableRoot, StringComparison.OrdinalIgnoreCase);
             string containerPath = isVolumeRoot ? path : Path.GetDirectoryName(path.TrimEnd('\\', '/'));

@@ -44,7 +44,7 @@ namespace PdfWorkbench
                 && StringValue(normalized, "borderMode", "off") != "off"
                 ? Path.Combine(context.TempDirectory, "scan-mask-" + token + ".png") : "";
             var payload = new Dictionary<string, object> {
-                { "schemaVersion", 1 }, { "operation", detect ? "detect" : "render" }, { "input", ScanIoPath(input) },
+                { "schemaVersion", 1 }, { "operation", detect ? "detect" : "render" }, { "input", IoPath(input) },
                 { "corners", corners }, { "colorMode", StringValue(normalized, "colorMode", "color") },
                 { "scanStyle", StringValue(normalized, "scanStyle", "natural") },
                 { "scanStyleBase", StringValue(normalized, "scanStyleBase", "natural") },
@@ -62,48 +62,48 @@ namespace PdfWorkbench
                 { "modelsDirectory", aiDirectory }, { "shadowModelsDirectory", shadowDirectory },
                 { "strength", ScanNumber(normalized, "strength", 60, 0, 100) }, { "maxEdge", maxEdge },
                 { "jpegQuality", ScanNumber(normalized, "quality", 92, 40, 100) },
-                { "output", string.IsNullOrEmpty(output) ? "" : ScanIoPath(output) },
-                { "sourcePreview", string.IsNullOrEmpty(original) ? "" : ScanIoPath(original) }
+                { "output", string.IsNullOrEmpty(output) ? "" : IoPath(output) },
+                { "sourcePreview", string.IsNullOrEmpty(original) ? "" : IoPath(original) }
             };
             try
             {
-                using (var sourceStream = new FileStream(ScanIoPath(input), FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var sourceStream = new FileStream(IoPath(input), FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    var current = sourceStream.Length.ToString(Inv) + ":" + File.GetLastWriteTimeUtc(ScanIoPath(input)).Ticks.ToString(Inv);
+                    var current = sourceStream.Length.ToString(Inv) + ":" + File.GetLastWriteTimeUtc(IoPath(input)).Ticks.ToString(Inv);
                     var expected = StringValue(args, "scanSourceSignature", "");
                     if (expected.Length > 0 && current != expected) throw new IOException("源图片已在修正期间发生变化，请重新识别四角后导出。");
-                    WriteAtomic(ScanIoPath(request), payload, false, context.CancellationToken);
+                    WriteAtomic(IoPath(request), payload, false, context.CancellationToken);
                     var spec = new ProcessSpec
                     {
-                        FileName = ScanPlainPath(helper), WorkingDirectory = ScanIoPath(Path.GetDirectoryName(helper)),
-                        Arguments = new List<string> { ScanIoPath(request), ScanIoPath(response) }, SuccessExitCodes = new[] { 0 }
+                        FileName = PlainPath(helper), WorkingDirectory = IoPath(Path.GetDirectoryName(helper)),
+                        Arguments = new List<string> { IoPath(request), IoPath(response) }, SuccessExitCodes = new[] { 0 }
                     };
                     if (Path.DirectorySeparatorChar == '/') { spec.Arguments.Insert(0, spec.FileName); spec.FileName = "mono"; } // on Linux the .NET worker runs through mono
                     var process = RunProcess(spec, context);
                     context.CancellationToken.ThrowIfCancellationRequested();
-                    if (!File.Exists(ScanIoPath(response))) throw new IOException("扫描处理组件未返回结果，请检查组件完整性及本机运行库。");
-                    var result = ReadObject(ScanIoPath(response), 1 << 20);
+                    if (!File.Exists(IoPath(response))) throw new IOException("扫描处理组件未返回结果，请检查组件完整性及本机运行库。");
+                    var result = ReadObject(IoPath(response), 1 << 20);
                     if (!BooleanValue(result, "ok", false)) throw new InvalidOperationException(StringValue(result, "error", "扫描增强未完成。"));
                     if (process.ExitCode != 0) throw new InvalidOperationException("扫描处理组件异常结束，未发布结果。");
                     var resultOutput = StringValue(result, "outputPath", "");
-                    if (!string.IsNullOrEmpty(resultOutput)) resultOutput = ScanPlainPath(resultOutput);
+                    if (!string.IsNullOrEmpty(resultOutput)) resultOutput = PlainPath(resultOutput);
                     if (!string.IsNullOrEmpty(output))
                     {
-                        if (!string.Equals(resultOutput, ScanPlainPath(output), StringComparison.OrdinalIgnoreCase)
-                            || !File.Exists(ScanIoPath(resultOutput)) || !Within(context.TempDirectory, resultOutput))
+                        if (!string.Equals(resultOutput, PlainPath(output), StringComparison.OrdinalIgnoreCase)
+                            || !File.Exists(IoPath(resultOutput)) || !Within(context.TempDirectory, resultOutput))
                             throw new InvalidDataException("扫描结果路径与当前任务不一致。");
                     }
                     if (string.IsNullOrEmpty(output) && !string.IsNullOrEmpty(resultOutput)) throw new InvalidDataException("扫描识别返回了非预期的效果文件。");
                     var prepared = StringValue(result, "sourcePreviewPath", "");
-                    if (!string.IsNullOrEmpty(prepared)) prepared = ScanPlainPath(prepared);
-                    if (detect && (!string.Equals(prepared, original, StringComparison.OrdinalIgnoreCase) || !File.Exists(ScanIoPath(original))))
+                    if (!string.IsNullOrEmpty(prepared)) prepared = PlainPath(prepared);
+                    if (detect && (!string.Equals(prepared, original, StringComparison.OrdinalIgnoreCase) || !File.Exists(IoPath(original))))
                         throw new InvalidDataException("扫描原件预览未生成。");
                     var resultMask = StringValue(result, "maskPreviewPath", "");
                     if (resultMask.Length > 0)
                     {
-                        resultMask = ScanPlainPath(resultMask);
+                        resultMask = PlainPath(resultMask);
                         if (string.IsNullOrEmpty(maskPreview) || !string.Equals(resultMask, maskPreview, StringComparison.OrdinalIgnoreCase)
-                            || !Within(context.TempDirectory, resultMask) || !File.Exists(ScanIoPath(resultMask)))
+                            || !Within(context.TempDirectory, resultMask) || !File.Exists(IoPath(resultMask)))
                             throw new InvalidDataException("扫描清理蒙版路径与当前任务不一致。");
                     }
                     return new ScanPreviewResult {
@@ -124,7 +124,7 @@ namespace PdfWorkbench
             finally
             {
                 foreach (var helperFile in new[] { request, response })
-                    try { if (File.Exists(ScanIoPath(helperFile))) File.Delete(ScanIoPath(helperFile)); }
+                    try { if (File.Exists(IoPath(helperFile))) File.Delete(IoPath(helperFile)); }
                     catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
         }
@@ -167,7 +167,7 @@ namespace PdfWorkbench
                 else
                 {
                     pageFiles.Add(output);
-                    using (var stream = new FileStream(ScanIoPath(output), FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (var stream = new FileStream(IoPath(output), FileMode.Open, FileAccess.Read, FileShare.Read))
                     using (var image = Image.FromStream(stream, false, false))
                         sizes.Add(ScanPdfPaperSize(paper, image.Width, image.Height, dpi));
                 }
@@ -177,7 +177,7 @@ namespace PdfWorkbench
             if (pdf)
             {
                 var document = Path.Combine(context.TempDirectory, "扫描增强.pdf");
-                PdfImageDocument.Write(pageFiles.Select(ScanIoPath).ToArray(), sizes, ScanIoPath(document), context.CancellationToken, true);
+                PdfImageDocument.Write(pageFiles.Select(IoPath).ToArray(), sizes, IoPath(document), context.CancellationToken, true);
                 outputs.Add(document);
                 if (context.AddOutput != null) context.AddOutput(document);
             }

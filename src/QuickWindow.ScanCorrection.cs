@@ -8,10 +8,10 @@ public sealed partial class QuickWindow:Window
   if(page.Original==null)page.Original=LoadScanBitmap(page.OriginalPath);
   if(previewEffectMode&&page.Effect==null&&page.EffectRevision==page.Revision&&!string.IsNullOrWhiteSpace(page.EffectPath))
   {
-   if(!string.IsNullOrWhiteSpace(page.EffectPath)&&System.IO.File.Exists(QuickSession.ScanIoPath(page.EffectPath)))page.Effect=LoadScanBitmap(page.EffectPath);
+   if(!string.IsNullOrWhiteSpace(page.EffectPath)&&System.IO.File.Exists(QuickSession.IoPath(page.EffectPath)))page.Effect=LoadScanBitmap(page.EffectPath);
    else{page.EffectPath=null;page.EffectRevision=-1;}
   }
-  if(scanMaskMode&&page.Mask==null&&page.EffectRevision==page.Revision&&!string.IsNullOrWhiteSpace(page.MaskPath)&&System.IO.File.Exists(QuickSession.ScanIoPath(page.MaskPath)))page.Mask=LoadScanBitmap(page.MaskPath);
+  if(scanMaskMode&&page.Mask==null&&page.EffectRevision==page.Revision&&!string.IsNullOrWhiteSpace(page.MaskPath)&&System.IO.File.Exists(QuickSession.IoPath(page.MaskPath)))page.Mask=LoadScanBitmap(page.MaskPath);
   previewImage.Source=scanMaskMode?page.Mask:(previewEffectMode?page.Effect:page.Original); previewMessage.Visibility=Visibility.Collapsed;
   if(!previewEffectMode)scanStatus.Text=page.ManuallyAdjusted?"手动四角 · 可继续拖动微调，再点“效果”查看。":(page.CornerMethod??"").IndexOf("full",StringComparison.OrdinalIgnoreCase)>=0?"保留完整图片 · 可拖动四角圈出需要的范围。":page.Detected?ScanDetectionLabel(page.CornerMethod)+" · 拖动四角微调边缘，再点“效果”查看。":"未可靠识别纸张，已保留全图；可拖动四角圈出文档。";
   else scanStatus.Text=page.EffectRevision==page.Revision?"当前增强效果 · 尚未导出":"正在更新增强效果…";
@@ -121,7 +121,7 @@ public sealed partial class QuickWindow:Window
  }
  static System.Windows.Media.Imaging.BitmapSource LoadScanBitmap(string path)
  {
-  if(String.IsNullOrWhiteSpace(path)||!System.IO.File.Exists(QuickSession.ScanIoPath(path)))throw new System.IO.FileNotFoundException("扫描预览图未生成，请重试。");using(var stream=new System.IO.FileStream(QuickSession.ScanIoPath(path),System.IO.FileMode.Open,System.IO.FileAccess.Read,System.IO.FileShare.Read)){var image=new System.Windows.Media.Imaging.BitmapImage();image.BeginInit();image.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;image.StreamSource=stream;image.EndInit();image.Freeze();return image;}
+  if(String.IsNullOrWhiteSpace(path)||!System.IO.File.Exists(QuickSession.IoPath(path)))throw new System.IO.FileNotFoundException("扫描预览图未生成，请重试。");using(var stream=new System.IO.FileStream(QuickSession.IoPath(path),System.IO.FileMode.Open,System.IO.FileAccess.Read,System.IO.FileShare.Read)){var image=new System.Windows.Media.Imaging.BitmapImage();image.BeginInit();image.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;image.StreamSource=stream;image.EndInit();image.Freeze();return image;}
  }
  static double[][] FullScanCorners()
  {

@@ -80,7 +80,7 @@ namespace PdfWorkbench {
             if (!scanCorrectionActive || busy || scanLoading || page == null) {
                 return;
             }
-            bool hasMask = page.Mask != null || !string.IsNullOrWhiteSpace(page.MaskPath) && File.Exists(QuickSession.ScanIoPath(page.MaskPath));
+            bool hasMask = page.Mask != null || !string.IsNullOrWhiteSpace(page.MaskPath) && File.Exists(QuickSession.IoPath(page.MaskPath));
             if (page.Effect != null && page.EffectRevision == page.Revision && (!scanMaskMode || hasMask)) {
                 if (previewEffectMode) {
                     ShowScanDraft(page);

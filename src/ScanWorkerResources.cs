@@ -93,7 +93,7 @@ namespace PdfWorkbench
             }
         }
         private static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
-        private static string Io(string path) { return QuickSession.ScanIoPath(path); }
+        private static string Io(string path) { return QuickSession.IoPath(path); }
         private static void NoLinks(string path)
         {
             var full = new FileInfo(Path.GetFullPath(path));
