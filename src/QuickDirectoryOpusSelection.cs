@@ -22,21 +22,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
-using Color=System.Drawing.Color;
-using MessageBox=System.Windows.MessageBox;
-using Application=System.Windows.Application;
-using Cursors=System.Windows.Input.Cursors;
-using Image=System.Windows.Controls.Image;
-using MouseButtons=System.Windows.Forms.MouseButtons;
-using Orientation=System.Windows.Controls.Orientation;
-using Clipboard=System.Windows.Clipboard;
-using TextBox=System.Windows.Controls.TextBox;
-using Panel=System.Windows.Controls.Panel;
-using KeyEventArgs=System.Windows.Input.KeyEventArgs;
-using MouseEventArgs=System.Windows.Input.MouseEventArgs;
-using UserControl=System.Windows.Controls.UserControl;
-using Stream=System.IO.Stream;
-using Keys=System.Windows.Input.Key;
 
 namespace PdfWorkbench {
     /// <summary>

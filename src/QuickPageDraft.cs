@@ -11,7 +11,6 @@ using System.Windows.Shell;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
-using WinForms = System.Windows.Forms;
 
 namespace PdfWorkbench {
  internal sealed class QuickPageDraft {

@@ -14,15 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Wpf;
-using WpfApplication = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfColor = System.Windows.Media.Color;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfKeyEventHandler = System.Windows.Input.KeyEventHandler;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfOrientation = System.Windows.Controls.Orientation;
 
 namespace PdfWorkbench {
     public sealed partial class QuickSession : IDisposable {

@@ -12,7 +12,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using System.Windows.Media.Effects;
 using Forms = System.Windows.Forms;
-using WpfPoint = System.Windows.Point;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {

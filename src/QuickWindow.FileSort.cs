@@ -1,4 +1,3 @@
-using QuickFileItem = System.Collections.Generic.IDictionary<string, object>;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using System.Windows.Media.Effects;
 using Forms = System.Windows.Forms;
-using WpfPoint = System.Windows.Point;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {

@@ -6,8 +6,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;
-using Forms = System.Windows.Forms;
-using WpfPoint = System.Windows.Point;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {

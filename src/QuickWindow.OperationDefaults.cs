@@ -21,10 +21,8 @@ using System.Web.Script.Serialization;
 using System.Web.Script;
 using System.Globalization;
 using System.Windows.Shapes;
-using WinForms = System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using ImagePixelFormat = System.Windows.Media.PixelFormat;
 
 namespace PdfWorkbench
 {

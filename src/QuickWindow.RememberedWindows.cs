@@ -23,33 +23,11 @@ using System.Windows.Media.Media3D;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Brushes = System.Windows.Media.Brushes;
-using Color = System.Windows.Media.Color;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using FontFamily = System.Windows.Media.FontFamily;
-using FontStyles = System.Windows.FontStyles;
-using FontWeights = System.Windows.FontWeights;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using ImageSource = System.Windows.Media.ImageSource;
-using ListBox = System.Windows.Controls.ListBox;
 using Size = System.Windows.Size;
-using TextBox = System.Windows.Controls.TextBox;
-using Cursors = System.Windows.Input.Cursors;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using VerticalAlignment = System.Windows.VerticalAlignment;
 using System.Windows.Input;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Point = System.Windows.Point;
-using Rectangle = System.Windows.Shapes.Rectangle;
-using WindowsMessageBox = System.Windows.MessageBox;
-using WindowsMessageBoxButton = System.Windows.MessageBoxButton;
-using WindowsMessageBoxImage = System.Windows.MessageBoxImage;
-using WindowsMessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow : Window {

@@ -10,7 +10,6 @@ using System.Web.Script.Serialization;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using Point = System.Windows.Point;
 using DialogResult = System.Windows.Forms.DialogResult;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 

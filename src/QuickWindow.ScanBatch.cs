@@ -17,14 +17,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using MediaBrush=System.Windows.Media.Brush;
-using MediaBrushes=System.Windows.Media.Brushes;
-using MediaColor=System.Windows.Media.Color;
-using MediaColorConverter=System.Windows.Media.ColorConverter;
-using MediaPen=System.Windows.Media.Pen;
-using MediaCornerRadius=System.Windows.CornerRadius;
-using WinFormsApplication=System.Windows.Forms.Application;
-using WinFormsUserControl=System.Windows.Forms.UserControl;
 
 namespace PdfWorkbench {
     public sealed partial class QuickWindow:Window{

@@ -18,7 +18,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using WinFormsKeys = System.Windows.Forms.Keys;
 
 namespace PdfWorkbench;
 
