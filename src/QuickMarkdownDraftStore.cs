@@ -509,7 +509,7 @@ namespace PdfWorkbench {
     // source or keeps the previous valid file. Corrupt input is never repaired
     // by silently substituting an empty draft.
     internal sealed class QuickMarkdownDraftStore {
-        private const int MaximumTextLength = 8000000;
+        internal const int MaximumTextLength = 8000000;
         private const int MaximumFileBytes = 64 * 1024 * 1024;
         private const string Format = "PdfWorkbench.MarkdownDraft";
         private readonly string root;

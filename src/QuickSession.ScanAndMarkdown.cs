@@ -236,7 +236,7 @@ namespace PdfWorkbench
             ThrowIfDisposed(); text = text ?? "";
             if (!allowEmpty && string.IsNullOrWhiteSpace(text))
                 throw new ArgumentException("剪贴板中没有可处理的文本。");
-            if (text.Length > 8000000)
+            if (text.Length > QuickMarkdownDraftStore.MaximumTextLength)
                 throw new ArgumentException("文本较大，请保存为 MD 文件后加入本批处理。");
             if (!string.IsNullOrWhiteSpace(resourceDirectory) && !Directory.Exists(resourceDirectory))
                 throw new DirectoryNotFoundException("图片资源目录不存在。");

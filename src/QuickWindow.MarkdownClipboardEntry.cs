@@ -30,7 +30,7 @@ namespace PdfWorkbench {
                     editVersion != markdownWorkspaceEditVersion ||
                     (!edit && (autoReadVersion != markdownClipboardAutoReadVersion || !IsMarkdownClipboardAutoReadEnabled() ||
                       session.HasInitialFileInput || session.Files.Count > 0))) return;
-                if (incoming.Length > 8000000) {
+                if (incoming.Length > QuickMarkdownDraftStore.MaximumTextLength) {
                     if (edit) { ShowMarkdownWorkspace(); SetMarkdownWorkspaceFeedback("剪贴板文本较大，请保存为 MD 文件后加入。", true); }
                     return;
                 }

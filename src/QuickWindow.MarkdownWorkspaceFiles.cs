@@ -104,7 +104,7 @@ public sealed partial class QuickWindow : Window
                     ? Encoding.GetEncoding("GB18030", EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback)
                     : new UTF8Encoding(false, true);
                 var value = File.ReadAllText(source, encoding);
-                if (value.Length > 8000000)
+                if (value.Length > QuickMarkdownDraftStore.MaximumTextLength)
                 {
                     throw new ArgumentException("MD 文本较大，请直接从文件功能转换。");
                 }
