@@ -22,10 +22,9 @@ using Microsoft.Web.WebView2.Wpf;
 namespace PdfWorkbench;
 
 /// <summary>
-/// The native WPF shell: Native operation tiles, drawn text icons, perceptual motion,
-/// a precompiled bridge to the existing black-box tool scripts, recents, drafts,
-/// favorites I/O, the status bar, the inspector pane, the pin/dock chrome, and
-/// remembered window state.
+/// The WPF window: operation tiles with drawn icons, the file list, drafts,
+/// favorites, the status bar, the preview pane, the compact panel and
+/// remembered window state; the operations run through QuickSession.
 /// </summary>
 public sealed partial class QuickWindow : Window
 {
