@@ -186,10 +186,11 @@ namespace PdfWorkbench
             Package item = Pin();
             string path = null;
             string error = "首次使用对应的智能扫描功能时才准备；也可导入离线包。";
+            string basePath = null;
             bool local = false;
             try
             {
-                local = LocalPath(Base(root)) != null;
+                local = LocalPath(basePath = Base(root)) != null;
                 path = Find(root);
                 if (path != null) error = "";
             }
@@ -199,14 +200,15 @@ namespace PdfWorkbench
                     ex is UnauthorizedAccessException || ex is ArgumentException)) throw;
                 error = ex.Message;
             }
-            bool archivePresent = File.Exists(
-                Child(Child(Base(root), ".downloads"), item.sha256 + ".zip"));
+            bool archivePresent = basePath != null && File.Exists(
+                Child(Child(basePath, ".downloads"), item.sha256 + ".zip"));
+            bool managed = basePath != null && Directory.Exists(Child(basePath, item.version));
             return new Dictionary<string, object>
             {
                 { "id", componentId }, { "name", componentName }, { "version", item.version },
                 { "installed", path != null }, { "path", path ?? "" }, { "local", local },
-                { "managed", Directory.Exists(Child(Base(root), item.version)) },
-                { "canRemove", local || archivePresent || Directory.Exists(Child(Base(root), item.version)) },
+                { "managed", managed },
+                { "canRemove", local || archivePresent || managed },
                 { "error", error }, { "archiveBytes", item.archiveBytes },
                 { "archiveName", item.archiveName }
             };
@@ -383,6 +385,10 @@ namespace PdfWorkbench
                     if (old != null && !Directory.Exists(target)) Directory.Move(old, target);
                     throw;
                 }
+                if (old != null)
+                    try { Directory.Delete(old, true); }
+                    catch (IOException) { }
+                    catch (UnauthorizedAccessException) { }
                 if (progress != null) progress("智能扫描组件已准备好", 100);
                 return Plain(target);
             }

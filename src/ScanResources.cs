@@ -101,9 +101,9 @@ namespace PdfWorkbench {
 
         public static Dictionary<string, object> GetStatus(string root) {
             Package item = Pin();
-            string path = null, error = "首次使用扫描增强时才下载；也可导入离线包。"; bool local = false;
+            string path = null, error = "首次使用扫描增强时才下载；也可导入离线包。", basePath = null; bool local = false;
             try {
-                local = LocalPath(Base(root)) != null;
+                local = LocalPath(basePath = Base(root)) != null;
                 path = Find(root);
                 if (path != null) error = "";
             } catch (Exception exception) {
@@ -111,11 +111,12 @@ namespace PdfWorkbench {
                     !(exception is UnauthorizedAccessException) && !(exception is ArgumentException)) throw;
                 error = exception.Message;
             }
-            bool archive = File.Exists(Child(Child(Base(root), ".downloads"), item.sha256 + ".zip"));
+            bool archive = basePath != null && File.Exists(Child(Child(basePath, ".downloads"), item.sha256 + ".zip"));
+            bool managed = basePath != null && Directory.Exists(Child(basePath, item.version));
             return new Dictionary<string, object> {
                 {"id","scan"}, {"name","扫描增强"}, {"version",item.version}, {"installed",path != null}, {"path",path ?? ""},
-                {"local",local}, {"managed",Directory.Exists(Child(Base(root),item.version))},
-                {"canRemove",local || archive || Directory.Exists(Child(Base(root),item.version))}, {"error",error},
+                {"local",local}, {"managed",managed},
+                {"canRemove",local || archive || managed}, {"error",error},
                 {"archiveBytes",item.archiveBytes}, {"archiveName",item.archiveName}
             };
         }
@@ -225,6 +226,7 @@ namespace PdfWorkbench {
                 }
                 try { cancellation.ThrowIfCancellationRequested(); Directory.Move(staging, final); }
                 catch { if (oldPath != null && !Directory.Exists(final)) Directory.Move(oldPath, final); throw; }
+                if (oldPath != null) try { Directory.Delete(oldPath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                 if (progress != null) progress("扫描增强组件已准备好", 100);
                 return Plain(Child(final, "PdfScanWorker.exe"));
             } finally {

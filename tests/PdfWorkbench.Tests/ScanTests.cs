@@ -88,6 +88,32 @@ namespace PdfWorkbench.Tests
         }
 
         [Fact]
+        public async Task OfflinePackagesReinstallOverADamagedCopyAndALinkedFolderIsReportedNotThrown()
+        {
+            string packages = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/scan-worker/bin/Debug/net48/scan-packages"));
+            foreach (var store in new[] { new[] { "scan", "scan" }, new[] { "scanAi", "scan-ai" } })
+            {
+                string folder = Path.Combine(root, "dependencies", store[1]);
+                for (int round = 0; round < 2; round++)
+                {
+                    await session.ImportDependencyAsync(store[0], Path.Combine(packages, store[1] + "-stand-in.zip"), null, CancellationToken.None);
+                    File.AppendAllText(Path.Combine(folder, "stand-in", "README.txt"), "damaged");
+                }
+                Assert.Equal(new[] { "stand-in" }, Directory.GetDirectories(folder).Select(Path.GetFileName));
+            }
+
+            Directory.Move(Path.Combine(root, "dependencies"), Path.Combine(root, "linked"));
+            foreach (string store in new[] { "scan", "scan-ai", "scan-shadow", "scan-mask" })
+            {
+                Directory.CreateDirectory(Path.Combine(root, "dependencies"));
+                System.Diagnostics.Process.Start("ln", "-s \"" + Path.Combine(root, "linked", store) + "\" \"" + Path.Combine(root, "dependencies", store) + "\"").WaitForExit();
+            }
+            var status = session.GetDependencyStatus().Where(item => ((string)item["id"]).StartsWith("scan")).ToList();
+            Assert.Equal(4, status.Count);
+            Assert.All(status, item => Assert.Contains("链接", (string)item["error"]));
+        }
+
+        [Fact]
         public async Task WorkerFailureSurfacesItsMessage()
         {
             string broken = Path.Combine(root, "broken.png");
