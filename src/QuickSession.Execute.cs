@@ -82,7 +82,7 @@ namespace PdfWorkbench
                     int completedGroupsBeforeAttempt = groupIndex;
                     Action<int,string> groupProgress = (value, label) => {
                         if (completedGroupsBeforeAttempt >= 0 && groups.Count > 0)
-                            value = value < 0 ? -1 : Math.Min(99, (int)Math.Floor(((completedGroupsBeforeAttempt * 100.0) + (Math.Min(100, Math.Max(0, value)) * 100.0 / groups.Count)) / 100.0));
+                            value = value < 0 ? -1 : Math.Min(99, (int)Math.Floor(((completedGroupsBeforeAttempt * 100.0) + Math.Min(100, Math.Max(0, value))) / groups.Count));
                         progress(value, label);
                     };
                     // Each output the engine hands back is published once, however often it is reported.

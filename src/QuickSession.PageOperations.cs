@@ -172,7 +172,7 @@ namespace PdfWorkbench {
                                 result.Outputs.Add(output);
                             }
                             lock (gate) { readableResults.Add(output.Path); }
-                        } catch (Exception error) {
+                        } catch (Exception error) when (!(error is OperationCanceledException)) {
                             if (File.Exists(full) && new FileInfo(full).Length > 0) {
                                 result.Outputs.Add(Output(full, true, "temporary"));
                                 lock (gate) { readableResults.Add(full); }

@@ -45,6 +45,11 @@ namespace PdfWorkbench.Tests
                 Args("pages", "1,3", "blankPosition", "before", "blankCount", 1, "blankPaper", "A5", "blankOrientation", "landscape"), a)).Single()));
             Assert.Equal(new[] { "200x400@0", "210x400@0", "210x400@0", "210x400@0", "220x400@0" }, await Sizes(Done(await Run("insertBlank",
                 Args("pages", "2", "blankPosition", "after", "blankCount", 2, "blankPaper", "match"), a)).Single()));
+
+            // Each file is a group of its own: the bar moves on through the groups and never goes back.
+            var percents = new List<int>();
+            Done(await session.ExecuteAsync("rotate", Args("angle", 90), new[] { a, Pdf("b.pdf", 300) }, new Reported(progress => percents.Add(progress.Percent)), CancellationToken.None));
+            Assert.Equal(percents.OrderBy(percent => percent), percents);
         }
 
         [Fact]

@@ -89,6 +89,14 @@ namespace PdfWorkbench.Tests
             var report = (Dictionary<string, object>)Report(await session.ExecutePageOperationAsync("info", new Dictionary<string, object>(), new[] { Page(b, 2), Page(a, 3) }, a, null, CancellationToken.None));
             Assert.Equal(2, report["pages"]);
             Assert.Equal(new object[] { 310, 220 }, ((object[])report["pageSizes"]).Cast<Dictionary<string, object>>().Select(size => size["width"]));
+
+            // Cancelled as the result is being published: the run ends cancelled, not failed.
+            string margins = Pdf("margins.pdf", Image("margins.png", 200, 200, new Rectangle(50, 50, 100, 100)));
+            var stop = new CancellationTokenSource();
+            var cancelled = await session.ExecutePageOperationAsync("autoCrop", new Dictionary<string, object>(), new[] { Page(margins, 1) }, margins,
+                new Reported(progress => { if (progress.Message == "自动裁边完成") stop.Cancel(); }), stop.Token);
+            Assert.True(cancelled.Cancelled);
+            Assert.Equal("", cancelled.Error);
         }
 
         [Fact]

@@ -112,6 +112,14 @@ namespace PdfWorkbench.Tests
                 .Select(size => Math.Round(Convert.ToDouble(size["width"])) + "x" + Math.Round(Convert.ToDouble(size["height"])) + "@" + size["rotation"]).ToArray();
         }
 
+        // Progress as the window takes it: each report goes to the given action at once.
+        protected sealed class Reported : IProgress<QuickProgress>
+        {
+            readonly Action<QuickProgress> then;
+            public Reported(Action<QuickProgress> then) { this.then = then; }
+            public void Report(QuickProgress value) { then(value); }
+        }
+
         protected Task<QuickResult> Run(string operation, Dictionary<string, object> args, params string[] paths)
         {
             return session.ExecuteAsync(operation, args, paths, null, CancellationToken.None);
