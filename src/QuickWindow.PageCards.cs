@@ -305,9 +305,9 @@ private void PageMouseUp(object sender, MouseButtonEventArgs args) {
     int destination = pageDropIndex;
     EndPageDrag();
     if (moved) {
+        PageFeedback("", false);
         ChangePageDraft(draft => draft.MoveSelected(destination));
         EnsureManagedFocusVisible();
-        PageFeedback("", false);
     } else if (deferred != null) {
         // 未拖动时，蓝色表达“要复制或跨文档移动的工作集”；单击才收缩为单页。
         ChangePageSelection(draft => draft.Select(deferred, false, false));
