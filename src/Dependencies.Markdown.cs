@@ -23,6 +23,8 @@ namespace PdfWorkbench
             catch (FileNotFoundException) when (markdownShare.Length > 0) { }
             lock (gate)
             {
+                try { MarkdownRenderer.RequireAssets(target); return; }
+                catch (FileNotFoundException) { }
                 string part = Downloads("markdown");
                 string stage = Path.Combine(baseDirectory, ".md-render-" + Guid.NewGuid().ToString("N"));
                 try

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Text;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -296,7 +297,7 @@ namespace PdfWorkbench
         private static string OverlayFont()
         {
             using (var fonts = new InstalledFontCollection())
-                return fonts.Families.Any(family => family.Name == "Microsoft YaHei") ? "Microsoft YaHei" : "Noto Sans CJK SC";
+                return fonts.Families.Any(family => family.GetName(CultureInfo.GetCultureInfo("en-US").LCID) == "Microsoft YaHei") ? "Microsoft YaHei" : "Noto Sans CJK SC";
         }
 
         // 图片水印：图片按各页页框写成图层（PdfImageOverlayLayer），只画在选中页上，qpdf 把图层叠到原页面上。

@@ -173,7 +173,17 @@ namespace PdfWorkbench.Tests
                 var dependencies = new Dependencies(root);
                 dependencies.ConfigureMarkdownDownloadSource(address + "/md-render.zip");
                 Directory.CreateDirectory(Path.Combine(program, "md-render"));
-                dependencies.PrepareMarkdownRuntime(program, null, CancellationToken.None);
+                // A second caller that finds the components missing while the first installs them waits, then takes the installed ones.
+                Task second = null;
+                var checking = new ManualResetEventSlim();
+                dependencies.PrepareMarkdownRuntime(program, (message, percent) =>
+                {
+                    if (percent != 75) return;
+                    second = Task.Run(() => dependencies.PrepareMarkdownRuntime(program, (text, value) => checking.Set(), new CancellationTokenSource(5000).Token));
+                    checking.Wait();
+                    Thread.Sleep(200);
+                }, CancellationToken.None);
+                await second;
                 Assert.Equal("vendor/mermaid.min.js", File.ReadAllText(Path.Combine(program, "md-render", "vendor", "mermaid.min.js")));
                 await serving;
             }
