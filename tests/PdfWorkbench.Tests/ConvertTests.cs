@@ -71,12 +71,6 @@ namespace PdfWorkbench.Tests
             return result.Outputs.Single(output => Path.GetFileName(output.Path).StartsWith(source + "_") && output.Path.EndsWith(".pdf")).Path;
         }
 
-        sealed class Labels : IProgress<QuickProgress>
-        {
-            public readonly List<string> Seen = new List<string>();
-            public void Report(QuickProgress value) { lock (Seen) Seen.Add(value.Message); }
-        }
-
         [Fact]
         public async Task WordAndExcelFilesBecomePdfsWithTheirPages()
         {
@@ -107,12 +101,12 @@ namespace PdfWorkbench.Tests
         public async Task ConvertToPdfSendsEachFileToItsBackend()
         {
             string pdf = Pdf("a.pdf", 200);
-            var labels = new Labels();
+            var labels = new List<string>();
             var result = await session.ExecuteAsync("convertToPdf", new Dictionary<string, object> { { "officeBackend", "auto" } },
-                new[] { pdf, Docx("b.docx", 2), Markdown("c.md") }, labels, CancellationToken.None);
+                new[] { pdf, Docx("b.docx", 2), Markdown("c.md") }, new Reported(progress => { lock (labels) labels.Add(progress.Message); }), CancellationToken.None);
             Assert.Equal(File.ReadAllBytes(pdf), File.ReadAllBytes(Output(result, "a")));
             Assert.Equal(2, Pages(Output(result, "b")));
-            Assert.Contains("使用 LibreOffice 转换 b.docx", labels.Seen);
+            Assert.Contains("使用 LibreOffice 转换 b.docx", labels);
             // Markdown goes to the Markdown renderer, whose page libraries are not beside the tests (nor is WebView2).
             Assert.Equal(2, result.Outputs.Count);
             Assert.StartsWith("c.md：Markdown 渲染组件不完整", result.Error);

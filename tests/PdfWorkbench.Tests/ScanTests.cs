@@ -103,11 +103,9 @@ namespace PdfWorkbench.Tests
             }
 
             Directory.Move(Path.Combine(root, "dependencies"), Path.Combine(root, "linked"));
+            Directory.CreateDirectory(Path.Combine(root, "dependencies"));
             foreach (string store in new[] { "scan", "scan-ai", "scan-shadow", "scan-mask" })
-            {
-                Directory.CreateDirectory(Path.Combine(root, "dependencies"));
                 System.Diagnostics.Process.Start("ln", "-s \"" + Path.Combine(root, "linked", store) + "\" \"" + Path.Combine(root, "dependencies", store) + "\"").WaitForExit();
-            }
             var status = session.GetDependencyStatus().Where(item => ((string)item["id"]).StartsWith("scan")).ToList();
             Assert.Equal(4, status.Count);
             Assert.All(status, item => Assert.Contains("链接", (string)item["error"]));
